@@ -1,0 +1,3 @@
+namespace Ralrotix.Domain.Catalog;
+
+public enum ProductType { Stock = 1, Service = 2 }

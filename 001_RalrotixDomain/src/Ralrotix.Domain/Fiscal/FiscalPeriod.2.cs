@@ -1,0 +1,3 @@
+namespace Ralrotix.Domain.Fiscal;
+
+public enum FiscalStatus { Open = 0, Closed = 1 }

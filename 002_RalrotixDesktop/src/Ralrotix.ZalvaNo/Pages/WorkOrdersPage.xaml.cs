@@ -1,0 +1,21 @@
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace Ralrotix.Desktop.Pages;
+
+/// <summary>Lista zleceń; dwuklik w siatce otwiera wybrane zlecenie.</summary>
+public partial class WorkOrdersPage : UserControl
+{
+    public WorkOrdersPage()
+    {
+        InitializeComponent();
+    }
+
+    private void Grid_DoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        if (DataContext is ViewModels.WorkOrdersViewModel vm && vm.OpenCommand.CanExecute(null))
+        {
+            vm.OpenCommand.Execute(null);
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Ralrotix.Desktop.Pages;
+
+public partial class FiscalPage
+{
+    public FiscalPage() => InitializeComponent();
+}

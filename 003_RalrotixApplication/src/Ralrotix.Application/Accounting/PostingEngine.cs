@@ -1,0 +1,97 @@
+using Ralrotix.Application.Abstractions;
+using Ralrotix.Application.Auditing;
+using Ralrotix.Application.Common;
+using Ralrotix.Application.Licensing;
+using Ralrotix.Domain.Accounting;
+using Ralrotix.Domain.Common;
+
+namespace Ralrotix.Application.Accounting;
+
+/// <summary>
+/// خدمة ترحيل القيود اليومية.
+/// </summary>
+public sealed class PostingEngine
+{
+    private readonly IAccountRepository erm;
+    private readonly IFiscalRepository ern;
+    private readonly INumberSequenceRepository ero;
+    private readonly AuditService erp;
+    private readonly IClock erq;
+    private readonly ILicenseGate? err;
+
+    public PostingEngine(
+        IAccountRepository accounts, IFiscalRepository fiscal, INumberSequenceRepository sequences,
+        AuditService audit, IClock clock, ILicenseGate? license = null)
+    {
+        erm = accounts;
+        ern = fiscal;
+        ero = sequences;
+        erp = audit;
+        erq = clock;
+        err = license;
+    }
+
+    public async Task<string> PostAsync(JournalEntry entry, Guid userId, CancellationToken ct)
+    {
+        err?.DemandCanPost();
+
+        if (entry.Status != JournalStatus.Draft)
+            throw new ConflictException("journal.not_draft", "القيد ليس مسودة.");
+
+        // الفترة والسنة
+        var period = await ern.GetPeriodForDateAsync(entry.TenantId, entry.PostingDate, ct)
+            ?? throw new ValidationException("period.not_found", $"لا توجد فترة مالية تشمل تاريخ الترحيل {entry.PostingDate:yyyy-MM-dd}.");
+        if (period.Status != FiscalStatus.Open)
+            throw new ValidationException("period.closed", $"الفترة المالية لتاريخ {entry.PostingDate:yyyy-MM-dd} مقفلة ولا يمكن الترحيل عليها.");
+        var year = await ern.GetYearAsync(entry.TenantId, period.FiscalYearId, ct)
+            ?? throw new ValidationException("fiscal_year.not_found", "السنة المالية غير موجودة.");
+        if (year.Status != FiscalStatus.Open)
+            throw new ValidationException("fiscal_year.closed", "السنة المالية مقفلة.");
+
+        // الحسابات: موجودة، نشطة، قابلة للترحيل، وتطابق عملة القيد
+        var lines = entry.Lines;
+        var accountIds = lines.Select(l => l.AccountId).Distinct().ToList();
+        var accounts = (await erm.GetManyAsync(entry.TenantId, accountIds, ct)).ToDictionary(a => a.Id);
+        foreach (var line in lines)
+        {
+            if (!accounts.TryGetValue(line.AccountId, out var account))
+                throw new ValidationException("journal.account_not_found", $"الحساب في السطر {line.LineNo} غير موجود.");
+            if (!account.IsActive)
+                throw new ValidationException("journal.account_inactive", $"الحساب {account.Code} موقوف.");
+            if (!account.IsPostable)
+                throw new ValidationException("journal.account_header", $"الحساب {account.Code} حساب رئيسي ولا يقبل الترحيل المباشر.");
+            if (account.CurrencyCode is not null && account.CurrencyCode != entry.CurrencyCode)
+                throw new ValidationException("journal.account_currency", $"الحساب {account.Code} يقبل العملة {account.CurrencyCode} فقط.");
+            if (account.RequiresCostCenter && line.CostCenterId is null && !line.IsRounding)
+                throw new ValidationException("journal.cost_center_required", $"الحساب {account.Code} يتطلب مركز تكلفة.");
+        }
+
+        // مرجعيات البعد موجودة
+        var centerIds = lines.Where(l => l.CostCenterId is not null).Select(l => l.CostCenterId!.Value).Distinct().ToList();
+        if (centerIds.Count > 0 && await erm.CountExistingCostCentersAsync(entry.TenantId, centerIds, ct) != centerIds.Count)
+            throw new ValidationException("journal.cost_center_not_found", "مركز تكلفة غير موجود.");
+        var projectIds = lines.Where(l => l.ProjectId is not null).Select(l => l.ProjectId!.Value).Distinct().ToList();
+        if (projectIds.Count > 0 && await erm.CountExistingProjectsAsync(entry.TenantId, projectIds, ct) != projectIds.Count)
+            throw new ValidationException("journal.project_not_found", "مشروع غير موجود.");
+
+        // فرق التقريب يصبح سطراً على الحساب المحدد في الإعدادات
+        if (entry.BaseRoundingDifference != 0m)
+        {
+            var mappings = await erm.GetMappingsAsync(entry.TenantId, ct);
+            if (!mappings.TryGetValue(AccountRole.RoundingDifference, out var roundingAccount))
+                throw new ValidationException("mapping.missing", "لم يتم تحديد حساب فروقات التقريب.");
+            entry.AddBaseRoundingLine(roundingAccount);
+        }
+
+        entry.Validate();
+
+        // التسلسل وقفل القيد
+        var seq = await ero.NextAsync(entry.TenantId, $"JE-{year.Name}", ct);
+        var number = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"JE-{year.Name}-{seq:D6}");
+        entry.MarkPosted(number, period.Id, userId, erq.UtcNow);
+
+        await erp.WriteAsync(entry.TenantId, userId, "journal.post", "journal_entry", entry.Id,
+            new { number, Source = entry.Source.ToString(), entry.SourceId, entry.PostingDate, @base = entry.TotalDebitBase, lines = entry.Lines.Count }, ct);
+        return number;
+    }
+}

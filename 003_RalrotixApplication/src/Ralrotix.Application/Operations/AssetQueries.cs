@@ -1,0 +1,11 @@
+using Ralrotix.Application.Database;
+using Ralrotix.Application.Json;
+
+namespace Ralrotix.Application.Operations;
+
+public sealed record AssetCategoryView(
+    string Name,
+    Guid? AssetAccountId,
+    Guid? AccumulatedAccountId,
+    Guid? ExpenseAccountId,
+    int DefaultLifeMonths);

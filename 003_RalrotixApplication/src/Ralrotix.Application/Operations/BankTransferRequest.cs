@@ -1,0 +1,5 @@
+using System;
+
+namespace Ralrotix.Application.Operations;
+
+public sealed record BankTransferRequest(Guid FromAccountId, Guid ToAccountId, DateOnly Date, decimal Amount, string? Description, string? IdempotencyKey);

@@ -1,0 +1,3 @@
+namespace Ralrotix.Application.Operations;
+
+public sealed record LookupItem(Guid Id, string Code, string Name);

@@ -1,0 +1,7 @@
+namespace Ralrotix.Application.Operations;
+
+public enum PartyKind
+{
+    Customer = 1,
+    Supplier = 2,
+}

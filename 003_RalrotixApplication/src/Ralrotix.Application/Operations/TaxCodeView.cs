@@ -1,0 +1,5 @@
+using Ralrotix.Domain.Tax;
+
+namespace Ralrotix.Application.Operations;
+
+public sealed record TaxCodeView(Guid Id, string Code, string NameAr, TaxCategory Category, decimal RatePercent);

@@ -1,0 +1,3 @@
+namespace Ralrotix.Application.Operations;
+
+public sealed record WarehouseView(Guid Id, string Code, string NameAr, Guid BranchId);

@@ -1,0 +1,372 @@
+using Ralrotix.Application.Abstractions;
+using Ralrotix.Domain.Accounting;
+using Ralrotix.Domain.Documents;
+using Ralrotix.Domain.Tax;
+
+namespace Ralrotix.Application.Tax;
+
+/// <summary>
+/// التقرير الضريبي الدوري — ضريبة القيمة المضافة.
+///
+/// صناديق المبيعات والمشتريات محسوبة من المستندات المرحّلة والقيود اليدوية.
+/// الصندوقان 14 (التصحيحات من الفترة السابقة) و 15 (الرصيد المرحّل) مدخلان يدوياً،
+/// والصندوق 16 = الصندوق 13 + الصندوق 14 − الصندوق 15.
+/// </summary>
+public sealed class VatReturnService
+{
+    private readonly IDocumentRepository documents;
+    private readonly ITaxCodeRepository taxCodes;
+    private readonly IJournalRepository journals;
+    private readonly IAccountRepository accounts;
+    private readonly ITenantRepository tenants;
+    private readonly ICurrentUser current;
+
+    public VatReturnService(
+        IDocumentRepository documents,
+        ITaxCodeRepository taxCodes,
+        IJournalRepository journals,
+        IAccountRepository accounts,
+        ITenantRepository tenants,
+        ICurrentUser current)
+    {
+        this.documents = documents;
+        this.taxCodes = taxCodes;
+        this.journals = journals;
+        this.accounts = accounts;
+        this.tenants = tenants;
+        this.current = current;
+    }
+
+    /// <summary>أسماء الصناديق — مطابقة لترتيب النموذج الرسمي.</summary>
+    public static readonly IReadOnlyDictionary<int, string> BoxNames = new Dictionary<int, string>
+    {
+        [1] = "المبيعات الخاضعة للنسبة الأساسية",
+        [2] = "المبيعات للمواطنين (الخدمات الصحية الخاصة / التعليم الأهلي)",
+        [3] = "المبيعات المحلية الخاضعة للنسبة الصفرية",
+        [4] = "الصادرات",
+        [5] = "المبيعات المعفاة",
+        [6] = "إجمالي المبيعات",
+        [7] = "المشتريات الخاضعة للنسبة الأساسية",
+        [8] = "الاستيرادات الخاضعة لضريبة القيمة المضافة التي تدفع في الجمارك",
+        [9] = "الاستيرادات الخاضعة للضريبة المطبق عليها آلية الاحتساب العكسي",
+        [10] = "المشتريات الخاضعة للنسبة الصفرية",
+        [11] = "المشتريات المعفاة",
+        [12] = "إجمالي المشتريات",
+        [13] = "إجمالي ضريبة القيمة المضافة المستحقة عن الفترة الحالية",
+        [14] = "تصحيحات من الفترة السابقة (بين ±5000 ريال)",
+        [15] = "ضريبة القيمة المضافة المرحّلة من الفترة/الفترات السابقة",
+        [16] = "صافي الضريبة المستحقة (أو المستردة)",
+    };
+
+    /// <summary>
+    /// الصندوق للبند البيعي بحسب الفئة والسبب.
+    ///
+    /// الترتيب مقصود: الفئات المحصورة أولاً، ثم السبب هو الذي يفرق بين
+    /// الصادرات (4) والصفرية المحلية (3) والمبيعات للمواطنين (2).
+    /// </summary>
+    public static int? SalesBox(TaxCategory category, string reason) =>
+        category switch
+        {
+            TaxCategory.Standard => 1,
+            TaxCategory.ExemptRetail =>
+                reason is "VATEX-SA-HEA" or "VATEX-SA-EDU" ? 2 : // خدمات صحية خاصة / تعليم
+                reason is "VATEX-SA-32" or "VATEX-SA-33" or "VATEX-SA-34-1"
+                    or "VATEX-SA-34-2" or "VATEX-SA-34-3" or "VATEX-SA-34-4"
+                    or "VATEX-SA-34-5" ? 4 : // تصدير
+                3, // صفرية أخرى
+            TaxCategory.Exempt => 5,
+            _ => null,
+        };
+
+    public static int? PurchaseBox(TaxCategory category) =>
+        category switch
+        {
+            TaxCategory.Standard => 7,
+            TaxCategory.ExemptRetail => 10,
+            TaxCategory.Exempt => 11,
+            _ => null,
+        };
+
+    /// <summary>يبني البيان، ومعه حصر بتفاصيل كل صندوق للمراجعة.</summary>
+    public async Task<VatReturnReport> BuildAsync(
+        DateOnly from, DateOnly to, VatManualInput? manual = null,
+        CancellationToken ct = default)
+    {
+        // الحصر للتقديم، لا للعرض — لا يُصنع بياناً مضللاً.
+        var tenant = await tenants.GetAsync(current.TenantId, ct);
+        if (tenant is null)
+            throw new Ralrotix.Application.Common.BusinessRuleException(
+                "vat_return.no_tenant", "لا يمكن إعداد بيان الضريبة بدون بيانات المنشأة.");
+        if (!tenant.VatRegistered || string.IsNullOrWhiteSpace(tenant.VatNumber))
+            throw new Ralrotix.Application.Common.BusinessRuleException(
+                "vat_return.not_registered",
+                "المنشأة غير مسجلة في ضريبة القيمة المضافة — لا بيان في هذه الحالة.");
+
+        var priorCorrections = manual?.PriorPeriodCorrections ?? 0m;
+        var carriedForward = manual?.CarriedForward ?? 0m;
+
+        var allCodes = await taxCodes.ListAsync(ct);
+        var codes = allCodes.ToDictionary(t => t.Id);
+        var adjust = new decimal[17];
+        var amount = new decimal[17];
+        var vat = new decimal[17];
+        var details = new List<VatDetail>();
+
+        string CodeOf(Guid id) => codes.TryGetValue(id, out var c) ? c.Code : "?";
+        string? ReasonOf(Guid id) => codes.TryGetValue(id, out var c) ? c.ExemptionReasonCode : null;
+
+        void AddBox(int box, decimal net, decimal tax, bool isAdjustment, VatDetail detail)
+        {
+            if (isAdjustment)
+                adjust[box] += net;
+            else
+                amount[box] += net;
+            vat[box] += tax;
+            details.Add(detail);
+        }
+
+        // --- المبيعات: الفواتير ---
+        var docs = await documents.ListIssuedAsync(DocumentKind.SalesInvoice, from, to, ct);
+        var salesInvoicesById = new Dictionary<Guid, SalesInvoice>();
+        foreach (var doc in docs)
+        {
+            var invoice = (SalesInvoice)doc;
+            if (invoice.IsCancelled) continue; // الملغي لا يدخل
+
+            foreach (var g in invoice.Lines.GroupBy(l => (l.TaxCategory, l.TaxCodeId)))
+            {
+                var net = g.Sum(l => l.NetAmount);
+                var tax = g.Sum(l => l.TaxAmount);
+                var reason = ReasonOf(g.Key.TaxCodeId);
+                var box = SalesBox(g.Key.TaxCategory, reason);
+                if (box is null) continue;
+                AddBox(box.Value, net, tax, false,
+                    new VatDetail(box.Value, invoice.Date, invoice.Number, invoice.CounterpartyName,
+                        CodeOf(g.Key.TaxCodeId), net, g.First().TaxRatePercent, tax,
+                        g.Key.TaxCategory.ToString(), reason));
+            }
+
+            // نحفظ الفواتير حسب المعرّف لإيجاد الفاتورة الأصلية للمردودات.
+            salesInvoicesById[invoice.Id] = invoice;
+        }
+
+        // --- المردودات (تؤثّر في الفترة التي حدثت فيها، خلافاً للفواتير) ---
+        var sreturns = await documents.ListIssuedAsync(DocumentKind.SalesReturn, from, to, ct);
+        var fetchedInvoices = new Dictionary<Guid, SalesInvoice>();
+        foreach (var doc in sreturns)
+        {
+            var ret = (SalesReturn)doc;
+            if (ret.Status != DocumentStatus.Posted) continue;
+
+            var invoiceId = ret.OriginalInvoiceId;
+            if (!salesInvoicesById.TryGetValue(invoiceId, out var originalInvoice)
+                && !fetchedInvoices.TryGetValue(invoiceId, out originalInvoice))
+            {
+                originalInvoice = await documents.GetSalesInvoiceAsync(invoiceId, ct);
+                if (originalInvoice is null) continue;
+                fetchedInvoices[invoiceId] = originalInvoice;
+            }
+
+            foreach (var l in ret.Lines)
+            {
+                // رمز الضريبة وفئتها من سطر الفاتورة الأصلية.
+                var originalLine = originalInvoice.Lines.FirstOrDefault(o => o.LineNo == l.OriginalLineNo);
+                if (originalLine is null) continue;
+                var category = originalLine.TaxCategory;
+                var reason = ReasonOf(originalLine.TaxCodeId);
+                var box = SalesBox(category, reason);
+                if (box is null) continue;
+                AddBox(box.Value, -l.NetAmount, -l.TaxAmount, false,
+                    new VatDetail(box.Value, ret.Date, ret.Number, ret.CounterpartyName,
+                        "مردود — فاتورة #" + l.OriginalLineNo, -l.NetAmount, l.TaxRatePercent,
+                        -l.TaxAmount, category.ToString(), reason));
+            }
+        }
+
+        var dnotes = await documents.ListIssuedAsync(DocumentKind.SalesDebitNote, from, to, ct);
+        foreach (var doc in dnotes)
+        {
+            var note = (SalesDebitNote)doc;
+            if (note.Status != DocumentStatus.Posted) continue;
+            foreach (var l in note.Lines)
+            {
+                var reason = ReasonOf(l.TaxCodeId);
+                var box = SalesBox(l.TaxCategory, reason);
+                if (box is null) continue;
+                AddBox(box.Value, l.NetAmount, l.TaxAmount, false,
+                    new VatDetail(box.Value, note.Date, note.Number, note.CounterpartyName,
+                        l.Description, l.NetAmount, l.TaxRatePercent, l.TaxAmount,
+                        l.TaxCategory.ToString(), reason));
+            }
+        }
+
+        // --- المشتريات: الفواتير ---
+        var pdocs = await documents.ListIssuedAsync(DocumentKind.PurchaseInvoice, from, to, ct);
+        foreach (var doc in pdocs)
+        {
+            var invoice = (PurchaseInvoice)doc;
+            if (invoice.IsCancelled) continue;
+            foreach (var g in invoice.Lines.GroupBy(l => (l.TaxCategory, l.TaxCodeId)))
+            {
+                var net = g.Sum(l => l.NetAmount);
+                var tax = g.Sum(l => l.TaxAmount);
+                var box = PurchaseBox(g.Key.TaxCategory);
+                if (box is null) continue;
+                AddBox(box.Value, net, tax, false,
+                    new VatDetail(box.Value, invoice.Date, invoice.Number, invoice.CounterpartyName,
+                        CodeOf(g.Key.TaxCodeId), net, g.First().TaxRatePercent, tax,
+                        g.Key.TaxCategory.ToString(), null));
+            }
+        }
+
+        var preturns = await documents.ListIssuedAsync(DocumentKind.PurchaseReturn, from, to, ct);
+        foreach (var doc in preturns)
+        {
+            var ret = (PurchaseReturn)doc;
+            if (ret.Status != DocumentStatus.Posted) continue;
+            foreach (var l in ret.Lines)
+            {
+                var box = PurchaseBox(l.TaxCategory);
+                if (box is null) continue;
+                AddBox(box.Value, -l.NetAmount, -l.TaxAmount, false,
+                    new VatDetail(box.Value, ret.Date, ret.Number, ret.CounterpartyName,
+                        "مردود شراء — #" + l.OriginalLineNo, -l.NetAmount, l.TaxRatePercent,
+                        -l.TaxAmount, l.TaxCategory.ToString(), null));
+            }
+        }
+
+        // --- التسويات من اليومية اليدوية ---
+        // صنف التسوية بحسب الحساب المقابل لا بجنس اليومية.
+        var mappings = await accounts.GetMappingsAsync(ct);
+        var allAccounts = await accounts.ListAsync(
+            new AccountFilter(true, null, null, null, null, 0, int.MaxValue), ct);
+        var accById = allAccounts.ToDictionary(a => a.Id);
+        var taxableSalesIds = VatAccounts(accById, mappings, AccountRole.SalesRevenue);
+        var taxableCostIds = VatAccounts(accById, mappings, AccountRole.PurchaseCost);
+        var zeroSalesIds = VatAccounts(accById, mappings, AccountRole.ZeroRatedSales);
+        var zeroCostIds = VatAccounts(accById, mappings, AccountRole.ZeroRatedPurchase);
+        var exemptSalesIds = VatAccounts(accById, mappings, AccountRole.ExemptSales);
+        var exemptCostIds = VatAccounts(accById, mappings, AccountRole.ExemptPurchase);
+
+        var assetRepo = await documents.ListIssuedAsync(
+            DocumentKind.FixedAsset, DateOnly.MinValue, to, ct);
+        var allAssets = assetRepo.Cast<Ralrotix.Domain.Assets.FixedAsset>().ToDictionary(a => a.Id);
+        var adjustmentEntries = await journals.ListAsync(
+            new JournalEntryFilter(from, to, Status: null, AccountId: null, Source: null, PageIndex: 0, PageSize: int.MaxValue), ct);
+        foreach (var entry in adjustmentEntries.Where(e =>
+            e.Status != JournalStatus.Voided
+            && e.Source != JournalSource.Opening))
+        {
+            foreach (var l in entry.Lines)
+            {
+                if (taxableSalesIds.Contains(l.AccountId))
+                {
+                    var s = l.CreditBase - l.DebitBase;
+                    AddBox(1, s, s * 0.15m, true, new VatDetail(1, entry.Date, entry.Number,
+                        entry.Narration, "قيد يدوي — " + l.AccountCode, s, 15m, s * 0.15m, "تسوية", null));
+                }
+                else if (zeroSalesIds.Contains(l.AccountId))
+                {
+                    var s = l.CreditBase - l.DebitBase;
+                    AddBox(3, s, 0m, true, new VatDetail(3, entry.Date, entry.Number,
+                        entry.Narration, "قيد يدوي — " + l.AccountCode, s, 0m, 0m, "تسوية", null));
+                }
+                else if (exemptSalesIds.Contains(l.AccountId))
+                {
+                    var s = l.CreditBase - l.DebitBase;
+                    AddBox(5, s, 0m, true, new VatDetail(5, entry.Date, entry.Number,
+                        entry.Narration, "قيد يدوي — " + l.AccountCode, s, 0m, 0m, "تسوية", null));
+                }
+                else if (taxableCostIds.Contains(l.AccountId))
+                {
+                    var s = l.DebitBase - l.CreditBase;
+                    AddBox(7, s, s * 0.15m, true, new VatDetail(7, entry.Date, entry.Number,
+                        entry.Narration, "قيد يدوي — " + l.AccountCode, s, 15m, s * 0.15m, "تسوية", null));
+                }
+                else if (zeroCostIds.Contains(l.AccountId))
+                {
+                    var s = l.DebitBase - l.CreditBase;
+
+                    // إن كان السطر على حساب أصل ثابت فهو شراء رأسمالي (صندوق 11)،
+                    // وإلا فهو في الصندوق 10.
+                    if (l.AssetId is Guid aid && allAssets.TryGetValue(aid, out var fa)
+                        && fa.AssetAccountId == l.AccountId)
+                    {
+                        AddBox(11, s, 0m, true, new VatDetail(11, entry.Date, entry.Number,
+                            entry.Narration, "قيد يدوي — " + l.AccountCode, s, 0m, 0m, "تسوية", null));
+                    }
+                    else
+                    {
+                        AddBox(10, s, 0m, true, new VatDetail(10, entry.Date, entry.Number,
+                            entry.Narration, "قيد يدوي — " + l.AccountCode, s, 0m, 0m, "تسوية", null));
+                    }
+                }
+                else if (exemptCostIds.Contains(l.AccountId))
+                {
+                    var s = l.DebitBase - l.CreditBase;
+                    AddBox(11, s, 0m, true, new VatDetail(11, entry.Date, entry.Number,
+                        entry.Narration, "قيد يدوي — " + l.AccountCode, s, 0m, 0m, "تسوية", null));
+                }
+            }
+        }
+
+        // --- الإجماليات ---
+        for (var n = 1; n <= 5; n++)
+        {
+            amount[6] += amount[n];
+            adjust[6] += adjust[n];
+            vat[6] += vat[n];
+        }
+        for (var n = 7; n <= 11; n++)
+        {
+            amount[12] += amount[n];
+            adjust[12] += adjust[n];
+            vat[12] += vat[n];
+        }
+        vat[13] = vat[6] - vat[12];
+        // الصندوقان 14 و 15 يدويان.
+        vat[14] = priorCorrections;
+        vat[15] = carriedForward;
+        vat[16] = vat[13] + vat[14] - vat[15];
+
+        // --- الأسطر قابلة للنقر (قابلة للاستقصاء) ---
+        var boxes = Enumerable.Range(1, 16).Select(n =>
+        {
+            var naked = BoxNames[n];
+            var net = n >= 13 ? 0m : amount[n];
+            var adj = n >= 13 ? 0m : adjust[n];
+            var tax = vat[n];
+            var isTotal = n is 6 or 12 or 13 or 16;
+            var isAdjust = n is 8 or 9 or 14 or 15;
+            return new VatBox(n, naked, net, adj, tax, isTotal, isAdjust);
+        }).ToList();
+
+        var orderedDetails = details
+            .OrderBy(d => d.Box)
+            .ThenBy(d => d.Date)
+            .ThenBy(d => d.Number)
+            .ToList();
+
+        return new VatReturnReport(from, to, "SAR", (tenant.LegalNameAr, tenant.VatNumber, tenant.CommercialRegistration), boxes, orderedDetails);
+    }
+
+    // يقبل الجذر وجميع أحفاده — الدليل مرنّ بلا سقف.
+    private static HashSet<Guid> VatAccounts(
+        Dictionary<Guid, Account> all,
+        IReadOnlyDictionary<AccountRole, Guid> mappings,
+        AccountRole role)
+    {
+        var result = new HashSet<Guid>();
+        if (!mappings.TryGetValue(role, out var root)) return result;
+        result.Add(root);
+        bool added;
+        do
+        {
+            added = false;
+            foreach (var a in all.Values)
+                if (a.ParentId is { } p && result.Contains(p) && result.Add(a.Id))
+                    added = true;
+        } while (added);
+        return result;
+    }
+}

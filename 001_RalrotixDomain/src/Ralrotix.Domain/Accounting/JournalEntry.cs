@@ -2,24 +2,6 @@ using Ralrotix.Domain.Common;
 
 namespace Ralrotix.Domain.Accounting;
 
-public enum JournalStatus
-{
-    Draft,
-    Posted,
-    Reversed
-}
-
-public enum JournalSource
-{
-    Manual,
-    Sales,
-    Purchases,
-    Payroll,
-    Opening,
-    Adjustment,
-    Reversal
-}
-
 public sealed class JournalEntry : TenantEntity
 {
     private readonly List<JournalLine> _lines = new();

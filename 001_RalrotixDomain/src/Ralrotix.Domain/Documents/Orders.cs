@@ -58,6 +58,7 @@ public abstract partial class OrderDocument : InvoiceDocument
 
     public Guid? ConvertedInvoiceId { get; private set; }
     public string? ConvertedNumber { get; private set; }
+    public bool IsConverted => ConvertedInvoiceId != null;
 
     public bool IsOpen => !IsCancelled && !IsConverted;
 

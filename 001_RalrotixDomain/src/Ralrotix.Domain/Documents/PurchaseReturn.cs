@@ -1,5 +1,4 @@
 using Ralrotix.Domain.Accounting.Posting;
-using Ralrotix.Domain.Accounting.Tax;
 using Ralrotix.Domain.Common;
 
 namespace Ralrotix.Domain.Documents;

@@ -82,6 +82,7 @@ public sealed class Quotation : InvoiceDocument
     public DateOnly? ValidUntil { get; private set; }
     public Guid? ConvertedInvoiceId { get; private set; }
     public string? ConvertedNumber { get; private set; }
+    public bool IsConverted => ConvertedInvoiceId != null;
 
     public IReadOnlyList<QuotationLine> Lines => _lines.OrderBy(l => l.LineNo).ToList();
     public bool IsOpen => !IsCancelled && !IsConverted;

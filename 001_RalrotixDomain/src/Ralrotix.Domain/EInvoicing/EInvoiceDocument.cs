@@ -99,7 +99,7 @@ public sealed class EInvoiceDocument : TenantEntity
         CreatedAt = now;
     }
 
-    public bool IsFinal => Status is EInvoiceStatus.Reported or EInvoiceStatus.Cleared or EInvoiceStatus.Accepted;
+    public bool IsFinal => Status is EInvoiceStatus.Reported or EInvoiceStatus.Cleared or EInvoiceStatus.AcceptedWithWarnings;
 
     public void RecordAttempt(EInvoiceStatus status, string? messages, string? clearedXml, DateTimeOffset now)
     {

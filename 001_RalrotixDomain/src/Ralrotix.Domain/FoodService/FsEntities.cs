@@ -33,7 +33,7 @@ public sealed class FsBranchSettings : TenantEntity
         KitchenEnabled = type == BusinessType.Restaurant || type == BusinessType.Bakery;
         PreOrdersEnabled = type == BusinessType.Bakery;
         DeliveryEnabled = type == BusinessType.Restaurant;
-        DineInPayTiming = type == BusinessType.Restaurant ? PayTiming.OnService : PayTiming.OnOrder;
+        DineInPayTiming = type == BusinessType.Restaurant ? PayTiming.OnClose : PayTiming.OnOrder;
         Touch();
     }
 

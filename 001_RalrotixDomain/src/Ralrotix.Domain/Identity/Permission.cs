@@ -1,3 +1,5 @@
+using Ralrotix.Domain.Common;
+
 namespace Ralrotix.Domain.Identity;
 
 /// <summary>

@@ -67,7 +67,7 @@ public static class SystemRoles
             Permissions.TreasuryView, Permissions.TreasuryReceipt, Permissions.TreasuryPayment,
             Permissions.AssetsView, Permissions.AssetsManage, Permissions.AssetsDepreciate,
             Permissions.PayrollView, Permissions.PayrollManage, Permissions.PayrollApprove,
-            Permissions.ElectronicInvoicingView
+            Permissions.EInvoicingView
         ]),
         new(Cashier, "الكاشير", "Cashier",
         [

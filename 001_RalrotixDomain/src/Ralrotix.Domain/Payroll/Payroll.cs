@@ -24,7 +24,7 @@ public enum GosiScheme
     NonSaudi = 3,
 
     /// <summary>غير خاضع.</summary>
-    None = 4
+    Exempt = 0
 }
 
 public static class GosiRates

@@ -92,11 +92,11 @@ public static class InvoiceTaxCalculator
         var totalNetFinal = results.Sum(l => l.NetAmount);
         var taxTotal = subtotals.Sum(t => t.TaxAmount);
         return new InvoiceTotals(results, subtotals,
-            GrossAmount: results.Sum(l => l.GrossAmount),
-            LineDiscountTotal: results.Sum(l => l.LineDiscount),
+            TotalGross: results.Sum(l => l.GrossAmount),
+            TotalLineDiscount: results.Sum(l => l.LineDiscount),
             DocumentDiscount: documentDiscount,
-            NetAmount: totalNetFinal,
-            TaxAmount: taxTotal,
-            Total: totalNetFinal + taxTotal);
+            TotalNet: totalNetFinal,
+            TotalTax: taxTotal,
+            GrandTotal: totalNetFinal + taxTotal);
     }
 }

@@ -29,5 +29,16 @@ public enum AccountRole
     OpeningBalanceEquity = 18,
     CustomerAdvances = 19,
     SupplierAdvances = 20,
-    CashOverShort = 21
+    CashOverShort = 21,
+    // تصنيف القيود اليدوية في بيان ضريبة القيمة المضافة
+    PurchaseCost = 22,
+    ZeroRatedSales = 23,
+    ZeroRatedPurchase = 24,
+    ExemptSales = 25,
+    ExemptPurchase = 26,
+    // مجموعات قائمتي الدخل والمركز المالي
+    CurrentAsset = 27,
+    CurrentLiability = 28,
+    OtherIncome = 29,
+    OtherExpense = 30
 }

@@ -20,5 +20,6 @@ public enum JournalSource
     YearEndClosing = 13,
     FxRevaluation = 14,
     CostOfSales = 15,
-    SalesDebitNote = 16
+    SalesDebitNote = 16,
+    ZakatTax = 17
 }

@@ -1,6 +1,6 @@
 namespace Ralrotix.Domain.FoodService;
 
-public enum BusinessType { Restaurant = 1, Cafe = 2, Bakery = 3, FoodTruck = 4 }
+public enum BusinessType { Restaurant = 1, Cafe = 2, Bakery = 3, FoodTruck = 4, CloudKitchen = 5 }
 public enum PrepMode { MadeToOrder = 1, ReadyMade = 2 }
 public enum OrderStatus { Open = 1, Closed = 2, Cancelled = 3 }
 public enum ServiceType { DineIn = 1, Takeaway = 2, Delivery = 3 }

@@ -153,4 +153,17 @@ public sealed class FsOrderLine : TenantEntity
         InvoicedQuantity += quantity;
         Touch();
     }
+
+    /// <summary>إلغاء السطر؛ ما صُرفت مكوناته يُحسب هدراً.</summary>
+    public void Cancel(string reason, Guid userId)
+    {
+        if (Status == LineStatus.Cancelled) return;
+        if (InvoicedQuantity > 0)
+            throw new DomainException("fs.line_invoiced", $"«{Name}» مفوتر؛ أرجعه بإشعار دائن.");
+        CancelReason = Guard.Required(reason, "سبب الإلغاء", 300);
+        CancelledBy = userId;
+        Wasted = ConsumedAt is not null;
+        Status = LineStatus.Cancelled;
+        Touch();
+    }
 }

@@ -60,7 +60,7 @@ public sealed class FoodMenuService
                         s.DeliveryEnabled, s.DineInPayTiming, s.ReceiptHeader)
                     : new BranchSettingsView(b.Id, b.NameAr, warehouse, false,
                         BusinessType.Restaurant, false, false, false, false,
-                        PayTiming.PayFirst, null);
+                        PayTiming.OnOrder, null);
             })
             .ToList();
     }
@@ -340,12 +340,12 @@ public sealed class FoodMenuService
         _current.Demand("fs.menu");
         var product = await _catalog.GetProductAsync(_current.TenantId, productId, ct)
             ?? throw new Common.NotFoundException("product.not_found", "الصنف غير موجود.");
-        if (input.PrepMode == PrepMode.Prepared && product.IsStock)
+        if (input.PrepMode == PrepMode.ReadyMade && product.IsStock)
         {
             throw new Common.ValidationException("fs.prep_stock",
                 $"«{product.NameAr}» صنف مخزني: اجعله «جاهز من المخزون»، أو عرّفه صنفاً خدمياً بوصفة ليُحضَّر عند الطلب.");
         }
-        if (input.PrepMode == PrepMode.StockReady && !product.IsStock)
+        if (input.PrepMode == PrepMode.ReadyMade && !product.IsStock)
         {
             throw new Common.ValidationException("fs.ready_service",
                 $"«{product.NameAr}» صنف خدمي: الأصناف الجاهزة من المخزون يجب أن تكون مخزنية.");
@@ -394,7 +394,7 @@ public sealed class FoodMenuService
         _current.DemandAny("fs.menu", "fs.production", "reports.view");
         var product = await _catalog.GetProductAsync(_current.TenantId, productId, ct)
             ?? throw new Common.NotFoundException("product.not_found", "الصنف غير موجود.");
-        var lines = await _fs.ListRecipeLinesAsync(_current.TenantId, productId, ct);
+        var lines = await _fs.ListRecipeLinesAsync(_current.TenantId, [productId], ct);
         var costs = await AverageCostsAsync(lines.Select(l => l.IngredientId).ToList(), warehouseId, ct);
         var ingredients = (await _catalog.GetProductsAsync(_current.TenantId,
                 lines.Select(l => l.IngredientId).Distinct().ToList(), ct))
@@ -463,7 +463,7 @@ public sealed class FoodMenuService
                         $"المكوّن «{ing.NameAr}» يجب أن يكون صنفاً مخزنياً.");
                 }
             }
-            foreach (var old in await _fs.ListRecipeLinesAsync(_current.TenantId, productId, t))
+            foreach (var old in await _fs.ListRecipeLinesAsync(_current.TenantId, [productId], t))
             {
                 _fs.Remove(old);
             }

@@ -1,11 +1,6 @@
 using Ralrotix.Application.Common;
-using Ralrotix.Application.Masters;
 using Ralrotix.Domain.Accounting;
 using Ralrotix.Domain.Common;
-using Ralrotix.Domain.Operations;
-using Ralrotix.Domain.Products;
-using Ralrotix.Domain.Security;
-using Ralrotix.Domain.Setup;
 
 namespace Ralrotix.Application.Operations;
 

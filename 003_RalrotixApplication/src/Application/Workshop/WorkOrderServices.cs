@@ -18,7 +18,7 @@ public sealed record WorkOrderView(
 {
     // Derived button state.
     public bool CanEditQuote => Status is not (WorkOrderStatus.Invoiced or WorkOrderStatus.Closed or WorkOrderStatus.Cancelled);
-    public bool CanApprove => Status == WorkOrderStatus.AwaitingApproval && Lines.Count > 0;
+    public bool CanApprove => Status == WorkOrderStatus.Quoted && Lines.Count > 0;
     public bool CanIssueParts => Status is WorkOrderStatus.Approved or WorkOrderStatus.InProgress or WorkOrderStatus.Completed
                                  && Lines.Any(l => l.IsPart && l.Remaining > 0m);
     public bool CanReturnParts => CanEditQuote && Moves.GroupBy(m => m.ProductId).Any(g => g.Sum(m => m.Quantity) > 0m);

@@ -88,7 +88,7 @@ public sealed class FinancialStatementsService
             foreach (var a in accountsInSection)
                 lines.Add(new FsLine(chart.Label(a), a.Code,
                     cur.TryGetValue(a.Id, out var v) ? v.Balance : 0m,
-                    hasCmp ? (cmp!.TryGetValue(a.Id, out var cv) ? cv.Balance : 0m) : null, FsLineKind.Detail, Level: 1));
+                    hasCmp ? (cmp!.TryGetValue(a.Id, out var cv) ? cv.Balance : 0m) : null, FsLineKind.Detail, Indent: 1));
             lines.Add(new FsLine(subtotal, null,
                 cur.Where(x => x.Value.Cls == cls).Sum(x => (decimal?)x.Value.Balance),
                 cmp?.Where(x => x.Value.Cls == cls).Sum(x => (decimal?)x.Value.Balance), FsLineKind.Subtotal));
@@ -132,7 +132,7 @@ public sealed class FinancialStatementsService
         var entries = await PostedEntriesAsync(from, to, ct);
         var otherGroup = (chart.RoleAccount(AccountRole.OtherIncome) ?? chart.RoleAccount(AccountRole.OtherExpense)) is { } e0
             ? chart.Ancestor(e0, 2).Id : (Guid?)null;
-        var cogsGroups = new[] { AccountRole.Cogs, AccountRole.CostOfSales }
+        var cogsGroups = new[] { AccountRole.CostOfGoodsSold, AccountRole.CostOfGoodsSold }
             .Select(chart.RoleAccount).Where(a => a != null).Select(a => chart.Ancestor(a!, 2).Id).ToHashSet();
         var result = new Dictionary<Guid, (PlClass Cls, decimal Balance)>();
         foreach (var g in entries.Where(e => e.Source != JournalSource.ZakatTax).SelectMany(e => e.Lines).GroupBy(l => l.AccountId))
@@ -196,17 +196,17 @@ public sealed class FinancialStatementsService
             {
                 var parent = chart.ById[g.Key];
                 var break1 = groupHeaders && !parent.IsPostable && parent.Level == 2;
-                if (break1) lines.Add(new FsLine(parent.NameAr, parent.Code, null, null, FsLineKind.Header, Level: 1));
+                if (break1) lines.Add(new FsLine(parent.NameAr, parent.Code, null, null, FsLineKind.Header, Indent: 1));
                 foreach (var a in g)
-                    lines.Add(new FsLine(a.NameAr, a.Code, cur.Balances.GetValueOrDefault(a.Id), cmp?.Balances.GetValueOrDefault(a.Id), FsLineKind.Detail, Level: break1 ? 2 : 1));
+                    lines.Add(new FsLine(a.NameAr, a.Code, cur.Balances.GetValueOrDefault(a.Id), cmp?.Balances.GetValueOrDefault(a.Id), FsLineKind.Detail, Indent: break1 ? 2 : 1));
                 if (break1) lines.Add(new FsLine("إجمالي " + parent.NameAr, null, g.Sum(a => cur.Balances.GetValueOrDefault(a.Id)),
-                    cmp == null ? null : g.Sum(a => cmp.Balances.GetValueOrDefault(a.Id)), FsLineKind.Subtotal, Level: 1));
+                    cmp == null ? null : g.Sum(a => cmp.Balances.GetValueOrDefault(a.Id)), FsLineKind.Subtotal, Indent: 1));
             }
             if (type == AccountType.Equity)
             {
                 if (cur.PriorUnclosed != 0 || (cmp?.PriorUnclosed ?? 0) != 0)
-                    lines.Add(new FsLine("أرباح (خسائر) سنوات سابقة غير مقفلة", null, cur.PriorUnclosed, cmp?.PriorUnclosed, FsLineKind.Detail, Level: 1));
-                lines.Add(new FsLine("صافي ربح (خسارة) السنة الحالية", null, cur.CurrentProfit, cmp?.CurrentProfit, FsLineKind.Detail, Level: 1));
+                    lines.Add(new FsLine("أرباح (خسائر) سنوات سابقة غير مقفلة", null, cur.PriorUnclosed, cmp?.PriorUnclosed, FsLineKind.Detail, Indent: 1));
+                lines.Add(new FsLine("صافي ربح (خسارة) السنة الحالية", null, cur.CurrentProfit, cmp?.CurrentProfit, FsLineKind.Detail, Indent: 1));
             }
             lines.Add(new FsLine(total, null, Total(cur, type), cmp == null ? null : Total(cmp, type), FsLineKind.Total));
         }
@@ -226,7 +226,7 @@ public sealed class FinancialStatementsService
 
     private async Task<BsModel> BsAsync(Chart chart, DateOnly asOf, bool detailed, CancellationToken ct)
     {
-        var lines = await journals.GetPostedLinesAsync(current.TenantId, to: asOf, ct: ct);
+        var lines = await journals.GetPostedLinesAsync(current.TenantId, null, asOf, null, ct);
         var years = await fiscal.ListYearsAsync(current.TenantId, ct);
         var yearStart = years.FirstOrDefault(y => y.Contains(asOf))?.StartDate ?? new DateOnly(asOf.Year, 1, 1);
         var balances = new Dictionary<Guid, decimal>();
@@ -373,7 +373,7 @@ public sealed class FinancialStatementsService
                 if (e.Source == JournalSource.ZakatTax) continue;
                 var src = e.Source == JournalSource.Reversal && e.ReversalOfId is { } r && byEntry.TryGetValue(r, out var orig) ? orig : e;
                 var isDepreciation = src.Source == JournalSource.Depreciation;
-                var disposal = src.Source == JournalSource.Pps && src.SourceId is { } sid && assetDocs.Contains(sid);
+                var disposal = src.Source == JournalSource.PurchaseInvoice && src.SourceId is { } sid && assetDocs.Contains(sid);
                 var isAssetPurchase = disposal && inPeriod.Contains(src.Id);
                 var eLines = e.Lines.Where(l => !cash.Contains(l.AccountId)).ToList();
                 if (cashDelta == 0 && !isDepreciation && eLines.All(l => Classify(chart, chart.ById[l.AccountId], caGroup, clGroup) is "inv" or "fin")) continue;

@@ -45,7 +45,7 @@ public sealed class JournalService(
             var entry = await GetOwnedAsync(entryId, t);
             var number = await engine.PostAsync(entry, current.UserId, t);
             await uow.SaveChangesAsync(t);
-            return new PostResult(entry.Id, number, Replayed: false);
+            return new PostResult(entry.Id, number, AlreadyExisted: false);
         }, ct);
     }
 
@@ -60,13 +60,13 @@ public sealed class JournalService(
         {
             var replay = await journals.FindByIdempotencyKeyAsync(current.TenantId, input.IdempotencyKey, t);
             if (replay is not null)
-                return new PostResult(replay.Id, replay.Number ?? "", Replayed: true);
+                return new PostResult(replay.Id, replay.Number ?? "", AlreadyExisted: true);
 
             var entry = await BuildDraftAsync(input, t);
             journals.Add(entry);
             var number = await engine.PostAsync(entry, current.UserId, t);
             await uow.SaveChangesAsync(t);
-            return new PostResult(entry.Id, number, Replayed: false);
+            return new PostResult(entry.Id, number, AlreadyExisted: false);
         }, ct);
     }
 
@@ -81,7 +81,7 @@ public sealed class JournalService(
         return uow.ExecuteInTransactionAsync(async t =>
         {
             var original = await GetOwnedAsync(entryId, t);
-            if (original.Source is not (JournalSource.Manual or JournalSource.Opening))
+            if (original.Source is not (JournalSource.Manual or JournalSource.OpeningBalance))
                 throw new ValidationException("journal.reverse_document_entry",
                     "هذا القيد ناتج عن مستند (فاتورة أو سند أو تسوية). عدّل المستند نفسه أو ألغه "
                     + "ليُعكس قيده تلقائياً.");
@@ -89,7 +89,7 @@ public sealed class JournalService(
             var replay = await journals.FindByIdempotencyKeyAsync(current.TenantId,
                 $"reversal:{original.Id}", t);
             if (replay is not null)
-                return new PostResult(replay.Id, replay.Number ?? "", Replayed: true);
+                return new PostResult(replay.Id, replay.Number ?? "", AlreadyExisted: true);
 
             var tenant = await tenants.GetAsync(current.TenantId, t)
                 ?? throw new NotFoundException("tenant.not_found", "المنشأة غير موجودة.");
@@ -105,11 +105,11 @@ public sealed class JournalService(
 
             await audit.WriteAsync(current.TenantId, current.UserId,
                 action: "journal.reverse", entityType: "journal_entry", entityId: original.Id,
-                after: new { OriginalNumber = original.Number, ReversalNumber = number, Reason = reason },
+                data: new { OriginalNumber = original.Number, ReversalNumber = number, Reason = reason },
                 ct: t);
 
             await uow.SaveChangesAsync(t);
-            return new PostResult(reversal.Id, number, Replayed: false);
+            return new PostResult(reversal.Id, number, AlreadyExisted: false);
         }, ct);
     }
 

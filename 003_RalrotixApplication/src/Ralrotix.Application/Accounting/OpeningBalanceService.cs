@@ -50,11 +50,11 @@ public sealed class OpeningBalanceService
             var tenant = await _tenants.GetAsync(_current.TenantId, t)
                 ?? throw new NotFoundException("tenant.not_found", "المنشأة غير موجودة.");
             var mappings = await _accounts.GetMappingsAsync(_current.TenantId, t);
-            if (!mappings.TryGetValue(AccountRole.OpeningBalances, out var equityAccount))
+            if (!mappings.TryGetValue(AccountRole.OpeningBalanceEquity, out var equityAccount))
                 throw new ValidationException("mapping.missing", "لم يتم تحديد حساب الأرصدة الافتتاحية.");
             var entry = JournalEntry.CreateDraft(
                 _current.TenantId, asOf, asOf, "الأرصدة الافتتاحية", tenant.BaseCurrency,
-                tenant.BaseCurrency, 1m, JournalSource.Opening, _current.UserId, _clock.UtcNow,
+                tenant.BaseCurrency, 1m, JournalSource.OpeningBalance, _current.UserId, _clock.UtcNow,
                 idempotencyKey: idempotencyKey);
             var row = 0;
             foreach (var l in lines)

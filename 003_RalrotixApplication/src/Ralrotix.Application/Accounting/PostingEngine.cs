@@ -4,6 +4,7 @@ using Ralrotix.Application.Common;
 using Ralrotix.Application.Licensing;
 using Ralrotix.Domain.Accounting;
 using Ralrotix.Domain.Common;
+using Ralrotix.Domain.Fiscal;
 
 namespace Ralrotix.Application.Accounting;
 

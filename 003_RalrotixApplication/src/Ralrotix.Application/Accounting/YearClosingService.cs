@@ -73,8 +73,8 @@ public sealed class YearEndClosingService
             if (lines.Count > 0)
             {
                 var result = await posting.PostAsync(new(
-                    JournalSource.Closing, year.Id, year.Name, year.EndDate, year.EndDate, narration,
-                    Array.Empty<PostingLine>(), Key: $"year-close:{year.Id}", Custom: lines), t);
+                    JournalSource.YearEndClosing, year.Id, year.Name, year.EndDate, year.EndDate, narration,
+                    Array.Empty<PostingLine>(), IdempotencyKey: $"year-close:{year.Id}", AccountLines: lines), t);
                 number = result.Number;
             }
 
@@ -114,7 +114,7 @@ public sealed class YearEndClosingService
             blockers.Add("حدّد حساب «الأرباح المبقاة» في الحسابات المقابلة (حساب حقوق ملكية فرعي نشط).");
 
         var entries = await journals.ListEntriesAsync(current.TenantId, year.StartDate, year.EndDate, ct);
-        var balances = entries.Where(e => e.Status != JournalStatus.Draft && e.Source != JournalSource.Closing)
+        var balances = entries.Where(e => e.Status != JournalStatus.Draft && e.Source != JournalSource.YearEndClosing)
             .SelectMany(e => e.Lines)
             .Where(l => all[l.AccountId].Type is AccountType.Revenue or AccountType.Expense)
             .GroupBy(l => l.AccountId)

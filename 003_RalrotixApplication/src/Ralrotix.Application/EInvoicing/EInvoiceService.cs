@@ -51,7 +51,7 @@ public sealed class EInvoiceService(
     }
 
     /// <summary>بيئة المطورين: الختم والتحقق بشهادة الامتثال للجهاز.</summary>
-    private static bool UsesComplianceChannel(EInvoiceDevice d) => d.Environment == (int)ZatcaEnvironment.DeveloperPortal;
+    private static bool UsesComplianceChannel(EInvoiceDevice d) => d.Environment == (int)ZatcaEnvironment.Sandbox;
 
     private static string? SigningToken(EInvoiceDevice d) => UsesComplianceChannel(d) ? d.ComplianceToken : d.ProductionToken;
 
@@ -131,8 +131,8 @@ public sealed class EInvoiceService(
             var location = $"{tenant.Address.City} {tenant.Address.District} {tenant.Address.StreetName} {tenant.Address.BuildingNumber}".Trim();
             var csr = ZatcaCsr.Create(new CsrInput(
                 input.Environment, crn, customId,
-                organizationName: tenant.LegalNameAr, organizationUnit: input.OrganizationUnit.Trim(),
-                vatNumber: vat, invoiceType: type, location: location, industry: input.Industry.Trim()));
+                OrganizationName: tenant.LegalNameAr, OrganizationUnit: input.OrganizationUnit.Trim(),
+                VatNumber: vat, InvoiceTypes: type, Location: location, Industry: input.Industry.Trim()));
 
             var device = new EInvoiceDevice(
                 current.TenantId, (int)input.Environment, crn, customId, input.OrganizationUnit.Trim(),
@@ -157,7 +157,7 @@ public sealed class EInvoiceService(
         if (otp.Length != 6 || !otp.All(char.IsAsciiDigit))
             throw new ValidationException("einvoice.otp", "رمز OTP يتكون من 6 أرقام.");
         var device = await DeviceAsync(ct);
-        if (device.Status is not (EInvoiceDeviceStatus.New or EInvoiceDeviceStatus.Compliance))
+        if (device.Status is not (EInvoiceDeviceStatus.Draft or EInvoiceDeviceStatus.Compliance))
             throw new ConflictException("einvoice.state", "الجهاز مفعّل مسبقاً.");
 
         var csid = await gateway.ComplianceCsidAsync((ZatcaEnvironment)device.Environment,
@@ -249,14 +249,14 @@ public sealed class EInvoiceService(
             new UblAddress("طريق الملك فهد", "1111", null, "العليا", "الرياض", "12211", "SA"));
         var line = new UblLine(1, "صنف اختبار الامتثال", 2m, 200m, 200m, 0m, "S", 15m, 30m, null, null, "PCE");
         return new UblInvoice(
-            IssueId: $"CMP-{icv:000}", Uuid: Guid.NewGuid(), IssueDate: date, IssueTime: time,
+            Number: $"CMP-{icv:000}", Uuid: Guid.NewGuid(), IssueDate: date, IssueTime: time,
             Type: type, Simplified: simplified,
-            BillingReferenceId: type == UblDocumentType.Invoice ? null : "CMP-001",
-            AdditionalReason: type == UblDocumentType.Invoice ? null : (type == UblDocumentType.CreditNote ? "إرجاع بضاعة" : "تعديل سعر بالزيادة"),
-            PaymentMeansCode: "10", InvoiceCounter: icv, PreviousHash: pih,
+            BillingReference: type == UblDocumentType.Invoice ? null : "CMP-001",
+            InstructionNote: type == UblDocumentType.Invoice ? null : (type == UblDocumentType.CreditNote ? "إرجاع بضاعة" : "تعديل سعر بالزيادة"),
+            PaymentMeansCode: "10", Icv: icv, Pih: pih,
             Seller: Seller(tenant), Buyer: buyer,
-            SupplyDate: simplified ? null : date,
-            Lines: [line], Subtotals: [new UblTaxSubtotal("S", 15m, 200m, 30m, null, null)], TaxExclusive: 200m, TaxTotal: 30m, Note: null);
+            DeliveryDate: simplified ? null : date,
+            Lines: [line], Subtotals: [new UblTaxSubtotal("S", 15m, 200m, 30m, null, null)], LineExtensionTotal: 200m, TaxTotal: 30m, Note: null);
     }
 
     private static UblParty Seller(Tenant t) => new(
@@ -357,23 +357,23 @@ public sealed class EInvoiceService(
 
         var queue = new List<(DateTimeOffset At, EInvoiceKind Kind, Guid Id, Guid? Original)>();
         foreach (var inv in await documents.ListSalesAsync(current.TenantId, since.AddDays(-31), today, ct))
-            if (inv.CreatedAt > device.ActivatedAt && !inv.IsCancelled && !done.Contains((EInvoiceKind.Sales, inv.Id)))
-                queue.Add((inv.CreatedAt, EInvoiceKind.Sales, inv.Id, null));
+            if (inv.CreatedAt > device.ActivatedAt && !inv.IsCancelled && !done.Contains((EInvoiceKind.SalesInvoice, inv.Id)))
+                queue.Add((inv.CreatedAt, EInvoiceKind.SalesInvoice, inv.Id, null));
         foreach (var ret in await documents.ListSalesReturnsAsync(current.TenantId, since.AddDays(-31), today, ct))
             if (ret.CreatedAt > device.ActivatedAt && ret.Status == DocumentStatus.Posted
-                && !done.Contains((EInvoiceKind.Return, ret.Id)))
-                queue.Add((ret.CreatedAt, EInvoiceKind.Return, ret.Id, ret.OriginalInvoiceId));
+                && !done.Contains((EInvoiceKind.SalesReturn, ret.Id)))
+                queue.Add((ret.CreatedAt, EInvoiceKind.SalesReturn, ret.Id, ret.OriginalInvoiceId));
         foreach (var note in await documents.ListSalesDebitNotesAsync(current.TenantId, since.AddDays(-31), today, ct))
             if (note.CreatedAt > device.ActivatedAt && note.Status == DocumentStatus.Posted
-                && !done.Contains((EInvoiceKind.DebitNote, note.Id)))
-                queue.Add((note.CreatedAt, EInvoiceKind.DebitNote, note.Id, note.OriginalInvoiceId));
+                && !done.Contains((EInvoiceKind.SalesDebitNote, note.Id)))
+                queue.Add((note.CreatedAt, EInvoiceKind.SalesDebitNote, note.Id, note.OriginalInvoiceId));
 
         // الفاتورة الأصلية قبل مرتجعها أو إشعارها دائماً.
         var ordered = queue.OrderBy(q => q.At).ThenBy(q => KindRank(q.Kind)).ToList();
         for (var i = 0; i < ordered.Count; i++)
         {
             if (ordered[i].Original is not { } orig) continue;
-            var sale = ordered.FindIndex(i + 1, q => q.Kind == EInvoiceKind.Sales && q.Id == orig);
+            var sale = ordered.FindIndex(i + 1, q => q.Kind == EInvoiceKind.SalesInvoice && q.Id == orig);
             if (sale >= 0)
             {
                 var note = ordered[sale];
@@ -415,14 +415,14 @@ public sealed class EInvoiceService(
         string label;
         DateOnly issue;
         decimal total, tax;
-        if (kind == EInvoiceKind.Sales)
+        if (kind == EInvoiceKind.SalesInvoice)
         {
             var inv = await documents.GetSalesAsync(current.TenantId, id, ct);
             if (inv is null || inv.IsCancelled) return null;
             ubl = await FromSalesAsync(inv, tenant, codes, uuid, nextIcv, device.LastHash, ct);
             label = inv.Number; issue = inv.IssueDate; total = inv.GrandTotal; tax = inv.TotalTax;
         }
-        else if (kind == EInvoiceKind.DebitNote)
+        else if (kind == EInvoiceKind.SalesDebitNote)
         {
             var note = await documents.GetSalesDebitNoteAsync(current.TenantId, id, ct);
             if (note is null || note.Status != DocumentStatus.Posted) return null;
@@ -459,9 +459,8 @@ public sealed class EInvoiceService(
 
     private static string PaymentMeans(SettlementType s) => s switch
     {
-        SettlementType.BankTransfer => "30",
-        SettlementType.Mada => "42",
-        SettlementType.CreditCard => "48",
+        SettlementType.Bank => "30",
+        SettlementType.Card => "48",
         _ => "10",
     };
 
@@ -532,8 +531,8 @@ public sealed class EInvoiceService(
     /// </summary>
     internal static int KindRank(EInvoiceKind k) => k switch
     {
-        EInvoiceKind.Return => 0,
-        EInvoiceKind.DebitNote => 1,
+        EInvoiceKind.SalesReturn => 0,
+        EInvoiceKind.SalesDebitNote => 1,
         _ => 2,
     };
 
@@ -544,18 +543,18 @@ public sealed class EInvoiceService(
         var lines = inv.Lines.Select((l, i) => new UblLine(
             i + 1, l.Description, l.Quantity, l.NetAmount, l.GrossAmount,
             l.LineDiscount + l.DocumentDiscountShare, CategoryCode(l.TaxCategory), l.TaxRate, l.TaxAmount,
-            UnitCode: l.UnitCode ?? "PCE")).ToList();
+            null, null, UnitCode: l.UnitCode ?? "PCE")).ToList();
         var subtotals = Subtotals(inv.Lines.Select(l => (l.TaxCategory, l.TaxRate, l.NetAmount, l.TaxAmount, l.PriceIncludesTax, l.TaxCodeId)),
             inv.DocumentDiscount, inv.TotalTax, codes);
         var local = inv.CreatedAt.ToOffset(Ksa);
         var buyer = await BuyerAsync(inv.CustomerId, inv.CustomerName, inv.CustomerVatNumber, ct);
         return new UblInvoice(
-            IssueId: inv.Number, Uuid: uuid, IssueDate: inv.IssueDate, IssueTime: TimeOnly.FromDateTime(local.DateTime),
-            Type: UblDocumentType.Invoice, Simplified: simplified, BillingReferenceId: null, AdditionalReason: null,
-            PaymentMeansCode: PaymentMeans(inv.Settlement), InvoiceCounter: icv, PreviousHash: pih,
+            Number: inv.Number, Uuid: uuid, IssueDate: inv.IssueDate, IssueTime: TimeOnly.FromDateTime(local.DateTime),
+            Type: UblDocumentType.Invoice, Simplified: simplified, BillingReference: null, InstructionNote: null,
+            PaymentMeansCode: PaymentMeans(inv.Settlement), Icv: icv, Pih: pih,
             Seller: Seller(tenant), Buyer: ForKind(buyer, simplified),
-            SupplyDate: simplified ? null : inv.IssueDate,
-            Lines: lines, Subtotals: subtotals, TaxExclusive: inv.TotalNet, TaxTotal: subtotals.Sum(s => s.Tax), Note: inv.Notes);
+            DeliveryDate: simplified ? null : inv.IssueDate,
+            Lines: lines, Subtotals: subtotals, LineExtensionTotal: inv.TotalNet, TaxTotal: subtotals.Sum(s => s.Tax), Note: inv.Notes);
     }
 
     private async Task<UblInvoice> FromReturnAsync(SalesReturn ret, SalesInvoice original, Tenant tenant,
@@ -565,7 +564,7 @@ public sealed class EInvoiceService(
         var originalLines = original.Lines.ToDictionary(l => l.LineNo);
         var lines = ret.Lines.Select((l, i) => new UblLine(
             i + 1, l.Description, l.Quantity, l.NetAmount, l.NetAmount, 0, CategoryCode(l.TaxCategory), l.TaxRate, l.TaxAmount,
-            UnitCode: l.UnitCode ?? "PCE")).ToList();
+            null, null, UnitCode: l.UnitCode ?? "PCE")).ToList();
         var subtotals = Subtotals(ret.Lines.Select(l =>
         {
             var hasCode = originalLines.TryGetValue(l.OriginalLineNo, out var ol) ? ol.TaxCodeId : Guid.Empty;
@@ -574,14 +573,14 @@ public sealed class EInvoiceService(
         var local = ret.CreatedAt.ToOffset(Ksa);
         var buyer = await BuyerAsync(ret.PartyId, ret.PartyName, ret.PartyVatNumber, ct);
         return new UblInvoice(
-            IssueId: ret.Number, Uuid: uuid, IssueDate: ret.IssueDate, IssueTime: TimeOnly.FromDateTime(local.DateTime),
+            Number: ret.Number, Uuid: uuid, IssueDate: ret.IssueDate, IssueTime: TimeOnly.FromDateTime(local.DateTime),
             Type: UblDocumentType.CreditNote, Simplified: simplified,
-            BillingReferenceId: original.Number,
-            AdditionalReason: string.IsNullOrWhiteSpace(ret.Reason) ? "مرتجع مبيعات" : ret.Reason,
-            PaymentMeansCode: PaymentMeans(ret.Settlement), InvoiceCounter: icv, PreviousHash: pih,
+            BillingReference: original.Number,
+            InstructionNote: string.IsNullOrWhiteSpace(ret.Reason) ? "مرتجع مبيعات" : ret.Reason,
+            PaymentMeansCode: PaymentMeans(ret.Settlement), Icv: icv, Pih: pih,
             Seller: Seller(tenant), Buyer: ForKind(buyer, simplified),
-            SupplyDate: simplified ? null : ret.IssueDate,
-            Lines: lines, Subtotals: subtotals, TaxExclusive: ret.TotalNet, TaxTotal: subtotals.Sum(s => s.Tax), Note: ret.Notes);
+            DeliveryDate: simplified ? null : ret.IssueDate,
+            Lines: lines, Subtotals: subtotals, LineExtensionTotal: ret.TotalNet, TaxTotal: subtotals.Sum(s => s.Tax), Note: ret.Notes);
     }
 
     private async Task<UblInvoice> FromDebitNoteAsync(SalesDebitNote note, SalesInvoice original, Tenant tenant,
@@ -592,20 +591,20 @@ public sealed class EInvoiceService(
         var lines = note.Lines.Select((l, i) => new UblLine(
             i + 1, l.Description, l.Quantity > 0 ? l.Quantity : 1m, l.NetAmount, l.NetAmount, 0,
             CategoryCode(l.TaxCategory), l.TaxRate, l.TaxAmount,
-            UnitCode: l.Quantity > 0 ? noteUnits.GetValueOrDefault(l.OriginalLineNo) ?? "PCE" : "PCE")).ToList();
+            null, null, UnitCode: l.Quantity > 0 ? noteUnits.GetValueOrDefault(l.OriginalLineNo) ?? "PCE" : "PCE")).ToList();
         var subtotals = Subtotals(note.Lines.Select(l => (l.TaxCategory, l.TaxRate, l.NetAmount, l.TaxAmount, false, l.TaxCodeId)),
             0m, note.TotalTax, codes);
         var local = note.CreatedAt.ToOffset(Ksa);
         var buyer = await BuyerAsync(note.PartyId, note.PartyName, note.PartyVatNumber, ct);
         return new UblInvoice(
-            IssueId: note.Number, Uuid: uuid, IssueDate: note.IssueDate, IssueTime: TimeOnly.FromDateTime(local.DateTime),
+            Number: note.Number, Uuid: uuid, IssueDate: note.IssueDate, IssueTime: TimeOnly.FromDateTime(local.DateTime),
             Type: UblDocumentType.DebitNote, Simplified: simplified,
-            BillingReferenceId: original.Number,
-            AdditionalReason: note.ZatcaReason,
-            PaymentMeansCode: PaymentMeans(note.Settlement), InvoiceCounter: icv, PreviousHash: pih,
+            BillingReference: original.Number,
+            InstructionNote: note.ZatcaReason,
+            PaymentMeansCode: PaymentMeans(note.Settlement), Icv: icv, Pih: pih,
             Seller: Seller(tenant), Buyer: ForKind(buyer, simplified),
-            SupplyDate: simplified ? null : note.IssueDate,
-            Lines: lines, Subtotals: subtotals, TaxExclusive: note.TotalNet, TaxTotal: subtotals.Sum(s => s.Tax), Note: note.Notes);
+            DeliveryDate: simplified ? null : note.IssueDate,
+            Lines: lines, Subtotals: subtotals, LineExtensionTotal: note.TotalNet, TaxTotal: subtotals.Sum(s => s.Tax), Note: note.Notes);
     }
 
     /// <summary>
@@ -648,9 +647,9 @@ public sealed class EInvoiceService(
             var status = r.HttpStatus switch
             {
                 200 when r.ReportingStatus == "REPORTED" || r.ClearanceStatus == "CLEARED" =>
-                    (r.Validation?.Warnings.Count ?? 0) > 0 ? EInvoiceStatus.Warning
+                    (r.Validation?.Warnings.Count ?? 0) > 0 ? EInvoiceStatus.AcceptedWithWarnings
                     : doc.Simplified ? EInvoiceStatus.Reported : EInvoiceStatus.Cleared,
-                202 => EInvoiceStatus.Warning,
+                202 => EInvoiceStatus.AcceptedWithWarnings,
                 409 => doc.Simplified ? EInvoiceStatus.Reported : EInvoiceStatus.Cleared,
                 400 => EInvoiceStatus.Rejected,
                 _ => r.Accepted ? (doc.Simplified ? EInvoiceStatus.Reported : EInvoiceStatus.Cleared) : EInvoiceStatus.Rejected,
@@ -665,7 +664,7 @@ public sealed class EInvoiceService(
             await uow.SaveChangesAsync(ct);
             switch (status)
             {
-                case EInvoiceStatus.Warning: warnings++; break;
+                case EInvoiceStatus.AcceptedWithWarnings: warnings++; break;
                 case EInvoiceStatus.Rejected: rejected++; break;
                 default: accepted++; break;
             }
@@ -732,8 +731,8 @@ public sealed class EInvoiceService(
             // رقم الفاتورة الأصلية للمرتجع وإشعار المدين.
             var original = d.Kind switch
             {
-                EInvoiceKind.Return => (await documents.GetSalesReturnAsync(current.TenantId, d.DocumentId, ct))?.OriginalNumber,
-                EInvoiceKind.DebitNote => (await documents.GetSalesDebitNoteAsync(current.TenantId, d.DocumentId, ct))?.OriginalNumber,
+                EInvoiceKind.SalesReturn => (await documents.GetSalesReturnAsync(current.TenantId, d.DocumentId, ct))?.OriginalNumber,
+                EInvoiceKind.SalesDebitNote => (await documents.GetSalesDebitNoteAsync(current.TenantId, d.DocumentId, ct))?.OriginalNumber,
                 _ => null,
             };
             var ubl = UblInspector.Read(d.Xml);

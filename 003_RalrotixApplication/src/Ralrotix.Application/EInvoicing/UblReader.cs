@@ -38,7 +38,7 @@ public static class UblInspector
         if (x.TypeCode != code) issues.Add($"رمز النوع في XML {x.TypeCode ?? "مفقود"} والمتوقع {code}");
         if (x.XmlSimplified is { } xs && xs != simplified)
             issues.Add(xs ? "XML مبسط والمستند ضريبي" : "XML ضريبي والمستند مبسط");
-        if (kind != EInvoiceKind.Standard)
+        if (kind != EInvoiceKind.SalesInvoice)
         {
             if (string.IsNullOrWhiteSpace(x.BillingReference)) issues.Add("لا يوجد مرجع للفاتورة الأصلية (BillingReference)");
             else if (originalNumber is not null && x.BillingReference != originalNumber)

@@ -13,6 +13,7 @@ using Ralrotix.Domain.FoodService;
 using Ralrotix.Domain.Inventory;
 using Ralrotix.Domain.Grocery;
 using Ralrotix.Domain.Accounting;
+using Ralrotix.Domain.Accounting.Posting;
 using Ralrotix.Domain.Pos;
 
 namespace Ralrotix.Application.FoodService;
@@ -70,19 +71,19 @@ public sealed class FoodProductionService(
         ingredientCost += await stock.IssueAsync(line.IngredientId,
             names.GetValueOrDefault(line.IngredientId) ?? "مكوّن", wh.Id, r.Date,
             MoneyMath.RoundQuantity(line.Quantity * r.Quantity),
-            tenant.AllowNegativeStock, StockMovementType.ProductionConsume,
+            tenant.AllowNegativeStock, StockMovementType.ProductionOut,
             ProductionSource, batch.Id, $"إنتاج {number} — {product.NameAr}", t);
       }
       ingredientCost = MoneyMath.Round(ingredientCost);
       // 2) Receive finished product at computed cost (unit = ingredients total / M).
       await stock.ReceiveAsync(product.Id, wh.Id, r.Date, r.Quantity, ingredientCost,
-          StockMovementType.ProductionRun, ProductionSource, batch.Id, $"إنتاج {number}", t);
+          StockMovementType.ProductionIn, ProductionSource, batch.Id, $"إنتاج {number}", t);
       batch.SetCost(ingredientCost);
       fs.Add(batch);
       // 3) Track shelf life (FEFO) on the finished product.
       if (r.ExpiryDate is { } exp)
         batches.Add(new ExpiryBatch(current.TenantId, product.Id, wh.Id, number, exp, r.Quantity,
-            ProductionSource, batch.Id, note: number, current.UserId, clock.UtcNow));
+            ProductionSource, batch.Id, reference: number, current.UserId, clock.UtcNow));
       await audit.WriteAsync(current.TenantId, current.UserId, "fs.production",
           ProductionSource, batch.Id,
           new { number, product = product.Code, r.Quantity, cost = ingredientCost, warehouse = wh.Code }, t);
@@ -127,12 +128,12 @@ public sealed class FoodProductionService(
           ?? throw new NotFoundException("tenant.not_found", "المنشأة غير موجودة.");
       var note = $"هدر: {r.Reason.Trim()}";
       var cost = await stock.IssueAsync(product.Id, product.NameAr, wh.Id, r.Date, r.Quantity,
-          tenant.AllowNegativeStock, StockMovementType.Spoilage, WasteSource, resultId, note, t);
+          tenant.AllowNegativeStock, StockMovementType.Damaged, WasteSource, resultId, note, t);
       var number = "";
       if (cost > 0) {
-        var posted = await posting.PostAsync(new AutoPostingRequest(JournalSource.Adjustment, resultId,
+        var posted = await posting.PostAsync(new AutoPostingRequest(JournalSource.Inventory, resultId,
             product.Code, r.Date, r.Date, $"{note} — {product.NameAr}",
-            PostingRules.InventoryAdjustment(cost, gain: false, product.Code), key, wh.BranchId), t);
+            PostingRules.InventoryAdjustment(cost, increase: false, product.Code), key, wh.BranchId), t);
         number = posted.Number;
       }
       await audit.WriteAsync(current.TenantId, current.UserId, "fs.waste", "product", product.Id,
@@ -234,7 +235,7 @@ public sealed class FoodProductionService(
       // Consume the recipe ingredients of items whose menu item is fifo-prepared.
       decimal depositBefore = pre.Paid;
       var items = (await fs.ListMenuItemsAsync(current.TenantId, t)).ToDictionary(i => i.ProductId);
-      var made = lines.Where(l => items.TryGetValue(l.ProductId, out var sellable) && sellable.PrepMode == PrepMode.Fifo).ToList();
+      var made = lines.Where(l => items.TryGetValue(l.ProductId, out var sellable) && sellable.PrepMode == PrepMode.ReadyMade).ToList();
       if (made.Count > 0) {
         var tenant = await tenants.GetAsync(current.TenantId, t) ?? throw new NotFoundException("tenant.not_found", "المنشأة غير موجودة.");
         var recipesAll = await fs.ListRecipeLinesAsync(current.TenantId, [.. made.Select(q => q.ProductId).Distinct()], t);
@@ -245,17 +246,17 @@ public sealed class FoodProductionService(
           foreach (var line in recipes.Where(x => x.ProductId == m.ProductId))
             recipeCost += await stock.IssueAsync(line.IngredientId, names.GetValueOrDefault(line.IngredientId) ?? "مكوّن",
                 pre.WarehouseId, clock.Today, MoneyMath.RoundQuantity(line.Quantity * m.Quantity), tenant.AllowNegativeStock,
-                StockMovementType.RecipeConsume, PreOrderConsumptionSource, pre.Id, $"{pre.Number} · {m.Name}", t);
+                StockMovementType.Consumption, PreOrderConsumptionSource, pre.Id, $"{pre.Number} · {m.Name}", t);
         if (MoneyMath.Round(recipeCost) > 0)
-          await posting.PostAsync(new AutoPostingRequest(JournalSource.Adjustment, pre.Id, pre.Number,
+          await posting.PostAsync(new AutoPostingRequest(JournalSource.Inventory, pre.Id, pre.Number,
               clock.Today, clock.Today, $"مكونات الطلب المسبق {pre.Number}",
               PostingRules.CostOfSales(recipeCost, pre.Number), $"fs-preorder-consume:{pre.Id}", pre.BranchId), t);
       }
       var invoice = await sales.PostCoreAsync(new SalesInvoiceRequest(
-          SalesInvoiceKind.TaxInvoice, clock.Today, pre.CustomerId, SettlementType.Credit,
+          SalesInvoiceKind.Standard, clock.Today, pre.CustomerId, SettlementType.Credit,
           pre.WarehouseId,
-          [.. lines.Select(l => new DocumentLineRequest(l.ProductId, l.Quantity, l.UnitPrice, default, Note: l.Notes is { Length: > 0 } n ? $"{l.Name} ({n})" : null))],
-          r.IdempotencyKey, Note: $"الطلب المسبق {pre.Number}", ShiftId: r.ShiftId), shiftId: null, t);
+          [.. lines.Select(l => new DocumentLineRequest(l.ProductId, l.Quantity, l.UnitPrice, default, Description: l.Notes is { Length: > 0 } n ? $"{l.Name} ({n})" : null))],
+          r.IdempotencyKey, Notes: $"الطلب المسبق {pre.Number}", PosShiftId: r.ShiftId), replacesId: null, t);
       // Remaining after deposit from the actual total (deposit may exceed pre.Total by ≤0.05 tolerance).
       if (depositBefore > invoice.GrandTotal + 0.05m)
         throw new ValidationException("fs.preorder_overpaid", $"المدفوع ({depositBefore:N2}) أكبر من الفاتورة ({invoice.GrandTotal:N2}); راجع أسعار الطلب.");
@@ -320,8 +321,8 @@ public sealed class FoodProductionService(
     }
     var code = await parties.SuggestCodeAsync(PartyKind.Customer, t);
     var saved = await parties.SaveAsync(PartyKind.Customer, null, new PartyInput(
-        Code: code, NameAr: name.Trim(), Email: null, Website: null, TaxNumber: null, Phone: phone,
-        ContactPerson: null, Address: new AddressInput(null, null, null, null, null, null), PaymentTermsDays: 0,
+        Code: code, NameAr: name.Trim(), NameEn: null, VatNumber: null, CommercialRegistration: null, Phone: phone,
+        Email: null, Address: new AddressInput(null, null, null, null, null, null), PaymentTermsDays: 0,
         Notes: "طلب مسبق"), t);
     return saved;
   }

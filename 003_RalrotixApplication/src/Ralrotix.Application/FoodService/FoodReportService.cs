@@ -103,14 +103,14 @@ public sealed class FoodReportService
         var allRecipes = await fs.ListRecipeLinesAsync(current.TenantId, null, ct);
         var recipes = allRecipes.GroupBy(r => r.ProductId).ToDictionary(g => g.Key, g => g.ToList());
         var costs = await menu.AverageCostsAsync(recipes.Values.SelectMany(v => v.Select(r => r.IngredientId)).Distinct().ToList(), warehouseId, ct);
-        var stockCosts = await menu.AverageCostsAsync(m.Items.Where(i => i.PrepMode == PrepMode.Stock).Select(i => i.ProductId).ToList(), warehouseId, ct);
+        var stockCosts = await menu.AverageCostsAsync(m.Items.Where(i => i.PrepMode == PrepMode.ReadyMade).Select(i => i.ProductId).ToList(), warehouseId, ct);
         return m.Items.Select(i =>
         {
             var p = products[i.ProductId];
             var rate = taxes.TryGetValue(p.TaxCodeId, out var t) ? t.RatePercent : 0;
             var priceNet = MoneyMath.Round(i.Price / (1 + rate / 100m));
             var cost = recipes.TryGetValue(i.ProductId, out var lines) ? MoneyMath.Round(lines.Sum(l => l.Quantity * costs.GetValueOrDefault(l.IngredientId)))
-                : i.PrepMode == PrepMode.Stock ? MoneyMath.Round(stockCosts.GetValueOrDefault(i.ProductId)) : 0m;
+                : i.PrepMode == PrepMode.ReadyMade ? MoneyMath.Round(stockCosts.GetValueOrDefault(i.ProductId)) : 0m;
             return new RecipeCostRow(i.ProductId, i.Code, i.Name, i.Category, i.Price, priceNet, cost, recipes.ContainsKey(i.ProductId));
         }).OrderByDescending(r => r.CostPercent).ToList();
     }
@@ -119,7 +119,7 @@ public sealed class FoodReportService
     {
         var sales = await SalesAsync(from, to, null, ct);
         var rets = (await documents.ListSalesReturnsAsync(current.TenantId, from, to, ct)).Where(r => r.Status != DocumentStatus.Cancelled).ToList();
-        var consumptions = await movements.ListMovementsByTypeAsync(current.TenantId, StockMovementType.FoodServiceConsumption, from, to, ct);
+        var consumptions = await movements.ListMovementsByTypeAsync(current.TenantId, StockMovementType.Consumption, from, to, ct);
         var consumed = consumptions.Sum(m => m.CostAmount);
         // الموجودات المدرجة في الاستهلاك هي "المُهدر" نفسه فلا تُخصم مرة ثانية عند احتسابها
         // تالفاً (Double counting)؛ فكل موجودة تدخل في المهدر فقط.
@@ -143,7 +143,7 @@ public sealed class FoodReportService
                 rows.Add(new WasteRow(DateOnly.FromDateTime(l.ConsumedAt!.Value.ToOffset(LocalOffset).DateTime), l.Name,
                     l.Quantity, l.ConsumedCost, l.CancelReason ?? "", "إلغاء بعد التحضير"));
         // الموجودات: أصناف من النوع "مُهدر".
-        var damaged = await movements.ListMovementsByTypeAsync(current.TenantId, StockMovementType.Damage, from, to, ct);
+        var damaged = await movements.ListMovementsByTypeAsync(current.TenantId, StockMovementType.Damaged, from, to, ct);
         var names = (await catalog.GetProductsAsync(current.TenantId, damaged.Select(d => d.ProductId).Distinct().ToList(), ct))
             .ToDictionary(p => p.Id, p => p.NameAr);
         rows.AddRange(damaged.Select(d => new WasteRow(d.Date, names.GetValueOrDefault(d.ProductId) ?? "", d.QuantityOut,

@@ -1,5 +1,4 @@
 using Ralrotix.Domain.Catalog;
-using Ralrotix.Domain.Financial;
 
 namespace Ralrotix.Application.FoodService;
 

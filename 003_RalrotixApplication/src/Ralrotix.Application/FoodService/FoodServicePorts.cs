@@ -1,5 +1,4 @@
 using Ralrotix.Domain.FoodService;
-using Ralrotix.Domain.FoodService.Entities;
 
 namespace Ralrotix.Application.FoodService;
 

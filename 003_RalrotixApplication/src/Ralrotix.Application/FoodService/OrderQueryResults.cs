@@ -27,9 +27,9 @@ public sealed record OrderLineView(
     {
         LineStatus.New => "جديد",
         LineStatus.Sent => "مرسل للتحضير",
-        LineStatus.Cooking => "قيد التحضير",
+        LineStatus.Preparing => "قيد التحضير",
         LineStatus.Ready => "جاهز",
-        LineStatus.Delivered => "تم التسليم",
+        LineStatus.Served => "تم التسليم",
         _ => "ملغى"
     };
 }

@@ -29,7 +29,7 @@ public sealed record OrderView(
     IReadOnlyList<string> Invoices)   // أرقام الفواتير الناتجة (متعدّدة عند الدفع الجزئي)
 {
     /// <summary>هل هناك بندود لم تُرسَل للتحضير بعد — تظهر «إرسال» في شاشة الطلب.</summary>
-    public bool HasUnsent => Lines.Any(l => l.Status == LineStatus.Pending);
+    public bool HasUnsent => Lines.Any(l => l.Status == LineStatus.New);
 
     public string StageText => Stage switch
     {
@@ -42,7 +42,7 @@ public sealed record OrderView(
 
     public string ServiceText => Service switch
     {
-        ServiceType.Dine => "داخلي",
+        ServiceType.DineIn => "داخلي",
         ServiceType.Takeaway => "سفري",
         _ => "توصيل"
     };

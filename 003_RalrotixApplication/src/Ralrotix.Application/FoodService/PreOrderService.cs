@@ -43,7 +43,7 @@ public sealed record PreOrderView(
 {
     public string StatusText => Status switch
     {
-        PreOrderStatus.New => "محجوز",
+        PreOrderStatus.Booked => "محجوز",
         PreOrderStatus.Ready => "جاهز للتسليم",
         PreOrderStatus.Delivered => "تم التسليم",
         _ => "ملغى"

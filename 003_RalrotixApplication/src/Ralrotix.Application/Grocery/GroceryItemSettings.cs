@@ -1,6 +1,5 @@
 namespace Ralrotix.Application.Grocery;
 
-using Ralrotix.Domain.Catalog.Products;
 
 /// <summary>
 /// Create-or-update payload for a product's grocery settings.

@@ -1,7 +1,6 @@
 namespace Ralrotix.Application.Grocery;
 
 using Ralrotix.Domain.Accounting.Posting;
-using Ralrotix.Domain.Catalog.Products;
 using Ralrotix.Domain.Inventory;
 
 /// <summary>

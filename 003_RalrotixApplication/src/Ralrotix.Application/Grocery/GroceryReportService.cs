@@ -28,7 +28,7 @@ public sealed class GroceryReportService
         _current.Demand("reports.view");
         if (to < from) throw new Common.ValidationException("report.period", "تاريخ النهاية قبل البداية.");
         var sales = (await _documents.ListSalesAsync(_current.TenantId, from, to, ct)).Where(i => !i.IsCancelled).ToList();
-        var rets = (await _documents.ListSalesReturnsAsync(_current.TenantId, from, to, ct)).Where(r => r.Status != DocumentStatus.Draft).ToList();
+        var rets = (await _documents.ListSalesReturnsAsync(_current.TenantId, from, to, ct)).Where(r => r.Status == DocumentStatus.Posted).ToList();
         return (sales, rets);
     }
 
@@ -68,13 +68,13 @@ public sealed class GroceryReportService
     {
         var (sales, rets) = await LoadAsync(from, to, ct);
         var cash = 0m; var card = 0m; var transfer = 0m; var credit = 0m;
-        foreach (var s in sales) { var p = s.PaymentSplit; cash += p.Cash; card += p.Card; transfer += p.Transfer; credit += p.Credit; }
+        foreach (var s in sales) { var p = s.PaymentSplit; cash += p.Cash; card += p.Card; transfer += p.Bank; credit += p.Credit; }
         decimal Back(SettlementType t) => rets.Where(r => r.Settlement == t).Sum(r => r.GrandTotal);
         return new[]
         {
             new PaymentMethodRow("نقداً", cash, Back(SettlementType.Cash)),
             new PaymentMethodRow("مدى / بطاقة", card, Back(SettlementType.Card)),
-            new PaymentMethodRow("تحويل بنكي", transfer, Back(SettlementType.BankTransfer)),
+            new PaymentMethodRow("تحويل بنكي", transfer, Back(SettlementType.Bank)),
             new PaymentMethodRow("آجل", credit, Back(SettlementType.Credit)),
         };
     }

@@ -169,7 +169,7 @@ public sealed class GroceryService
             var invoice = await _purchases.PostCoreAsync(new PurchaseInvoiceRequest(
                 r.Date, r.SupplierId, r.SupplierInvoiceNumber, r.Settlement, r.WarehouseId,
                 r.Lines.Select(l => new DocumentLineRequest(l.ProductId, l.Quantity, l.UnitCost, l.Discount, null, l.PackagingId)).ToList(),
-                r.IdempotencyKey, 0m, r.Notes, r.DueDate), ct: t);
+                r.IdempotencyKey, 0m, r.Notes, r.DueDate), replacesId: null, t);
 
             foreach (var (l, line) in r.Lines.Zip(invoice.Lines.OrderBy(x => x.LineNo)))
             {
@@ -286,7 +286,7 @@ public sealed class GroceryService
             throw new ValidationException("document.negative", "لا يُقبل خصم سالب.");
         if (r.DocumentDiscount > 0 || r.Lines.Any(l => l.Discount > 0))
             _current.Demand("pos.discount");
-        if (r.Payment.Method is not (SettlementType.Cash or SettlementType.Credit or SettlementType.Card or SettlementType.Split))
+        if (r.Payment.Method is not (SettlementType.Cash or SettlementType.Credit or SettlementType.Card or SettlementType.Mixed))
             throw new ValidationException("grocery.payment", "طريقة الدفع: نقداً أو مدى أو مختلط.");
         // الآجل يستلزم عميلاً مسجّلاً (لا زائراً اسمياً): دَين بلا عميل
         // لا يمكن تحصيله لاحقاً.
@@ -308,18 +308,18 @@ public sealed class GroceryService
             var priced = await PriceLinesAsync(r.Lines, t);
 
             var request = new SalesInvoiceRequest(
-                r.TaxInvoice ? SalesInvoiceKind.Tax : SalesInvoiceKind.Simplified,
+                r.TaxInvoice ? SalesInvoiceKind.Standard : SalesInvoiceKind.Simplified,
                 _clock.Today, r.CustomerId, r.Payment.Method, shift.WarehouseId, priced,
                 r.IdempotencyKey, r.DocumentDiscount,
                 Notes: r.Payment.CardReference is { Length: > 0 } cr ? $"مرجع عملية مدى: {cr.Trim()}" : null,
                 WalkInCustomerName: r.CustomerId is null ? r.WalkInCustomerName : null,
                 PosShiftId: shift.Id,
-                CardAmount: r.Payment.Method == SettlementType.Split ? r.Payment.CardAmount : null);
+                MixedCardAmount: r.Payment.Method == SettlementType.Mixed ? r.Payment.CardAmount : null);
 
             if (r.TaxInvoice && r.CustomerId is null)
                 throw new ValidationException("grocery.tax_invoice_customer", "الفاتورة الضريبية تتطلب عميلاً مسجّلاً برقمه الضريبي.");
 
-            var invoice = await _sales.PostCoreAsync(request, ct: t);
+            var invoice = await _sales.PostCoreAsync(request, replacesId: null, t);
             var (cashPortion, cardPortion, _, _) = invoice.PaymentSplit;
             var changeDue = 0m;
             if (r.Payment.CashTendered > 0)
@@ -390,9 +390,9 @@ public sealed class GroceryService
                 throw new ConflictException("sales.cancelled", $"الفاتورة {original.Number} ملغاة.");
 
             // بلا طريقة رد محددة يُرَدّ على طريقة الفاتورة، والمختلطة تُرَدّ نقداً.
-            var refund = r.RefundMethod ?? (original.Settlement == SettlementType.Split
+            var refund = r.RefundMethod ?? (original.Settlement == SettlementType.Mixed
                 ? SettlementType.Cash : original.Settlement);
-            if (refund == SettlementType.Split)
+            if (refund == SettlementType.Mixed)
                 throw new ValidationException("return.refund_mixed", "اختر طريقة رد واحدة: نقداً أو مدى.");
             // الخصم من الذمة لإشعارات من عميل حقيقي فقط (لا لزائر).
             if (refund == SettlementType.Credit && original.CustomerId is null)
@@ -423,7 +423,7 @@ public sealed class GroceryService
                     : MoneyMath.Round(line.CostAmount * l.DamagedQuantity / line.Quantity);
                 await _stock.IssueValueAsync(
                     line.ProductId, line.Description, doc.WarehouseId, doc.IssueDate, baseQty, value,
-                    tenant.AllowNegativeStock, StockMovementType.WriteOff,
+                    tenant.AllowNegativeStock, StockMovementType.Damaged,
                     DamageSourceReturn, doc.Id, $"تالف من المرتجع {doc.Number}", t);
                 damagedQty += baseQty;
                 damagedValue += value;
@@ -550,7 +550,7 @@ public sealed class GroceryService
             var note = $"إتلاف: {r.Reason.Trim()}";
             var cost = await _stock.IssueAsync(
                 product.Id, product.NameAr, warehouse.Id, r.Date, baseQty,
-                tenant.AllowNegativeStock, StockMovementType.WriteOff,
+                tenant.AllowNegativeStock, StockMovementType.Damaged,
                 DamageSourceWriteOff, sourceId, note, t);
             var docNumber = "";
             if (cost > 0)
@@ -606,7 +606,7 @@ public sealed class GroceryService
         foreach (var group in batches.GroupBy(b => (b.ProductId, b.WarehouseId)))
         {
             var onHand = balances.GetValueOrDefault(group.Key);
-            var remainingById = ExpiryAllocation.Allocate(onHand, group).Remaining
+            var remainingById = ExpiryAllocation.Allocate(onHand, group).Allocation
                 .ToDictionary(r => r.Batch.Id, r => r.Remaining);
             foreach (var batch in group)
             {
@@ -652,19 +652,19 @@ public sealed class GroceryService
     public async Task<string> EInvoiceStatusAsync(Guid invoiceId, CancellationToken ct = default)
     {
         _current.DemandAny("pos.sell", "sales.view");
-        var doc = await _documents.GetEInvoiceAsync(_current.TenantId, EInvoiceKind.Sales, invoiceId, ct);
+        var doc = await _documents.GetEInvoiceAsync(_current.TenantId, EInvoiceKind.SalesInvoice, invoiceId, ct);
         if (doc is null)
         {
             var device = await _documents.GetCurrentEInvoiceDeviceAsync(_current.TenantId, ct);
-            return device is not null && device.Status == EInvoiceDeviceStatus.Pending
+            return device is not null && device.Status == EInvoiceDeviceStatus.Compliance
                 ? "قيد التجهيز للإرسال" : "الربط مع الهيئة غير مفعّل";
         }
         return doc.Status switch
         {
             EInvoiceStatus.Pending => "بانتظار الإرسال للهيئة",
             EInvoiceStatus.Reported => "مُبلَّغ للهيئة",
-            EInvoiceStatus.Approved => "مُعتمد من الهيئة",
-            EInvoiceStatus.Accepted => "مقبول مع ملاحظات",
+            EInvoiceStatus.Cleared => "مُعتمد من الهيئة",
+            EInvoiceStatus.AcceptedWithWarnings => "مقبول مع ملاحظات",
             EInvoiceStatus.Rejected => "مرفوض — راجع سجل الفواتير الإلكترونية",
             _ => doc.Status.ToString()
         };

@@ -1,7 +1,6 @@
 namespace Ralrotix.Application.Grocery;
 
 using Ralrotix.Domain.Accounting.Posting;
-using Ralrotix.Domain.Catalog.Products;
 
 /// <summary>One line of a till/cart sale.</summary>
 /// <param name="ProductId">The sold product.</param>

@@ -1,4 +1,3 @@
-using Ralrotix.Application.Database;
 
 namespace Ralrotix.Application.Operations;
 

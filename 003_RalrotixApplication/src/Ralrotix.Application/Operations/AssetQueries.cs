@@ -1,5 +1,3 @@
-using Ralrotix.Application.Database;
-using Ralrotix.Application.Json;
 
 namespace Ralrotix.Application.Operations;
 

@@ -32,7 +32,7 @@ public sealed class CatalogService(
         var cats = (await catalog.ListCategoriesAsync(current.TenantId, ct)).ToDictionary(c => c.Id);
         var taxes = (await taxCodes.ListAsync(current.TenantId, ct)).ToDictionary(t => t.Id);
         // رصيد الكميات والقيم للأصناف: يُحسب من عدّادات الرصيد مباشرةً.
-        var stock = (await inventory.ListBalancesAsync(current.TenantId, ct: ct))
+        var stock = (await inventory.ListBalancesAsync(current.TenantId, null, ct))
             .GroupBy(b => b.ProductId)
             .ToDictionary(g => g.Key, g => (Qty: g.Sum(x => x.Quantity), Value: g.Sum(x => x.TotalValue)));
 

@@ -5,7 +5,6 @@ using Ralrotix.Application.Abstractions;
 using Ralrotix.Application.Common;
 using Ralrotix.Application.Setup;
 using Ralrotix.Domain.Catalog;
-using Ralrotix.Domain.Party;
 using Ralrotix.Domain.Tax;
 using Ralrotix.Domain.Tenancy;
 
@@ -126,7 +125,7 @@ public sealed class ImportService
             : await PreviewPartiesAsync(kind == ImportKind.Customers ? PartyKind.Customer : PartyKind.Supplier, raw, updateExisting, ct);
 
         return new ImportPreview(kind, updateExisting, rows,
-            ColumnsFound: cols.Where(c => map.ContainsKey(c.Key)).Select(c => c.Header).ToList(), ignored);
+            RecognizedColumns: cols.Where(c => map.ContainsKey(c.Key)).Select(c => c.Header).ToList(), ignored);
     }
 
     /// <summary>Finds the header row and maps every recognised column to its index — extra columns are ignored later.</summary>
@@ -473,7 +472,7 @@ public sealed class ImportService
         TaxCategory? category = n switch
         {
             "معفي" or "معفاه" or "exempt" => TaxCategory.Exempt,
-            "صفري" or "zero" or "صفر" => TaxCategory.Zero,
+            "صفري" or "zero" or "صفر" => TaxCategory.ZeroRated,
             "خارج النطاق" or "out of scope" => TaxCategory.OutOfScope,
             _ => null,
         };
@@ -483,7 +482,7 @@ public sealed class ImportService
         {
             if (rate > 0 && rate < 1) rate *= 100;
             return rate == 0
-                ? taxes.FirstOrDefault(t => t.Category == TaxCategory.Zero)
+                ? taxes.FirstOrDefault(t => t.Category == TaxCategory.ZeroRated)
                 : taxes.FirstOrDefault(t => t.Category == TaxCategory.Standard && t.RatePercent == rate);
         }
         return taxes.FirstOrDefault(t => Normalize(t.Code) == n || Normalize(t.NameAr) == n);

@@ -54,7 +54,7 @@ public sealed class InventoryService(
             if (value > 0)
             {
                 var p = await posting.PostAsync(
-                    new AutoPostingRequest(JournalSource.StockAdjustment, product.Id, product.Code, r.Date, r.Date,
+                    new AutoPostingRequest(JournalSource.Inventory, product.Id, product.Code, r.Date, r.Date,
                         $"{reference} — {product.NameAr}",
                         PostingRules.InventoryAdjustment(value, r.Increase, product.Code), key), t);
                 result = new DocumentPostResult(p.EntryId, p.Number, value, false);

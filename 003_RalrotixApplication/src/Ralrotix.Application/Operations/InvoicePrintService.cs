@@ -32,7 +32,7 @@ public sealed class InvoicePrintService(
             ? new PrintParty(c.NameAr, c.VatNumber, c.CommercialRegistration, FormatAddress(c.Address), c.Phone)
             : null;
         var (titleAr, titleEn) = tenant.VatRegistered
-            ? (inv.Kind == SalesInvoiceKind.Full ? ("فاتورة ضريبية", "Tax Invoice") : ("فاتورة ضريبية مبسطة", "Simplified Tax Invoice"))
+            ? (inv.Kind == SalesInvoiceKind.Standard ? ("فاتورة ضريبية", "Tax Invoice") : ("فاتورة ضريبية مبسطة", "Simplified Tax Invoice"))
             : ("فاتورة", "Invoice");
         // المفتاح المختوم عند إقرار خادم ضريبة القيمة المضافة (ZATCA) أولًا، وإلا نموذج المرحلة-1.
         var qr = (await documents.GetEInvoiceAsync(current.TenantId, EInvoiceKind.SalesInvoice, inv.Id, ct))?.PrintQr
@@ -42,7 +42,7 @@ public sealed class InvoicePrintService(
         string? replaces = inv.ReplacesId is Guid rid && await documents.GetSalesAsync(current.TenantId, rid, ct) is { } orig
             ? $"تحل محل الفاتورة الملغاة {orig.Number}" : null;
         var status = await StatusNoteAsync(inv, async r => (await documents.GetSalesAsync(current.TenantId, r, ct))?.Number);
-        var settlement = inv.Settlement == SettlementType.MixedCashCard
+        var settlement = inv.Settlement == SettlementType.Mixed
             ? $"نقد {inv.PaidCash:N2} + شبكة {inv.PaidCard:N2}" : null;
         return new InvoicePrintModel(
             titleAr, titleEn, inv.Number, inv.IssueDate, inv.CreatedAt, inv.DueDate, inv.Settlement,
@@ -99,7 +99,7 @@ public sealed class InvoicePrintService(
         {
             if (kind == OrderKind.Sales && await parties.GetCustomerAsync(current.TenantId, pid, ct) is { } c)
                 party = new PrintParty(c.NameAr, c.VatNumber, c.CommercialRegistration, FormatAddress(c.Address), c.Phone);
-            else if (kind == OrderKind.Purchases && await parties.GetSupplierAsync(current.TenantId, pid, ct) is { } s)
+            else if (kind == OrderKind.Purchase && await parties.GetSupplierAsync(current.TenantId, pid, ct) is { } s)
                 party = new PrintParty(s.NameAr, s.VatNumber, s.CommercialRegistration, FormatAddress(s.Address), s.Phone);
         }
         var status = o.IsCancelled ? "أمر ملغى" : o.ConvertedNumber is { } cv ? $"حُوِّل إلى الفاتورة {cv}" : null;

@@ -3,7 +3,6 @@ using Ralrotix.Application.Abstractions;
 using Ralrotix.Application.Auditing;
 using Ralrotix.Application.Common;
 using Ralrotix.Application.Setup;
-using Ralrotix.Domain.Audit;
 using Ralrotix.Domain.Common;
 using Ralrotix.Domain.Documents;
 using Ralrotix.Domain.Tenancy;
@@ -75,7 +74,7 @@ public sealed class OrderService
             // الطرف — المورد لأمر الشراء، والعميل اختياري لأمر البيع.
             string? vat = null;
             string name;
-            if (r.Kind == OrderKind.Purchases)
+            if (r.Kind == OrderKind.Purchase)
             {
                 var supplierId = r.PartyId
                     ?? throw new ValidationException("order.supplier", "اختر المورد.");
@@ -99,7 +98,7 @@ public sealed class OrderService
             }
 
             var (inputs, _) = await DocumentLines.BuildAsync(
-                r.Lines, _catalog, _taxCodes, _current.TenantId, r.IssueDate, t, salesDirection: r.Kind == OrderKind.Sales);
+                r.Lines, _catalog, _taxCodes, _current.TenantId, r.IssueDate, t, sellingPrices: r.Kind == OrderKind.Sales);
 
             OrderDocument order;
             if (id.HasValue)

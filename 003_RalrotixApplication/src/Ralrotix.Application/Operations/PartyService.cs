@@ -7,6 +7,7 @@ using Ralrotix.Domain;
 using Ralrotix.Domain.Accounting;
 using Ralrotix.Domain.Parties;
 using Ralrotix.Domain.Tenancy;
+using PermissionCatalog = Ralrotix.Domain.Identity.Permissions;
 
 namespace Ralrotix.Application.Operations;
 
@@ -37,8 +38,8 @@ public sealed class PartyService(
     {
         var map = await _accounts.GetMappingsAsync(_current.TenantId, ct);
         var role = kind == PartyKind.Customer
-            ? AccountRole.TradeReceivables
-            : AccountRole.TradePayables;
+            ? AccountRole.AccountsReceivable
+            : AccountRole.AccountsPayable;
         if (!map.TryGetValue(role, out var account))
         {
             throw new ValidationException("mapping.missing", "لم يتم تحديد حساب العملاء/الموردين.");
@@ -75,7 +76,7 @@ public sealed class PartyService(
             .GroupBy(l => l.PartyId!.Value)
             .ToDictionary(g => g.Key, g => g.Select(l => Map(l, kind)).ToList());
 
-        var partyList = kind == PartyKind.Customer
+        IReadOnlyList<Party> partyList = kind == PartyKind.Customer
             ? await _parties.ListCustomersAsync(_current.TenantId, ct)
             : await _parties.ListSuppliersAsync(_current.TenantId, ct);
 
@@ -112,7 +113,7 @@ public sealed class PartyService(
         _current.DemandAny(PermissionCatalog.PartiesView, PermissionCatalog.SalesView, PermissionCatalog.PurchasesView);
         var balances = await BalancesAsync(kind, ct);
 
-        var list = kind == PartyKind.Customer
+        IReadOnlyList<Party> list = kind == PartyKind.Customer
             ? await _parties.ListCustomersAsync(_current.TenantId, ct)
             : await _parties.ListSuppliersAsync(_current.TenantId, ct);
 
@@ -207,7 +208,7 @@ public sealed class PartyService(
     public async Task<string> SuggestCodeAsync(PartyKind kind, CancellationToken ct = default)
     {
         _current.DemandAny(PermissionCatalog.PartiesView, PermissionCatalog.PartiesManage);
-        var list = kind == PartyKind.Customer
+        IReadOnlyList<Party> list = kind == PartyKind.Customer
             ? await _parties.ListCustomersAsync(_current.TenantId, ct)
             : await _parties.ListSuppliersAsync(_current.TenantId, ct);
 

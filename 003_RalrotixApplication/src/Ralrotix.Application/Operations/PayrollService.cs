@@ -278,7 +278,7 @@ public sealed class PayrollService
                 throw new ValidationException("payroll.pay_date", "تاريخ الصرف يسبق شهر المسير.");
             }
             var acc = await AccountsAsync(t);
-            var bankNet = run.Lines.Where(l => l.PaymentMethod == SalaryPayment.BankTransfer).Sum(l => l.Net);
+            var bankNet = run.Lines.Where(l => l.PaymentMethod == SalaryPayment.Bank).Sum(l => l.Net);
             var cashNet = run.Lines.Where(l => l.PaymentMethod == SalaryPayment.Cash).Sum(l => l.Net);
             var treasury = await TreasuryIdsAsync(t);
             if (bankNet > 0m && !treasury.Contains(bankAccountId))
@@ -344,7 +344,7 @@ public sealed class PayrollService
         current.Demand("payroll.view");
         var run = await LoadAsync(runId, ct);
         var employees = (await documents.ListEmployeesAsync(current.TenantId, ct)).ToDictionary(e => e.Id);
-        return run.Lines.Where(l => l.PaymentMethod == SalaryPayment.BankTransfer && l.Net > 0m)
+        return run.Lines.Where(l => l.PaymentMethod == SalaryPayment.Bank && l.Net > 0m)
             .Select(l => (object?[])
             [
                 l.EmployeeCode, l.EmployeeName,
@@ -385,11 +385,11 @@ public sealed class PayrollService
     {
         var mappings = await accounts.GetMappingsAsync(current.TenantId, ct);
         var set = new HashSet<Guid>();
-        if (mappings.TryGetValue(AccountRole.CashOnHand, out var cash))
+        if (mappings.TryGetValue(AccountRole.Cash, out var cash))
         {
             set.Add(cash);
         }
-        if (mappings.TryGetValue(AccountRole.BankDefault, out var bank))
+        if (mappings.TryGetValue(AccountRole.Bank, out var bank))
         {
             set.Add(bank);
         }

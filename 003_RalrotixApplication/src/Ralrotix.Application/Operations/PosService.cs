@@ -106,7 +106,7 @@ public sealed class PosService
             {
                 var today = _clock.Today;
                 var posted = await _posting.PostAsync(new AutoPostingRequest(
-                    JournalSource.PosShift, shift.Id, shift.Number, today, today,
+                    JournalSource.Pos, shift.Id, shift.Number, today, today,
                     $"{(difference > 0m ? "زيادة" : "عجز")} صندوق — وردية {shift.Number} — {shift.UserName}",
                     PostingRules.CashOverShort(difference, shift.Number),
                     IdempotencyKey: $"pos-shift-close:{shift.Id}", BranchId: shift.BranchId), t);

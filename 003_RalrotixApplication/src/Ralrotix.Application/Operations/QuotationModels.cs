@@ -1,4 +1,3 @@
-using Ralrotix.Application.Utilities;
 
 namespace Ralrotix.Application.Operations;
 

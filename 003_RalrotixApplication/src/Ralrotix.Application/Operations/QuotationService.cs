@@ -36,7 +36,7 @@ public sealed class QuotationService(
             if (!id.HasValue)
             {
                 var existing = await documents.FindQuotationByKeyAsync(current.TenantId, r.IdempotencyKey, t);
-                if (existing is not null) return new DocumentPostResult(existing.Id, existing.Number, existing.GrandTotal, Replayed: true);
+                if (existing is not null) return new DocumentPostResult(existing.Id, existing.Number, existing.GrandTotal, AlreadyExisted: true);
             }
 
             string? vat = null;

@@ -56,7 +56,7 @@ public sealed class ReturnsService(IDocumentRepository documents, ITenantReposit
             .SelectMany(r => r.Lines).ToList();
         var debits = (await documents.ListSalesDebitNotesForInvoiceAsync(current.TenantId, inv.Id, ct))
             .SelectMany(x => x.Lines).ToList();
-        return new InvoiceForReturn(inv.Id, inv.Number, inv.IssueDate, inv.PartyName, inv.Settlement,
+        return new InvoiceForReturn(inv.Id, inv.Number, inv.IssueDate, inv.CustomerName, inv.Settlement,
             inv.GrandTotal + debits.Sum(d => d.TotalAmount), previous.Sum(l => l.TotalAmount), inv.IsCancelled, inv.Lines.Count > 0,
             Lines(inv.Lines, previous, debits));
     }
@@ -130,7 +130,7 @@ public sealed class ReturnsService(IDocumentRepository documents, ITenantReposit
         // حركة المخزن: المرتجع وارد للمخزن بتكلفته الأصلية.
         foreach (var l in doc.Lines.Where(l => l.IsStock))
             await stock.ReceiveAsync(l.ProductId, doc.WarehouseId, r.IssueDate, l.BaseQuantity, l.CostAmount,
-                StockMovementType.ReturnIn, "sales_return", doc.Id, number, t);
+                StockMovementType.SaleReturnIn, "sales_return", doc.Id, number, t);
 
         documents.Add(doc);
 
@@ -177,7 +177,7 @@ public sealed class ReturnsService(IDocumentRepository documents, ITenantReposit
             // صرف المرتجع من المخزن بتكلفته المحفوظة في السطر.
             foreach (var l in doc.Lines)
                 await stock.IssueValueAsync(l.ProductId, l.Description, doc.WarehouseId, r.IssueDate, l.BaseQuantity,
-                    l.CostAmount, tenant.AllowNegativeStock, StockMovementType.ReturnOut, "purchase_return",
+                    l.CostAmount, tenant.AllowNegativeStock, StockMovementType.PurchaseReturnOut, "purchase_return",
                     doc.Id, number, t);
 
             documents.Add(doc);

@@ -44,10 +44,10 @@ public sealed class SalesService
         return _uow.ExecuteInTransactionAsync(async t =>
         {
             var existing = await _documents.FindSalesByKeyAsync(_current.TenantId, r.IdempotencyKey, t);
-            if (existing is not null) return new DocumentPostResult(existing.Id, existing.Number, existing.GrandTotal, Replayed: true);
+            if (existing is not null) return new DocumentPostResult(existing.Id, existing.Number, existing.GrandTotal, AlreadyExisted: true);
             var invoice = await PostCoreAsync(r, replacesId: null, t);
             await _uow.SaveChangesAsync(t);
-            return new DocumentPostResult(invoice.Id, invoice.Number, invoice.GrandTotal, Replayed: false);
+            return new DocumentPostResult(invoice.Id, invoice.Number, invoice.GrandTotal, AlreadyExisted: false);
         }, ct);
     }
 
@@ -64,7 +64,7 @@ public sealed class SalesService
             var original = await _documents.GetSalesForUpdateAsync(_current.TenantId, originalId, t) ?? throw new NotFoundException("sales.not_found", "الفاتورة غير موجودة.");
             var existing = await _documents.FindSalesByKeyAsync(_current.TenantId, r.IdempotencyKey, t);
             if (existing is not null)
-                return new DocumentEditResult(existing.Id, existing.Number, existing.GrandTotal, original.Id, original.Number, Replayed: true);
+                return new DocumentEditResult(existing.Id, existing.Number, existing.GrandTotal, original.Id, original.Number, AlreadyExisted: true);
 
             await CancelCoreAsync(original, reason, t);
             await _uow.SaveChangesAsync(t);
@@ -74,7 +74,7 @@ public sealed class SalesService
             await _audit.WriteAsync(_current.TenantId, _current.UserId, "sales_invoice.edit", "sales_invoice", original.Id,
                 new { Original = original.Number, Replacement = replacement.Number, Reason = reason, OriginalTotal = original.GrandTotal, ReplacementTotal = replacement.GrandTotal }, t);
             await _uow.SaveChangesAsync(t);
-            return new DocumentEditResult(replacement.Id, replacement.Number, replacement.GrandTotal, original.Id, original.Number, Replayed: false);
+            return new DocumentEditResult(replacement.Id, replacement.Number, replacement.GrandTotal, original.Id, original.Number, AlreadyExisted: false);
         }, ct);
     }
 
@@ -125,7 +125,7 @@ public sealed class SalesService
 
         foreach (var line in original.Lines.Where(l => l.IsStock))
             await _stock.ReceiveAsync(line.ProductId, original.WarehouseId, original.IssueDate, line.BaseQuantity, line.CostAmount,
-                StockMovementType.SaleReversal, "sales_invoice", original.Id, original.Number, t);
+                StockMovementType.CancelIn, "sales_invoice", original.Id, original.Number, t);
 
         original.MarkCancelled(reason.Trim(), _current.UserId, _clock.UtcNow);
     }
@@ -135,7 +135,7 @@ public sealed class SalesService
     /// </summary>
     internal async Task<string?> ReversalBlockAsync(SalesInvoice invoice, CancellationToken t)
     {
-        var eInvoice = await _documents.GetEInvoiceAsync(_current.TenantId, EInvoiceKind.Simplified, invoice.Id, t);
+        var eInvoice = await _documents.GetEInvoiceAsync(_current.TenantId, EInvoiceKind.SalesInvoice, invoice.Id, t);
         if (eInvoice is { Status: EInvoiceStatus.Rejected })
             return eInvoice.Simplified
                 ? $"رفضت الهيئة الإبلاغ عن الفاتورة المبسطة {invoice.Number} وقد سُلّمت للعميل فهي صادرة ولا تُلغى بالقيود العكسية. أصلح الخطأ وأعد الإبلاغ عنها من «سجل الفواتير الإلكترونية»، ثم صحّحها بإشعار دائن/مدين عند الحاجة."
@@ -145,7 +145,7 @@ public sealed class SalesService
                 ? $"الفاتورة {invoice.Number} صدرت إلكترونياً وبانتظار ردّ الهيئة: لا تُلغى بالقيود العكسية. استخدم «تصحيح الفاتورة» (إشعار دائن مرتبط بالأصل)."
                 : $"الفاتورة {invoice.Number} صدرت إلكترونياً وقُبلت لدى الهيئة: لا تُلغى ولا تُعدَّل. استخدم «تصحيح الفاتورة» (إشعار دائن/مدين، ثم فاتورة بديلة عند الحاجة).";
         var device = await _documents.GetCurrentEInvoiceDeviceAsync(_current.TenantId, t);
-        return device is { Status: EInvoiceDeviceStatus.Integrated }
+        return device is { Status: EInvoiceDeviceStatus.Active }
             ? $"الربط مع الهيئة مفعّل: الفاتورة {invoice.Number} تُصحّح بإشعار دائن مرتبط بها يُرسل للهيئة، لا بالقيود العكسية. استخدم «تصحيح الفاتورة»."
             : null;
     }
@@ -166,13 +166,13 @@ public sealed class SalesService
             var customer = await _parties.GetCustomerAsync(_current.TenantId, customerId, t) ?? throw new ValidationException("sales.customer", "العميل غير موجود.");
             if (!customer.IsActive) throw new ValidationException("sales.customer_inactive", "العميل موقوف.");
             // الفاتورة الضريبية القياسية لمشتر مسجّل يشترط العنوان الوطني الكامل (نظام ضريبة القيمة المضافة).
-            if (r.Kind == SalesInvoiceKind.Tax && !customer.Address.IsCompleteForStandardInvoice)
+            if (r.Kind == SalesInvoiceKind.Standard && !customer.Address.IsCompleteForStandardInvoice)
                 throw new ValidationException("sales.customer_address", "الفاتورة الضريبية القياسية تتطلب العنوان الوطني الكامل للعميل. أكمل بيانات العميل أو أصدر فاتورة مبسطة.");
             customerName = customer.NameAr; customerVat = customer.VatNumber;
         }
         else customerName = string.IsNullOrWhiteSpace(r.WalkInCustomerName) ? "عميل نقدي" : r.WalkInCustomerName.Trim();
 
-        var (inputs, products) = await DocumentLines.BuildAsync(r.Lines, _catalog, _taxCodes, _current.TenantId, r.IssueDate, t, enforceAvailability: true);
+        var (inputs, products) = await DocumentLines.BuildAsync(r.Lines, _catalog, _taxCodes, _current.TenantId, r.IssueDate, t, sellingPrices: true);
         var number = await _numbering.NextAsync(_current.TenantId, "INV", r.IssueDate, t);
         var (invoice, totals) = SalesInvoice.Create(_current.TenantId, number, r.Kind, r.IssueDate, r.DueDate, r.CustomerId, customerName, customerVat, warehouse.BranchId, warehouse.Id, r.Settlement, inputs, r.DocumentDiscount, r.Notes, r.IdempotencyKey, _current.UserId, _clock.UtcNow);
         if (replacesId is { } rid) invoice.MarkReplaces(rid);
@@ -219,15 +219,15 @@ public sealed class SalesService
         foreach (var line in invoice.Lines.Where(l => l.IsStock))
         {
             var product = products[line.ProductId];
-            var cost = await _stock.IssueAsync(product.Id, product.NameAr, warehouse.Id, r.IssueDate, line.BaseQuantity, tenant.AllowNegativeStock, StockMovementType.Sale, "sales_invoice", invoice.Id, number, t);
+            var cost = await _stock.IssueAsync(product.Id, product.NameAr, warehouse.Id, r.IssueDate, line.BaseQuantity, tenant.AllowNegativeStock, StockMovementType.SaleIssue, "sales_invoice", invoice.Id, number, t);
             invoice.SetLineCost(line.LineNo, cost);
         }
         _documents.Add(invoice);
 
         // قيد الفاتورة: الإيراد والضريبة والتسوية.
-        var groups = invoice.Lines.GroupBy(l => l.IsStock ? AccountRole.Inventory : AccountRole.Revenue).ToDictionary(g => g.Key, g => g.Sum(l => l.GrossAmount));
+        var groups = invoice.Lines.GroupBy(l => l.IsStock ? AccountRole.Inventory : AccountRole.SalesRevenue).ToDictionary(g => g.Key, g => g.Sum(l => l.GrossAmount));
         var posting = await _posting.PostAsync(new AutoPostingRequest(
-            JournalSource.Sales, invoice.Id, number, r.IssueDate, r.IssueDate,
+            JournalSource.SalesInvoice, invoice.Id, number, r.IssueDate, r.IssueDate,
             $"فاتورة مبيعات {number} — {customerName}",
             PostingRules.SalesInvoice(totals, groups, r.Settlement, number, r.CustomerId, invoice.PaidCard ?? 0m),
             IdempotencyKey: $"sales-invoice:{invoice.Id}", BranchId: warehouse.BranchId), t);
@@ -237,7 +237,7 @@ public sealed class SalesService
         if (invoice.TotalCost > 0m)
         {
             var costPosting = await _posting.PostAsync(new AutoPostingRequest(
-                JournalSource.Cost, invoice.Id, number, r.IssueDate, r.IssueDate, $"تكلفة مبيعات {number}",
+                JournalSource.CostOfSales, invoice.Id, number, r.IssueDate, r.IssueDate, $"تكلفة مبيعات {number}",
                 PostingRules.CostOfSales(invoice.TotalCost, number), IdempotencyKey: $"sales-cost:{invoice.Id}", BranchId: warehouse.BranchId), t);
             invoice.LinkCostJournal(costPosting.EntryId);
         }
@@ -251,7 +251,7 @@ public sealed class SalesService
         _current.Demand("sales.view");
 
         return (await _documents.ListSalesAsync(_current.TenantId, from, to, ct)).OrderByDescending(i => i.IssueDate).ThenByDescending(i => i.Number, StringComparer.Ordinal)
-            .Select(i => new DocumentSummary(i.Id, i.Number, i.IssueDate, i.CustomerName, i.Settlement, i.TotalNet, i.TotalTax, i.GrandTotal, i.TotalCost, i.Kind == SalesInvoiceKind.Tax ? "ضريبية" : "مبسطة", i.Status, i.CancelReason, i.ReplacedById, i.ReplacesId)).ToList();
+            .Select(i => new DocumentSummary(i.Id, i.Number, i.IssueDate, i.CustomerName, i.Settlement, i.TotalNet, i.TotalTax, i.GrandTotal, i.TotalCost, i.Kind == SalesInvoiceKind.Standard ? "ضريبية" : "مبسطة", i.Status, i.CancelReason, i.ReplacedById, i.ReplacesId)).ToList();
     }
 
     public async Task<SalesInvoice> GetAsync(Guid id, CancellationToken ct = default)

@@ -21,7 +21,7 @@ public sealed record CashMovementView(
     Guid Id, CashMovementDirection Direction, decimal Amount, string? Reason, DateTimeOffset CreatedAt)
 {
     public string DirectionName =>
-        Direction == CashMovementDirection.PayIn ? "إدخال للدرج" : "إخراج من الدرج";
+        Direction == CashMovementDirection.In ? "إدخال للدرج" : "إخراج من الدرج";
 
     public static CashMovementView From(PosCashMovement m) =>
         new(m.Id, m.Direction, m.Amount, m.Reason, m.CreatedAt);

@@ -40,7 +40,7 @@ public sealed class StockDocumentsService(
     public async Task<IReadOnlyList<WarehouseAdminView>> ListWarehousesAsync(CancellationToken ct = default)
     {
         current.Demand("inventory.view");
-        var balances = await inventory.ListBalancesAsync(current.TenantId, ct: ct);
+        var balances = await inventory.ListBalancesAsync(current.TenantId, null, ct);
         var list = await tenants.ListWarehousesAsync(current.TenantId, ct);
         return list.OrderBy(w => w.Code, StringComparer.Ordinal)
             .Select(w => new WarehouseAdminView(
@@ -241,14 +241,14 @@ public sealed class StockDocumentsService(
                     // له إن بنينا متوسطاً على افتراض أنها اشتُريت.
                     var avg = await stock.CurrentAverageAsync(line.ProductId, wh.Id, t);
                     unitCost = await stock.ReceiveAsync(line.ProductId, wh.Id, r.Date, diff,
-                        Ralrotix.Domain.Common.MoneyMath.Round(diff * avg), StockMovementType.AdjustIn,
+                        Ralrotix.Domain.Common.MoneyMath.Round(diff * avg), StockMovementType.AdjustmentIn,
                         "stock_count", doc.Id, reference, t);
                 }
                 else if (diff < 0m)
                 {
                     unitCost = -await stock.IssueAsync(line.ProductId, line.Description, wh.Id, r.Date,
                         -diff, allowNegative: true,
-                        StockMovementType.AdjustOut, "stock_count", doc.Id, reference, t);
+                        StockMovementType.AdjustmentOut, "stock_count", doc.Id, reference, t);
                 }
                 doc.SettleLine(line.LineNo, system, unitCost);
             }
@@ -257,7 +257,7 @@ public sealed class StockDocumentsService(
             if (doc.TotalGain > 0m || doc.TotalLoss > 0m)
             {
                 var result = await posting.PostAsync(new AutoPostingRequest(
-                    JournalSource.StockCount, doc.Id, number, r.Date, r.Date,
+                    JournalSource.Inventory, doc.Id, number, r.Date, r.Date,
                     $"فروق {reference}",
                     Ralrotix.Domain.Accounting.Posting.PostingRules.StockCount(doc.TotalGain, doc.TotalLoss, number),
                     $"stock-count:{doc.Id}", wh.BranchId), t);

@@ -62,7 +62,7 @@ public sealed class VoucherService(
             documents.Add(voucher);
 
             // الحركة تُصنَّف بنوع الحساب النقدي: شبكة/تحويل → بنك، وإلا صندوق.
-            var cashRole = r.Method is SettlementType.BankTransfer or SettlementType.Network ? AccountRole.Bank : AccountRole.Cash;
+            var cashRole = r.Method is SettlementType.Bank or SettlementType.Card ? AccountRole.Bank : AccountRole.Cash;
             var desc = $"{(r.Direction == VoucherDirection.Receipt ? "سند قبض" : "سند صرف")} {number}: {voucher.Description}";
 
             // بنود القيد تُبنى من الطرف المحفوظ (Target) لا من شكل البند المُمرَّر:
@@ -104,13 +104,13 @@ public sealed class VoucherService(
             {
                 case VoucherTarget.Customer:
                     roleLines.Add(isReceipt
-                        ? new PostingLine(AccountRole.Customers, 0m, voucher.Amount, desc, voucher.PartyId)
-                        : new PostingLine(AccountRole.Customers, voucher.Amount, 0m, desc, voucher.PartyId));
+                        ? new PostingLine(AccountRole.AccountsReceivable, 0m, voucher.Amount, desc, voucher.PartyId)
+                        : new PostingLine(AccountRole.AccountsReceivable, voucher.Amount, 0m, desc, voucher.PartyId));
                     break;
                 case VoucherTarget.Supplier:
                     roleLines.Add(isReceipt
-                        ? new PostingLine(AccountRole.Suppliers, 0m, voucher.Amount, desc, voucher.PartyId)
-                        : new PostingLine(AccountRole.Suppliers, voucher.Amount, 0m, desc, voucher.PartyId));
+                        ? new PostingLine(AccountRole.AccountsPayable, 0m, voucher.Amount, desc, voucher.PartyId)
+                        : new PostingLine(AccountRole.AccountsPayable, voucher.Amount, 0m, desc, voucher.PartyId));
                     break;
                 default:
                     if (isReceipt)
@@ -123,7 +123,7 @@ public sealed class VoucherService(
                         // فلا تبقى قيمة الضريبة مدخَلة ومحفوظة بلا قيد يصحّحها (التراجع عن نهج المراجعة 32.2).
                         accountLines.Add(new AccountPostingLine(voucher.AccountId!.Value, voucher.NetAmount, 0m, desc));
                         if (voucher.VatAmount > 0m)
-                            roleLines.Add(new PostingLine(AccountRole.VatInput, voucher.VatAmount, 0m, "ضريبة مدخلات " + number));
+                            roleLines.Add(new PostingLine(AccountRole.InputVat, voucher.VatAmount, 0m, "ضريبة مدخلات " + number));
                     }
                     break;
             }

@@ -62,7 +62,7 @@ public sealed record InvoiceTemplateInfo(InvoiceTemplate Value, string Name, str
     [
         new(InvoiceTemplate.Classic, "كلاسيكي", "رأس بالشعار والبيانات ورمز QR، وجدول بترويسة ملونة."),
         new(InvoiceTemplate.Modern, "عصري", "شريط ملون عريض أعلى الفاتورة وبطاقات فاتحة ومجاميع بارزة."),
-        new(InvoiceTemplate.Compact, "مبسّط (موفّر للحبر)", "أبيض وأسود بخطوط رفيعة، مناسب لأي طابعة."),
+        new(InvoiceTemplate.Simple, "مبسّط (موفّر للحبر)", "أبيض وأسود بخطوط رفيعة، مناسب لأي طابعة."),
         new(InvoiceTemplate.Bilingual, "ثنائي اللغة", "كل العناوين بالعربية والإنجليزية للعملاء والشركات الأجنبية.")
     ];
 

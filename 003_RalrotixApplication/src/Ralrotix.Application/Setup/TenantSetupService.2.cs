@@ -1,6 +1,7 @@
 using Ralrotix.Application.Abstractions;
 using Ralrotix.Application.Common;
 using Ralrotix.Application.Identity;
+using Ralrotix.Domain.Accounting;
 using Ralrotix.Domain.Catalog;
 using Ralrotix.Domain.Fiscal;
 using Ralrotix.Domain.Identity;
@@ -50,7 +51,7 @@ public sealed partial class TenantSetupService
                 r.VatRegistered, r.VatNumber, r.BaseCurrency, r.Language, address, now);
             tenants.Add(tenant);
 
-            var branch = new Branch(tenant.Id, "MAIN", r.BranchNameAr, "Main Branch");
+            var branch = new Branch(tenant.Id, "MAIN", r.BranchNameAr, "Main Branch", isMain: true);
             tenants.Add(branch);
             var warehouse = new Warehouse(tenant.Id, branch.Id, "WH-MAIN", "المستودع الرئيسي", "Main Warehouse");
             tenants.Add(warehouse);
@@ -91,6 +92,20 @@ public sealed partial class TenantSetupService
             await uow.SaveChangesAsync(t);
             return new TenantSetupResult(tenant.Id, tenant.Code, owner.Id, branch.Id, warehouse.Id, year.Id);
         }, ct);
+    }
+
+    /// <summary>شجرة الحسابات الافتراضية وربط كل دور ترحيل تلقائي بحسابه.</summary>
+    private void SeedChartOfAccounts(Guid tenantId)
+    {
+        var byCode = new Dictionary<string, Account>();
+        foreach (var a in ChartOfAccountsTemplate.SaudiDefault)
+        {
+            var account = new Account(tenantId, a.Code, a.NameAr, a.NameEn, a.Type,
+                a.ParentCode is null ? null : byCode[a.ParentCode], a.IsPostable, isSystem: a.Role is not null);
+            byCode[a.Code] = account;
+            accounts.Add(account);
+            if (a.Role is { } role) accounts.Add(new AccountMapping(tenantId, role, account.Id));
+        }
     }
 
     private void SeedTaxCodes(Guid tenantId, DateOnly from)

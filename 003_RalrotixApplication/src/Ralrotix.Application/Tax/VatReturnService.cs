@@ -64,11 +64,11 @@ public sealed class VatReturnService
     /// الترتيب مقصود: الفئات المحصورة أولاً، ثم السبب هو الذي يفرق بين
     /// الصادرات (4) والصفرية المحلية (3) والمبيعات للمواطنين (2).
     /// </summary>
-    public static int? SalesBox(TaxCategory category, string reason) =>
+    public static int? SalesBox(TaxCategory category, string? reason) =>
         category switch
         {
             TaxCategory.Standard => 1,
-            TaxCategory.ExemptRetail =>
+            TaxCategory.ZeroRated =>
                 reason is "VATEX-SA-HEA" or "VATEX-SA-EDU" ? 2 : // خدمات صحية خاصة / تعليم
                 reason is "VATEX-SA-32" or "VATEX-SA-33" or "VATEX-SA-34-1"
                     or "VATEX-SA-34-2" or "VATEX-SA-34-3" or "VATEX-SA-34-4"
@@ -82,7 +82,7 @@ public sealed class VatReturnService
         category switch
         {
             TaxCategory.Standard => 7,
-            TaxCategory.ExemptRetail => 10,
+            TaxCategory.ZeroRated => 10,
             TaxCategory.Exempt => 11,
             _ => null,
         };
@@ -102,15 +102,16 @@ public sealed class VatReturnService
                 "vat_return.not_registered",
                 "المنشأة غير مسجلة في ضريبة القيمة المضافة — لا بيان في هذه الحالة.");
 
-        var priorCorrections = manual?.PriorPeriodCorrections ?? 0m;
-        var carriedForward = manual?.CarriedForward ?? 0m;
+        var priorCorrections = manual?.PriorCorrections ?? 0m;
+        var carriedForward = manual?.CarriedForwardCredit ?? 0m;
 
-        var allCodes = await taxCodes.ListAsync(ct);
+        var allCodes = await taxCodes.ListAsync(current.TenantId, ct);
         var codes = allCodes.ToDictionary(t => t.Id);
         var adjust = new decimal[17];
         var amount = new decimal[17];
         var vat = new decimal[17];
         var details = new List<VatDetail>();
+        decimal outOfScopeSales = 0m, outOfScopePurchases = 0m;
 
         string CodeOf(Guid id) => codes.TryGetValue(id, out var c) ? c.Code : "?";
         string? ReasonOf(Guid id) => codes.TryGetValue(id, out var c) ? c.ExemptionReasonCode : null;
@@ -126,7 +127,7 @@ public sealed class VatReturnService
         }
 
         // --- المبيعات: الفواتير ---
-        var docs = await documents.ListIssuedAsync(DocumentKind.SalesInvoice, from, to, ct);
+        var docs = await documents.ListSalesWithLinesAsync(current.TenantId, from, to, ct);
         var salesInvoicesById = new Dictionary<Guid, SalesInvoice>();
         foreach (var doc in docs)
         {
@@ -139,11 +140,11 @@ public sealed class VatReturnService
                 var tax = g.Sum(l => l.TaxAmount);
                 var reason = ReasonOf(g.Key.TaxCodeId);
                 var box = SalesBox(g.Key.TaxCategory, reason);
-                if (box is null) continue;
+                if (box is null) { outOfScopeSales += net; continue; }
                 AddBox(box.Value, net, tax, false,
-                    new VatDetail(box.Value, invoice.Date, invoice.Number, invoice.CounterpartyName,
-                        CodeOf(g.Key.TaxCodeId), net, g.First().TaxRatePercent, tax,
-                        g.Key.TaxCategory.ToString(), reason));
+                    new VatDetail(box.Value, "فاتورة مبيعات", invoice.Number, invoice.IssueDate,
+                        invoice.CustomerName ?? "", invoice.CustomerVatNumber ?? "", net, tax,
+                        CodeOf(g.Key.TaxCodeId)));
             }
 
             // نحفظ الفواتير حسب المعرّف لإيجاد الفاتورة الأصلية للمردودات.
@@ -151,7 +152,7 @@ public sealed class VatReturnService
         }
 
         // --- المردودات (تؤثّر في الفترة التي حدثت فيها، خلافاً للفواتير) ---
-        var sreturns = await documents.ListIssuedAsync(DocumentKind.SalesReturn, from, to, ct);
+        var sreturns = await documents.ListSalesReturnsWithLinesAsync(current.TenantId, from, to, ct);
         var fetchedInvoices = new Dictionary<Guid, SalesInvoice>();
         foreach (var doc in sreturns)
         {
@@ -162,7 +163,7 @@ public sealed class VatReturnService
             if (!salesInvoicesById.TryGetValue(invoiceId, out var originalInvoice)
                 && !fetchedInvoices.TryGetValue(invoiceId, out originalInvoice))
             {
-                originalInvoice = await documents.GetSalesInvoiceAsync(invoiceId, ct);
+                originalInvoice = await documents.GetSalesAsync(current.TenantId, invoiceId, ct);
                 if (originalInvoice is null) continue;
                 fetchedInvoices[invoiceId] = originalInvoice;
             }
@@ -175,15 +176,15 @@ public sealed class VatReturnService
                 var category = originalLine.TaxCategory;
                 var reason = ReasonOf(originalLine.TaxCodeId);
                 var box = SalesBox(category, reason);
-                if (box is null) continue;
+                if (box is null) { outOfScopeSales -= l.NetAmount; continue; }
                 AddBox(box.Value, -l.NetAmount, -l.TaxAmount, false,
-                    new VatDetail(box.Value, ret.Date, ret.Number, ret.CounterpartyName,
-                        "مردود — فاتورة #" + l.OriginalLineNo, -l.NetAmount, l.TaxRatePercent,
-                        -l.TaxAmount, category.ToString(), reason));
+                    new VatDetail(box.Value, "مردود — فاتورة #" + ret.OriginalNumber, ret.Number, ret.IssueDate,
+                        ret.PartyName, ret.PartyVatNumber ?? "", -l.NetAmount,
+                        -l.TaxAmount, CodeOf(originalLine.TaxCodeId)));
             }
         }
 
-        var dnotes = await documents.ListIssuedAsync(DocumentKind.SalesDebitNote, from, to, ct);
+        var dnotes = await documents.ListSalesDebitNotesAsync(current.TenantId, from, to, ct);
         foreach (var doc in dnotes)
         {
             var note = (SalesDebitNote)doc;
@@ -192,16 +193,16 @@ public sealed class VatReturnService
             {
                 var reason = ReasonOf(l.TaxCodeId);
                 var box = SalesBox(l.TaxCategory, reason);
-                if (box is null) continue;
+                if (box is null) { outOfScopeSales += l.NetAmount; continue; }
                 AddBox(box.Value, l.NetAmount, l.TaxAmount, false,
-                    new VatDetail(box.Value, note.Date, note.Number, note.CounterpartyName,
-                        l.Description, l.NetAmount, l.TaxRatePercent, l.TaxAmount,
-                        l.TaxCategory.ToString(), reason));
+                    new VatDetail(box.Value, "إشعار مدين", note.Number, note.IssueDate,
+                        note.PartyName ?? "", note.PartyVatNumber ?? "", l.NetAmount, l.TaxAmount,
+                        CodeOf(l.TaxCodeId)));
             }
         }
 
         // --- المشتريات: الفواتير ---
-        var pdocs = await documents.ListIssuedAsync(DocumentKind.PurchaseInvoice, from, to, ct);
+        var pdocs = await documents.ListPurchasesWithLinesAsync(current.TenantId, from, to, ct);
         foreach (var doc in pdocs)
         {
             var invoice = (PurchaseInvoice)doc;
@@ -211,15 +212,15 @@ public sealed class VatReturnService
                 var net = g.Sum(l => l.NetAmount);
                 var tax = g.Sum(l => l.TaxAmount);
                 var box = PurchaseBox(g.Key.TaxCategory);
-                if (box is null) continue;
+                if (box is null) { outOfScopePurchases += net; continue; }
                 AddBox(box.Value, net, tax, false,
-                    new VatDetail(box.Value, invoice.Date, invoice.Number, invoice.CounterpartyName,
-                        CodeOf(g.Key.TaxCodeId), net, g.First().TaxRatePercent, tax,
-                        g.Key.TaxCategory.ToString(), null));
+                    new VatDetail(box.Value, "فاتورة مشتريات", invoice.Number, invoice.IssueDate,
+                        invoice.SupplierName, "", net, tax,
+                        CodeOf(g.Key.TaxCodeId)));
             }
         }
 
-        var preturns = await documents.ListIssuedAsync(DocumentKind.PurchaseReturn, from, to, ct);
+        var preturns = await documents.ListPurchaseReturnsWithLinesAsync(current.TenantId, from, to, ct);
         foreach (var doc in preturns)
         {
             var ret = (PurchaseReturn)doc;
@@ -227,20 +228,20 @@ public sealed class VatReturnService
             foreach (var l in ret.Lines)
             {
                 var box = PurchaseBox(l.TaxCategory);
-                if (box is null) continue;
+                if (box is null) { outOfScopePurchases -= l.NetAmount; continue; }
                 AddBox(box.Value, -l.NetAmount, -l.TaxAmount, false,
-                    new VatDetail(box.Value, ret.Date, ret.Number, ret.CounterpartyName,
-                        "مردود شراء — #" + l.OriginalLineNo, -l.NetAmount, l.TaxRatePercent,
-                        -l.TaxAmount, l.TaxCategory.ToString(), null));
+                    new VatDetail(box.Value, "مردود شراء — #" + ret.OriginalNumber, ret.Number, ret.IssueDate,
+                        ret.PartyName, ret.PartyVatNumber ?? "", -l.NetAmount,
+                        -l.TaxAmount, l.TaxCategory.ToString()));
             }
         }
 
         // --- التسويات من اليومية اليدوية ---
         // صنف التسوية بحسب الحساب المقابل لا بجنس اليومية.
-        var mappings = await accounts.GetMappingsAsync(ct);
-        var allAccounts = await accounts.ListAsync(
-            new AccountFilter(true, null, null, null, null, 0, int.MaxValue), ct);
+        var mappings = await accounts.GetMappingsAsync(current.TenantId, ct);
+        var allAccounts = await accounts.ListAsync(current.TenantId, ct);
         var accById = allAccounts.ToDictionary(a => a.Id);
+        string AccountCode(Guid id) => accById.TryGetValue(id, out var a) ? a.Code : "?";
         var taxableSalesIds = VatAccounts(accById, mappings, AccountRole.SalesRevenue);
         var taxableCostIds = VatAccounts(accById, mappings, AccountRole.PurchaseCost);
         var zeroSalesIds = VatAccounts(accById, mappings, AccountRole.ZeroRatedSales);
@@ -248,40 +249,38 @@ public sealed class VatReturnService
         var exemptSalesIds = VatAccounts(accById, mappings, AccountRole.ExemptSales);
         var exemptCostIds = VatAccounts(accById, mappings, AccountRole.ExemptPurchase);
 
-        var assetRepo = await documents.ListIssuedAsync(
-            DocumentKind.FixedAsset, DateOnly.MinValue, to, ct);
+        var assetRepo = await documents.ListAssetsAsync(current.TenantId, ct);
         var allAssets = assetRepo.Cast<Ralrotix.Domain.Assets.FixedAsset>().ToDictionary(a => a.Id);
-        var adjustmentEntries = await journals.ListAsync(
-            new JournalEntryFilter(from, to, Status: null, AccountId: null, Source: null, PageIndex: 0, PageSize: int.MaxValue), ct);
+        var adjustmentEntries = await journals.ListEntriesAsync(current.TenantId, from, to, ct);
         foreach (var entry in adjustmentEntries.Where(e =>
-            e.Status != JournalStatus.Voided
-            && e.Source != JournalSource.Opening))
+            e.Status == JournalStatus.Posted
+            && e.Source == JournalSource.Manual))
         {
             foreach (var l in entry.Lines)
             {
                 if (taxableSalesIds.Contains(l.AccountId))
                 {
                     var s = l.CreditBase - l.DebitBase;
-                    AddBox(1, s, s * 0.15m, true, new VatDetail(1, entry.Date, entry.Number,
-                        entry.Narration, "قيد يدوي — " + l.AccountCode, s, 15m, s * 0.15m, "تسوية", null));
+                    AddBox(1, s, s * 0.15m, true, new VatDetail(1, "قيد يدوي — " + AccountCode(l.AccountId), entry.Number,
+                        entry.PostingDate, entry.Description, "", s, s * 0.15m, "تسوية"));
                 }
                 else if (zeroSalesIds.Contains(l.AccountId))
                 {
                     var s = l.CreditBase - l.DebitBase;
-                    AddBox(3, s, 0m, true, new VatDetail(3, entry.Date, entry.Number,
-                        entry.Narration, "قيد يدوي — " + l.AccountCode, s, 0m, 0m, "تسوية", null));
+                    AddBox(3, s, 0m, true, new VatDetail(3, "قيد يدوي — " + AccountCode(l.AccountId), entry.Number,
+                        entry.PostingDate, entry.Description, "", s, 0m, "تسوية"));
                 }
                 else if (exemptSalesIds.Contains(l.AccountId))
                 {
                     var s = l.CreditBase - l.DebitBase;
-                    AddBox(5, s, 0m, true, new VatDetail(5, entry.Date, entry.Number,
-                        entry.Narration, "قيد يدوي — " + l.AccountCode, s, 0m, 0m, "تسوية", null));
+                    AddBox(5, s, 0m, true, new VatDetail(5, "قيد يدوي — " + AccountCode(l.AccountId), entry.Number,
+                        entry.PostingDate, entry.Description, "", s, 0m, "تسوية"));
                 }
                 else if (taxableCostIds.Contains(l.AccountId))
                 {
                     var s = l.DebitBase - l.CreditBase;
-                    AddBox(7, s, s * 0.15m, true, new VatDetail(7, entry.Date, entry.Number,
-                        entry.Narration, "قيد يدوي — " + l.AccountCode, s, 15m, s * 0.15m, "تسوية", null));
+                    AddBox(7, s, s * 0.15m, true, new VatDetail(7, "قيد يدوي — " + AccountCode(l.AccountId), entry.Number,
+                        entry.PostingDate, entry.Description, "", s, s * 0.15m, "تسوية"));
                 }
                 else if (zeroCostIds.Contains(l.AccountId))
                 {
@@ -289,26 +288,31 @@ public sealed class VatReturnService
 
                     // إن كان السطر على حساب أصل ثابت فهو شراء رأسمالي (صندوق 11)،
                     // وإلا فهو في الصندوق 10.
-                    if (l.AssetId is Guid aid && allAssets.TryGetValue(aid, out var fa)
-                        && fa.AssetAccountId == l.AccountId)
+                    if (allAssets.Values.Any(fa => fa.AssetAccountId == l.AccountId))
                     {
-                        AddBox(11, s, 0m, true, new VatDetail(11, entry.Date, entry.Number,
-                            entry.Narration, "قيد يدوي — " + l.AccountCode, s, 0m, 0m, "تسوية", null));
+                        AddBox(11, s, 0m, true, new VatDetail(11, "قيد يدوي — " + AccountCode(l.AccountId), entry.Number,
+                            entry.PostingDate, entry.Description, "", s, 0m, "تسوية"));
                     }
                     else
                     {
-                        AddBox(10, s, 0m, true, new VatDetail(10, entry.Date, entry.Number,
-                            entry.Narration, "قيد يدوي — " + l.AccountCode, s, 0m, 0m, "تسوية", null));
+                        AddBox(10, s, 0m, true, new VatDetail(10, "قيد يدوي — " + AccountCode(l.AccountId), entry.Number,
+                            entry.PostingDate, entry.Description, "", s, 0m, "تسوية"));
                     }
                 }
                 else if (exemptCostIds.Contains(l.AccountId))
                 {
                     var s = l.DebitBase - l.CreditBase;
-                    AddBox(11, s, 0m, true, new VatDetail(11, entry.Date, entry.Number,
-                        entry.Narration, "قيد يدوي — " + l.AccountCode, s, 0m, 0m, "تسوية", null));
+                    AddBox(11, s, 0m, true, new VatDetail(11, "قيد يدوي — " + AccountCode(l.AccountId), entry.Number,
+                        entry.PostingDate, entry.Description, "", s, 0m, "تسوية"));
                 }
             }
         }
+
+        // الصندوقان 8 و 9 (الاستيراد والاحتساب العكسي) يدويان.
+        amount[8] = manual?.ImportsCustomsAmount ?? 0m;
+        vat[8] = manual?.ImportsCustomsVat ?? 0m;
+        amount[9] = manual?.ReverseChargeAmount ?? 0m;
+        vat[9] = manual?.ReverseChargeVat ?? 0m;
 
         // --- الإجماليات ---
         for (var n = 1; n <= 5; n++)
@@ -347,7 +351,32 @@ public sealed class VatReturnService
             .ThenBy(d => d.Number)
             .ToList();
 
-        return new VatReturnReport(from, to, "SAR", (tenant.LegalNameAr, tenant.VatNumber, tenant.CommercialRegistration), boxes, orderedDetails);
+        // --- المطابقة مع أرصدة حسابات الضريبة في الأستاذ ---
+        var outputVatIds = VatAccounts(accById, mappings, AccountRole.OutputVat);
+        var inputVatIds = VatAccounts(accById, mappings, AccountRole.InputVat);
+        decimal ledgerOutput = 0m, ledgerInput = 0m;
+        var others = new List<VatOtherEntry>();
+        foreach (var entry in adjustmentEntries.Where(e => e.Status != JournalStatus.Draft))
+        {
+            var o = entry.Lines.Where(l => outputVatIds.Contains(l.AccountId)).Sum(l => l.CreditBase - l.DebitBase);
+            var i = entry.Lines.Where(l => inputVatIds.Contains(l.AccountId)).Sum(l => l.DebitBase - l.CreditBase);
+            ledgerOutput += o;
+            ledgerInput += i;
+            // قيود على حسابات الضريبة من غير المستندات التي يقرؤها البيان.
+            if ((o != 0m || i != 0m) && entry.Source is not (JournalSource.SalesInvoice or JournalSource.SalesReturn
+                or JournalSource.SalesDebitNote or JournalSource.PurchaseInvoice or JournalSource.PurchaseReturn or JournalSource.Reversal))
+                others.Add(new VatOtherEntry(entry.Number, entry.PostingDate, entry.Description, o, i));
+        }
+
+        var warnings = new List<string>();
+        if (Math.Abs(priorCorrections) > 5000m)
+            warnings.Add("تصحيحات الفترة السابقة تتجاوز ±5000 ريال — يلزم تقديم إقرار معدّل للفترة السابقة.");
+        var drafts = await journals.CountDraftsAsync(current.TenantId, from, to, ct);
+        if (drafts > 0)
+            warnings.Add($"يوجد {drafts} قيد مسودة في الفترة غير مرحّل ولا يدخل البيان.");
+
+        return new VatReturnReport(from, to, tenant.VatNumber!, boxes, orderedDetails,
+            ledgerOutput, ledgerInput, vat[6], vat[12], others, outOfScopeSales, outOfScopePurchases, warnings);
     }
 
     // يقبل الجذر وجميع أحفاده — الدليل مرنّ بلا سقف.

@@ -71,19 +71,19 @@ public sealed class WorkshopService
     public static string StatusText(WorkOrderStatus s) => s switch
     {
         WorkOrderStatus.Open => "مفتوح — بانتظار عرض السعر",
-        WorkOrderStatus.EstimateDone => "بانتظار موافقة العميل",
+        WorkOrderStatus.Quoted => "بانتظار موافقة العميل",
         WorkOrderStatus.Approved => "معتمد من العميل",
         WorkOrderStatus.InProgress => "قيد العمل",
         WorkOrderStatus.Completed => "جاهز للتسليم",
         WorkOrderStatus.Invoiced => "مفوتر — بانتظار السداد",
-        WorkOrderStatus.Settled => "مغلق (مسدد)",
+        WorkOrderStatus.Closed => "مغلق (مسدد)",
         WorkOrderStatus.Cancelled => "ملغى",
         _ => s.ToString()
     };
 
     public static string MethodText(ApprovalMethod m) => m switch
     {
-        ApprovalMethod.Person => "حضورياً",
+        ApprovalMethod.InPerson => "حضورياً",
         ApprovalMethod.Phone => "هاتفياً",
         ApprovalMethod.WhatsApp => "واتساب",
         ApprovalMethod.Signature => "توقيع على العرض",
@@ -258,7 +258,7 @@ public sealed class WorkshopService
                 lines.Where(l => l.IsStock).Select(l => $"{l.Description} × {l.Quantity.ToString("0.##", CultureInfo.InvariantCulture)}").ToList(),
                 o.InvoiceId is { } ? o.InvoiceTotal : o.ApprovedTotal ?? 0m, o.InvoiceNumber));
         }
-        var spent = orders.Where(o => o.Status == WorkOrderStatus.Settled).Sum(o => o.InvoiceTotal);
+        var spent = orders.Where(o => o.Status == WorkOrderStatus.Closed).Sum(o => o.InvoiceTotal);
         return new VehicleHistory(await VehicleViewAsync(v, ct), visits, spent);
     }
 
@@ -275,7 +275,7 @@ public sealed class WorkshopService
             var v = await _workshop.GetVehicleAsync(_current.TenantId, r.VehicleId, t)
                 ?? throw new NotFoundException("vehicle.not_found", "السيارة غير موجودة.");
             if ((await _workshop.ListWorkOrdersAsync(_current.TenantId, v.Id, t))
-                .FirstOrDefault(o => o.Status is not (WorkOrderStatus.Invoiced or WorkOrderStatus.Settled or WorkOrderStatus.Cancelled)) is { } open)
+                .FirstOrDefault(o => o.Status is not (WorkOrderStatus.Invoiced or WorkOrderStatus.Closed or WorkOrderStatus.Cancelled)) is { } open)
                 throw new ConflictException("workorder.vehicle_open",
                     $"للسيارة أمر شغل مفتوح {open.Number}. أكمله أو ألغه أولاً.");
             var number = await _numbering.NextAsync(_current.TenantId, "WO", r.Date, t);
@@ -494,7 +494,7 @@ public sealed class WorkshopService
                 ?? throw new ValidationException("sales.customer", "العميل غير موجود.");
             var vehicle = await _workshop.GetVehicleAsync(_current.TenantId, wo.VehicleId, t);
             var wip = await WipAsync(t);
-            var kind = string.IsNullOrWhiteSpace(customer.VatNumber) ? SalesInvoiceKind.Simplified : SalesInvoiceKind.Tax;
+            var kind = string.IsNullOrWhiteSpace(customer.VatNumber) ? SalesInvoiceKind.Simplified : SalesInvoiceKind.Standard;
             var invoice = await _sales.CreateAndPostAsync(new SalesInvoiceRequest(kind, r.Date,
                 wo.CustomerId, r.Settlement, wip.Id,
                 q.Lines.Select(l => new DocumentLineRequest(l.ProductId, l.Quantity, l.UnitPrice, l.LineDiscount, l.Description)).ToList(),
@@ -503,7 +503,7 @@ public sealed class WorkshopService
                 + (wo.OdometerIn is { } km ? $" — العداد {km:N0} كم" : ""),
                 r.DueDate, null, q.Id, null, null, r.MixedCardAmount), t);
             wo.Invoiced(invoice.Id, invoice.Number, invoice.GrandTotal,
-                settled: r.Settlement != SettlementType.Credit, _clock.UtcNow);
+                paidInFull: r.Settlement != SettlementType.Credit, _clock.UtcNow);
             await _audit.WriteAsync(_current.TenantId, _current.UserId, "workorder.invoice", "work_order", wo.Id,
                 new { WorkOrder = wo.Number, Invoice = invoice.Number, invoice.GrandTotal, Settlement = r.Settlement.ToString() }, t);
             await _uow.SaveChangesAsync(t);
@@ -516,7 +516,7 @@ public sealed class WorkshopService
     public Task<DocumentPostResult> RecordPaymentAsync(Guid id, WorkOrderPaymentRequest r, CancellationToken ct = default)
     {
         _current.Demand("workshop.manage");
-        if (r.Method is SettlementType.Credit or SettlementType.MixedAccount)
+        if (r.Method is SettlementType.Credit or SettlementType.Mixed)
             throw new ValidationException("workorder.payment_method", "طريقة السداد: نقداً أو شبكة أو تحويل بنكي.");
         return _uow.ExecuteInTransactionAsync(async t =>
         {
@@ -570,7 +570,7 @@ public sealed class WorkshopService
         var customers = (await _parties.ListCustomersAsync(_current.TenantId, ct)).ToDictionary(c => c.Id);
         IEnumerable<WorkOrder> q = orders;
         if (openOnly)
-            q = q.Where(o => o.Status is not (WorkOrderStatus.Settled or WorkOrderStatus.Cancelled));
+            q = q.Where(o => o.Status is not (WorkOrderStatus.Closed or WorkOrderStatus.Cancelled));
         var summaries = q.Select(o =>
         {
             vehicles.TryGetValue(o.VehicleId, out var v);

@@ -1,7 +1,5 @@
 using Ralrotix.Domain.Accounting.Posting;
-using Ralrotix.Domain.Accounting.Reporting;
 using Ralrotix.Domain.Accounting;
-using Ralrotix.Domain.Catalogs;
 using Ralrotix.Domain.Inventory;
 using Ralrotix.Domain.Workshop;
 using Ralrotix.Application.Common;

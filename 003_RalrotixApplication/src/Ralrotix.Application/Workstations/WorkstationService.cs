@@ -38,12 +38,12 @@ public sealed class WorkstationService(
                 // Until a tenant has an approved device, a new one is trusted from the start:
                 // refusing it would lock the owner out of a brand-new installation.
                 var anyWorkstation = (await repository.ListWorkstationsAsync(tenantId, t))
-                    .Any(w => w.Status == WorkstationStatus.Approved);
+                    .Any(w => w.Status == WorkstationStatus.Active);
                 existing = new Workstation(
                     tenantId,
                     hash,
                     string.IsNullOrWhiteSpace(machineName) ? "جهاز" : machineName.Trim(),
-                    anyWorkstation && !isAdmin ? WorkstationStatus.Pending : WorkstationStatus.Approved,
+                    anyWorkstation && !isAdmin ? WorkstationStatus.Pending : WorkstationStatus.Active,
                     clock.UtcNow);
 
                 repository.Add(existing);

@@ -103,7 +103,7 @@ public sealed class AssetService
                 {
                     new(asset.AssetAccountId, asset.Cost, 0, desc),
                 };
-                if (vat > 0) roleLines.Add(new PostingLine(AccountRole.VatInput, vat, 0, "ضريبة مدخلات " + number));
+                if (vat > 0) roleLines.Add(new PostingLine(AccountRole.InputVat, vat, 0, "ضريبة مدخلات " + number));
 
                 if (r.Funding == AssetFunding.Treasury)
                     accountLines.Add(new AccountPostingLine(await TreasuryAsync(r.TreasuryAccountId, t), 0, asset.Cost + vat, desc));
@@ -141,7 +141,7 @@ public sealed class AssetService
         var tid = id ?? throw new ValidationException("asset.treasury", "اختر الصندوق أو الحساب البنكي.");
         var map = await _accounts.GetMappingsAsync(_current.TenantId, ct);
         var isCash = (map.TryGetValue(AccountRole.Cash, out var c) && c == tid)
-            || (map.TryGetValue(AccountRole.BankDefault, out var b) && b == tid);
+            || (map.TryGetValue(AccountRole.Bank, out var b) && b == tid);
         if (!isCash)
             isCash = (await _documents.ListBankAccountsAsync(_current.TenantId, ct)).Any(x => x.IsActive && x.AccountId == tid);
         if (!isCash) throw new ValidationException("asset.treasury", "الحساب المختار ليس صندوقاً ولا بنكاً.");
@@ -273,7 +273,7 @@ public sealed class AssetService
                 lines.Add(new AccountPostingLine(await TreasuryAsync(r.TreasuryAccountId, t), proceeds + vat, 0, desc));
             lines.Add(new AccountPostingLine(asset.AssetAccountId, 0, asset.Cost, desc));
             if (vat > 0)
-                roleLines.Add(new PostingLine(AccountRole.VatOutput, 0, vat, "ضريبة مخرجات " + asset.Number));
+                roleLines.Add(new PostingLine(AccountRole.OutputVat, 0, vat, "ضريبة مخرجات " + asset.Number));
             if (gainLoss != 0)
             {
                 var gl = await GainLossAccountAsync(t);

@@ -51,11 +51,11 @@ public sealed class PurchaseService(
                 current.TenantId, r.IdempotencyKey, t);
             if (prior is not null)
                 return new DocumentPostResult(
-                    prior.Id, prior.Number, prior.GrandTotal, Replayed: true);
+                    prior.Id, prior.Number, prior.GrandTotal, AlreadyExisted: true);
             var invoice = await PostCoreAsync(r, replacesId: null, t);
             await uow.SaveChangesAsync(t);
             return new DocumentPostResult(
-                invoice.Id, invoice.Number, invoice.GrandTotal, Replayed: false);
+                invoice.Id, invoice.Number, invoice.GrandTotal, AlreadyExisted: false);
         }, ct);
     }
 
@@ -82,7 +82,7 @@ public sealed class PurchaseService(
             if (prior is not null)
                 return new DocumentEditResult(
                     prior.Id, prior.Number, prior.GrandTotal,
-                    original.Id, original.Number, Replayed: true);
+                    original.Id, original.Number, AlreadyExisted: true);
             await CancelCoreAsync(original, reason, t);
             await uow.SaveChangesAsync(t);
             var replacement = await PostCoreAsync(r, replacesId: original.Id, t);
@@ -99,7 +99,7 @@ public sealed class PurchaseService(
             await uow.SaveChangesAsync(t);
             return new DocumentEditResult(
                 replacement.Id, replacement.Number, replacement.GrandTotal,
-                original.Id, original.Number, Replayed: false);
+                original.Id, original.Number, AlreadyExisted: false);
         }, ct);
     }
 
@@ -157,7 +157,7 @@ public sealed class PurchaseService(
                 ? p.NameAr : line.Description;
             await stock.IssueValueAsync(line.ProductId, productName, original.WarehouseId,
                 original.IssueDate, line.BaseQuantity, line.CostAmount, tenant.AllowNegativeStock,
-                StockMovementType.PurchaseInvoiceCancellation, "purchase_invoice",
+                StockMovementType.CancelOut, "purchase_invoice",
                 original.Id, original.Number, t);
         }
         var entry = $"إلغاء فاتورة مشتريات {original.Number}: {reason.Trim()}";
@@ -202,7 +202,7 @@ public sealed class PurchaseService(
 
         var (inputs, _) = await DocumentLines.BuildAsync(
             r.Lines, catalog, taxCodes, current.TenantId,
-            r.IssueDate, t, taxIncluded: false);
+            r.IssueDate, t, sellingPrices: false);
 
         var number = await numbering.NextAsync(
             current.TenantId, "PI", r.IssueDate, t);
@@ -216,7 +216,7 @@ public sealed class PurchaseService(
 
         if (r.PurchaseOrderId is { } poId)
         {
-            await OrderService.ConvertAsync(documents, current.TenantId, OrderKind.PurchaseOrder,
+            await OrderService.ConvertAsync(documents, current.TenantId, OrderKind.Purchase,
                 poId, supplier.Id, invoice.Id, number, t);
             invoice.LinkPurchaseOrder(poId);
         }
@@ -225,7 +225,7 @@ public sealed class PurchaseService(
         {
             await stock.ReceiveAsync(line.ProductId, warehouse.Id, r.IssueDate,
                 line.BaseQuantity, line.CostAmount,
-                StockMovementType.PurchaseInvoice, "purchase_invoice", invoice.Id, number, t);
+                StockMovementType.PurchaseReceipt, "purchase_invoice", invoice.Id, number, t);
         }
 
         documents.Add(invoice);

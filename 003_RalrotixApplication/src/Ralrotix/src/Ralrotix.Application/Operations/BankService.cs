@@ -34,7 +34,7 @@ public sealed class BankService(
             && banks.All(b => b.AccountId != defaultId)
             && await accounts.GetAsync(current.TenantId, defaultId, ct) is { } acc)
         {
-            var bank = new BankAccount(current.TenantId, acc.Id, acc.NameAr);
+            var bank = new BankAccount(current.TenantId, acc.Id, acc.NameAr, null, null, null);
             documents.Add(bank);
             await uow.SaveChangesAsync(ct);
             banks.Add(bank);
@@ -458,7 +458,7 @@ public sealed class BankService(
             var removed = rec.Matches.Where(m => m.JournalLineId == journalLineId).ToList();
             var kind = removed.FirstOrDefault()?.Kind;
             // تسوية التفاوت جانب دفتري واحد — فكّها تفكّ كل أسطرها
-            var affected = kind is null or BankMatchKind.DualSide ? removed : rec.Matches.Where(m => m.Kind == kind).ToList();
+            var affected = kind is null or BankMatchKind.Statement ? removed : rec.Matches.Where(m => m.Kind == kind).ToList();
             rec.Unmatch(journalLineId);
             return Task.FromResult<object?>(new { rec.Number, BookLine = journalLineId, Cleared = affected.Count });
         }, ct);

@@ -242,7 +242,7 @@ public sealed class FoodOrderService
             foreach (var grp in fresh.Where(l => l.Status == LineStatus.Sent).GroupBy(l => l.StationId!.Value))
                 fs.Add(new FsKitchenTicket(current.TenantId, order.Id, grp.Key,
                     existing.Count(x => x.StationId == grp.Key) + 1,
-                    hadSent ? TicketKind.Added : TicketKind.Kitchen,
+                    hadSent ? TicketKind.Added : TicketKind.New,
                     string.Join("\n", grp.Select(TicketLine)), current.UserId, now));
         }
 
@@ -264,7 +264,7 @@ public sealed class FoodOrderService
 
         var lines = orders
             .SelectMany(o => o.Lines
-                .Where(l => l.Status is LineStatus.Sent or LineStatus.InPrep or LineStatus.Ready)
+                .Where(l => l.Status is LineStatus.Sent or LineStatus.Preparing or LineStatus.Ready)
                 .Where(l => stationId is null || l.StationId == stationId)
                 .Select(l => new KitchenLineView(l.Id, o.Id, o.Number, o.PickupNumber, o.ServiceType,
                     o.TableId is { } tid ? tables.GetValueOrDefault(tid) : null, l.Name, l.Quantity,
@@ -425,16 +425,16 @@ public sealed class FoodOrderService
         {
             var existing = await fs.ListTicketsAsync(current.TenantId, order.Id, t);
             fs.Add(new FsKitchenTicket(current.TenantId, order.Id, sid,
-                existing.Count(x => x.StationId == sid) + 1, TicketKind.Cancel,
+                existing.Count(x => x.StationId == sid) + 1, TicketKind.Cancelled,
                 "إلغاء: " + TicketLine(line) + " — السبب: " + reason!.Trim(), current.UserId, clock.UtcNow));
         }
 
         if (line.Wasted && line.ConsumedCost > 0)
             await posting.PostAsync(new AutoPostingRequest(
-                JournalSource.FsOrder, order.Id, order.Number, clock.Today, clock.Today,
+                JournalSource.Pos, order.Id, order.Number, clock.Today, clock.Today,
                 $"هدر «{line.Name}» من الطلب {order.Number} — {reason!.Trim()}",
                 PostingRules.ConsumptionWaste(line.ConsumedCost, order.Number),
-                $"fs-waste:{line.Id}", OrderBranchId: order.BranchId), t);
+                $"fs-waste:{line.Id}", BranchId: order.BranchId), t);
 
         Event(order, "item_cancelled", $"{Fmt(line.Quantity)} × {line.Name} — {reason!.Trim()}" +
             (line.Wasted ? $" (هدر {line.ConsumedCost:N2})" : ""));
@@ -463,7 +463,7 @@ public sealed class FoodOrderService
                 var raced = await fs.GetOrderAsync(current.TenantId, r.OrderId, t);
                 return new CheckoutResult(existing.Id, existing.Number, existing.GrandTotal,
                     paidCash, paidCard, 0,
-                    raced is { Status: OrderStatus.Paid }, true);
+                    raced is { Status: OrderStatus.Closed }, true);
             }
 
             if (r.TaxInvoice && r.CustomerId is null)
@@ -526,17 +526,17 @@ public sealed class FoodOrderService
             var card = MoneyMath.Round(r.Payments.Where(p => p.IsCard).Sum(p => p.Amount));
             var cashIn = MoneyMath.Round(r.Payments.Where(p => !p.IsCard).Sum(p => p.Amount));
             var total = MoneyMath.Round(net06 - docDiscount);
-            var settlement = card <= 0 ? SettlementType.Cash : cashIn <= 0 ? SettlementType.Card : SettlementType.Composite;
-            if (settlement == SettlementType.Composite && card >= total)
+            var settlement = card <= 0 ? SettlementType.Cash : cashIn <= 0 ? SettlementType.Card : SettlementType.Mixed;
+            if (settlement == SettlementType.Mixed && card >= total)
                 throw new ValidationException("fs.card_exceeds", $"مبلغ الشبكة ({card:N2}) يغطي الإجمالي ({total:N2}); احذف الدفعة النقدية.");
             var customerName = r.CustomerId is null ? order.CustomerName : null;
 
             var inv = await sales.PostCoreAsync(new SalesInvoiceRequest(
-                r.TaxInvoice ? SalesInvoiceKind.Tax : SalesInvoiceKind.Simplified,
+                r.TaxInvoice ? SalesInvoiceKind.Standard : SalesInvoiceKind.Simplified,
                 clock.Today, r.CustomerId, settlement, order.WarehouseId, net,
                 r.IdempotencyKey, docDiscount,
                 $"طلب {order.Number} · استلام {order.PickupNumber}", null, customerName, null, null,
-                shift.Id, settlement == SettlementType.Composite ? card : (decimal?)null), null, t);
+                shift.Id, settlement == SettlementType.Mixed ? card : (decimal?)null), null, t);
 
             var (splitCash, splitCard, _, _) = inv.PaymentSplit;
             if (settlement == SettlementType.Card && card + 0.05m < inv.GrandTotal)
@@ -570,7 +570,7 @@ public sealed class FoodOrderService
 
     private async Task ConsumeAsync(FsOrder order, IEnumerable<FsOrderLine> lines, CancellationToken t)
     {
-        var todo = lines.Where(l => l.PrepMode == PrepMode.Manufacture && l.ConsumedAt is null
+        var todo = lines.Where(l => l.PrepMode == PrepMode.MadeToOrder && l.ConsumedAt is null
                                      && l.Status != LineStatus.Cancelled).ToList();
         if (todo.Count == 0) return;
 
@@ -602,11 +602,11 @@ public sealed class FoodOrderService
         total = MoneyMath.Round(total);
         if (total > 0)
             await posting.PostAsync(new AutoPostingRequest(
-                JournalSource.FsOrder, order.Id, order.Number, clock.Today, clock.Today,
+                JournalSource.Pos, order.Id, order.Number, clock.Today, clock.Today,
                 $"استهلاك مكونات الطلب {order.Number}", PostingRules.CostOfSales(total, order.Number),
                 "fs-consume:" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
                     string.Join(",", todo.Select(l => l.Id.ToString("N")).Order(StringComparer.Ordinal))))).Substring(0, 32),
-                OrderBranchId: order.BranchId), t);
+                BranchId: order.BranchId), t);
     }
 
     /// <summary>كمية كل خام مطلوبة: وصفة الصنف + مكونات الخيارات، مضروبة في معامل الحجم وكمية السطر.
@@ -659,7 +659,7 @@ public sealed class FoodOrderService
                     return new TableStatusView(x.Id, x.Name, x.Area, x.Seats, TableState.Free, null, null, 0, null);
                 var lines = o.ActiveLines.ToList();
                 var state = lines.Count > 0 && lines.All(l => l.Status is LineStatus.Ready or LineStatus.Served)
-                    ? TableState.Completed : TableState.Occupied;
+                    ? TableState.Ready : TableState.Occupied;
                 return new TableStatusView(x.Id, x.Name, x.Area, x.Seats, state, o.Id, o.Number,
                     MoneyMath.Round(o.LinesTotal - o.DocumentDiscount), o.CreatedAt);
             })
@@ -696,7 +696,7 @@ public sealed class FoodOrderService
     private async Task<FsShiftSummary> SummaryAsync(Ralrotix.Application.Operations.ShiftView v, CancellationToken ct)
     {
         var returns = (await documents.ListSalesReturnsByShiftAsync(current.TenantId, v.Id, ct))
-            .Where(x => x.Status != DocumentStatus.Voided).ToList();
+            .Where(x => x.Status != DocumentStatus.Cancelled).ToList();
         return new FsShiftSummary(v,
             v.Totals.CashSales,
             v.Totals.CardSales,
@@ -739,7 +739,7 @@ public sealed class FoodOrderService
     {
         current.DemandAny("pos.sell", "sales.view");
         var doc = await documents.GetEInvoiceAsync(current.TenantId,
-            Ralrotix.Domain.EInvoicing.EInvoiceKind.Invoice, invoiceId, ct);
+            Ralrotix.Domain.EInvoicing.EInvoiceKind.SalesInvoice, invoiceId, ct);
         if (doc is null)
         {
             var device = await documents.GetCurrentEInvoiceDeviceAsync(current.TenantId, ct);
@@ -749,10 +749,10 @@ public sealed class FoodOrderService
         }
         return doc.Status switch
         {
-            Ralrotix.Domain.EInvoicing.EInvoiceStatus.Queued => "بانتظار الإرسال للهيئة (يُرسل تلقائياً عند توفر الاتصال)",
+            Ralrotix.Domain.EInvoicing.EInvoiceStatus.Pending => "بانتظار الإرسال للهيئة (يُرسل تلقائياً عند توفر الاتصال)",
             Ralrotix.Domain.EInvoicing.EInvoiceStatus.Reported => "مُبلَّغ للهيئة",
             Ralrotix.Domain.EInvoicing.EInvoiceStatus.Cleared => "مُعتمد من الهيئة",
-            Ralrotix.Domain.EInvoicing.EInvoiceStatus.Warnings => "مقبول مع ملاحظات",
+            Ralrotix.Domain.EInvoicing.EInvoiceStatus.AcceptedWithWarnings => "مقبول مع ملاحظات",
             Ralrotix.Domain.EInvoicing.EInvoiceStatus.Rejected => "مرفوض — راجع سجل الفواتير الإلكترونية",
             _ => doc.Status.ToString()
         };
@@ -867,7 +867,7 @@ public sealed class FoodOrderService
         var docTotal = MoneyMath.Round(o.LinesTotal - o.DocumentDiscount);
         var stage = o.Status switch
         {
-            OrderStatus.Paid => OrderStage.Paid,
+            OrderStatus.Closed => OrderStage.Paid,
             OrderStatus.Cancelled => OrderStage.Cancelled,
             _ => active.Count > 0 && active.All(l => l.Status is LineStatus.Ready or LineStatus.Served)
                 ? OrderStage.Ready
@@ -879,7 +879,7 @@ public sealed class FoodOrderService
             o.PickupNumber, o.Status, stage, lines, o.LinesTotal, o.DocumentDiscount, docTotal,
             Math.Min(docTotal, MoneyMath.Round(invoicedNet - o.DiscountInvoiced)),
             Math.Max(0, MoneyMath.Round(docTotal - (invoicedNet - o.DiscountInvoiced))),
-            settings?.PayTimingFor(o.ServiceType) ?? PayTiming.PayFirst,
+            settings?.PayTimingFor(o.ServiceType) ?? PayTiming.OnOrder,
             o.CustomerName, o.CustomerPhone, o.DeliveryAddress, o.Notes, o.CreatedAt, invoiceNumbers);
     }
 

@@ -46,10 +46,10 @@ public sealed partial class InvoiceCorrectionService(
     private static string? EStatus(EInvoiceDocument? e) => e?.Status switch
     {
         null => null,
-        EInvoiceStatus.PendingSubmission => "معلّقة لدى الهيئة",
+        EInvoiceStatus.Pending => "معلّقة لدى الهيئة",
         EInvoiceStatus.Reported          => "مُبلّغ عنها",
         EInvoiceStatus.Cleared           => "معتمدة",
-        EInvoiceStatus.ClearedWithWarnings => "مقبولة بتحذيرات",
+        EInvoiceStatus.AcceptedWithWarnings => "مقبولة بتحذيرات",
         _ => "مرفوضة",
     };
 
@@ -118,7 +118,7 @@ public sealed partial class InvoiceCorrectionService(
     /// </summary>
     private async Task<string?> CreditLimitProblemAsync(Guid? customerId, SettlementType settlement, decimal amount, CancellationToken ct)
     {
-        if (settlement != SettlementType.OnCurrentAccount || customerId is not Guid cid) return null;
+        if (settlement != SettlementType.Credit || customerId is not Guid cid) return null;
         decimal? limit = (await _parties.GetCustomerAsync(_current.TenantId, cid, ct))?.CreditLimit;
         if (limit is null) return null;
         decimal balance = await _partyService.GetBalanceAsync(PartyKind.Customer, cid, ct);
@@ -156,7 +156,7 @@ public sealed partial class InvoiceCorrectionService(
                     decimal factor = original.Lines.First(o => o.LineNo == line.OriginalLineNo).UnitFactor;
                     decimal cost = await _stock.IssueAsync(line.ProductId!.Value, line.Description, note.WarehouseId!.Value,
                         r.IssueDate, MoneyMath.RoundQuantity(line.Quantity * factor), tenant.AllowNegativeStock,
-                        StockMovementType.SalesReturn, "sales_debit_note", note.Id, number, t);
+                        StockMovementType.SaleReturnIn, "sales_debit_note", note.Id, number, t);
                     note.SetLineCost(line.LineNo, cost);
                 }
             }
@@ -164,7 +164,7 @@ public sealed partial class InvoiceCorrectionService(
             _documents.Add(note);
 
             var revenueByRole = note.Lines.GroupBy(l => original.Lines.First(o => o.LineNo == l.OriginalLineNo).IsStock
-                    ? AccountRole.SalesRevenueGoods : AccountRole.SalesRevenueService)
+                    ? AccountRole.SalesRevenue : AccountRole.ServiceRevenue)
                 .ToDictionary(g => g.Key, g => g.Sum(l => l.NetAmount));
             PostResult posted = await _posting.PostAsync(new AutoPostingRequest(
                 JournalSource.SalesDebitNote, note.Id, number, r.IssueDate, r.IssueDate,
@@ -211,8 +211,7 @@ public sealed partial class InvoiceCorrectionService(
         return new SalesInvoiceRequest(inv.Kind, r.IssueDate, inv.CustomerId, r.Settlement, inv.WarehouseId,
             lines, r.IdempotencyKey,
             Notes: string.IsNullOrWhiteSpace(r.Notes) ? "بيع إضافي مستقل — مرجع الفاتورة " + inv.Number : r.Notes.Trim(),
-            BranchId: null,
-            CustomerName: inv.CustomerId is null ? inv.CustomerName : null);
+            WalkInCustomerName: inv.CustomerId is null ? inv.CustomerName : null);
     }
 
     /// <summary>معاينة البيع الإضافي قبل إصدار فاتورة البيع الجديدة.</summary>
@@ -223,7 +222,7 @@ public sealed partial class InvoiceCorrectionService(
             ?? throw new NotFoundException("sales.not_found", "الفاتورة غير موجودة.");
         SalesInvoiceRequest req = AdditionalSaleOf(inv, r);
         List<DocumentLineInput> lines = (await DocumentLines.BuildAsync(req.Lines, _catalog, _taxCodes,  _current.TenantId,
-            req.IssueDate, ct, strict: true)).Lines;
+            req.IssueDate, ct, sellingPrices: true)).Built;
         // نصنع المسودة لقياس الكميات والعرض فقط (لا تُحفظ).
         var (draft, _) = SalesInvoice.Create(_current.TenantId, PreviewNumber, req.Kind, req.IssueDate, null,
             req.CustomerId, inv.CustomerName, inv.CustomerVatNumber, inv.BranchId, inv.WarehouseId,
@@ -284,7 +283,7 @@ public sealed partial class InvoiceCorrectionService(
     /// كمقبوض نقدي، ولم يُرحِّل الإرجاع مبالغ آجلة.
     /// </summary>
     private static SettlementType RefundFor(SalesInvoice inv)
-        => inv.Settlement == SettlementType.OnAccount ? SettlementType.Cash : inv.Settlement;
+        => inv.Settlement == SettlementType.Credit ? SettlementType.Cash : inv.Settlement;
 
     /// <summary>
     /// الإشعار الدائن الكامل للفاتورة عبر مسار المرتجع: لكل سطر الكمية المتبقية

@@ -37,7 +37,7 @@ public sealed partial class RalrotixRepositories
 
     public async Task<IReadOnlyList<FsKitchenTicket>> ListPendingCancelTicketsAsync(Guid tenantId, CancellationToken ct = default)
         => await _db.FsKitchenTickets.AsNoTracking()
-            .Where(x => x.TenantId == tenantId && x.Kind == KitchenTicketKind.CancelFire && x.AcknowledgedAt == null)
+            .Where(x => x.TenantId == tenantId && x.Kind == TicketKind.Cancelled && x.AcknowledgedAt == null)
             .ToListAsync(ct);
 
     public Task<FsKitchenTicket?> GetTicketAsync(Guid tenantId, Guid id, CancellationToken ct = default)
@@ -52,7 +52,7 @@ public sealed partial class RalrotixRepositories
 
     public async Task<IReadOnlyList<FsOrderPayment>> ListPaymentsByInvoicesAsync(Guid tenantId, IReadOnlyCollection<Guid> invoiceIds, CancellationToken ct = default)
         => await _db.FsOrderPayments.AsNoTracking()
-            .Where(x => x.TenantId == tenantId && invoiceIds.Contains(x.InvoiceId!.Value)).ToListAsync(ct);
+            .Where(x => x.TenantId == tenantId && invoiceIds.Contains(x.InvoiceId)).ToListAsync(ct);
 
     public Task<FsProductionBatch?> FindProductionByKeyAsync(Guid tenantId, string key, CancellationToken ct = default)
         => _db.FsProductionBatches.AsNoTracking()

@@ -9,19 +9,15 @@ using System.Linq.Expressions;
 using System.ComponentModel;
 using System.Collections.Generic;
 using Ralrotix.Domain.Common;
-using Ralrotix.Domain.Tenants;
 using Ralrotix.Domain.Accounting;
 using Ralrotix.Application.Abstractions;
 using Ralrotix.Domain.Catalog;
 using Ralrotix.Domain.Inventory;
 using Ralrotix.Domain.Documents;
-using Ralrotix.Domain.FiscalPeriods;
-using Ralrotix.Domain.Posting;
 using Ralrotix.Domain.Banking;
 using Ralrotix.Domain.EInvoicing;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
-using Ralrotix.Application.Security;
 
 /// <summary>
 /// Implements GL/sub-ledger readers over RalrotixDbContext with LINQ projections.
@@ -36,8 +32,8 @@ public sealed partial class RalrotixRepositories : ITenantRepository, IUserRepos
     // I6 — read queries must not pay for change tracking.
     public async Task<IReadOnlyList<LedgerLine>> GetLedgerLinesAsync(Guid tenantId, DateOnly to, DateOnly? from, Guid? accountId, Guid? partyId, CancellationToken ct)
     {
-        var q = mv.JournalLines.AsNoTracking()
-            .Join(mv.JournalEntries.AsNoTracking(), l => l.JournalEntryId, e => e.Id, (l, e) => new { l, e })
+        var q = _db.JournalLines.AsNoTracking()
+            .Join(_db.JournalEntries.AsNoTracking(), l => l.JournalEntryId, e => e.Id, (l, e) => new { l, e })
             .Where(x => x.l.TenantId == tenantId && x.e.TenantId == tenantId && x.e.Status != JournalStatus.Draft && x.e.PostingDate <= to);
         if (from is { } f) q = q.Where(x => x.e.PostingDate >= f);
         if (accountId is { } a) q = q.Where(x => x.l.AccountId == a);
@@ -52,8 +48,8 @@ public sealed partial class RalrotixRepositories : ITenantRepository, IUserRepos
     /// already have verified the account belongs to the tenant (I2).
     /// </summary>
     public async Task<IReadOnlyCollection<Guid>> GetMatchedJournalLineIdsAsync(Guid tenantId, Guid accountId, CancellationToken ct) =>
-        await mv.BankMatches.AsNoTracking()
-            .Join(mv.BankReconciliations.AsNoTracking(),
+        await _db.BankMatches.AsNoTracking()
+            .Join(_db.BankReconciliations.AsNoTracking(),
                 m => m.ReconciliationId, r => r.Id, (m, r) => new { m, r })
             .Where(x => x.m.TenantId == tenantId && x.r.AccountId == accountId)
             .Select(x => x.m.JournalLineId)
@@ -61,7 +57,7 @@ public sealed partial class RalrotixRepositories : ITenantRepository, IUserRepos
 
     public async Task<IReadOnlyList<(EInvoiceKind Kind, Guid DocumentId)>> GetEInvoiceDocumentsAsync(Guid tenantId, DateOnly from, CancellationToken ct)
     {
-        var rows = await mv.EInvoiceDocuments.AsNoTracking()
+        var rows = await _db.EInvoiceDocuments.AsNoTracking()
             .Where(d => d.TenantId == tenantId && d.IssueDate >= from)
             .Select(d => new { d.Kind, d.DocumentId }).ToListAsync(ct);
         return [.. rows.Select(x => (x.Kind, x.DocumentId))];

@@ -9,98 +9,98 @@ namespace Ralrotix.Persistence;
 public sealed partial class RalrotixRepositories
 {
     public async Task<IReadOnlyList<SalesDebitNote>> ListSalesDebitNotesAsync(Guid tenantId, DateOnly from, DateOnly to, CancellationToken ct = default)
-        => await mv.SalesDebitNotes.AsNoTracking().Include(s => s.Lines)
+        => await _db.SalesDebitNotes.AsNoTracking().Include(s => s.Lines)
                 .Where(s => s.TenantId == tenantId && s.IssueDate >= from && s.IssueDate <= to).ToListAsync(ct);
 
     public async Task<IReadOnlyList<SalesDebitNote>> ListSalesDebitNotesForInvoiceAsync(Guid tenantId, Guid invoiceId, CancellationToken ct = default)
-        => await mv.SalesDebitNotes.AsNoTracking().Include(s => s.Lines)
-                .Where(s => s.TenantId == tenantId && s.OriginalInvoiceId == invoiceId && s.Status == VoucherStatus.Posted).ToListAsync(ct);
+        => await _db.SalesDebitNotes.AsNoTracking().Include(s => s.Lines)
+                .Where(s => s.TenantId == tenantId && s.OriginalInvoiceId == invoiceId && s.Status == DocumentStatus.Posted).ToListAsync(ct);
 
-    public void Add(SalesDebitNote note) => mv.SalesDebitNotes.Add(note);
+    public void Add(SalesDebitNote note) => _db.SalesDebitNotes.Add(note);
 
     public Task<SalesReturn?> FindSalesReturnByKeyAsync(Guid tenantId, string key, CancellationToken ct = default)
-        => mv.SalesReturns.FirstOrDefaultAsync(s => s.TenantId == tenantId && s.IdempotencyKey == key, ct);
+        => _db.SalesReturns.FirstOrDefaultAsync(s => s.TenantId == tenantId && s.IdempotencyKey == key, ct);
 
     public Task<SalesReturn?> GetSalesReturnAsync(Guid tenantId, Guid id, CancellationToken ct = default)
-        => mv.SalesReturns.AsNoTracking().Include(s => s.Lines)
+        => _db.SalesReturns.AsNoTracking().Include(s => s.Lines)
                 .FirstOrDefaultAsync(s => s.TenantId == tenantId && s.Id == id, ct);
 
     public async Task<IReadOnlyList<SalesReturn>> ListSalesReturnsAsync(Guid tenantId, DateOnly from, DateOnly to, CancellationToken ct = default)
-        => await mv.SalesReturns.AsNoTracking().Where(s => s.TenantId == tenantId && s.IssueDate >= from && s.IssueDate <= to).ToListAsync(ct);
+        => await _db.SalesReturns.AsNoTracking().Where(s => s.TenantId == tenantId && s.IssueDate >= from && s.IssueDate <= to).ToListAsync(ct);
 
     public async Task<IReadOnlyList<SalesReturn>> ListSalesReturnsForInvoiceAsync(Guid tenantId, Guid invoiceId, CancellationToken ct = default)
-        => await mv.SalesReturns.AsNoTracking().Include(s => s.Lines)
-                .Where(s => s.TenantId == tenantId && s.OriginalInvoiceId == invoiceId && s.Status == VoucherStatus.Posted).ToListAsync(ct);
+        => await _db.SalesReturns.AsNoTracking().Include(s => s.Lines)
+                .Where(s => s.TenantId == tenantId && s.OriginalInvoiceId == invoiceId && s.Status == DocumentStatus.Posted).ToListAsync(ct);
 
     public Task<PurchaseReturn?> FindPurchaseReturnByKeyAsync(Guid tenantId, string key, CancellationToken ct = default)
-        => mv.PurchaseReturns.FirstOrDefaultAsync(s => s.TenantId == tenantId && s.IdempotencyKey == key, ct);
+        => _db.PurchaseReturns.FirstOrDefaultAsync(s => s.TenantId == tenantId && s.IdempotencyKey == key, ct);
 
     public Task<PurchaseReturn?> GetPurchaseReturnAsync(Guid tenantId, Guid id, CancellationToken ct = default)
-        => mv.PurchaseReturns.AsNoTracking().Include(s => s.Lines)
+        => _db.PurchaseReturns.AsNoTracking().Include(s => s.Lines)
                 .FirstOrDefaultAsync(s => s.TenantId == tenantId && s.Id == id, ct);
 
     public async Task<IReadOnlyList<SalesInvoice>> ListSalesWithLinesAsync(Guid tenantId, DateOnly from, DateOnly to, CancellationToken ct = default)
-        => await mv.SalesInvoices.AsNoTracking().Include(s => s.Lines)
+        => await _db.SalesInvoices.AsNoTracking().Include(s => s.Lines)
                 .Where(s => s.TenantId == tenantId && s.IssueDate >= from && s.IssueDate <= to).ToListAsync(ct);
 
     public async Task<IReadOnlyList<PurchaseInvoice>> ListPurchasesWithLinesAsync(Guid tenantId, DateOnly from, DateOnly to, CancellationToken ct = default)
-        => await mv.PurchaseInvoices.AsNoTracking().Include(s => s.Lines)
+        => await _db.PurchaseInvoices.AsNoTracking().Include(s => s.Lines)
                 .Where(s => s.TenantId == tenantId && s.IssueDate >= from && s.IssueDate <= to).ToListAsync(ct);
 
     public async Task<IReadOnlyList<SalesReturn>> ListSalesReturnsWithLinesAsync(Guid tenantId, DateOnly from, DateOnly to, CancellationToken ct = default)
-        => await mv.SalesReturns.AsNoTracking().Include(s => s.Lines)
+        => await _db.SalesReturns.AsNoTracking().Include(s => s.Lines)
                 .Where(s => s.TenantId == tenantId && s.IssueDate >= from && s.IssueDate <= to).ToListAsync(ct);
 
     public async Task<IReadOnlyList<PurchaseReturn>> ListPurchaseReturnsWithLinesAsync(Guid tenantId, DateOnly from, DateOnly to, CancellationToken ct = default)
-        => await mv.PurchaseReturns.AsNoTracking().Include(s => s.Lines)
+        => await _db.PurchaseReturns.AsNoTracking().Include(s => s.Lines)
                 .Where(s => s.TenantId == tenantId && s.IssueDate >= from && s.IssueDate <= to).ToListAsync(ct);
 
     public async Task<IReadOnlyList<PurchaseReturn>> ListPurchaseReturnsAsync(Guid tenantId, DateOnly from, DateOnly to, CancellationToken ct = default)
-        => await mv.PurchaseReturns.AsNoTracking().Where(s => s.TenantId == tenantId && s.IssueDate >= from && s.IssueDate <= to).ToListAsync(ct);
+        => await _db.PurchaseReturns.AsNoTracking().Where(s => s.TenantId == tenantId && s.IssueDate >= from && s.IssueDate <= to).ToListAsync(ct);
 
     public async Task<IReadOnlyList<PurchaseReturn>> ListPurchaseReturnsForInvoiceAsync(Guid tenantId, Guid invoiceId, CancellationToken ct = default)
-        => await mv.PurchaseReturns.AsNoTracking().Include(s => s.Lines)
-                .Where(s => s.TenantId == tenantId && s.OriginalInvoiceId == invoiceId && s.Status == VoucherStatus.Posted).ToListAsync(ct);
+        => await _db.PurchaseReturns.AsNoTracking().Include(s => s.Lines)
+                .Where(s => s.TenantId == tenantId && s.OriginalInvoiceId == invoiceId && s.Status == DocumentStatus.Posted).ToListAsync(ct);
 
-    public void Add(SalesReturn document) => mv.SalesReturns.Add(document);
-    public void Add(PurchaseReturn document) => mv.PurchaseReturns.Add(document);
+    public void Add(SalesReturn document) => _db.SalesReturns.Add(document);
+    public void Add(PurchaseReturn document) => _db.PurchaseReturns.Add(document);
 
     public Task<Quotation?> FindQuotationByKeyAsync(Guid tenantId, string key, CancellationToken ct = default)
-        => mv.Quotations.FirstOrDefaultAsync(x => x.TenantId == tenantId && x.IdempotencyKey == key, ct);
+        => _db.Quotations.FirstOrDefaultAsync(x => x.TenantId == tenantId && x.IdempotencyKey == key, ct);
 
     public Task<Quotation?> GetQuotationAsync(Guid tenantId, Guid id, CancellationToken ct = default)
-        => mv.Quotations.Include(x => x.Lines).FirstOrDefaultAsync(x => x.TenantId == tenantId && x.Id == id, ct);
+        => _db.Quotations.Include(x => x.Lines).FirstOrDefaultAsync(x => x.TenantId == tenantId && x.Id == id, ct);
 
     public async Task<IReadOnlyList<Quotation>> ListQuotationsAsync(Guid tenantId, DateOnly from, DateOnly to, CancellationToken ct = default)
-        => await mv.Quotations.AsNoTracking().Where(x => x.TenantId == tenantId && x.IssueDate >= from && x.IssueDate <= to).ToListAsync(ct);
+        => await _db.Quotations.AsNoTracking().Where(x => x.TenantId == tenantId && x.IssueDate >= from && x.IssueDate <= to).ToListAsync(ct);
 
-    public void Add(Quotation quotation) => mv.Quotations.Add(quotation);
+    public void Add(Quotation quotation) => _db.Quotations.Add(quotation);
 
     public async Task<OrderDocument?> FindOrderByKeyAsync(Guid tenantId, OrderKind kind, string key, CancellationToken ct = default)
         => kind == OrderKind.Sales
-            ? await mv.SalesOrders.FirstOrDefaultAsync(x => x.TenantId == tenantId && x.IdempotencyKey == key, ct)
-            : await mv.PurchaseOrders.FirstOrDefaultAsync(x => x.TenantId == tenantId && x.IdempotencyKey == key, ct);
+            ? await _db.SalesOrders.FirstOrDefaultAsync(x => x.TenantId == tenantId && x.IdempotencyKey == key, ct)
+            : await _db.PurchaseOrders.FirstOrDefaultAsync(x => x.TenantId == tenantId && x.IdempotencyKey == key, ct);
 
     public async Task<OrderDocument?> GetOrderAsync(Guid tenantId, OrderKind kind, Guid id, CancellationToken ct = default)
         => kind == OrderKind.Sales
-            ? await mv.SalesOrders.Include(x => x.Lines).FirstOrDefaultAsync(x => x.TenantId == tenantId && x.Id == id, ct)
-            : await mv.PurchaseOrders.Include(x => x.Lines).FirstOrDefaultAsync(x => x.TenantId == tenantId && x.Id == id, ct);
+            ? await _db.SalesOrders.Include(x => x.Lines).FirstOrDefaultAsync(x => x.TenantId == tenantId && x.Id == id, ct)
+            : await _db.PurchaseOrders.Include(x => x.Lines).FirstOrDefaultAsync(x => x.TenantId == tenantId && x.Id == id, ct);
 
     public async Task<IReadOnlyList<OrderDocument>> ListOrdersAsync(Guid tenantId, OrderKind kind, DateOnly from, DateOnly to, CancellationToken ct = default)
         => kind == OrderKind.Sales
-            ? await mv.SalesOrders.AsNoTracking().Where(x => x.TenantId == tenantId && x.IssueDate >= from && x.IssueDate <= to).Cast<OrderDocument>().ToListAsync(ct)
-            : await mv.PurchaseOrders.AsNoTracking().Where(x => x.TenantId == tenantId && x.IssueDate >= from && x.IssueDate <= to).Cast<OrderDocument>().ToListAsync(ct);
+            ? await _db.SalesOrders.AsNoTracking().Where(x => x.TenantId == tenantId && x.IssueDate >= from && x.IssueDate <= to).Cast<OrderDocument>().ToListAsync(ct)
+            : await _db.PurchaseOrders.AsNoTracking().Where(x => x.TenantId == tenantId && x.IssueDate >= from && x.IssueDate <= to).Cast<OrderDocument>().ToListAsync(ct);
 
     public async Task<IReadOnlyList<Employee>> ListEmployeesAsync(Guid tenantId, CancellationToken ct = default)
-        => await mv.Employees.Where(e => e.TenantId == tenantId).ToListAsync(ct);
+        => await _db.Employees.Where(e => e.TenantId == tenantId).ToListAsync(ct);
 
     public Task<Employee?> GetEmployeeAsync(Guid tenantId, Guid id, CancellationToken ct = default)
-        => mv.Employees.FirstOrDefaultAsync(e => e.TenantId == tenantId && e.Id == id, ct);
+        => _db.Employees.FirstOrDefaultAsync(e => e.TenantId == tenantId && e.Id == id, ct);
 
-    public void Add(Employee employee) => mv.Employees.Add(employee);
+    public void Add(Employee employee) => _db.Employees.Add(employee);
 
     public Task<EInvoiceDevice?> GetCurrentEInvoiceDeviceAsync(Guid tenantId, CancellationToken ct = default)
-        => mv.EInvoiceDevices.FirstOrDefaultAsync(d => d.TenantId == tenantId && d.Status != EInvoiceDeviceStatus.Archived, ct);
+        => _db.EInvoiceDevices.FirstOrDefaultAsync(d => d.TenantId == tenantId && d.Status != EInvoiceDeviceStatus.Retired, ct);
 
-    public void Add(EInvoiceDevice device) => mv.EInvoiceDevices.Add(device);
+    public void Add(EInvoiceDevice device) => _db.EInvoiceDevices.Add(device);
 }

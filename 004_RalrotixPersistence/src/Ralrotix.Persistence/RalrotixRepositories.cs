@@ -5,7 +5,6 @@ using Ralrotix.Domain.Identity;
 using Ralrotix.Domain.Tenancy;
 using Ralrotix.Domain.Documents;
 using Ralrotix.Domain.Inventory;
-using Ralrotix.Domain.Master;
 using Ralrotix.Domain.Workstations;
 using Microsoft.EntityFrameworkCore;
 

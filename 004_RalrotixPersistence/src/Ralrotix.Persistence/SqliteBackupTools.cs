@@ -106,7 +106,7 @@ public static class SqliteBackupTools
     public static Task<int> HoldEInvoicingAsync(
         RalrotixDbContext db, string reason, DateTimeOffset now, CancellationToken ct = default) =>
         db.EInvoiceDevices.IgnoreQueryFilters()
-            .Where(d => d.Status != EInvoiceDeviceStatus.Void && d.HoldReason == null)
+            .Where(d => d.Status != EInvoiceDeviceStatus.Retired && d.HoldReason == null)
             .ExecuteUpdateAsync(s => s
                 .SetProperty(d => d.HoldReason, reason)
                 .SetProperty(d => d.HoldSince, now), ct);

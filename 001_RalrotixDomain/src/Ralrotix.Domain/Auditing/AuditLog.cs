@@ -11,8 +11,8 @@ public sealed class AuditLog : TenantEntity
     public string Action { get; private set; } = default!;
     public string EntityType { get; private set; } = default!;
     public Guid? EntityId { get; private set; }
-    public string DataJson { get; private set; } = default!;
-    public string PreviousHash { get; private set; } = default!;
+    public string? DataJson { get; private set; }
+    public string? PreviousHash { get; private set; }
     public string Hash { get; private set; } = default!;
 
     private AuditLog() { }

@@ -205,7 +205,7 @@ public static class ZatcaSigner
 
         Text(1, sellerName);
         Text(2, sellerVat);
-        Text(3, $"{model.IssueDate:yyyy-MM-dd}T{model.IssueTime:HH:mm:ss}");
+        Text(3, string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{model.IssueDate:yyyy-MM-dd}T{model.IssueTime:HH:mm:ss}"));
         Text(4, UblInvoiceWriter.Money(model.TaxInclusive));
         Text(5, UblInvoiceWriter.Money(model.TaxTotal));
         Text(6, hash);

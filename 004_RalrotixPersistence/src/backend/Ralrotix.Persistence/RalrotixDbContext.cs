@@ -229,6 +229,7 @@ public sealed class RalrotixDbContext : DbContext
             b.Property(x => x.Quantity).HasPrecision(18, 4);
             b.Property(x => x.TotalValue).HasPrecision(18, 2);
             b.Property(x => x.AverageCost).HasPrecision(18, 6);
+            b.HasIndex(x => new { x.TenantId, x.ProductId, x.WarehouseId }).IsUnique();
         });
         Tenanted<StockMovement>(m, "stock_movements", b =>
         {

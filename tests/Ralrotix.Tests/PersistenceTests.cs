@@ -1,0 +1,142 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
+using Ralrotix.Application;
+using Ralrotix.Application.Abstractions;
+using Ralrotix.Application.Accounting;
+using Ralrotix.Application.Backup;
+using Ralrotix.Application.Setup;
+using Ralrotix.Persistence;
+
+namespace Ralrotix.Tests;
+
+public class PersistenceTests
+{
+    sealed class TestUser : ICurrentUser
+    {
+        public bool IsAuthenticated { get; set; }
+        public Guid TenantId { get; set; }
+        public Guid UserId { get; set; }
+        public IReadOnlySet<string> Permissions { get; set; } = new HashSet<string>();
+    }
+
+    static ServiceProvider Services(string path, string key, TestUser? user = null) => new ServiceCollection()
+        .AddSingleton<ICurrentUser>(user ?? new TestUser()).AddRalrotixSqlite(path, key).AddRalrotixApplication().BuildServiceProvider();
+
+    static string TempFile() => Path.Combine(Path.GetTempPath(), "rx-" + Guid.NewGuid().ToString("N") + ".db");
+
+    // ملف SQLCipher مرحَّل فيه منشأة وقيد افتتاحي واحد
+    static async Task<string> CompanyFileAsync(string path, string key)
+    {
+        var user = new TestUser();
+        await using var sp = Services(path, key, user);
+        await using var scope = sp.CreateAsyncScope();
+        await scope.ServiceProvider.GetRequiredService<SchemaMigrator>().MigrateAsync();
+        var setup = await scope.ServiceProvider.GetRequiredService<TenantSetupService>().SetupAsync(new TenantSetupRequest(
+            "مؤسسة الاختبار", null, "متجر الاختبار", "1010000000", false, null, new AddressInput(null, null, null, "الرياض", null, null),
+            "الفرع الرئيسي", new DateOnly(2025, 1, 1), "owner", "المالك", "owner@example.com", null, "Str0ng!Pass#2025"));
+        (user.IsAuthenticated, user.TenantId, user.UserId, user.Permissions) = (true, setup.TenantId, setup.OwnerUserId, new HashSet<string> { "opening_balances.import" });
+        await ActivatorUtilities.CreateInstance<OpeningBalanceService>(scope.ServiceProvider)
+            .ImportAsync(new DateOnly(2025, 1, 1), [new("110101", 1500m, 0m)], "opening-1");
+        return "متجر الاختبار";
+    }
+
+    [Fact]
+    public async Task SqlCipherFile_Migrates_RefusesChangedScriptAndWrongKey()
+    {
+        var path = TempFile();
+        await using (var sp = Services(path, "key-1"))
+        {
+            var db = sp.CreateScope().ServiceProvider.GetRequiredService<RalrotixDbContext>();
+            var migrator = new SchemaMigrator(db, DatabaseProvider.Sqlite);
+            Assert.Equal(["V001__initial"], (await migrator.MigrateAsync()).Applied);
+            Assert.NotNull(await SchemaMigrator.InstanceIdAsync(db.Database.GetDbConnection()));
+            await db.Database.ExecuteSqlRawAsync("UPDATE schema_migrations SET checksum = 'changed'");
+            await Assert.ThrowsAsync<InvalidOperationException>(() => migrator.MigrateAsync());
+        }
+        await using (var wrong = Services(path, "key-2"))
+            await Assert.ThrowsAsync<SqliteException>(() => wrong.GetRequiredService<RalrotixDbContext>().Database.OpenConnectionAsync());
+        SqliteConnection.ClearAllPools();
+        File.Delete(path);
+    }
+
+    [Fact]
+    public async Task SqlCipherSnapshot_OpensWithBackupKey()
+    {
+        var (path, backup) = (TempFile(), TempFile());
+        var name = await CompanyFileAsync(path, "key-1");
+        await using (var sp = Services(path, "key-1"))
+            Assert.Equal(1, await SqliteBackupTools.SnapshotAsync(sp.GetRequiredService<RalrotixDbContext>(), backup, "backup-key"));
+        var probe = SqliteBackupTools.Probe(backup, "backup-key");
+        Assert.Equal([name], probe.Tenants);
+        Assert.Equal(1, probe.JournalEntries);
+        Assert.Throws<BackupException>(() => SqliteBackupTools.Probe(backup, "key-1"));
+        SqliteConnection.ClearAllPools();
+        File.Delete(path);
+        File.Delete(backup);
+    }
+
+    // قاعدة PostgreSQL جديدة باسم عشوائي لكل اختبار، تُحذف بعده
+    static async Task WithServerAsync(Func<ServerEndpoint, Task> test)
+    {
+        var cs = Environment.GetEnvironmentVariable("RALROTIX_TEST_PG");
+        if (string.IsNullOrEmpty(cs)) return;
+        var name = "ralrotix_t_" + Guid.NewGuid().ToString("N")[..12];
+        await using (var admin = new NpgsqlConnection(cs))
+        {
+            await admin.OpenAsync();
+            await new NpgsqlCommand($"CREATE DATABASE {name}", admin).ExecuteNonQueryAsync();
+        }
+        var b = new NpgsqlConnectionStringBuilder(cs);
+        try { await test(new ServerEndpoint(b.Host!, b.Port, name, b.Username!, b.Password!)); }
+        finally
+        {
+            NpgsqlConnection.ClearAllPools();
+            await using var admin = new NpgsqlConnection(cs);
+            await admin.OpenAsync();
+            await new NpgsqlCommand($"DROP DATABASE {name} WITH (FORCE)", admin).ExecuteNonQueryAsync();
+        }
+    }
+
+    [Fact]
+    public Task Postgres_Migrates_RefusesChangedScript() => WithServerAsync(async server =>
+    {
+        Assert.Equal(["V001__initial"], (await ServerDatabase.MigrateAsync(server)).Applied);
+        await using var conn = new NpgsqlConnection(server.ConnectionString);
+        Assert.NotNull(await SchemaMigrator.InstanceIdAsync(conn));
+        await new NpgsqlCommand("UPDATE schema_migrations SET checksum = repeat('0', 64)", conn).ExecuteNonQueryAsync();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ServerDatabase.MigrateAsync(server));
+    });
+
+    [Fact]
+    public Task ServerDatabase_ProbeMigrateUploadSnapshot() => WithServerAsync(async server =>
+    {
+        var probe = await ServerDatabase.ProbeAsync(server);
+        Assert.True(probe.IsEmpty);
+        Assert.Equal(0, probe.SchemaVersion);
+        await ServerDatabase.MigrateAsync(server);
+        Assert.False((await ServerDatabase.ProbeAsync(server)).IsNewer);
+
+        var (local, back) = (TempFile(), TempFile());
+        var name = await CompanyFileAsync(local, "key-1");
+        var report = await ServerDatabase.UploadAsync(local, "key-1", server, replaceExisting: false);
+        Assert.Equal(1500m, report.Debit);
+        Assert.Equal(report.Debit, report.Credit);
+        await using (var pg = new NpgsqlConnection(server.ConnectionString))
+        {
+            await pg.OpenAsync();
+            foreach (var (table, rows) in report.Tables)
+                Assert.Equal(rows, (long)(await new NpgsqlCommand($"SELECT COUNT(*) FROM {table}", pg).ExecuteScalarAsync())!);
+        }
+        Assert.Equal([name], (await ServerDatabase.ProbeAsync(server)).Tenants);
+
+        Assert.Equal(1, await ServerDatabase.SnapshotToSqliteAsync(server, back, "key-2"));
+        var copy = SqliteBackupTools.Probe(back, "key-2");
+        Assert.Equal([name], copy.Tenants);
+        Assert.Equal(1, copy.JournalEntries);
+        SqliteConnection.ClearAllPools();
+        File.Delete(local);
+        File.Delete(back);
+    });
+}

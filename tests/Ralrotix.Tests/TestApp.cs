@@ -1,0 +1,80 @@
+using Microsoft.Extensions.DependencyInjection;
+using Ralrotix.Application;
+using Ralrotix.Application.Identity;
+using Ralrotix.Application.Abstractions;
+using Ralrotix.Application.Setup;
+using Ralrotix.Desktop.Infrastructure;
+using Ralrotix.Persistence;
+
+namespace Ralrotix.Tests;
+
+/// <summary>The program as AppHost joins it: a new SQLCipher file (or a PostgreSQL database), the shared
+/// registration, DesktopSession as ICurrentUser, one DI scope per call.</summary>
+public sealed class TestApp : IAsyncDisposable
+{
+    public const string Password = "Ralrotix#2026";
+    public DesktopSession Session { get; } = new();
+    public ServiceProvider Services { get; }
+    public string? DatabasePath { get; }
+    public TenantSetupResult Company { get; private set; } = null!;
+
+    private TestApp(Action<IServiceCollection> database, string? path)
+    {
+        DatabasePath = path;
+        var services = new ServiceCollection();
+        database(services);
+        services.AddRalrotixApplication();
+        services.AddSingleton<ICurrentUser>(Session);
+        Services = services.BuildServiceProvider();
+    }
+
+    public static Task<TestApp> NewAsync(bool company = true)
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"ralrotix-{Guid.NewGuid():N}.db");
+        return StartAsync(new TestApp(s => s.AddRalrotixSqlite(path, "key-" + Guid.NewGuid().ToString("N")), path), company);
+    }
+
+    public static Task<TestApp> NewPostgresAsync(string connectionString, bool company = true) =>
+        StartAsync(new TestApp(s => s.AddRalrotixPostgres(connectionString), null), company);
+
+    private static async Task<TestApp> StartAsync(TestApp app, bool company)
+    {
+        await app.Run<SchemaMigrator>(m => m.MigrateAsync(Path.GetTempPath()));
+        if (company) app.Company = await app.SetupCompanyAsync("شركة الاختبار", "owner");
+        return app;
+    }
+
+    /// <summary>Job 74: a new company with its owner, then the owner signs in.</summary>
+    public async Task<TenantSetupResult> SetupCompanyAsync(string name, string owner, string password = Password)
+    {
+        var result = await Run<TenantSetupService, TenantSetupResult>(s => s.SetupAsync(new TenantSetupRequest(
+            name, "Test Co", name, "1010123456", true, "300000000000003",
+            new AddressInput("1234", "طريق الملك فهد", "العليا", "الرياض", "12211", "5678"),
+            "الفرع الرئيسي", new DateOnly(DateTime.Today.Year, 1, 1), owner, "المالك", owner + "@example.com", null,
+            password)));
+        await LoginAsync(result.TenantCode, owner, password);
+        return result;
+    }
+
+    public async Task LoginAsync(string tenantCode, string user, string password) =>
+        Session.SignIn(await Run<AuthService, LoginResult>(s => s.LoginAsync(new LoginRequest(tenantCode, user, password))));
+
+    public async Task<T> Run<TService, T>(Func<TService, Task<T>> call) where TService : notnull
+    {
+        await using var scope = Services.CreateAsyncScope();
+        return await call(scope.ServiceProvider.GetRequiredService<TService>());
+    }
+
+    public async Task Run<TService>(Func<TService, Task> call) where TService : notnull
+    {
+        await using var scope = Services.CreateAsyncScope();
+        await call(scope.ServiceProvider.GetRequiredService<TService>());
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Services.DisposeAsync();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        if (DatabasePath is not null) File.Delete(DatabasePath);
+    }
+}

@@ -21,16 +21,18 @@ public class PersistenceTests
         public IReadOnlySet<string> Permissions { get; set; } = new HashSet<string>();
     }
 
-    static ServiceProvider Services(string path, string key, TestUser? user = null) => new ServiceCollection()
-        .AddSingleton<ICurrentUser>(user ?? new TestUser()).AddRalrotixSqlite(path, key).AddRalrotixApplication().BuildServiceProvider();
+    static ServiceProvider Services(Func<IServiceCollection, IServiceCollection> db, TestUser? user = null) =>
+        db(new ServiceCollection().AddSingleton<ICurrentUser>(user ?? new TestUser())).AddRalrotixApplication().BuildServiceProvider();
+
+    static ServiceProvider Services(string path, string key) => Services(s => s.AddRalrotixSqlite(path, key));
 
     static string TempFile() => Path.Combine(Path.GetTempPath(), "rx-" + Guid.NewGuid().ToString("N") + ".db");
 
-    // ملف SQLCipher مرحَّل فيه منشأة وقيد افتتاحي واحد
-    static async Task<string> CompanyFileAsync(string path, string key)
+    // قاعدة مرحَّلة فيها منشأة وقيد افتتاحي واحد
+    static async Task<string> CompanyAsync(Func<IServiceCollection, IServiceCollection> db)
     {
         var user = new TestUser();
-        await using var sp = Services(path, key, user);
+        await using var sp = Services(db, user);
         await using var scope = sp.CreateAsyncScope();
         await scope.ServiceProvider.GetRequiredService<SchemaMigrator>().MigrateAsync();
         var setup = await scope.ServiceProvider.GetRequiredService<TenantSetupService>().SetupAsync(new TenantSetupRequest(
@@ -65,7 +67,7 @@ public class PersistenceTests
     public async Task SqlCipherSnapshot_OpensWithBackupKey()
     {
         var (path, backup) = (TempFile(), TempFile());
-        var name = await CompanyFileAsync(path, "key-1");
+        var name = await CompanyAsync(s => s.AddRalrotixSqlite(path, "key-1"));
         await using (var sp = Services(path, "key-1"))
             Assert.Equal(1, await SqliteBackupTools.SnapshotAsync(sp.GetRequiredService<RalrotixDbContext>(), backup, "backup-key"));
         var probe = SqliteBackupTools.Probe(backup, "backup-key");
@@ -105,6 +107,8 @@ public class PersistenceTests
         Assert.Equal(["V001__initial"], (await ServerDatabase.MigrateAsync(server)).Applied);
         await using var conn = new NpgsqlConnection(server.ConnectionString);
         Assert.NotNull(await SchemaMigrator.InstanceIdAsync(conn));
+        var name = await CompanyAsync(s => s.AddRalrotixPostgres(server.ConnectionString));
+        Assert.Equal([name], (await ServerDatabase.ProbeAsync(server)).Tenants);
         await new NpgsqlCommand("UPDATE schema_migrations SET checksum = repeat('0', 64)", conn).ExecuteNonQueryAsync();
         await Assert.ThrowsAsync<InvalidOperationException>(() => ServerDatabase.MigrateAsync(server));
     });
@@ -119,7 +123,7 @@ public class PersistenceTests
         Assert.False((await ServerDatabase.ProbeAsync(server)).IsNewer);
 
         var (local, back) = (TempFile(), TempFile());
-        var name = await CompanyFileAsync(local, "key-1");
+        var name = await CompanyAsync(s => s.AddRalrotixSqlite(local, "key-1"));
         var report = await ServerDatabase.UploadAsync(local, "key-1", server, replaceExisting: false);
         Assert.Equal(1500m, report.Debit);
         Assert.Equal(report.Debit, report.Credit);

@@ -44,7 +44,7 @@ public sealed class WorkOrderViewModel : PageViewModel
     private bool _dirtyQuote;
 
     private readonly Guid? _preselectVehicle;
-    public WorkOrderViewModel(INavigator navigator, Guid? id, Guid? vehicleId) : base(navigator)
+    public WorkOrderViewModel(INavigator navigator, Guid? id = null, Guid? vehicleId = null) : base(navigator)
     {
         _id = id;
         _preselectVehicle = vehicleId;
@@ -110,15 +110,15 @@ public sealed class WorkOrderViewModel : PageViewModel
     public IReadOnlyList<Choice<SettlementType>> Settlements { get; } = new[]
     {
         new Choice<SettlementType>(SettlementType.Cash, "نقداً (مسدد)"),
-        new Choice<SettlementType>(SettlementType.Mada, "شبكة / مدى (مسدد)"),
-        new Choice<SettlementType>(SettlementType.Transfer, "تحويل بنكي (مسدد)"),
-        new Choice<SettlementType>(SettlementType.CustomerCredit, "آجل على حساب العميل")
+        new Choice<SettlementType>(SettlementType.Card, "شبكة / مدى (مسدد)"),
+        new Choice<SettlementType>(SettlementType.Bank, "تحويل بنكي (مسدد)"),
+        new Choice<SettlementType>(SettlementType.Credit, "آجل على حساب العميل")
     };
     public IReadOnlyList<Choice<SettlementType>> PaymentMethods { get; } = new[]
     {
         new Choice<SettlementType>(SettlementType.Cash, "نقداً"),
-        new Choice<SettlementType>(SettlementType.Mada, "شبكة / مدى"),
-        new Choice<SettlementType>(SettlementType.Transfer, "تحويل بنكي")
+        new Choice<SettlementType>(SettlementType.Card, "شبكة / مدى"),
+        new Choice<SettlementType>(SettlementType.Bank, "تحويل بنكي")
     };
 
     // ---------------- approval ----------------
@@ -191,7 +191,7 @@ public sealed class WorkOrderViewModel : PageViewModel
         }
 
         if (Parts.Count == 0)
-            foreach (var p in (await AppHost.Run<CatalogService, IReadOnlyList<ProductView>>(s => s.ListProductsAsync(false))).Where(p => p.Type == ProductType.Material).OrderBy(p => p.NameAr))
+            foreach (var p in (await AppHost.Run<CatalogService, IReadOnlyList<ProductView>>(s => s.ListProductsAsync(false))).Where(p => p.Type == ProductType.Stock).OrderBy(p => p.NameAr))
                 Parts.Add(p);
 
         Settlement ??= Settlements[0];
@@ -292,7 +292,7 @@ public sealed class WorkOrderViewModel : PageViewModel
         if (!VehiclesViewModel.TryInt(_odometer, out var km)) { Error = "قراءة العداد أرقام فقط."; return; }
         var request = new OpenWorkOrderRequest(_vehicle!.Id, Today, km, _complaint, _technician, Promised is { } p ? DateOnly.FromDateTime(p) : null, _notes, "wo-" + Guid.NewGuid().ToString("N"));
         Ralrotix.Application.Operations.DocumentPostResult? result = null;
-        if (!await RunAsync(async () => { result = await AppHost.Run<WorkshopService, Ralrotix.Application.Operations.DocumentPostResult>(s => s.OpenAsync(request)); }, refresh: true)) return;
+        if (!await RunAsync(async () => { result = await AppHost.Run<WorkshopService, Ralrotix.Application.Operations.DocumentPostResult>(s => s.OpenAsync(request)); })) return;
 
         _id = result!.Id;
         await RunAsync(ReloadAsync);
@@ -302,7 +302,7 @@ public sealed class WorkOrderViewModel : PageViewModel
     {
         var input = new WorkOrderDetailsInput(_complaint, _diagnosis, _technician, _promised is { } p ? DateOnly.FromDateTime(p) : null, _notes);
         var id = _id!.Value;
-        if (await RunAsync(() => AppHost.Run<WorkshopService>(s => s.UpdateDetailsAsync(id, input)), refresh: true)) await RunAsync(ReloadAsync);
+        if (await RunAsync(() => AppHost.Run<WorkshopService>(s => s.UpdateDetailsAsync(id, input)))) await RunAsync(ReloadAsync);
     }
 
     private bool TryBuildLines(out List<EstimateLine> lines)
@@ -344,7 +344,7 @@ public sealed class WorkOrderViewModel : PageViewModel
     {
         var request = new CustomerApproval(_approvedBy, _approvalMethod!.Value, _approvalNote);
         var id = _id!.Value;
-        if (await RunAsync(() => AppHost.Run<WorkshopService>(s => s.ApproveAsync(id, request)), refresh: true)) { ApprovalNote = ""; await RunAsync(ReloadAsync); }
+        if (await RunAsync(() => AppHost.Run<WorkshopService>(s => s.ApproveAsync(id, request)))) { ApprovalNote = ""; await RunAsync(ReloadAsync); }
     }
 
     /// <summary> Issue (approved → issued) what the mechanic typed in that row, or return part of it. </summary>
@@ -360,13 +360,13 @@ public sealed class WorkOrderViewModel : PageViewModel
 
         var id = _id!.Value;
         var request = new PartsMoveRequest(_warehouse!.Value, Today, moves, (issue ? "wo-issue-" : "wo-return-") + Guid.NewGuid().ToString("N"));
-        if (await RunAsync(() => issue ? AppHost.Run<WorkshopService>(s => s.IssuePartsAsync(id, request)) : AppHost.Run<WorkshopService>(s => s.ReturnPartsAsync(id, request)), refresh: true)) await RunAsync(ReloadAsync);
+        if (await RunAsync(() => issue ? AppHost.Run<WorkshopService>(s => s.IssuePartsAsync(id, request)) : AppHost.Run<WorkshopService>(s => s.ReturnPartsAsync(id, request)))) await RunAsync(ReloadAsync);
     }
 
     private async Task CompleteAsync()
     {
         var id = _id!.Value;
-        if (await RunAsync(() => AppHost.Run<WorkshopService>(s => s.CompleteAsync(id)), refresh: true)) await RunAsync(ReloadAsync);
+        if (await RunAsync(() => AppHost.Run<WorkshopService>(s => s.CompleteAsync(id)))) await RunAsync(ReloadAsync);
     }
 
     private async Task InvoiceAsync()
@@ -377,7 +377,7 @@ public sealed class WorkOrderViewModel : PageViewModel
         var id = _id!.Value;
         var request = new WorkOrderInvoiceRequest(Today, settlement, "wo-inv-" + id.ToString("N"));
         Ralrotix.Application.Operations.DocumentPostResult? invoice = null;
-        if (!await RunAsync(async () => { invoice = await AppHost.Run<WorkshopService, Ralrotix.Application.Operations.DocumentPostResult>(s => s.InvoiceAsync(id, request)); }, refresh: true)) return;
+        if (!await RunAsync(async () => { invoice = await AppHost.Run<WorkshopService, Ralrotix.Application.Operations.DocumentPostResult>(s => s.InvoiceAsync(id, request)); })) return;
         await RunAsync(ReloadAsync);
         if (invoice is not null && ErrorPresenter.Confirm($"صدرت الفاتورة {invoice.Number}. طباعتها الآن؟", "الفاتورة"))
             InvoicePrinter.Preview(InvoiceMode.Sales, invoice.Id);
@@ -388,7 +388,7 @@ public sealed class WorkOrderViewModel : PageViewModel
         if (!TryDecimal(_paymentAmount, out var amount) || amount <= 0) { Error = "اكتب مبلغ السداد."; return; }
         var id = _id!.Value;
         var request = new WorkOrderPaymentRequest(Today, _paymentMethod!.Value, amount, "wo-pay-" + Guid.NewGuid().ToString("N"));
-        if (await RunAsync(() => AppHost.Run<WorkshopService, Ralrotix.Application.Operations.DocumentPostResult>(s => s.RecordPaymentAsync(id, request)), refresh: true)) await RunAsync(ReloadAsync);
+        if (await RunAsync(() => AppHost.Run<WorkshopService, Ralrotix.Application.Operations.DocumentPostResult>(s => s.RecordPaymentAsync(id, request)))) await RunAsync(ReloadAsync);
     }
 
     private async Task CancelAsync()
@@ -396,7 +396,7 @@ public sealed class WorkOrderViewModel : PageViewModel
         if (!ErrorPresenter.ConfirmDanger($"إلغاء أمر الشغل {_view!.Number}؟ يُلغى عرض السعر المرتبط به أيضاً.", "تحذير")) return;
         var id = _id!.Value;
         var reason = _cancelReason;
-        if (await RunAsync(() => AppHost.Run<WorkshopService>(s => s.CancelAsync(id, reason)), refresh: true)) { CancelReason = ""; await RunAsync(ReloadAsync); }
+        if (await RunAsync(() => AppHost.Run<WorkshopService>(s => s.CancelAsync(id, reason)))) { CancelReason = ""; await RunAsync(ReloadAsync); }
     }
 
     private static DateOnly Today => DateOnly.FromDateTime(DateTime.Today);

@@ -30,6 +30,7 @@ public partial class App : System.Windows.Application
         }
 
         Settings = UserSettings.Load();
+        ThemeManager.Apply(Settings.Theme);
         if (!AppHost.Start(out var startError))
         {
             MessageBox.Show(StartupErrorMessage(startError!), "ميجال المحاسبي — تعذّر بدء التشغيل",
@@ -39,7 +40,7 @@ public partial class App : System.Windows.Application
         }
 
         AppHost.Session.Restore();
-        BackupManager.Changed += () => LicenseManager.Instance.Reload();
+        BackupManager.Changed += () => LicenseManager.Instance.Reevaluate();
         CapacityStatus.Instance.Reload();
         DeviceLockWatcher.Instance.Check();
         BackupManager.ScheduleAutoBackup();

@@ -110,13 +110,12 @@ public static class StatementPrinter
 
         foreach (var ln in s.Lines)
         {
-            bool bold = ln.Kind is FsLineKind.Total
-                        or FsLineKind.ResultBefore or FsLineKind.Result;
-            double top = ln.Kind is FsLineKind.ResultBefore or FsLineKind.Result
+            bool bold = ln.Kind is FsLineKind.Total;
+            double top = ln.Kind is FsLineKind.Total
                              ? 0.6 : 0;
-            double bottom = ln.Kind == FsLineKind.Result ? 1.6 : 0;
+            double bottom = ln.Kind == FsLineKind.Total ? 1.6 : 0;
             var row = new TableRow();
-            if (ln.Kind == FsLineKind.Result)
+            if (ln.Kind == FsLineKind.Total)
                 row.Background = new SolidColorBrush(Color.FromRgb(0xF6, 0xF6, 0xF6));
             row.Cells.Add(bln(ln.Code ?? "", bold: false, TextAlignment.Right, 0, 0));
             row.Cells.Add(bln(ln.Label, bold, TextAlignment.Right, 0, 0,

@@ -239,7 +239,7 @@ public sealed class BackupViewModel : PageViewModel
     {
         var key = KeyFor(file);
         if (key is null) return;
-        await RunAsync(() => RestoreFlow.RestoreAsync(file, key, databaseOpen: true, replacesData: true), busy: false);
+        await RunAsync(() => RestoreFlow.RestoreAsync(file, key, currentDatabaseOpen: true, hasCurrentData: true), busy: false);
     }
 
     private async Task RestoreCloudAsync()

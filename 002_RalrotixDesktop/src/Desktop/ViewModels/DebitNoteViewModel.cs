@@ -1,8 +1,5 @@
-using Ralrotix.Application.Configuration;
-using Ralrotix.Application.Documents;
 using Ralrotix.Application.Operations;
 using Ralrotix.Desktop.Infrastructure;
-using Ralrotix.Domain.Customers;
 using Ralrotix.Domain.Documents;
 
 namespace Ralrotix.Desktop.ViewModels;

@@ -187,13 +187,13 @@ public sealed class InvoiceEditorViewModel : PageViewModel
         _validUntil = DefaultDueDate;
         if (fromQuotationId is { } q) { _sourceKind = InvoiceMode.Quotation; _sourceId = q; }
         else if (fromOrderId is { } o) { _sourceKind = mode == InvoiceMode.Purchase ? InvoiceMode.PurchaseOrder : InvoiceMode.SalesOrder; _sourceId = o; }
-        Kinds = [new KindOption(SalesInvoiceKind.Simplified, "مبسطة (لمستهلك)"), new KindOption(SalesInvoiceKind.Tax, "ضريبية (لمنشأة)")];
+        Kinds = [new KindOption(SalesInvoiceKind.Simplified, "مبسطة (لمستهلك)"), new KindOption(SalesInvoiceKind.Standard, "ضريبية (لمنشأة)")];
         _kind = Kinds[0];
         Settlements = mode is InvoiceMode.Sales or InvoiceMode.Quotation or InvoiceMode.SalesOrder
-            ? [new SettlementOption(SettlementType.Cash, "نقدي"), new SettlementOption(SettlementType.CardNetwork, "شبكة (مدى / بطاقة)"),
-                new SettlementOption(SettlementType.BankTransfer, "تحويل بنكي"), new SettlementOption(SettlementType.Credit, "آجل")]
+            ? [new SettlementOption(SettlementType.Cash, "نقدي"), new SettlementOption(SettlementType.Card, "شبكة (مدى / بطاقة)"),
+                new SettlementOption(SettlementType.Bank, "تحويل بنكي"), new SettlementOption(SettlementType.Credit, "آجل")]
             : [new SettlementOption(SettlementType.Credit, "آجل"), new SettlementOption(SettlementType.Cash, "نقدي"),
-                new SettlementOption(SettlementType.BankTransfer, "تحويل بنكي"), new SettlementOption(SettlementType.CardNetwork, "شبكة (بطاقة)")];
+                new SettlementOption(SettlementType.Bank, "تحويل بنكي"), new SettlementOption(SettlementType.Card, "شبكة (بطاقة)")];
         _settlement = Settlements[0];
         Lines.CollectionChanged += LinesChanged;
         AddLineCommand = new RelayCommand(() => Lines.Add(new InvoiceLineRow()), () => !IsReadOnly);
@@ -251,7 +251,7 @@ public sealed class InvoiceEditorViewModel : PageViewModel
             return new SourceDoc(q.Number, q.CustomerId, q.CustomerName, q.Notes, q.DocumentDiscount, q.Lines,
                 q.IsOpen, q.IsCancelled, q.ConvertedNumber, q.IssueDate, q.ValidUntil);
         }
-        var orderKind = kind == InvoiceMode.PurchaseOrder ? OrderKind.Purchase : OrderKind.Sale;
+        var orderKind = kind == InvoiceMode.PurchaseOrder ? OrderKind.Purchase : OrderKind.Sales;
         var o = await AppHost.Run<OrderService, OrderDocument>(x => x.GetAsync(orderKind, id));
         return new SourceDoc(o.Number, o.PartyId, o.PartyName, o.Notes, o.DocumentDiscount, o.GetLines(),
             o.IsOpen, o.IsCancelled, o.ConvertedNumber, o.IssueDate, o.DeliveryDate);
@@ -547,7 +547,7 @@ public sealed class InvoiceEditorViewModel : PageViewModel
     public void AddSuggestion(ProductSuggestion s)
     {
         if (IsReadOnly) return;
-        AddProduct(s.Option.View, ProductSearch.SplitQuantity(Scan).Qty);
+        AddProduct(s.Option.View, ProductSearch.SplitQuantity(Scan).Quantity);
     }
 
     /// <summary>يضيف الصنف بسطر (أو يزيد كمية السطر الأخير إن كان للصنف نفسه)، ثم يفرّغ حقل الإضافة والاقتراحات.</summary>
@@ -603,8 +603,8 @@ public sealed class InvoiceEditorViewModel : PageViewModel
         SalesInvoiceRequest? sales = IsSales
             ? new SalesInvoiceRequest(Kind.Kind, date, Party?.Id, Settlement.Type, Warehouse.Id,
             requests, _key, docDisc, notes,
-            WalkInName: WalkInName.Trim() is { Length: > 0 } w ? w : null, SourceQuotationId: _sourceKind == InvoiceMode.Quotation ? _sourceId : null,
-            SourceSalesOrderId: _sourceKind == InvoiceMode.SalesOrder ? _sourceId : null)
+            WalkInCustomerName: WalkInName.Trim() is { Length: > 0 } w ? w : null, QuotationId: _sourceKind == InvoiceMode.Quotation ? _sourceId : null,
+            SalesOrderId: _sourceKind == InvoiceMode.SalesOrder ? _sourceId : null)
             : null;
         PurchaseInvoiceRequest? purchase = IsPurchase
             ? new PurchaseInvoiceRequest(date, Party!.Id, SupplierInvoiceNo.Trim(), Settlement.Type, Warehouse.Id,
@@ -669,7 +669,7 @@ public sealed class InvoiceEditorViewModel : PageViewModel
                     return;
                 break;
             default:
-                var orderKind = _mode == InvoiceMode.SalesOrder ? OrderKind.Sale : OrderKind.Purchase;
+                var orderKind = _mode == InvoiceMode.SalesOrder ? OrderKind.Sales : OrderKind.Purchase;
                 if (!await RunAsync(async () => result = await AppHost.Run<OrderService, DocumentPostResult>(s => s.SaveAsync(editId,
                     new OrderRequest(orderKind, date, due, Party?.Id, name, requests, _key, docDisc, notes)))))
                     return;

@@ -90,9 +90,9 @@ public sealed class JournalEditorViewModel : PageViewModel
 
     public override Task LoadAsync() => RunAsync(async () =>
     {
-        var accounts = await AppHost.Run((JournalService s) => s.PostableAccountsAsync());
+        var accounts = await Lookups.PostableAccountsAsync();
         Accounts.Clear();
-        foreach (var a in accounts) Accounts.Add(AccountOption.From(a));
+        foreach (var a in accounts) Accounts.Add(a);
 
         if (_entryId is Guid id)
         {
@@ -115,7 +115,7 @@ public sealed class JournalEditorViewModel : PageViewModel
 
             Lines.Clear();
             foreach (var l in view.Lines)
-                Lines.Add(new JournalLineRow { AccountId = l.AccountId, Description = l.Description, Debit = l.Debit, Credit = l.Credit });
+                Lines.Add(new JournalLineRow { AccountId = l.AccountId, Description = l.Description, DebitText = Display.MoneyOrEmpty(l.Debit), CreditText = Display.MoneyOrEmpty(l.Credit) });
         }
         else
         {

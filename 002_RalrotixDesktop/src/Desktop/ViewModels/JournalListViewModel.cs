@@ -92,7 +92,7 @@ public sealed class JournalListViewModel : PageViewModel
             "سيُنشأ قيد عكسي للقيد " + row!.Number
             + " بنفس المبالغ وبأطراف معكوسة، ويبقى القيد الأصلي في السجلات.",
             "سبب العكس *", required: true,
-            extra: DateTime.Today, extraLabel: "تاريخ ترحيل القيد العكسي");
+            date: DateTime.Today, dateLabel: "تاريخ ترحيل القيد العكسي");
         if (prompt is null) return;
 
         var date = Display.ToDateOnly(prompt.Date);

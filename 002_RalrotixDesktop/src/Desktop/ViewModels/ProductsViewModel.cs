@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Ralrotix.Application.Operations;
-using Ralrotix.Application.Repositories;
 using Ralrotix.Domain.Catalog;
 using Ralrotix.Desktop.Infrastructure;
 using Ralrotix.Desktop.Views;
@@ -35,7 +34,7 @@ public sealed class ProductsViewModel : PageViewModel
     {
         Types =
         [
-            new(ProductType.StockItem, "صنف مخزني"),
+            new(ProductType.Stock, "صنف مخزني"),
             new(ProductType.Service, "خدمة"),
         ];
         _type = Types[0];
@@ -163,7 +162,7 @@ public sealed class ProductsViewModel : PageViewModel
         get => _type;
         set { if (Set(ref _type, value)) OnPropertyChanged(nameof(IsStockType)); }
     }
-    public bool IsStockType => Type.Type == ProductType.StockItem;
+    public bool IsStockType => Type.Type == ProductType.Stock;
     public LookupItem? Category { get => _category; set => Set(ref _category, value); }
     public LookupItem? Unit { get => _unit; set => Set(ref _unit, value); }
     public TaxCodeView? Tax { get => _tax; set => Set(ref _tax, value); }

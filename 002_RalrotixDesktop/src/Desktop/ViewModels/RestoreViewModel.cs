@@ -96,6 +96,6 @@ public sealed class RestoreViewModel : BusyViewModel
     private async Task RestoreAsync(string file)
     {
         await RunAsync(() => RestoreFlow.RestoreAsync(file, RecoveryKeyInput,
-            databaseOpen: _databaseOpen, replacesData: _hasData), busy: false);
+            currentDatabaseOpen: _databaseOpen, hasCurrentData: _hasData), busy: false);
     }
 }

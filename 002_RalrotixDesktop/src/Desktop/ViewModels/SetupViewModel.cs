@@ -138,7 +138,7 @@ public sealed class SetupViewModel : BusyViewModel
             App.Settings.LastTenantCode = Result.TenantCode;
             App.Settings.LastUserName = OwnerUserName.Trim().ToLowerInvariant();
             App.Settings.Save();
-        }, interactive: true);
+        });
         return ok;
     }
 }

@@ -37,11 +37,11 @@ namespace Ralrotix.Desktop.Infrastructure
 		public static string Of(JournalSource s) => s switch
 		{
 			JournalSource.Manual => "يدوي",
-			JournalSource.Opening => "أرصدة افتتاحية",
-			JournalSource.Sales => "فاتورة مبيعات",
+			JournalSource.OpeningBalance => "أرصدة افتتاحية",
+			JournalSource.SalesInvoice => "فاتورة مبيعات",
 			JournalSource.SalesReturn => "مرتجع مبيعات",
-			JournalSource.Purchases => "فاتورة مشتريات",
-			JournalSource.PurchasesReturn => "مرتجع مشتريات",
+			JournalSource.PurchaseInvoice => "فاتورة مشتريات",
+			JournalSource.PurchaseReturn => "مرتجع مشتريات",
 			JournalSource.Receipt => "سند قبض",
 			JournalSource.Payment => "سند صرف",
 			JournalSource.Inventory => "مخزون",
@@ -49,20 +49,20 @@ namespace Ralrotix.Desktop.Infrastructure
 			JournalSource.Depreciation => "إهلاك",
 			JournalSource.Payroll => "رواتب",
 			JournalSource.Reversal => "قيد عكسي",
-			JournalSource.YearEnd => "إقفال سنوي",
+			JournalSource.YearEndClosing => "إقفال سنوي",
 			JournalSource.FxRevaluation => "فروق عملة",
 			JournalSource.CostOfSales => "تكلفة مبيعات",
-			JournalSource.DebitNote => "إشعار مدين مبيعات",
+			JournalSource.SalesDebitNote => "إشعار مدين مبيعات",
 			_ => s.ToString(),
 		};
 
 		public static string Of(AccountType t) => t switch
 		{
-			AccountType.Assets => "أصول",
-			AccountType.Liabilities => "خصوم",
+			AccountType.Asset => "أصول",
+			AccountType.Liability => "خصوم",
 			AccountType.Equity => "حقوق ملكية",
 			AccountType.Revenue => "إيرادات",
-			AccountType.Expenses => "مصروفات",
+			AccountType.Expense => "مصروفات",
 			_ => t.ToString(),
 		};
 
@@ -92,18 +92,18 @@ namespace Ralrotix.Desktop.Infrastructure
 		public static string Of(Ralrotix.Domain.Inventory.StockMovementType t) => t switch
 		{
 			Ralrotix.Domain.Inventory.StockMovementType.Opening => "رصيد افتتاحي",
-			Ralrotix.Domain.Inventory.StockMovementType.Purchase => "مشتريات",
-			Ralrotix.Domain.Inventory.StockMovementType.Sale => "مبيعات",
+			Ralrotix.Domain.Inventory.StockMovementType.PurchaseReceipt => "مشتريات",
+			Ralrotix.Domain.Inventory.StockMovementType.SaleIssue => "مبيعات",
 			Ralrotix.Domain.Inventory.StockMovementType.AdjustmentIn => "تسوية زيادة",
 			Ralrotix.Domain.Inventory.StockMovementType.AdjustmentOut => "تسوية نقص",
-			Ralrotix.Domain.Inventory.StockMovementType.ReturnIn => "مرتجع مبيعات",
-			Ralrotix.Domain.Inventory.StockMovementType.ReturnOut => "مرتجع مشتريات",
+			Ralrotix.Domain.Inventory.StockMovementType.SaleReturnIn => "مرتجع مبيعات",
+			Ralrotix.Domain.Inventory.StockMovementType.PurchaseReturnOut => "مرتجع مشتريات",
 			Ralrotix.Domain.Inventory.StockMovementType.TransferIn => "تحويل وارد",
 			Ralrotix.Domain.Inventory.StockMovementType.TransferOut => "تحويل صادر",
-			Ralrotix.Domain.Inventory.StockMovementType.Waste => "تالف",
-			Ralrotix.Domain.Inventory.StockMovementType.VoidSale => "إلغاء فاتورة مبيعات",
-			Ralrotix.Domain.Inventory.StockMovementType.VoidPurchase => "إلغاء فاتورة مشتريات",
-			Ralrotix.Domain.Inventory.StockMovementType.RecipeConsumption => "استهلاك وصفة",
+			Ralrotix.Domain.Inventory.StockMovementType.Damaged => "تالف",
+			Ralrotix.Domain.Inventory.StockMovementType.CancelIn => "إلغاء فاتورة مبيعات",
+			Ralrotix.Domain.Inventory.StockMovementType.CancelOut => "إلغاء فاتورة مشتريات",
+			Ralrotix.Domain.Inventory.StockMovementType.Consumption => "استهلاك وصفة",
 			Ralrotix.Domain.Inventory.StockMovementType.ProductionIn => "صرف للإنتاج",
 			Ralrotix.Domain.Inventory.StockMovementType.ProductionOut => "ناتج إنتاج",
 			_ => t.ToString(),

@@ -76,7 +76,7 @@ namespace Ralrotix.Desktop.Infrastructure
 					// One status line for the tray, the first matching case wins.
 					if (r.Error != null && r.Error.StartsWith("إصدار الفواتير الإلكترونية موقوف: ", StringComparison.Ordinal))
 						SetStatus($"الفوترة الإلكترونية: موقوفة بعد الاستعادة — راجع إعداد الربط (معلّق {r.StillPending})");
-					else if (device != null && device.Status != EInvoiceDeviceStatus.Production && r.Issued == 0)
+					else if (device != null && device.Status != EInvoiceDeviceStatus.Active && r.Issued == 0)
 						SetStatus("الفوترة الإلكترونية: التسجيل غير مكتمل");
 					else if (r.Error != null && r.Error.Contains("لا يطابق"))
 						SetStatus("الفوترة الإلكترونية: الرقم الضريبي لا يطابق الشهادة — راجع إعداد الربط");

@@ -15,9 +15,9 @@ public sealed class AssetsViewModel : PageViewModel
     {
         Fundings = new[]
         {
-            new FundingOption(AssetFunding.Purchase, "مدفوع من الصندوق / البنك"),
-            new FundingOption(AssetFunding.Payable, "آجل على مورد"),
-            new FundingOption(AssetFunding.Recorded, "مسجل مسبقاً في الدفاتر (رصيد افتتاحي)"),
+            new FundingOption(AssetFunding.Treasury, "مدفوع من الصندوق / البنك"),
+            new FundingOption(AssetFunding.Supplier, "آجل على مورد"),
+            new FundingOption(AssetFunding.AlreadyRecorded, "مسجل مسبقاً في الدفاتر (رصيد افتتاحي)"),
         };
         _funding = Fundings[0];
         NewCommand = new RelayCommand(() => Mode = "new", () => CanManage);
@@ -123,9 +123,9 @@ public sealed class AssetsViewModel : PageViewModel
             OnPropertyChanged(nameof(IsRecorded));
         }
     }
-    public bool IsTreasury => Funding.Funding == AssetFunding.Purchase;
-    public bool IsSupplier => Funding.Funding == AssetFunding.Payable;
-    public bool IsRecorded => Funding.Funding == AssetFunding.Recorded;
+    public bool IsTreasury => Funding.Funding == AssetFunding.Treasury;
+    public bool IsSupplier => Funding.Funding == AssetFunding.Supplier;
+    public bool IsRecorded => Funding.Funding == AssetFunding.AlreadyRecorded;
 
     private TreasuryAccount? _treasury;
     public TreasuryAccount? TreasuryAccount { get => _treasury; set => Set(ref _treasury, value); }

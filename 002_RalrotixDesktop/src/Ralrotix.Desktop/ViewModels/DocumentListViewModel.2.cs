@@ -199,7 +199,7 @@ public sealed class DocumentListViewModel : PageViewModel
     private async Task CancelSalesAsync(DocumentRow row)
     {
         var ask = PromptWindow.Ask("إلغاء الفاتورة", $"إلغاء الفاتورة {row.Number} بإجمالي {row.Total} ريال.\nيصدر إشعار دائن مرتبط بها بكل ما تبقى منها (يعيد المخزون ويعكس الإيراد والضريبة والذمة/النقد)، "
-            + "ويبقى الأصل وسجله الإلكتروني كما هما.", "سبب الإلغاء *", true, defaultDate: DateTime.Today, dateLabel: "تاريخ الإشعار");
+            + "ويبقى الأصل وسجله الإلكتروني كما هما.", "سبب الإلغاء *", true, date: DateTime.Today, dateLabel: "تاريخ الإشعار");
         if (ask is null) return;
         var reason = ask.Text;
         var date = Display.ToDateOnly(ask.Date);

@@ -13,7 +13,7 @@ public sealed record EInvoiceRow(EInvoiceView Data)
     public string Number => Data.DocumentNumber;
     public string Type => string.IsNullOrEmpty(Data.TypeName) ? Ralrotix.Domain.EInvoicing.EInvoiceKinds.Label(Data.Kind, Data.Simplified) : Data.TypeName!;
     public string XmlCode => Data.XmlTypeCode ?? "—";
-    public string Original => Data.Kind == EInvoiceKind.TaxInvoice ? "" : (Data.XmlOriginalNumber ?? "مفقود ✗");
+    public string Original => Data.Kind == EInvoiceKind.SalesInvoice ? "" : (Data.XmlOriginalNumber ?? "مفقود ✗");
     public string XmlCheck => Data.XmlMismatch == null ? "مطابق ✓" : "✗ " + Data.XmlMismatch;
     public string Date => Display.Date(Data.IssueDate);
     public string Total => Display.Money(Data.Total);

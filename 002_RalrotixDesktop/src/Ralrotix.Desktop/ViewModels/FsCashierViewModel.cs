@@ -193,7 +193,7 @@ public sealed class FsCashierViewModel : PageViewModel
     public bool HasPaid => _order is { Invoiced: > 0 };
 
     public string PayButtonText =>
-        _order is { PayTiming: PayTiming.AfterService } && _order.Stage != OrderStage.Open
+        _order is { PayTiming: PayTiming.OnClose } && _order.Stage != OrderStage.Open
             ? "إقفال الطاولة والدفع" : "الدفع";
 
     public string SendButtonText => KitchenEnabled ? "إرسال للتحضير" : "تأكيد الطلب";
@@ -559,13 +559,13 @@ public sealed class FsCashierViewModel : PageViewModel
         PrintTickets(before);
     }
 
-    /// One ticket per station (<see cref="LineStatus.Draft"/> lines that were just sent).
+    /// One ticket per station (<see cref="LineStatus.New"/> lines that were just sent).
     private void PrintTickets(OrderView before)
     {
         if (!App.Settings.FsPrintTickets || !KitchenEnabled) return;
         try
         {
-            foreach (var grp in before.Lines.Where(l => l.Status == LineStatus.Draft && l.StationName is not null).GroupBy(l => l.StationName!))
+            foreach (var grp in before.Lines.Where(l => l.Status == LineStatus.New && l.StationName is not null).GroupBy(l => l.StationName!))
             {
                 var header = $"{grp.Key} · {before.Number} · استلام {before.PickupNumber}" + (before.TableName is { } tn ? " · " + tn : $" · {before.ServiceText}");
                 var items = grp.Select(l => $"{Display.Qty(l.Quantity)} × {l.Name}" + (l.ModifiersText is { Length: > 0 } m ? $"\n   ({m})" : "") + (l.Notes is { Length: > 0 } n ? $"\n   ملاحظة: {n}" : "")).ToList();
@@ -789,7 +789,7 @@ public sealed class FsCashierViewModel : PageViewModel
         }
 
         FsShiftSummary? closed = null;
-        if (!await RunAsync(async () => closed = await AppHost.Run((FoodOrderService s) => s.CloseShiftAsync(sid, counted)))) return;
+        if (!await RunAsync(async () => closed = await AppHost.Run((FoodOrderService s) => s.CloseShiftAsync(sid, counted, null)))) return;
 
         ErrorPresenter.Info(
             $"أُغلقت الوردية {closed!.Shift.Number}\n" +

@@ -32,10 +32,10 @@ public sealed class FsPreOrdersViewModel : PageViewModel
                 NewLines.Remove(r);
         });
         CreateCommand = new AsyncCommand(CreateAsync, () => _branch is not null);
-        PayCommand = new AsyncCommand(PayAsync, () => _selected is { Status: PreOrderStatus.Pending or PreOrderStatus.Ready, Remaining: > 0 });
-        ReadyCommand = new AsyncCommand(ReadyAsync, () => _selected is { Status: PreOrderStatus.Pending });
-        DeliverCommand = new AsyncCommand(DeliverAsync, () => _selected is { Status: PreOrderStatus.Pending or PreOrderStatus.Ready } && Session.Can("pos.sell"));
-        CancelCommand = new AsyncCommand(CancelAsync, () => _selected is { Status: PreOrderStatus.Pending or PreOrderStatus.Ready } && Session.Can("fs.void"));
+        PayCommand = new AsyncCommand(PayAsync, () => _selected is { Status: PreOrderStatus.Booked or PreOrderStatus.Ready, Remaining: > 0 });
+        ReadyCommand = new AsyncCommand(ReadyAsync, () => _selected is { Status: PreOrderStatus.Booked });
+        DeliverCommand = new AsyncCommand(DeliverAsync, () => _selected is { Status: PreOrderStatus.Booked or PreOrderStatus.Ready } && Session.Can("pos.sell"));
+        CancelCommand = new AsyncCommand(CancelAsync, () => _selected is { Status: PreOrderStatus.Booked or PreOrderStatus.Ready } && Session.Can("fs.void"));
         RefreshCommand = new AsyncCommand(LoadAsync);
         NewLines.Add(new FsPreLineRow()); // start with one blank line
     }
@@ -160,7 +160,7 @@ public sealed class FsPreOrdersViewModel : PageViewModel
     {
         if (_selected is not { } o)
             return;
-        var box = PromptWindow.Ask("دفعة على الطلب المسبق", "المتبقي " + Display.Money(o.Remaining) + " ريال.", "المبلغ", digits: true);
+        var box = PromptWindow.Ask("دفعة على الطلب المسبق", "المتبقي " + Display.Money(o.Remaining) + " ريال.", "المبلغ", numeric: true);
         if (box is null || !Amount.TryParse(box.Text, out var amount) || amount <= 0)
             return;
         var card = ErrorPresenter.Confirm("الدفع بالشبكة؟ (لا = نقداً)", "تأكيد");
@@ -199,7 +199,7 @@ public sealed class FsPreOrdersViewModel : PageViewModel
     {
         if (_selected is not { } o)
             return;
-        var reason = PromptWindow.Ask("إلغاء الطلب المسبق", "سبب الإلغاء", "السبب", digits: true);
+        var reason = PromptWindow.Ask("إلغاء الطلب المسبق", "سبب الإلغاء", "السبب", numeric: true);
         if (reason is null)
             return;
         var refund = o.Paid > 0 && ErrorPresenter.Confirm("رد المدفوع (" + Display.Money(o.Paid) + ") للعميل؟", "تأكيد");

@@ -48,7 +48,7 @@ public sealed class FsProductionViewModel : PageViewModel
         var products = await AppHost.Run((CatalogService s) => s.ListProductsAsync(false));
         var menu = await AppHost.Run((FoodMenuService s) => s.GetMenuAsync(null, true));
         // Recipe-driven prep items are the ones that get produced.
-        var withRecipe = menu.Items.Where(i => i.HasRecipe && i.PrepMode == Domain.FoodService.PrepMode.RecipeDriven)
+        var withRecipe = menu.Items.Where(i => i.HasRecipe && i.PrepMode == Domain.FoodService.PrepMode.ReadyMade)
                                    .Select(i => i.ProductId).ToHashSet();
         Produced.Clear();
         foreach (var p in products.Where(p => withRecipe.Contains(p.Id)).OrderBy(p => p.NameAr, StringComparer.CurrentCulture)) Produced.Add(p);
@@ -65,12 +65,12 @@ public sealed class FsProductionViewModel : PageViewModel
         var batches = await AppHost.Run((FoodProductionService s) => s.ListProductionAsync(today.AddDays(-30), today));
         Batches.Clear();
         foreach (var b in batches) Batches.Add(b);
-    }, requireSignIn: true);
+    });
 
     private async Task ProduceAsync()
     {
         if (Product is null || Warehouse is null) return;
-        if (!Amount.TryParseAny(Quantity, out var qty, scale: 4) || qty <= 0m)
+        if (!Amount.TryParseAny(Quantity, out var qty, maxScale: 4) || qty <= 0m)
         { Error = "كمية الإنتاج رقم أكبر من صفر."; return; }
 
         var request = new ProductionRequest(Product.Id, Warehouse.Id, DateOnly.FromDateTime(DateTime.Today), qty,
@@ -78,7 +78,7 @@ public sealed class FsProductionViewModel : PageViewModel
             string.IsNullOrWhiteSpace(Notes) ? null : Notes);
 
         ProductionView? result = null;
-        if (!await RunAsync(async () => result = await AppHost.Run((FoodProductionService s) => s.ProduceAsync(request)), requireSignIn: true)) return;
+        if (!await RunAsync(async () => result = await AppHost.Run((FoodProductionService s) => s.ProduceAsync(request)))) return;
 
         Quantity = ""; Notes = ""; Expiry = null;
         await LoadAsync();
@@ -88,13 +88,13 @@ public sealed class FsProductionViewModel : PageViewModel
     private async Task WasteAsync()
     {
         if (WasteProduct is null || Warehouse is null) return;
-        if (!Amount.TryParseAny(WasteQuantity, out var qty, scale: 4) || qty <= 0m || string.IsNullOrWhiteSpace(WasteReason))
+        if (!Amount.TryParseAny(WasteQuantity, out var qty, maxScale: 4) || qty <= 0m || string.IsNullOrWhiteSpace(WasteReason))
         { Error = "الكمية رقم أكبر من صفر، والسبب مطلوب."; return; }
 
         var request = new WasteRequest(WasteProduct.Id, Warehouse.Id, DateOnly.FromDateTime(DateTime.Today), qty, WasteReason!,
-            CommandKey: $"w-{Guid.NewGuid():N}");
+            IdempotencyKey: $"w-{Guid.NewGuid():N}");
         Ralrotix.Application.Operations.DocumentPostResult? result = null;
-        if (!await RunAsync(async () => result = await AppHost.Run((FoodProductionService s) => s.WasteAsync(request)), requireSignIn: true)) return;
+        if (!await RunAsync(async () => result = await AppHost.Run((FoodProductionService s) => s.WasteAsync(request)))) return;
 
         WasteQuantity = ""; WasteReason = "";
         ErrorPresenter.Info("سُجّل الهدر بقيمة " + Display.Money(result!.GrandTotal) + " ريال.", AppCaption);

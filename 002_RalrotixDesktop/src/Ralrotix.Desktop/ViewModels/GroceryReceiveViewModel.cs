@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using Ralrotix.Application.Authorization;
 using Ralrotix.Application.Grocery;
 using Ralrotix.Application.Operations;
 using Ralrotix.Desktop.Infrastructure;
@@ -38,7 +37,7 @@ public sealed class GroceryReceiveViewModel : PageViewModel
         PostCommand = new AsyncCommand(PostAsync, () => Session.Can("purchases.post") && Rows.Count > 0);
 
         // الافتراضي: آجل على الحساب.
-        Settlements.Add(new Choice<SettlementType>(SettlementType.DueFromParty, "آجل على حساب المورد"));
+        Settlements.Add(new Choice<SettlementType>(SettlementType.Credit, "آجل على حساب المورد"));
         Settlements.Add(new Choice<SettlementType>(SettlementType.Cash, "نقداً"));
         Settlements.Add(new Choice<SettlementType>(SettlementType.Bank, "تحويل بنكي"));
         _settlement = Settlements[0];
@@ -108,7 +107,7 @@ public sealed class GroceryReceiveViewModel : PageViewModel
             lines.Add(new GroceryPurchaseLine(
                 r.Product!.Id, qty, cost,
                 r.Unit?.PackagingId,
-                TaxRate: 0m,
+                Discount: 0m,
                 r.Expiry is DateTime d ? DateOnly.FromDateTime(d) : null,
                 string.IsNullOrWhiteSpace(r.BatchNo) ? null : r.BatchNo.Trim()));
         }
@@ -116,7 +115,7 @@ public sealed class GroceryReceiveViewModel : PageViewModel
 
         var request = new GroceryPurchaseRequest(
             Display.ToDateOnly(Date), Supplier.Id, SupplierInvoice.Trim(),
-            Settlement?.Value ?? SettlementType.DueFromParty, Warehouse.Id, lines, _key,
+            Settlement?.Value ?? SettlementType.Credit, Warehouse.Id, lines, _key,
             null, string.IsNullOrWhiteSpace(Notes) ? null : Notes.Trim());
 
         DocumentPostResult? result = null;

@@ -26,7 +26,7 @@ public sealed class GroceryReturnViewModel : PageViewModel
         PostCommand = new AsyncCommand(PostAsync, () => _invoice is not null);
         Refunds.Add(new Choice<SettlementType?>(null, "طريقة الدفع الأصلية"));
         Refunds.Add(new Choice<SettlementType?>(SettlementType.Cash, "نقداً من الدرج"));
-        Refunds.Add(new Choice<SettlementType?>(SettlementType.Mada, "إلى بطاقة مدى"));
+        Refunds.Add(new Choice<SettlementType?>(SettlementType.Card, "إلى بطاقة مدى"));
         _refund = Refunds[0];
     }
 
@@ -162,7 +162,7 @@ public sealed class GroceryReturnViewModel : PageViewModel
         string refundText = result!.Refund switch
         {
             SettlementType.Cash => "نقداً من الدرج",
-            SettlementType.Mada => "إلى بطاقة مدى",
+            SettlementType.Card => "إلى بطاقة مدى",
             SettlementType.Credit => "خصماً من رصيد العميل",
             _ => result.Refund.ToString()
         };

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using Ralrotix.Desktop.Infrastructure;
 using Ralrotix.Application.Accounting;
 using Ralrotix.Application.Operations;
@@ -77,7 +78,7 @@ public sealed class HomeViewModel : PageViewModel
         var receivable = tb.Rows.Where(r => r.Code.StartsWith("1102", StringComparison.Ordinal)).Sum(Clos);
         var stockValue = tb.Rows.Where(r => r.Code.StartsWith("1103", StringComparison.Ordinal)).Sum(Clos);
         var payable = -tb.Rows.Where(r => r.Code.StartsWith("2101", StringComparison.Ordinal)).Sum(Clos);
-        var income = tb.Rows.Where(r => r.Type == Ralrotix.Domain.Accounting.AccountType.Income).Sum(r => r.PeriodCredit - r.PeriodDebit);
+        var income = tb.Rows.Where(r => r.Type == Ralrotix.Domain.Accounting.AccountType.Revenue).Sum(r => r.PeriodCredit - r.PeriodDebit);
         var expense = tb.Rows.Where(r => r.Type == Ralrotix.Domain.Accounting.AccountType.Expense).Sum(r => r.PeriodDebit - r.PeriodCredit);
         var net = income - expense;
 

@@ -30,7 +30,7 @@ public sealed class InvoiceCorrectionViewModel : PageViewModel
             new SettlementOption(SettlementType.Credit, "على حساب العميل"),
             new SettlementOption(SettlementType.Cash, "نقداً"),
             new SettlementOption(SettlementType.Bank, "تحويل بنكي"),
-            new SettlementOption(SettlementType.Pos, "شبكة")
+            new SettlementOption(SettlementType.Card, "شبكة")
         ];
         DebitTypes =
         [
@@ -38,7 +38,7 @@ public sealed class InvoiceCorrectionViewModel : PageViewModel
                 "كمية إضافية بسعر الوحدة في الأصل — تُصرف من المخزون وتُقيَّد تكلفتها"),
             new DebitTypeOption(DebitNoteType.PriceDifference, "فرق سعر البيع",
                 "زيادة متفق عليها في سعر التوريد نفسه — لا حركة مخزون"),
-            new DebitTypeOption(DebitNoteType.ExtraCharges, "رسوم إضافية",
+            new DebitTypeOption(DebitNoteType.AdditionalCharges, "رسوم إضافية",
                 "رسوم على التوريد نفسه (شحن، تركيب...) — لا حركة مخزون"),
             new DebitTypeOption(DebitNoteType.DiscountCorrection, "تصحيح الخصم",
                 "خصم مُنح بالخطأ أو بأكثر من المتفق — لا يتجاوز الخصم الممنوح، ولا حركة مخزون"),
@@ -284,7 +284,7 @@ public sealed class InvoiceCorrectionViewModel : PageViewModel
     {
         var p = PromptWindow.Ask("إلغاء الفاتورة",
             $"يصدر إشعار دائن مرتبط بالفاتورة {_status!.Number} بكل ما تبقى منها ({Display.Money(_status.CurrentTotal - _status.DebitedTotal)} ريال تقريباً).",
-            "سبب الإلغاء *", multiline: true, initialDate: DateTime.Today, dateLabel: "تاريخ الإشعار");
+            "سبب الإلغاء *", multiline: true, date: DateTime.Today, dateLabel: "تاريخ الإشعار");
         if (p is null) return;
         var reason = p.Text;
         var date = Display.ToDateOnly(p.Date);

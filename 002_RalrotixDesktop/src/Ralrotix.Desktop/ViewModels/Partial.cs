@@ -66,7 +66,7 @@ public sealed class FiscalViewModel : PageViewModel
     {
         if (Selected is not { } p) return;
         var prompt = PromptWindow.Ask("إعادة فتح فترة",
-            $"إعادة فتح الفترة {p.Number} ({p.Range}). يُسجَّل السبب في سجل التدقيق.", "السبب *", requireText: true);
+            $"إعادة فتح الفترة {p.Number} ({p.Range}). يُسجَّل السبب في سجل التدقيق.", "السبب *", required: true);
         if (prompt is null) return;
         var id = p.Id;
         var reason = prompt.Text;
@@ -159,7 +159,7 @@ public sealed class ApprovalsViewModel : PageViewModel
         string? note = null;
         if (!approve)
         {
-            var ask = PromptWindow.Ask("رفض الطلب", $"رفض طلب: {row.Operation}", "سبب الرفض *", requireText: true);
+            var ask = PromptWindow.Ask("رفض الطلب", $"رفض طلب: {row.Operation}", "سبب الرفض *", required: true);
             if (ask is null) return;
             note = ask.Text;
         }

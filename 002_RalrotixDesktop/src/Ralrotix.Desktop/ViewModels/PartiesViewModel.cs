@@ -103,7 +103,7 @@ public sealed class PartiesViewModel : PageViewModel
     public override Task LoadAsync() => RunAsync(async () =>
     {
         var kind = _kind;
-        var list = await AppHost.Run<PartyService, IReadOnlyList<PartyView>>(s => s.ListAsync(kind, activeOnly: true));
+        var list = await AppHost.Run<PartyService, IReadOnlyList<PartyView>>(s => s.ListAsync(kind, includeInactive: false));
         _all = list.Select(p => new PartyRow(p)).ToList();
         Filter();
         if (_editingId is null && CanManage)

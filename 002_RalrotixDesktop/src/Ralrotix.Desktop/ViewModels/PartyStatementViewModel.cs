@@ -77,7 +77,7 @@ public sealed class PartyStatementViewModel : PageViewModel
     private async Task LoadPartiesCoreAsync()
     {
         var kind = _kind;
-        var list = await AppHost.Run<PartyService, IReadOnlyList<PartyView>>(s => s.ListAsync(kind, activeOnly: true));
+        var list = await AppHost.Run<PartyService, IReadOnlyList<PartyView>>(s => s.ListAsync(kind, includeInactive: false));
         Parties.Clear();
         foreach (var p in list)
             Parties.Add(new PartyOption(p.Id, $"{p.Code} — {p.NameAr}"));

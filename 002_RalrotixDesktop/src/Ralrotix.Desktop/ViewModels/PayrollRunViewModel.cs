@@ -163,7 +163,7 @@ public sealed class PayrollRunViewModel : PageViewModel
             return;
         }
 
-        var bankNet = _run.Lines.Where(l => l.PaymentMethod == SalaryPayment.BankTransfer).Sum(l => l.Net);
+        var bankNet = _run.Lines.Where(l => l.PaymentMethod == SalaryPayment.Bank).Sum(l => l.Net);
         var cashNet = _run.Lines.Where(l => l.PaymentMethod == SalaryPayment.Cash).Sum(l => l.Net);
 
         if (bankNet > 0 && BankAccount is null)

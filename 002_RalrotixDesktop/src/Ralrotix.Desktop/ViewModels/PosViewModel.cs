@@ -252,7 +252,7 @@ public sealed class PosViewModel : PageViewModel
     private void EditQuantity(CartLine? line)
     {
         if (line is null) return;
-        var dlg = PromptWindow.Ask("الكمية", $"كمية «{line.Name}»", "الكمية *", digits: true);
+        var dlg = PromptWindow.Ask("الكمية", $"كمية «{line.Name}»", "الكمية *", numeric: true);
         if (dlg is null) return;
         if (!Amount.TryParseAny(dlg.Text, out var q, 4) || q <= 0)
         {
@@ -328,7 +328,7 @@ public sealed class PosViewModel : PageViewModel
         var customerAccount = string.IsNullOrWhiteSpace(Customer) ? null : Customer.Trim();
         DocumentPostResult? result;
         var request = new SalesInvoiceRequest(
-            SalesInvoiceKind.Cash, DateOnly.FromDateTime(DateTime.Today), null,
+            SalesInvoiceKind.Simplified, DateOnly.FromDateTime(DateTime.Today), null,
             pay.Settlement, shift.WarehouseId,
             Cart.Select(l => new DocumentLineRequest(l.Product.Id, l.Quantity, l.Price,
                 0, null, l.Packaging?.Id, null)).ToList(),
@@ -434,7 +434,7 @@ public sealed class PosViewModel : PageViewModel
         if (_shift is not { } shift) return;
         var dlg = PromptWindow.Ask("إغلاق الوردية",
             $"عُدّ النقد الموجود في الدرج وأدخله.\nالمتوقع حسب النظام يظهر بعد الإغلاق في التقرير.\nالمبيعات: {Display.Money(shift.Totals.TotalSales)} · الفواتير: {shift.Totals.InvoiceCount}",
-            "النقد المعدود في الدرج *", digits: true);
+            "النقد المعدود في الدرج *", numeric: true);
         if (dlg is null) return;
         if (!Amount.TryParse(dlg.Text, out var counted) || counted < 0)
         {
@@ -464,14 +464,14 @@ public sealed class PosViewModel : PageViewModel
         var title = direction == CashMovementDirection.In ? "إدخال نقد للدرج" : "إخراج نقد من الدرج";
         var amount = PromptWindow.Ask(title,
             direction == CashMovementDirection.In ? "مثل: فكة من الخزينة." : "مثل: توريد للخزينة أو إيداع بنكي. لا يتجاوز النقد المتوقع في الدرج.",
-            "المبلغ *", digits: true);
+            "المبلغ *", numeric: true);
         if (amount is null) return;
         if (!Amount.TryParse(amount.Text, out var money) || money <= 0)
         {
             ErrorPresenter.Warn("أدخل مبلغاً صحيحاً.");
             return;
         }
-        var reason = PromptWindow.Ask(title, $"المبلغ: {Display.Money(money)} ريال", "السبب *", digits: true);
+        var reason = PromptWindow.Ask(title, $"المبلغ: {Display.Money(money)} ريال", "السبب *", numeric: true);
         if (reason is null || string.IsNullOrWhiteSpace(reason.Text)) return;
         var id = shift.Id;
         var text = reason.Text.Trim();

@@ -7,7 +7,6 @@ using Ralrotix.Desktop.Infrastructure;
 using Ralrotix.Desktop.Printing;
 using Ralrotix.Desktop.Views;
 using Ralrotix.Domain.Accounting.Posting;
-using Ralrotix.Domain.Accounting.TaxEngine;
 
 namespace Ralrotix.Desktop.ViewModels;
 
@@ -151,10 +150,10 @@ public sealed class ReturnEditorViewModel : PageViewModel
         Refunds.Clear();
         Refunds.Add(new RefundOption(SettlementType.Cash, IsSales ? "نقداً من الصندوق" : "نقداً للصندوق"));
         Refunds.Add(new RefundOption(SettlementType.Card, "شبكة (مدى / بطاقة)"));
-        Refunds.Add(new RefundOption(SettlementType.Transfer, "تحويل بنكي"));
+        Refunds.Add(new RefundOption(SettlementType.Bank, "تحويل بنكي"));
         // الرد على حساب الطرف ممكن فقط على من كان حسابه سيقبل ذلك .
         if (inv.HasCustomer)
-            Refunds.Add(new RefundOption(SettlementType.Account,
+            Refunds.Add(new RefundOption(SettlementType.Credit,
                 IsSales ? "على حساب العميل (تخفيض رصيده)" : "على حساب المورد (تخفيض المستحق له)"));
         Refund = Refunds.FirstOrDefault(r => r.Type == inv.Settlement) ?? Refunds[0];
         if (Date is DateTime today && DateOnly.FromDateTime(today) < inv.Date)

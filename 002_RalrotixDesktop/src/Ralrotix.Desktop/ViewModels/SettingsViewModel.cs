@@ -1,5 +1,4 @@
 using Ralrotix.Desktop.Infrastructure;
-using Ralrotix.Domain.Settings;
 
 namespace Ralrotix.Desktop.ViewModels;
 

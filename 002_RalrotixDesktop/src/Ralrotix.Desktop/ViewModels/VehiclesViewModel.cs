@@ -5,8 +5,6 @@ using System.Windows;
 using Ralrotix.Application.Identity;
 using Ralrotix.Application.Operations;
 using Ralrotix.Application.Workshop;
-using Ralrotix.Domain.Operations;
-using Ralrotix.Desktop.Documents;
 using Ralrotix.Desktop.Infrastructure;
 
 namespace Ralrotix.Desktop.ViewModels;
@@ -36,7 +34,7 @@ public sealed class VehiclesViewModel : PageViewModel
         OpenVisitCommand = new RelayCommand(p =>
         {
             if (p is VehicleHistoryEntry v)
-                Navigator.Navigate(new WorkOrderViewModel(Navigator, workOrderId: v.WorkOrderId));
+                Navigator.Navigate(new WorkOrderViewModel(Navigator, id: v.WorkOrderId));
         });
     }
 

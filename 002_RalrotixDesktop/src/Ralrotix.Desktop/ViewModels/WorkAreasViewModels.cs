@@ -1,11 +1,8 @@
 using System.Collections;
 using System.Collections.ObjectModel;
-using Ralrotix.Application.Invoices;
 using Ralrotix.Application.Operations;
 using Ralrotix.Desktop.Infrastructure;
-using Ralrotix.Domain.Common.Enums;
 using Ralrotix.Domain.Inventory;
-using Ralrotix.Domain.Taxes;
 
 namespace Ralrotix.Desktop.ViewModels;
 
@@ -203,13 +200,13 @@ public sealed class GroceryItemsViewModel : PageViewModel
             return;
         }
 
-        if (!Amount.TryParseAny(FactorText, out var factor, precision: 4) || factor <= 1)
+        if (!Amount.TryParseAny(FactorText, out var factor, maxScale: 4) || factor <= 1)
         {
             ErrorPresenter.Warn("عدد الحبات في الوحدة يجب أن يكون أكبر من 1.", "تنبيه");
             return;
         }
 
-        if (!Amount.TryParseAny(PriceText, out var price, precision: 4))
+        if (!Amount.TryParseAny(PriceText, out var price, maxScale: 4))
         {
             ErrorPresenter.Warn("السعر غير صالح.", "تنبيه");
             return;

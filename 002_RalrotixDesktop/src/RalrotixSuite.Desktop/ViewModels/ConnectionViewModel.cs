@@ -186,12 +186,12 @@ public sealed class ConnectionViewModel : BusyViewModel
             var ok = await RunAsync(async () =>
             {
                 Progress = "نسخة احتياطية من هذا الجهاز…";
-                (await BackupManager.CreateAsync(reason: "manual")).Result.EnsureSuccess();
+                await BackupManager.CreateAsync("manual", uploadToCloud: false);
 
                 Progress = "نقل البيانات…";
                 var p = new Progress<string>(m => Progress = m);
                 report = await ServerDatabase.UploadAsync(
-                    AppPaths.Database, DatabaseKeyStore.GetOrCreate(), endpoint, progress: p);
+                    AppPaths.Database, DatabaseKeyStore.GetOrCreate(), endpoint, replaceExisting: false, progress: p);
             });
             if (!ok) { Progress = null; return; }
 

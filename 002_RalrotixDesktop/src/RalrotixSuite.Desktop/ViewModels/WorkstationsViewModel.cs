@@ -12,9 +12,9 @@ public sealed class WorkstationsViewModel : PageViewModel
     public ObservableCollection<WorkstationView> Rows { get; } = [];
     public IReadOnlyList<ProfileOption> Profiles { get; } =
     [
-        new(WorkstationProfile.Sales, WorkstationProfiles.Label(WorkstationProfile.Sales)),
-        new(WorkstationProfile.Purchases, WorkstationProfiles.Label(WorkstationProfile.Purchases)),
-        new(WorkstationProfile.Accounting, WorkstationProfiles.Label(WorkstationProfile.Accounting)),
+        new(WorkstationProfile.PointOfSale, WorkstationProfiles.Label(WorkstationProfile.PointOfSale)),
+        new(WorkstationProfile.ReadOnly, WorkstationProfiles.Label(WorkstationProfile.ReadOnly)),
+        new(WorkstationProfile.Full, WorkstationProfiles.Label(WorkstationProfile.Full)),
     ];
 
     private WorkstationView? selected;

@@ -16,8 +16,8 @@ namespace Ralrotix.Desktop.ViewModels
         public ObservableCollection<Choice<Guid?>> StationChoices { get; } = new();
         public IReadOnlyList<Choice<PrepMode>> Modes { get; } = new[]
         {
-            new Choice<PrepMode>(PrepMode.MadeOnDemand, "محضّر عند الطلب (صنف خدمي بوصفة)"),
-            new Choice<PrepMode>(PrepMode.Prepacked, "جاهز من المخزون (صنف مخزني)"),
+            new Choice<PrepMode>(PrepMode.MadeToOrder, "محضّر عند الطلب (صنف خدمي بوصفة)"),
+            new Choice<PrepMode>(PrepMode.ReadyMade, "جاهز من المخزون (صنف مخزني)"),
         };
         public ObservableCollection<FsRecipeRow> Recipe { get; } = new();
         public ObservableCollection<FsGroupCheck> GroupChecks { get; } = new();
@@ -87,7 +87,7 @@ namespace Ralrotix.Desktop.ViewModels
                 var id = p.Id;
                 if (await RunAsync(() => AppHost.Run<FoodMenuService>(
                         s => s.SaveMenuItemAsync(id,
-                            new MenuItemInput(station, PrepMode.MadeOnDemand, true, true, 0)))))
+                            new MenuItemInput(station, PrepMode.MadeToOrder, true, true, 0)))))
                     added++;
             }
             await LoadAsync();
@@ -454,7 +454,7 @@ namespace Ralrotix.Desktop.ViewModels
                 ?? _menu.Values.FirstOrDefault(m => m.CategoryId is { } c && catIds.Contains(c));
             var item = new MenuItemView(linked?.ProductId ?? Guid.Empty, linked?.Code ?? "", linked?.Name ?? "صنف تجريبي",
                 linked?.Price ?? 0, null, "", true, true, null, null,
-                PrepMode.MadeOnDemand, 0, false, false, new[] { gid });
+                PrepMode.MadeToOrder, 0, false, false, new[] { gid }, null);
             Views.FsDialogs.AskOptions(item, new[] { group }, null, 1);
         }
 
@@ -500,7 +500,7 @@ namespace Ralrotix.Desktop.ViewModels
             OnMenu = item is not null && item.OnMenu;
             IsAvailable = item?.IsAvailable ?? true;
             Station = StationChoices.FirstOrDefault(s => s.Value == item?.StationId) ?? StationChoices.FirstOrDefault();
-            Mode = Modes.FirstOrDefault(m => m.Value == (item?.PrepMode ?? PrepMode.MadeOnDemand));
+            Mode = Modes.FirstOrDefault(m => m.Value == (item?.PrepMode ?? PrepMode.MadeToOrder));
             Sort = (item?.SortOrder ?? 0).ToString();
 
             foreach (var g in Groups)
@@ -551,7 +551,7 @@ namespace Ralrotix.Desktop.ViewModels
             if (_selected is not { } p) return;
             if (!TryRows(Recipe, false, out var recipe)) return;
             var groups = GroupChecks.Where(g => g.IsChecked).Select(g => g.Group.Id).ToList();
-            var input = new MenuItemInput(_station?.Value, _mode?.Value ?? PrepMode.MadeOnDemand,
+            var input = new MenuItemInput(_station?.Value, _mode?.Value ?? PrepMode.MadeToOrder,
                 IsAvailable, OnMenu, int.TryParse(Sort, out var so) ? so : 0);
 
             if (!await RunAsync(async () =>

@@ -84,7 +84,7 @@ public sealed class FsSetupViewModel : PageViewModel
             Stations.Add(new FsStationRow { Id = x.Id, Code = x.Code, Name = x.Name, Sort = x.SortOrder.ToString(), IsActive = x.IsActive });
     });
 
-    private Task SelectAsync() => RunAsync(SelectCoreAsync, clear: true);
+    private Task SelectAsync() => RunAsync(SelectCoreAsync);
 
     private async Task SelectCoreAsync()
     {
@@ -95,7 +95,7 @@ public sealed class FsSetupViewModel : PageViewModel
         KitchenEnabled = b.KitchenEnabled;
         PreOrdersEnabled = b.PreOrdersEnabled;
         DeliveryEnabled = b.DeliveryEnabled;
-        PayOnClose = b.DineInPayTiming == PayTiming.PayAtCashier;
+        PayOnClose = b.DineInPayTiming == PayTiming.OnClose;
         ReceiptHeader = b.ReceiptHeader ?? "";
         OnPropertyChanged(nameof(IsConfigured));
         OnPropertyChanged(nameof(StatusText));
@@ -114,7 +114,7 @@ public sealed class FsSetupViewModel : PageViewModel
             return;
         var id = _branch.BranchId;
         var type = _activity.Value;
-        if (await RunAsync(() => AppHost.Run(s => s.SetupBranchAsync(id, type)), clear: true))
+        if (await RunAsync(() => AppHost.Run(s => s.SetupBranchAsync(id, type))))
         {
             App.Settings.FsBranchId = id;
             App.Settings.Save();
@@ -129,8 +129,8 @@ public sealed class FsSetupViewModel : PageViewModel
         var id = _branch.BranchId;
         var input = new Application.FoodService.BranchSettingsInput(
             TablesEnabled, KitchenEnabled, PreOrdersEnabled, DeliveryEnabled,
-            PayOnClose ? PayTiming.PayAtCashier : PayTiming.PayOnOrder, ReceiptHeader);
-        if (await RunAsync(() => AppHost.Run(s => s.SaveBranchSettingsAsync(id, input)), clear: true))
+            PayOnClose ? PayTiming.OnClose : PayTiming.OnOrder, ReceiptHeader);
+        if (await RunAsync(() => AppHost.Run(s => s.SaveBranchSettingsAsync(id, input))))
         {
             await LoadAsync();
             ErrorPresenter.Info("حُفظت إعدادات الفرع.", "دفتر النخيل");

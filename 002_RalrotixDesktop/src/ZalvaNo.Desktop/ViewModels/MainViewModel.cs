@@ -77,6 +77,30 @@ public sealed class MainViewModel : ObservableObject, INavigator
                 new NavItem("banks", "البنوك والتحويلات", "\uE825", "treasury.view", n => new BanksViewModel(n)),
                 new NavItem("reconciliations", "مطابقة كشف البنك", "\uE73E", "treasury.view", n => new ReconciliationsViewModel(n)),
             }),
+            ("المطعم", "\uE7BF", new[]
+            {
+                new NavItem("fs-cashier", "الكاشير", "\uE7BF", "fs.orders", n => new FsCashierViewModel(n)),
+                new NavItem("fs-kitchen", "شاشة المطبخ", "\uE8C8", "fs.kitchen", n => new FsKitchenViewModel(n)),
+                new NavItem("fs-pickup", "الطلبات الجاهزة", "\uE73E", "fs.kitchen", n => new FsPickupViewModel(n)),
+                new NavItem("fs-preorders", "الطلبات المسبقة", "\uE787", "fs.preorders", n => new FsPreOrdersViewModel(n)),
+                new NavItem("fs-production", "الإنتاج والهدر", "\uE9F9", "fs.production", n => new FsProductionViewModel(n)),
+                new NavItem("fs-menu", "المنيو والوصفات", "\uE8FD", "fs.menu", n => new FsMenuViewModel(n)),
+                new NavItem("fs-setup", "إعداد الفروع", "\uE713", "fs.menu", n => new FsSetupViewModel(n)),
+                new NavItem("fs-reports", "تقارير المطعم", "\uE9D2", "reports.view", n => new FsReportsViewModel(n)),
+            }),
+            ("البقالة", "\uE7B8", new[]
+            {
+                new NavItem("grocery-receive", "استلام بضاعة من المورد", "\uE7B8", "purchases.create", n => new GroceryReceiveViewModel(n)),
+                new NavItem("grocery-return", "مرتجع كاشير", "\uE7A7", "pos.refund", n => new GroceryReturnViewModel(n)),
+                new NavItem("grocery-items", "وحدات التعبئة والصلاحية", "\uE8F1", "inventory.view", n => new GroceryItemsViewModel(n)),
+                new NavItem("grocery-alerts", "الصلاحية والتنبيهات", "\uE7BA", "inventory.view", n => new GroceryAlertsViewModel(n)),
+                new NavItem("grocery-reports", "تقارير البقالة", "\uE9D2", "reports.view", n => new GroceryReportsViewModel(n)),
+            }),
+            ("الورشة", "\uE90F", new[]
+            {
+                new NavItem("work-orders", "أوامر الشغل", "\uE90F", "workshop.view", n => new WorkOrdersViewModel(n)),
+                new NavItem("vehicles", "السيارات وسجل الصيانة", "\uE804", "workshop.view", n => new VehiclesViewModel(n)),
+            }),
             ("الرواتب", "\uE716", new[]
             {
                 new NavItem("employees", "الموظفون", "\uE716", "payroll.view", n => new EmployeesViewModel(n)),
@@ -188,11 +212,11 @@ public sealed class MainViewModel : ObservableObject, INavigator
         {
             var s = LicenseManager.Instance.Status;
             if (s is null) return "";
-            return $"الترخيص: {s.Title}{(s.Mode == LicenseMode.Grace ? " — " + s.Detail : s.CanPost ? "" : " (قراءة فقط)")}";
+            return $"الترخيص: {s.Title}{(s.Mode == LicenseMode.Warning ? " — " + s.Detail : s.CanPost ? "" : " (قراءة فقط)")}";
         }
     }
     public string EInvoicingStatus => EInvoicingBackground.Status;
-    public bool LicenseOk { get { var l = LicenseManager.Instance.Status; return l is not null && l.CanPost && l.Mode != Ralrotix.Application.Licensing.LicenseMode.Grace; } }
+    public bool LicenseOk { get { var l = LicenseManager.Instance.Status; return l is not null && l.CanPost && l.Mode != Ralrotix.Application.Licensing.LicenseMode.Warning; } }
     public string BackupStatus
     {
         get
@@ -273,7 +297,7 @@ public sealed class MainViewModel : ObservableObject, INavigator
                 && t != SelectedTab);
             if (victim is not null) Tabs.Remove(victim);
         }
-        var tab = new PageTab(page, key, closable: key != "home", CloseTab);
+        var tab = new PageTab(page, key ?? "", isClosable: key != "home", CloseTab);
         Tabs.Add(tab);
         SelectedTab = tab;
         try { await page.LoadAsync(); }

@@ -20,12 +20,12 @@ public sealed record EmployeeRow(EmployeeView Data)
     public string Gross => Display.Money(Data.FixedGross);
     public string Gosi => Data.Gosi switch
     {
-        GosiScheme.SaudiOldRegime => "سعودي (قديم)",
-        GosiScheme.SaudiNewRegime => "سعودي (جديد)",
+        GosiScheme.SaudiExisting => "سعودي (قديم)",
+        GosiScheme.SaudiNew => "سعودي (جديد)",
         GosiScheme.NonSaudi => "غير سعودي",
         _ => "معفى"
     };
-    public string Pay => Data.PaymentMethod == SalaryPayment.BankTransfer ? "بنك" : "نقداً";
+    public string Pay => Data.PaymentMethod == SalaryPayment.Bank ? "بنك" : "نقداً";
     public string Status => Data.IsActive ? "" : "موقوف";
 }
 
@@ -37,12 +37,12 @@ public sealed class EmployeesViewModel : PageViewModel
     {
         GosiOptions =
         [
-            new(GosiScheme.SaudiOldRegime, "سعودي — مسجل قبل 3/7/2024 (9.75% / 11.75%)"),
-            new(GosiScheme.SaudiNewRegime, "سعودي — مسجل من 3/7/2024 (النظام الجديد المتدرج)"),
+            new(GosiScheme.SaudiExisting, "سعودي — مسجل قبل 3/7/2024 (9.75% / 11.75%)"),
+            new(GosiScheme.SaudiNew, "سعودي — مسجل من 3/7/2024 (النظام الجديد المتدرج)"),
             new(GosiScheme.NonSaudi, "غير سعودي (2% أخطار مهنية على المنشأة)"),
             new(GosiScheme.Exempt, "غير مشمول بالتأمينات")
         ];
-        PayOptions = [new(SalaryPayment.BankTransfer, "تحويل بنكي"), new(SalaryPayment.Cash, "نقداً")];
+        PayOptions = [new(SalaryPayment.Bank, "تحويل بنكي"), new(SalaryPayment.Cash, "نقداً")];
         _gosi = GosiOptions[0];
         _pay = PayOptions[0];
         NewCommand = new RelayCommand(Clear, () => CanManage);
@@ -124,7 +124,7 @@ public sealed class EmployeesViewModel : PageViewModel
     public string Other { get => _other; set => Set(ref _other, value); }
     public GosiOption Gosi { get => _gosi; set => Set(ref _gosi, value); }
     public PayMethodOption Pay { get => _pay; set { if (Set(ref _pay, value)) OnPropertyChanged(nameof(IsBank)); } }
-    public bool IsBank => Pay.Method == SalaryPayment.BankTransfer;
+    public bool IsBank => Pay.Method == SalaryPayment.Bank;
     public string Iban { get => _iban; set => Set(ref _iban, value); }
     public string Bank { get => _bank; set => Set(ref _bank, value); }
     public string Phone { get => _phone; set => Set(ref _phone, value); }
@@ -210,7 +210,7 @@ internal static class PayrollStatusText
     public static string Of(Domain.Payroll.PayrollStatus s) => s switch
     {
         Domain.Payroll.PayrollStatus.Draft => "مسودة",
-        Domain.Payroll.PayrollStatus.Approved => "معتمد",
+        Domain.Payroll.PayrollStatus.Posted => "معتمد",
         Domain.Payroll.PayrollStatus.Paid => "مصروف",
         _ => "ملغى"
     };

@@ -42,7 +42,7 @@ public static class BackupManager
         : (bytes / 1_048_576.0).ToString("0.0", CultureInfo.InvariantCulture) + " م.ب";
 
     /// <summary>Creates and stores one encrypted backup.</summary>
-    public static async Task<BackupResult> CreateAsync(string kind, bool uploadToCloud)
+    public static async Task<BackupResult> CreateAsync(string kind, bool uploadToCloud = true)
     {
         await Gate.WaitAsync();
         try
@@ -355,7 +355,7 @@ public static class BackupManager
         }
         var dbKeyHex = (await File.ReadAllTextAsync(Path.Combine(preview.StagingDir, "db.key.hex"))).Trim();
         var report = await ServerDatabase.UploadAsync(Path.Combine(preview.StagingDir, "ralrotix.db"),
-            dbKeyHex, ConnectionSettings.Current.Endpoint(), overwrite: true);
+            dbKeyHex, ConnectionSettings.Current.Endpoint(), replaceExisting: true);
 
         // The backup came from another installation: adopt its recovery key, and hold e-invoice
         // issuing until the operator confirms the serial chain — exactly as a file restore does.

@@ -104,7 +104,7 @@ public sealed class StockTransferViewModel : PageViewModel
         Suggestions.Clear();
         if (ProductSearch.Normalize(query).Length > 0)
             foreach (var p in ProductSearch.Search(_products, query, 50))
-                Suggestions.Add(new ProductSuggestion(new ProductOption(p), StockOnly: false));
+                Suggestions.Add(new ProductSuggestion(new ProductOption(p), SalesPrice: false));
         SelectedSuggestion = Suggestions.FirstOrDefault();
         IsSuggestionsOpen = Suggestions.Count > 0;
     }

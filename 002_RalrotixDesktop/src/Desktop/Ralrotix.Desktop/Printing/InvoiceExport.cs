@@ -1,3 +1,8 @@
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using Ralrotix.Application.Common;
 using Ralrotix.Application.Operations;
 using Ralrotix.Application.Printing;

@@ -1,3 +1,8 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Media;
+using System.Windows.Shapes;
 using System.Globalization;
 using Media = System.Windows.Media;
 using Ralrotix.Application.Common;

@@ -201,7 +201,7 @@ public sealed class PrintTemplatesViewModel : PageViewModel
         var input = new PrintSettingsInput(_template.Value, _accent, _footer, _bank,
             _amountInWords, _signatures);
         var logo = _logoChange;
-        var ok = await RunAsync(() => AppHost.Run((PrintSettingsService s) => s.SaveAsync(input, logo)), saving: true);
+        var ok = await RunAsync(() => AppHost.Run((PrintSettingsService s) => s.SaveAsync(input, logo)));
         if (ok)
         {
             _logoChange = null;

@@ -44,8 +44,8 @@ public sealed class VouchersViewModel : PageViewModel
         Methods =
         [
             new SettlementOption(SettlementType.Cash, "نقداً من الصندوق"),
-            new SettlementOption(SettlementType.CardNetwork, "شبكة (مدى / بطاقة)"),
-            new SettlementOption(SettlementType.BankTransfer, "تحويل بنكي"),
+            new SettlementOption(SettlementType.Card, "شبكة (مدى / بطاقة)"),
+            new SettlementOption(SettlementType.Bank, "تحويل بنكي"),
         ];
         Targets =
         [

@@ -69,7 +69,7 @@ public static class FsDialogs
     /// <summary>Toggle tiles per modifier group, ملاحظة للمطبخ, quantity stepper; returns null on cancel.
     /// <paramref name="preview"/> opens the dialog from product setup and shows what would be added instead of adding it.</summary>
     public static (IReadOnlyList<Guid> Options, decimal Quantity, string? Notes)? AskOptions(
-        MenuItemView item, IReadOnlyList<ModifierGroupView> groups, IReadOnlyList<Guid> selected, decimal quantity, string? notes, bool preview = false)
+        MenuItemView item, IReadOnlyList<ModifierGroupView> groups, IReadOnlyList<Guid>? selected = null, decimal quantity = 1, string? notes = null, bool preview = false)
     {
         var w = NewWindow(preview ? "معاينة في الكاشير — " + item.Name : item.Name, 620, sizeToContent: false);
         w.Height = Math.Min(760, SystemParameters.WorkArea.Height - 40);
@@ -388,7 +388,7 @@ public static class FsDialogs
         bCard.Click += (_, _) => Rebuild(true);
         bSplit.Click += (_, _) =>
         {
-            var ask = PromptWindow.Ask("تقسيم بالتساوي", "عدد الأشخاص", "العدد", allowDecimal: true);
+            var ask = PromptWindow.Ask("تقسيم بالتساوي", "عدد الأشخاص", "العدد", numeric: true);
             if (ask is null || !int.TryParse(ask.Text, out var n) || n < 2 || n > 30) return;
             var total = Due();
             var each = Math.Floor(total / n * 100) / 100m;
@@ -531,7 +531,7 @@ public static class FsDialogs
             var wrap = new WrapPanel();
             foreach (var t in area)
             {
-                var color = t.State switch { TableState.Available => "#16A34A", TableState.Billing => "#2563EB", _ => "#EA580C" };
+                var color = t.State switch { TableState.Free => "#16A34A", TableState.Ready => "#2563EB", _ => "#EA580C" };
                 var brush = (SolidColorBrush)new BrushConverter().ConvertFromString(color)!;
                 var tile = new Button { Width = 140, Height = 110, Margin = new Thickness(6), Cursor = System.Windows.Input.Cursors.Hand, BorderBrush = brush, BorderThickness = new Thickness(t.TableId == current ? 4 : 2), Background = System.Windows.Media.Brushes.White };
                 tile.Content = new StackPanel
@@ -539,7 +539,7 @@ public static class FsDialogs
                     Children =
                     {
                         new TextBlock { Text = t.Name, FontSize = 18, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center, Foreground = brush },
-                        new TextBlock { Text = t.State == TableState.Available ? $"{t.Seats} مقاعد" : Money(t.Total) + " ريال", HorizontalAlignment = HorizontalAlignment.Center, Foreground = System.Windows.Media.Brushes.Black },
+                        new TextBlock { Text = t.State == TableState.Free ? $"{t.Seats} مقاعد" : Money(t.Total) + " ريال", HorizontalAlignment = HorizontalAlignment.Center, Foreground = System.Windows.Media.Brushes.Black },
                         new TextBlock { Text = t.Since is { } since ? $"منذ {(int)(DateTimeOffset.Now - since).TotalMinutes} د" : "متاحة", HorizontalAlignment = HorizontalAlignment.Center, FontSize = 12, Foreground = System.Windows.Media.Brushes.DimGray }
                     }
                 };

@@ -48,7 +48,7 @@ public sealed class AccountStatementViewModel : PageViewModel
             Accounts.Add(a);
         var from = await Lookups.FiscalYearStartAsync();
         From = Display.ToDateTime(from);
-    }, showBusy: false);
+    }, busy: false);
 
     private Task ShowAsync() => RunAsync(async () =>
     {
@@ -61,5 +61,5 @@ public sealed class AccountStatementViewModel : PageViewModel
         foreach (var line in r.Lines) Rows.Add(new StatementRow(line));
         OpeningText = "الرصيد الافتتاحي: " + Display.Money(r.OpeningBalance);
         ClosingText = "الرصيد الختامي: " + Display.Money(r.ClosingBalance);
-    }, showBusy: false);
+    }, busy: false);
 }

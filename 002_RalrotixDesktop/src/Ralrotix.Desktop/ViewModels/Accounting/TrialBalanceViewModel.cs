@@ -50,7 +50,7 @@ public sealed class TrialBalanceViewModel : PageViewModel
         OnPropertyChanged(nameof(TotalsText));
         OnPropertyChanged(nameof(BalanceText));
         OnPropertyChanged(nameof(IsBalanced));
-    }, showBusy: false);
+    }, busy: false);
 
     private void Export()
     {

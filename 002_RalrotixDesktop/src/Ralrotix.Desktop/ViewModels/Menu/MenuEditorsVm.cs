@@ -5,7 +5,7 @@ using Ralrotix.Desktop.Infrastructure;
 namespace Ralrotix.Desktop.ViewModels;
 
 /// <summary>Group preset for the builder: name, mode, maximum and options.</summary>
-public sealed record FsGroupPreset(string Name, int Mode, int Max, string[] Options);
+public sealed record FsGroupPreset(string Name, int Mode, int Max, params string[] Options);
 
 /// <summary>One checkbox row for attaching a menu item to a group/value.</summary>
 public sealed class FsLinkRow : ObservableObject
@@ -35,6 +35,15 @@ public sealed class FsCategoryLinkRow : ObservableObject
 {
     private readonly Action _changed;
     private bool _checked;
+
+    public FsCategoryLinkRow(Guid id, string name, int count, bool isChecked, Action changed)
+    {
+        Id = id;
+        Name = name;
+        CountText = $"{count} صنف";
+        _checked = isChecked;
+        _changed = changed;
+    }
 
     public Guid Id { get; }
     public string Name { get; }

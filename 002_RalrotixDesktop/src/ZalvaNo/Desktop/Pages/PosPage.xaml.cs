@@ -54,7 +54,7 @@ public partial class PosPage : UserControl
             return;
         }
 
-        var command = e.Key switch
+        ICommand? command = e.Key switch
         {
             Key.F9 => vm.PayCashCommand,
             Key.F10 => vm.PayCardCommand,

@@ -95,7 +95,7 @@ public sealed class FsKitchenViewModel : PageViewModel
             foreach (var s in stations.Where(s => s.IsActive)) Stations.Add(new Choice<Guid?>(s.Id, s.Name));
             _station = Stations.FirstOrDefault(s => s.Value == App.Settings.FsStationId) ?? Stations[0];
             OnPropertyChanged(nameof(Station));
-        }, ok: true);
+        });
         await RefreshAsync(silent: false);
         if (!_loop) LoopAsync();
     }
@@ -152,9 +152,9 @@ public sealed class FsKitchenViewModel : PageViewModel
         var ids = new[] { line.View.LineId };
         var ok = line.View.Status switch
         {
-            LineStatus.New => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.StartAsync(ids)), ok: true),
-            LineStatus.Preparing => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.ReadyAsync(ids)), ok: true),
-            _ => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.ServeAsync(ids)), ok: true),
+            LineStatus.New => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.StartAsync(ids))),
+            LineStatus.Preparing => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.ReadyAsync(ids))),
+            _ => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.ServeAsync(ids))),
         };
         await RefreshAsync(silent: !ok);
     }
@@ -168,9 +168,9 @@ public sealed class FsKitchenViewModel : PageViewModel
         if (ids.Count == 0) return;
         _ = from switch
         {
-            LineStatus.New => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.StartAsync(ids)), ok: true),
-            LineStatus.Preparing => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.ReadyAsync(ids)), ok: true),
-            _ => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.ServeAsync(ids)), ok: true),
+            LineStatus.New => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.StartAsync(ids))),
+            LineStatus.Preparing => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.ReadyAsync(ids))),
+            _ => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.ServeAsync(ids))),
         };
         await RefreshAsync(silent: true);
     }
@@ -179,7 +179,7 @@ public sealed class FsKitchenViewModel : PageViewModel
     private async Task AckAsync(KitchenTicketView? t)
     {
         if (t is null) return;
-        await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.AcknowledgeTicketAsync(t.Id)), ok: true);
+        await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.AcknowledgeTicketAsync(t.Id)));
         await RefreshAsync(silent: true);
     }
 }
@@ -208,7 +208,7 @@ public sealed class FsPickupViewModel : PageViewModel
         {
             var branches = await AppHost.Run<FoodMenuService, IReadOnlyList<BranchSettingsView>>(s => s.ListBranchesAsync());
             _branchId = (branches.FirstOrDefault(b => b.BranchId == App.Settings.FsBranchId) ?? branches.FirstOrDefault(b => b.Configured))?.BranchId;
-        }, ok: true);
+        });
         await RefreshAsync();
         if (_loop) return;
         _loop = true;

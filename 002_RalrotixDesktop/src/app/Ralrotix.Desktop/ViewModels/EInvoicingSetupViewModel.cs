@@ -21,7 +21,7 @@ public sealed class EInvoicingSetupViewModel : PageViewModel
     {
         Environments = new[]
         {
-            new EnvironmentOption(ZatcaEnvironment.Developer, "بيئة المطورين (تجربة — OTP ثابت 123345)"),
+            new EnvironmentOption(ZatcaEnvironment.Sandbox, "بيئة المطورين (تجربة — OTP ثابت 123345)"),
             new EnvironmentOption(ZatcaEnvironment.Simulation, "بيئة المحاكاة (OTP من بوابة فاتورة للمحاكاة)"),
             new EnvironmentOption(ZatcaEnvironment.Production, "الإنتاج الفعلي (OTP من بوابة فاتورة)"),
         };
@@ -72,9 +72,9 @@ public sealed class EInvoicingSetupViewModel : PageViewModel
     public int Step => _device?.Status switch
     {
         null => 1,
-        EInvoiceDeviceStatus.Initial => 2,
-        EInvoiceDeviceStatus.ComplianceCertified => 3,
-        EInvoiceDeviceStatus.Production => 4,
+        EInvoiceDeviceStatus.Draft => 2,
+        EInvoiceDeviceStatus.Compliance => 3,
+        EInvoiceDeviceStatus.Active => 4,
         _ => 1,
     };
 
@@ -87,13 +87,13 @@ public sealed class EInvoicingSetupViewModel : PageViewModel
         ? "لم يُسجَّل جهاز بعد. أكمل بيانات المنشأة ثم أنشئ الجهاز."
         : _device.Status switch
         {
-            EInvoiceDeviceStatus.Initial =>
+            EInvoiceDeviceStatus.Draft =>
                 $"الخطوة 2 من 4: أُنشئ الجهاز {_device.CommonName}. أدخل رمز OTP من بوابة «فاتورة».",
-            EInvoiceDeviceStatus.ComplianceCertified =>
+            EInvoiceDeviceStatus.Compliance =>
                 string.IsNullOrEmpty(_device.CompliancePassed)
                     ? "الخطوة 3 من 4: صدرت شهادة الامتثال. شغّل فحوص الامتثال."
                     : "الخطوة 4 من 4: اجتزت فحوص الامتثال. فعّل الربط (شهادة الإنتاج).",
-            EInvoiceDeviceStatus.Production =>
+            EInvoiceDeviceStatus.Active =>
                 $"✓ الفوترة الإلكترونية مفعّلة منذ {Display.Date(DateOnly.FromDateTime(_device.ActivatedAt!.Value.LocalDateTime))} — " +
                 $"الفواتير المختومة: {_device.LastIcv}" +
                 (_device.CertificateExpiresAt is { } exp
@@ -189,7 +189,7 @@ public sealed class EInvoicingSetupViewModel : PageViewModel
         var profile = new CompanyProfile(
             LegalAr.Trim(), N(LegalEn), Trade.Trim(), N(Cr), VatRegistered, N(Vat),
             new AddressInput(N(Building), N(Street), N(District), N(City), N(Postal), N(Additional)));
-        if (await RunAsync(() => AppHost.Run<CompanyService>(s => s.SaveAsync(profile)), success: false))
+        if (await RunAsync(() => AppHost.Run<CompanyService>(s => s.SaveAsync(profile))))
             ErrorPresenter.Info("تم حفظ بيانات المنشأة.");
     }
 
@@ -207,7 +207,7 @@ public sealed class EInvoicingSetupViewModel : PageViewModel
         {
             Checks.Clear();
             Apply(d);
-            if (Environment.Value == ZatcaEnvironment.Developer)
+            if (Environment.Value == ZatcaEnvironment.Sandbox)
                 Otp = "123345"; // بيئة المطورين: رمز ثابت
         }
     }

@@ -39,7 +39,7 @@ public sealed class StockViewModel : PageViewModel
             if (value is null) return;
             Product = Products.FirstOrDefault(p => p.Id == value.Data.ProductId);
             Warehouse = Warehouses.FirstOrDefault(w => w.Id == value.Data.WarehouseId) ?? Warehouse;
-            RunAsync(LoadCardAsync, showBusy: false);
+            RunAsync(LoadCardAsync, busy: false);
         }
     }
     public ProductOption? Product { get => _product; set => Set(ref _product, value); }

@@ -20,6 +20,7 @@ public sealed partial class StatementLineRow : ObservableObject
     public string Deposit => Data.Amount > 0 ? Display.Money(Data.Amount) : "";
     public string Withdrawal => Data.Amount < 0 ? Display.Money(-Data.Amount) : "";
     public string Match => Data.MatchedNumber ?? (IsMatched ? "✓" : "");
+    public bool IsMatched => Data.MatchedJournalLineId is not null || Data.CreatedEntryId is not null;
 }
 
 /// <summary>سطر من كشف الحساب في التطابق.</summary>
@@ -41,9 +42,9 @@ public sealed class BookLineRow : ObservableObject
 
     public string State => Data.Kind switch
     {
-        BankMatchKind.Matched => "مطابق",
-        BankMatchKind.Adjustment => "متقابل",
-        BankMatchKind.Earlier => "سابق",
+        BankMatchKind.Statement => "مطابق",
+        BankMatchKind.Offset => "متقابل",
+        BankMatchKind.Opening => "سابق",
         _ => "معلّق",
     };
 }

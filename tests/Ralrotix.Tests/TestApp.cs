@@ -28,10 +28,10 @@ public sealed class TestApp : IAsyncDisposable
         Services = services.BuildServiceProvider();
     }
 
-    public static Task<TestApp> NewAsync(bool company = true)
+    public static Task<TestApp> NewAsync(bool company = true, Action<IServiceCollection>? extra = null)
     {
         var path = Path.Combine(Path.GetTempPath(), $"ralrotix-{Guid.NewGuid():N}.db");
-        return StartAsync(new TestApp(s => s.AddRalrotixSqlite(path, "key-" + Guid.NewGuid().ToString("N")), path), company);
+        return StartAsync(new TestApp(s => { s.AddRalrotixSqlite(path, "key-" + Guid.NewGuid().ToString("N")); extra?.Invoke(s); }, path), company);
     }
 
     public static Task<TestApp> NewPostgresAsync(string connectionString, bool company = true) =>

@@ -660,7 +660,9 @@ public sealed class EInvoiceService(
                   + (doc.Simplified ? "" : " لم تُستلم نسخة الهيئة المعتمدة في هذه الاستجابة؛ يمكن تنزيلها من بوابة «فاتورة».")
                   + "\n" + r.Detail()
                 : r.Detail();
-            doc.RecordAttempt(status, detail, r.ClearedInvoice, clock.UtcNow);
+            // clearedInvoice يصل Base64؛ يُحفظ XML نصاً كما يقرؤه التصدير ورمز QR.
+            doc.RecordAttempt(status, detail,
+                r.ClearedInvoice is { } cleared ? System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(cleared)) : null, clock.UtcNow);
             await uow.SaveChangesAsync(ct);
             switch (status)
             {

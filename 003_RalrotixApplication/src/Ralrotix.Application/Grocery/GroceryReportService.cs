@@ -27,8 +27,8 @@ public sealed class GroceryReportService
     {
         _current.Demand("reports.view");
         if (to < from) throw new Common.ValidationException("report.period", "تاريخ النهاية قبل البداية.");
-        var sales = (await _documents.ListSalesAsync(_current.TenantId, from, to, ct)).Where(i => !i.IsCancelled).ToList();
-        var rets = (await _documents.ListSalesReturnsAsync(_current.TenantId, from, to, ct)).Where(r => r.Status == DocumentStatus.Posted).ToList();
+        var sales = (await _documents.ListSalesWithLinesAsync(_current.TenantId, from, to, ct)).Where(i => !i.IsCancelled).ToList();
+        var rets = (await _documents.ListSalesReturnsWithLinesAsync(_current.TenantId, from, to, ct)).Where(r => r.Status == DocumentStatus.Posted).ToList();
         return (sales, rets);
     }
 

@@ -225,7 +225,7 @@ public sealed class SalesService
         _documents.Add(invoice);
 
         // قيد الفاتورة: الإيراد والضريبة والتسوية.
-        var groups = invoice.Lines.GroupBy(l => l.IsStock ? AccountRole.Inventory : AccountRole.SalesRevenue).ToDictionary(g => g.Key, g => g.Sum(l => l.GrossAmount));
+        var groups = invoice.Lines.GroupBy(l => l.IsStock ? AccountRole.SalesRevenue : AccountRole.ServiceRevenue).ToDictionary(g => g.Key, g => g.Sum(l => l.GrossAmount));
         var posting = await _posting.PostAsync(new AutoPostingRequest(
             JournalSource.SalesInvoice, invoice.Id, number, r.IssueDate, r.IssueDate,
             $"فاتورة مبيعات {number} — {customerName}",

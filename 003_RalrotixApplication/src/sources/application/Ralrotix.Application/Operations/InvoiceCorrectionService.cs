@@ -156,7 +156,7 @@ public sealed partial class InvoiceCorrectionService(
                     decimal factor = original.Lines.First(o => o.LineNo == line.OriginalLineNo).UnitFactor;
                     decimal cost = await _stock.IssueAsync(line.ProductId!.Value, line.Description, note.WarehouseId!.Value,
                         r.IssueDate, MoneyMath.RoundQuantity(line.Quantity * factor), tenant.AllowNegativeStock,
-                        StockMovementType.SaleReturnIn, "sales_debit_note", note.Id, number, t);
+                        StockMovementType.SaleIssue, "sales_debit_note", note.Id, number, t);
                     note.SetLineCost(line.LineNo, cost);
                 }
             }

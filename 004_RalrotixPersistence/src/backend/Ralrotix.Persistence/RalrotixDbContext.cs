@@ -178,6 +178,7 @@ public sealed class RalrotixDbContext : DbContext
         Tenanted<JournalEntry>(m, "journal_entries", b =>
         {
             b.Property(e => e.ExchangeRate).HasPrecision(18, 6);
+            b.Property(e => e.Number).IsRequired(false);
             b.HasMany(e => e.Lines).WithOne().HasForeignKey(l => l.JournalEntryId);
             b.Navigation(e => e.Lines)
              .UsePropertyAccessMode(PropertyAccessMode.Field);

@@ -648,7 +648,7 @@ CREATE TABLE grocery_product_settings (
 
 CREATE TABLE journal_entries (
     id uuid NOT NULL,
-    number text NOT NULL,
+    number text,
     document_date date NOT NULL,
     posting_date date NOT NULL,
     status integer NOT NULL,

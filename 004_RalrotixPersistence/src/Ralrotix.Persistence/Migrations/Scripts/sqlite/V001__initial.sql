@@ -613,7 +613,7 @@ CREATE TABLE "grocery_product_settings" (
 
 CREATE TABLE "journal_entries" (
     "id" TEXT NOT NULL CONSTRAINT "PK_journal_entries" PRIMARY KEY,
-    "number" TEXT NOT NULL,
+    "number" TEXT NULL,
     "document_date" TEXT NOT NULL,
     "posting_date" TEXT NOT NULL,
     "status" INTEGER NOT NULL,

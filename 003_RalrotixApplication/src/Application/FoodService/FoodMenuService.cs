@@ -340,7 +340,7 @@ public sealed class FoodMenuService
         _current.Demand("fs.menu");
         var product = await _catalog.GetProductAsync(_current.TenantId, productId, ct)
             ?? throw new Common.NotFoundException("product.not_found", "الصنف غير موجود.");
-        if (input.PrepMode == PrepMode.ReadyMade && product.IsStock)
+        if (input.PrepMode == PrepMode.MadeToOrder && product.IsStock)
         {
             throw new Common.ValidationException("fs.prep_stock",
                 $"«{product.NameAr}» صنف مخزني: اجعله «جاهز من المخزون»، أو عرّفه صنفاً خدمياً بوصفة ليُحضَّر عند الطلب.");

@@ -235,7 +235,7 @@ public sealed class FoodProductionService(
       // Consume the recipe ingredients of items whose menu item is fifo-prepared.
       decimal depositBefore = pre.Paid;
       var items = (await fs.ListMenuItemsAsync(current.TenantId, t)).ToDictionary(i => i.ProductId);
-      var made = lines.Where(l => items.TryGetValue(l.ProductId, out var sellable) && sellable.PrepMode == PrepMode.ReadyMade).ToList();
+      var made = lines.Where(l => items.TryGetValue(l.ProductId, out var sellable) && sellable.PrepMode == PrepMode.MadeToOrder).ToList();
       if (made.Count > 0) {
         var tenant = await tenants.GetAsync(current.TenantId, t) ?? throw new NotFoundException("tenant.not_found", "المنشأة غير موجودة.");
         var recipesAll = await fs.ListRecipeLinesAsync(current.TenantId, [.. made.Select(q => q.ProductId).Distinct()], t);
@@ -253,7 +253,7 @@ public sealed class FoodProductionService(
               PostingRules.CostOfSales(recipeCost, pre.Number), $"fs-preorder-consume:{pre.Id}", pre.BranchId), t);
       }
       var invoice = await sales.PostCoreAsync(new SalesInvoiceRequest(
-          SalesInvoiceKind.Standard, clock.Today, pre.CustomerId, SettlementType.Credit,
+          SalesInvoiceKind.Simplified, clock.Today, pre.CustomerId, SettlementType.Credit,
           pre.WarehouseId,
           [.. lines.Select(l => new DocumentLineRequest(l.ProductId, l.Quantity, l.UnitPrice, default, Description: l.Notes is { Length: > 0 } n ? $"{l.Name} ({n})" : null))],
           r.IdempotencyKey, Notes: $"الطلب المسبق {pre.Number}", PosShiftId: r.ShiftId), replacesId: null, t);

@@ -27,7 +27,7 @@ public sealed class FoodReportService
     {
         current.Demand("reports.view");
         if (to < from) throw new ValidationException("report.period", "تاريخ النهاية قبل البداية.");
-        var list = await documents.ListSalesAsync(current.TenantId, from, to, ct);
+        var list = await documents.ListSalesWithLinesAsync(current.TenantId, from, to, ct);
         return list.Where(i => !i.IsCancelled && (!branchId.HasValue || i.BranchId == branchId)).ToList();
     }
 
@@ -118,7 +118,7 @@ public sealed class FoodReportService
     public async Task<FsProfitReport> ProfitAsync(DateOnly from, DateOnly to, CancellationToken ct = default)
     {
         var sales = await SalesAsync(from, to, null, ct);
-        var rets = (await documents.ListSalesReturnsAsync(current.TenantId, from, to, ct)).Where(r => r.Status != DocumentStatus.Cancelled).ToList();
+        var rets = (await documents.ListSalesReturnsWithLinesAsync(current.TenantId, from, to, ct)).Where(r => r.Status != DocumentStatus.Cancelled).ToList();
         var consumptions = await movements.ListMovementsByTypeAsync(current.TenantId, StockMovementType.Consumption, from, to, ct);
         var consumed = consumptions.Sum(m => m.CostAmount);
         // الموجودات المدرجة في الاستهلاك هي "المُهدر" نفسه فلا تُخصم مرة ثانية عند احتسابها

@@ -13,10 +13,10 @@ public sealed class FsKdsLine(KitchenLineView v)
     public string Detail => string.Join(" · ", new[] { View.ModifiersText, View.Notes is { Length: > 0 } n ? "ملاحظة: " + n : null }
         .Where(x => !string.IsNullOrWhiteSpace(x)));
     public bool HasDetail => !string.IsNullOrEmpty(Detail);
-    public string StateKey => View.Status switch { LineStatus.New => "new", LineStatus.Preparing => "prep", _ => "ready" };
-    public string StatusText => View.Status switch { LineStatus.New => "جديد", LineStatus.Preparing => "قيد التحضير", _ => "جاهز" };
+    public string StateKey => View.Status switch { LineStatus.Sent => "new", LineStatus.Preparing => "prep", _ => "ready" };
+    public string StatusText => View.Status switch { LineStatus.Sent => "جديد", LineStatus.Preparing => "قيد التحضير", _ => "جاهز" };
     /// <summary>ما تضغط عليه اليد عند البند.</summary>
-    public string ActionText => View.Status switch { LineStatus.New => "بدء", LineStatus.Preparing => "جاهز", _ => "تسليم" };
+    public string ActionText => View.Status switch { LineStatus.Sent => "بدء", LineStatus.Preparing => "جاهز", _ => "تسليم" };
 }
 
 public sealed class FsKdsCard(Guid orderId, string title, string subtitle, int wait, IReadOnlyList<FsKdsLine> lines)
@@ -72,7 +72,7 @@ public sealed class FsKitchenViewModel : PageViewModel
     public FsKitchenViewModel(INavigator navigator) : base(navigator)
     {
         LineCommand = new AsyncCommand(p => LineAsync(p as FsKdsLine), _ => !IsBusy);
-        StartAllCommand = new AsyncCommand(p => AllAsync(p as FsKdsCard, LineStatus.New), _ => !IsBusy);
+        StartAllCommand = new AsyncCommand(p => AllAsync(p as FsKdsCard, LineStatus.Sent), _ => !IsBusy);
         ReadyAllCommand = new AsyncCommand(p => AllAsync(p as FsKdsCard, LineStatus.Preparing), _ => !IsBusy);
         ServeAllCommand = new AsyncCommand(p => AllAsync(p as FsKdsCard, LineStatus.Ready), _ => !IsBusy);
         AckCommand = new AsyncCommand(p => AckAsync(p as KitchenTicketView));
@@ -152,7 +152,7 @@ public sealed class FsKitchenViewModel : PageViewModel
         var ids = new[] { line.View.LineId };
         var ok = line.View.Status switch
         {
-            LineStatus.New => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.StartAsync(ids))),
+            LineStatus.Sent => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.StartAsync(ids))),
             LineStatus.Preparing => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.ReadyAsync(ids))),
             _ => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.ServeAsync(ids))),
         };
@@ -163,12 +163,12 @@ public sealed class FsKitchenViewModel : PageViewModel
     private async Task AllAsync(FsKdsCard? card, LineStatus from)
     {
         if (card is null) return;
-        var ids = card.Lines.Where(l => l.View.Status == from || (from == LineStatus.Preparing && l.View.Status == LineStatus.New))
+        var ids = card.Lines.Where(l => l.View.Status == from || (from == LineStatus.Preparing && l.View.Status == LineStatus.Sent))
             .Select(l => l.View.LineId).ToList();
         if (ids.Count == 0) return;
         _ = from switch
         {
-            LineStatus.New => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.StartAsync(ids))),
+            LineStatus.Sent => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.StartAsync(ids))),
             LineStatus.Preparing => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.ReadyAsync(ids))),
             _ => await RunAsync(() => AppHost.Run<FoodOrderService>(s => s.ServeAsync(ids))),
         };

@@ -514,6 +514,15 @@ public sealed class FoodOrderService
 
             // حصة خصم الطلب النسبية لهذه الفاتورة، على قيمة البنود المطلوبة فقط
             var docDiscount = order.TakeDiscountShare(net06, isFinal);
+            // خصم الطلب شامل الضريبة وخصم مستند الفاتورة قبلها: تُحمَّل الحصة على البنود خصماً شاملاً
+            var left = docDiscount;
+            for (var i = 0; i < net.Count && left > 0; i++)
+            {
+                var share = i == net.Count - 1 ? left
+                    : Math.Min(left, MoneyMath.Round(docDiscount * (net[i].Quantity * net[i].UnitPrice - net[i].LineDiscount) / net06));
+                net[i] = net[i] with { LineDiscount = net[i].LineDiscount + share };
+                left -= share;
+            }
 
             // ما لا يمر بشاشة المطبخ أو جهز قبل الدفع يُستهلك الآن
             var branch = await SettingsAsync(order.BranchId, t);
@@ -534,7 +543,7 @@ public sealed class FoodOrderService
             var inv = await sales.PostCoreAsync(new SalesInvoiceRequest(
                 r.TaxInvoice ? SalesInvoiceKind.Standard : SalesInvoiceKind.Simplified,
                 clock.Today, r.CustomerId, settlement, order.WarehouseId, net,
-                r.IdempotencyKey, docDiscount,
+                r.IdempotencyKey, 0m,
                 $"طلب {order.Number} · استلام {order.PickupNumber}", null, customerName, null, null,
                 shift.Id, settlement == SettlementType.Mixed ? card : (decimal?)null), null, t);
 

@@ -17,7 +17,6 @@ public class AccountingJobTests
 {
     private static readonly int Y = DateTime.Today.Year;
     private static DateOnly D(int m, int d) => new(Y, m, d);
-    private static string Key() => Guid.NewGuid().ToString("N");
 
     private static async Task<Dictionary<string, Guid>> CodesAsync(TestApp app) =>
         (await app.Run<AccountService, IReadOnlyList<AccountView>>(s => s.ListAsync())).ToDictionary(a => a.Code, a => a.Id);

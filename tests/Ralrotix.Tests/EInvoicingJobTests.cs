@@ -16,7 +16,6 @@ namespace Ralrotix.Tests;
 /// <summary>Jobs 51–54 (jobs.md §1 E-invoicing): onboarding, issue and submit, the log, the hold — through ZatcaHttpGateway and the stand-in.</summary>
 public sealed class EInvoicingJobTests : IAsyncLifetime
 {
-    private static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.Today);
     private WebApplication _zatca = null!;
     private string _address = "";
 

@@ -13,8 +13,6 @@ namespace Ralrotix.Tests;
 /// <summary>Jobs 55–62 (jobs.md §1, food service) through the services as the Fs* view models call them.</summary>
 public class FoodServiceJobTests
 {
-    private static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.Today);
-    private static string Key() => $"test:{Guid.NewGuid():N}";
     private const decimal Opening = 20m + 400m + 150m + 160m + 50m + 25m;   // the stock ShopAsync takes in
 
     /// <summary>A restaurant branch (jobs 59, 58): ingredients in stock, burger and coffee made to order from

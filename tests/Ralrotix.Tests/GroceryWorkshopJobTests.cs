@@ -18,8 +18,6 @@ namespace Ralrotix.Tests;
 /// <summary>Grocery jobs 63–68 and workshop jobs 69–71 (jobs.md §1) through the services as the desktop calls them.</summary>
 public class GroceryWorkshopJobTests
 {
-    private static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.Today);
-    private static string Key() => $"test:{Guid.NewGuid():N}";
 
     private static async Task<Guid> ProductAsync(TestApp app, string name, decimal price, decimal? reorder = null, ProductType type = ProductType.Stock)
     {
@@ -28,13 +26,6 @@ public class GroceryWorkshopJobTests
         var tax = (await app.Run<CatalogService, IReadOnlyList<TaxCodeView>>(s => s.ListTaxCodesAsync())).First(t => t.RatePercent == 15m);
         return await app.Run<CatalogService, Guid>(s => s.SaveProductAsync(null, new ProductInput(
             code, name, null, type, null, unit.Id, price, null, false, tax.Id, reorder, null, [])));
-    }
-
-    private static async Task<Guid> PartyAsync(TestApp app, PartyKind kind, string name)
-    {
-        var code = await app.Run<PartyService, string>(s => s.SuggestCodeAsync(kind));
-        return await app.Run<PartyService, Guid>(s => s.SaveAsync(kind, null, new PartyInput(code, name, null, null, null, null, null,
-            new AddressInput(null, null, null, "الرياض", null, null), 30, null)));
     }
 
     private static async Task<Guid> CartonAsync(TestApp app, Guid product, decimal factor, decimal price)
@@ -94,7 +85,7 @@ public class GroceryWorkshopJobTests
     public async Task Job64_Receive_purchase_with_expiry_batches()
     {
         await using var app = await TestApp.NewAsync();
-        var supplier = await PartyAsync(app, PartyKind.Supplier, "مورد الألبان");
+        var supplier = await app.PartyAsync(PartyKind.Supplier, "مورد الألبان");
         var milk = await ProductAsync(app, "حليب", 6m);
         var rice = await ProductAsync(app, "أرز", 20m);
         var carton = await CartonAsync(app, rice, 10m, 190m);
@@ -117,7 +108,7 @@ public class GroceryWorkshopJobTests
     public async Task Job65_Expiry_and_low_stock_alerts_write_off_expired_batch()
     {
         await using var app = await TestApp.NewAsync();
-        var supplier = await PartyAsync(app, PartyKind.Supplier, "مورد");
+        var supplier = await app.PartyAsync(PartyKind.Supplier, "مورد");
         var milk = await ProductAsync(app, "حليب", 6m);
         var rice = await ProductAsync(app, "أرز", 20m, reorder: 5m);
         await app.Run<GroceryService>(s => s.SaveItemSettingsAsync(milk, new GroceryItemSettingsInput(true, 10)));
@@ -146,7 +137,7 @@ public class GroceryWorkshopJobTests
     /// <summary>Stock of milk 20 @ 4 and rice 30 @ 15 (cartons of 10), a shift, and a cash sale of 4 milk and 1 rice carton.</summary>
     private static async Task<(Guid Milk, Guid Rice, Guid Carton, Guid Supplier, ShiftView Shift, GrocerySaleResult Sale)> ShopAsync(TestApp app)
     {
-        var supplier = await PartyAsync(app, PartyKind.Supplier, "مورد");
+        var supplier = await app.PartyAsync(PartyKind.Supplier, "مورد");
         var milk = await ProductAsync(app, "حليب", 6m);
         var rice = await ProductAsync(app, "أرز", 20m);
         var carton = await CartonAsync(app, rice, 10m, 190m);
@@ -220,7 +211,7 @@ public class GroceryWorkshopJobTests
     public async Task Job68_Till_sell_hold_resume_shift_cash_in_out_and_close()
     {
         await using var app = await TestApp.NewAsync();
-        var supplier = await PartyAsync(app, PartyKind.Supplier, "مورد");
+        var supplier = await app.PartyAsync(PartyKind.Supplier, "مورد");
         var milk = await ProductAsync(app, "حليب", 6m);
         var bread = await ProductAsync(app, "خبز", 2m);
         await ReceiveAsync(app, supplier, Today, new GroceryPurchaseLine(milk, 20, 4m), new GroceryPurchaseLine(bread, 50, 1m));
@@ -297,7 +288,7 @@ public class GroceryWorkshopJobTests
     {
         await using var app = await TestApp.NewAsync();
         var setup = await app.Run<WorkshopService, WorkshopSetupView>(s => s.EnsureSetupAsync());
-        var supplier = await PartyAsync(app, PartyKind.Supplier, "مورد قطع");
+        var supplier = await app.PartyAsync(PartyKind.Supplier, "مورد قطع");
         var pads = await ProductAsync(app, "فحمات فرامل", 100m);
         var oil = await ProductAsync(app, "زيت", 40m);
         await ReceiveAsync(app, supplier, Today, new GroceryPurchaseLine(pads, 10, 50m), new GroceryPurchaseLine(oil, 10, 20m));

@@ -14,8 +14,6 @@ namespace Ralrotix.Tests;
 /// <summary>Jobs 9, 11–19, 21, 22 (jobs.md §1): purchases, parties and inventory through the services.</summary>
 public class PurchaseInventoryJobTests
 {
-    private static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.Today);
-    private static string Key() => $"test:{Guid.NewGuid():N}";
 
     private static PartyInput Party(string code, string name) =>
         new(code, name, null, null, null, null, null, new AddressInput(null, null, null, "الرياض", null, null), 30, null);

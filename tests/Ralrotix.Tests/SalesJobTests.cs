@@ -20,8 +20,6 @@ namespace Ralrotix.Tests;
 /// <summary>Jobs 1–8 and 10 (jobs.md §1 Sales): POS, invoices, quotations, orders, returns, corrections, print data.</summary>
 public class SalesJobTests
 {
-    private static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.Today);
-    private static string Key() => $"test:{Guid.NewGuid():N}";
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<Guid, decimal> Prices = new();
     private static DocumentLineRequest Line(Guid p, decimal q) => new(p, q, Prices[p]);
 

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Ralrotix.Application;
 using Ralrotix.Application.Identity;
+using Ralrotix.Application.Operations;
 using Ralrotix.Application.Abstractions;
 using Ralrotix.Application.Setup;
 using Ralrotix.Desktop.Infrastructure;
@@ -13,6 +14,8 @@ namespace Ralrotix.Tests;
 public sealed class TestApp : IAsyncDisposable
 {
     public const string Password = "Ralrotix#2026";
+    public static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.Today);
+    public static string Key() => $"test:{Guid.NewGuid():N}";
     public DesktopSession Session { get; } = new();
     public ServiceProvider Services { get; }
     public string? DatabasePath { get; }
@@ -58,6 +61,14 @@ public sealed class TestApp : IAsyncDisposable
 
     public async Task LoginAsync(string tenantCode, string user, string password) =>
         Session.SignIn(await Run<AuthService, LoginResult>(s => s.LoginAsync(new LoginRequest(tenantCode, user, password))));
+
+    /// <summary>A customer or supplier with the suggested code, as the parties screen saves one.</summary>
+    public async Task<Guid> PartyAsync(PartyKind kind, string name)
+    {
+        var code = await Run<PartyService, string>(s => s.SuggestCodeAsync(kind));
+        return await Run<PartyService, Guid>(s => s.SaveAsync(kind, null, new PartyInput(code, name, null, null, null, null, null,
+            new AddressInput(null, null, null, "الرياض", null, null), 30, null)));
+    }
 
     public async Task<T> Run<TService, T>(Func<TService, Task<T>> call) where TService : notnull
     {

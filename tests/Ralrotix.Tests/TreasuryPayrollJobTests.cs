@@ -16,15 +16,6 @@ namespace Ralrotix.Tests;
 /// <summary>Jobs 20, 23–28 (jobs.md §1): stock count, import, vouchers, banks, reconciliation, payroll.</summary>
 public class TreasuryPayrollJobTests
 {
-    private static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.Today);
-    private static string Key() => $"test:{Guid.NewGuid():N}";
-
-    private static async Task<Guid> PartyAsync(TestApp app, PartyKind kind, string name)
-    {
-        var code = await app.Run<PartyService, string>(s => s.SuggestCodeAsync(kind));
-        return await app.Run<PartyService, Guid>(s => s.SaveAsync(kind, null, new PartyInput(code, name, null, null, null, null, null,
-            new AddressInput(null, null, null, "الرياض", null, null), 30, null)));
-    }
 
     private static async Task<Guid> ProductAsync(TestApp app, string name)
     {
@@ -135,8 +126,8 @@ public class TreasuryPayrollJobTests
     public async Task Job24_Vouchers_receipt_from_customer_payment_to_supplier_listed_by_period()
     {
         await using var app = await TestApp.NewAsync();
-        var customer = await PartyAsync(app, PartyKind.Customer, "عميل");
-        var supplier = await PartyAsync(app, PartyKind.Supplier, "مورد");
+        var customer = await app.PartyAsync(PartyKind.Customer, "عميل");
+        var supplier = await app.PartyAsync(PartyKind.Supplier, "مورد");
         var roles = await RolesAsync(app);
         VoucherRequest Voucher(VoucherDirection d, SettlementType m, VoucherTarget t, Guid party, decimal amount, Guid? treasury = null) =>
             new(d, Today, m, t, party, null, amount, "سند اختبار", Key(), TreasuryAccountId: treasury);
@@ -196,8 +187,8 @@ public class TreasuryPayrollJobTests
         await using var app = await TestApp.NewAsync();
         var roles = await RolesAsync(app);
         var bank = Assert.Single(await app.Run<BankService, IReadOnlyList<BankAccountView>>(s => s.ListAsync()));
-        var customer = await PartyAsync(app, PartyKind.Customer, "عميل");
-        var supplier = await PartyAsync(app, PartyKind.Supplier, "مورد");
+        var customer = await app.PartyAsync(PartyKind.Customer, "عميل");
+        var supplier = await app.PartyAsync(PartyKind.Supplier, "مورد");
         var d1 = Today.AddDays(-3);
         var d2 = Today.AddDays(-2);
         await app.Run<VoucherService, DocumentPostResult>(s => s.CreateAndPostAsync(new VoucherRequest(VoucherDirection.Receipt, d1,

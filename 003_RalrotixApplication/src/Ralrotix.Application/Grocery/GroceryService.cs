@@ -656,7 +656,7 @@ public sealed class GroceryService
         if (doc is null)
         {
             var device = await _documents.GetCurrentEInvoiceDeviceAsync(_current.TenantId, ct);
-            return device is not null && device.Status == EInvoiceDeviceStatus.Compliance
+            return device is not null && device.Status == EInvoiceDeviceStatus.Active
                 ? "قيد التجهيز للإرسال" : "الربط مع الهيئة غير مفعّل";
         }
         return doc.Status switch

@@ -57,6 +57,7 @@ public partial class App : System.Windows.Application
 
         if (AppHost.MustConnect)
             new Windows.ConnectionSetupDialog { FirstRun = true }.ShowDialog();
+        if (AppHost.MustConnect && AppHost.IsServerMode) return; // the dialog saved server mode and restarted the program
         if (AppHost.ShowLogin() is not null)
         {
             new Windows.LicenseWindow { IsStartupGate = true }.ShowDialog();

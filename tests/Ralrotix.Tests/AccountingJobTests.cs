@@ -15,8 +15,10 @@ namespace Ralrotix.Tests;
 /// <summary>Jobs 29–42 (accounting and reports) through the shared registration, as the desktop view models call them.</summary>
 public class AccountingJobTests
 {
-    private static readonly int Y = DateTime.Today.Year;
+    /// <summary>Last year, the company's first fiscal year: every date below is past, whatever today is.</summary>
+    private static readonly int Y = Today.Year - 1;
     private static DateOnly D(int m, int d) => new(Y, m, d);
+    private static Task<TestApp> NewAppAsync() => TestApp.NewAsync(fiscalStart: D(1, 1));
 
     private static async Task<Dictionary<string, Guid>> CodesAsync(TestApp app) =>
         (await app.Run<AccountService, IReadOnlyList<AccountView>>(s => s.ListAsync())).ToDictionary(a => a.Code, a => a.Id);
@@ -80,7 +82,7 @@ public class AccountingJobTests
     [Fact]
     public async Task Job29_ChartOfAccounts_SubAccount_Rename_Deactivate()
     {
-        await using var app = await TestApp.NewAsync();
+        await using var app = await NewAppAsync();
         var id = await app.Run<AccountService, Guid>(s => s.CreateAsync(new("110103", "صندوق الفرع", "Branch cash", "1101", null, true)));
         await app.Run<AccountService, Guid>(s => s.CreateAsync(new("110104", "صندوق المعرض", "Showroom cash", "1101", null, true)));
         await Assert.ThrowsAsync<ConflictException>(() => app.Run<AccountService, Guid>(s => s.CreateAsync(new("110103", "مكرر", "Dup", "1101", null, true))));
@@ -101,7 +103,7 @@ public class AccountingJobTests
     [Fact]
     public async Task Job30_31_Journal_Draft_Update_Post_Reverse()
     {
-        await using var app = await TestApp.NewAsync();
+        await using var app = await NewAppAsync();
         var c = await CodesAsync(app);
         var id = await app.Run<JournalService, Guid>(s => s.CreateDraftAsync(Entry(D(2, 5), "مصروفات فبراير",
             new(c["53"], 800m, 0), new(c["54"], 100m, 0), new(c["110101"], 0, 800m))));
@@ -129,7 +131,7 @@ public class AccountingJobTests
     [Fact]
     public async Task Job32_33_FixedAssets_Register_Depreciate_Cancel_Dispose()
     {
-        await using var app = await TestApp.NewAsync();
+        await using var app = await NewAppAsync();
         var c = await CodesAsync(app);
         var cats = await app.Run<AssetService, IReadOnlyList<AssetCategoryView>>(s => s.ListCategoriesAsync());
         var address = new AddressInput("1234", "طريق الملك فهد", "العليا", "الرياض", "12211", "5678");
@@ -180,7 +182,7 @@ public class AccountingJobTests
     [Fact]
     public async Task Job34_OpeningBalances_Import()
     {
-        await using var app = await TestApp.NewAsync();
+        await using var app = await NewAppAsync();
         var c = await CodesAsync(app);
         var key = Key();
         OpeningBalanceLine[] lines = [new("110101", 10000m, 0), new("110102", 5000m, 0), new("31", 0, 12000m)];
@@ -196,7 +198,7 @@ public class AccountingJobTests
     [Fact]
     public async Task Job35_Fiscal_NextYear_ClosePeriod_Reopen_YearEndClose()
     {
-        await using var app = await TestApp.NewAsync();
+        await using var app = await NewAppAsync();
         var c = await CodesAsync(app);
         await app.Run<FiscalService, Guid>(s => s.CreateYearAsync(D(1, 1).AddYears(1)));
         await Assert.ThrowsAsync<ConflictException>(() => app.Run<FiscalService, Guid>(s => s.CreateYearAsync(D(6, 1))));
@@ -228,7 +230,7 @@ public class AccountingJobTests
     [Fact]
     public async Task Job36_FinancialStatements_AgreeWithPostings()
     {
-        await using var app = await TestApp.NewAsync();
+        await using var app = await NewAppAsync();
         await SeedAsync(app);
         var tb = await app.Run<LedgerQueryService, TrialBalance>(s => s.GetTrialBalanceAsync(D(1, 1), D(12, 31)));
         decimal Bal(Func<TrialBalanceRow, bool> f) => tb.Rows.Where(f).Sum(r => r.ClosingDebit - r.ClosingCredit);
@@ -251,7 +253,7 @@ public class AccountingJobTests
     [Fact]
     public async Task Job37_VatReturn_BoxesFromDocuments_AgreeWithLedger()
     {
-        await using var app = await TestApp.NewAsync();
+        await using var app = await NewAppAsync();
         await SeedAsync(app);
         var unit = (await app.Run<CatalogService, IReadOnlyList<LookupItem>>(s => s.ListUnitsAsync()))[0].Id;
         var taxes = await app.Run<CatalogService, IReadOnlyList<TaxCodeView>>(s => s.ListTaxCodesAsync());
@@ -279,7 +281,7 @@ public class AccountingJobTests
     [Fact]
     public async Task Job38_TrialBalance()
     {
-        await using var app = await TestApp.NewAsync();
+        await using var app = await NewAppAsync();
         await SeedAsync(app);
         var tb = await app.Run<LedgerQueryService, TrialBalance>(s => s.GetTrialBalanceAsync(D(3, 11), D(12, 31)));
         Assert.True(tb.IsBalanced);
@@ -293,7 +295,7 @@ public class AccountingJobTests
     [Fact]
     public async Task Job39_AccountStatement()
     {
-        await using var app = await TestApp.NewAsync();
+        await using var app = await NewAppAsync();
         var seed = await SeedAsync(app);
         var st = await app.Run<LedgerQueryService, AccountStatement>(s => s.GetAccountStatementAsync(seed.Codes["110101"], D(3, 21), D(12, 31)));
         Assert.Equal(100m, st.OpeningBalance);                       // receipt on 3/20
@@ -305,7 +307,7 @@ public class AccountingJobTests
     [Fact]
     public async Task Job40_CustomerAndSupplierStatement()
     {
-        await using var app = await TestApp.NewAsync();
+        await using var app = await NewAppAsync();
         var seed = await SeedAsync(app);
         var cs = await app.Run<PartyService, AccountStatement>(s => s.GetStatementAsync(PartyKind.Customer, seed.Customer, D(1, 1), D(12, 31)));
         Assert.Equal((0m, 3, 325m), (cs.OpeningBalance, cs.Lines.Count, cs.ClosingBalance));
@@ -319,7 +321,7 @@ public class AccountingJobTests
     [Fact]
     public async Task Job41_Aging()
     {
-        await using var app = await TestApp.NewAsync();
+        await using var app = await NewAppAsync();
         var seed = await SeedAsync(app);
         var rows = await app.Run<PartyService, IReadOnlyList<AgingRow>>(s => s.GetAgingAsync(PartyKind.Customer, D(6, 30)));
         var row = rows.Single();
@@ -331,17 +333,17 @@ public class AccountingJobTests
     [Fact]
     public async Task Job42_HomeFigures()
     {
-        await using var app = await TestApp.NewAsync();
+        await using var app = await NewAppAsync();
         await SeedAsync(app);
-        var today = DateOnly.FromDateTime(DateTime.Today);
-        var tb = await app.Run<LedgerQueryService, TrialBalance>(s => s.GetTrialBalanceAsync(D(1, 1), today));
+        // HomeViewModel: from the start of the latest fiscal year begun, to today
+        var tb = await app.Run<LedgerQueryService, TrialBalance>(s => s.GetTrialBalanceAsync(D(1, 1), Today));
         decimal Clos(string prefix) => tb.Rows.Where(r => r.Code.StartsWith(prefix)).Sum(r => r.ClosingDebit - r.ClosingCredit);
         Assert.True(tb.IsBalanced);
         Assert.Equal((-450m, 325m, 475m), (Clos("1101"), Clos("1102"), -Clos("2101")));
         Assert.Equal(10 * 50m + 10 * 20m - 3 * 50m - 2 * 20m, Clos("1103"));
         var income = tb.Rows.Where(r => r.Type == AccountType.Revenue).Sum(r => r.PeriodCredit - r.PeriodDebit);
         Assert.Equal(380m, income);
-        var recent = await app.Run<JournalService, IReadOnlyList<JournalSummary>>(s => s.ListAsync(D(1, 1), today));
+        var recent = await app.Run<JournalService, IReadOnlyList<JournalSummary>>(s => s.ListAsync(D(1, 1), Today));
         Assert.True(recent.Count >= 6);
         Assert.Equal(D(3, 25), recent[0].PostingDate);
         var balances = await app.Run<InventoryService, IReadOnlyList<StockBalanceView>>(s => s.ListBalancesAsync());

@@ -107,7 +107,7 @@ public class GroceryWorkshopJobTests
     [Fact]
     public async Task Job65_Expiry_and_low_stock_alerts_write_off_expired_batch()
     {
-        await using var app = await TestApp.NewAsync();
+        await using var app = await TestApp.NewAsync(fiscalStart: LastMonth);   // the days before today stay in the year
         var supplier = await app.PartyAsync(PartyKind.Supplier, "مورد");
         var milk = await ProductAsync(app, "حليب", 6m);
         var rice = await ProductAsync(app, "أرز", 20m, reorder: 5m);

@@ -15,6 +15,8 @@ public sealed class TestApp : IAsyncDisposable
 {
     public const string Password = "Ralrotix#2026";
     public static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.Today);
+    /// <summary>The first of last month: a fiscal year from then holds today and the days just before it on any date.</summary>
+    public static readonly DateOnly LastMonth = new DateOnly(Today.Year, Today.Month, 1).AddMonths(-1);
     public static string Key() => $"test:{Guid.NewGuid():N}";
     public DesktopSession Session { get; } = new();
     public ServiceProvider Services { get; }
@@ -31,29 +33,30 @@ public sealed class TestApp : IAsyncDisposable
         Services = services.BuildServiceProvider();
     }
 
-    public static Task<TestApp> NewAsync(bool company = true, Action<IServiceCollection>? extra = null)
+    /// <param name="fiscalStart">The first fiscal year's start; by default 1 January of this year, as the wizard offers.</param>
+    public static Task<TestApp> NewAsync(bool company = true, Action<IServiceCollection>? extra = null, DateOnly? fiscalStart = null)
     {
         var path = Path.Combine(Path.GetTempPath(), $"ralrotix-{Guid.NewGuid():N}.db");
-        return StartAsync(new TestApp(s => { s.AddRalrotixSqlite(path, "key-" + Guid.NewGuid().ToString("N")); extra?.Invoke(s); }, path), company);
+        return StartAsync(new TestApp(s => { s.AddRalrotixSqlite(path, "key-" + Guid.NewGuid().ToString("N")); extra?.Invoke(s); }, path), company, fiscalStart);
     }
 
     public static Task<TestApp> NewPostgresAsync(string connectionString, bool company = true) =>
-        StartAsync(new TestApp(s => s.AddRalrotixPostgres(connectionString), null), company);
+        StartAsync(new TestApp(s => s.AddRalrotixPostgres(connectionString), null), company, null);
 
-    private static async Task<TestApp> StartAsync(TestApp app, bool company)
+    private static async Task<TestApp> StartAsync(TestApp app, bool company, DateOnly? fiscalStart)
     {
         await app.Run<SchemaMigrator>(m => m.MigrateAsync(Path.GetTempPath()));
-        if (company) app.Company = await app.SetupCompanyAsync("شركة الاختبار", "owner");
+        if (company) app.Company = await app.SetupCompanyAsync("شركة الاختبار", "owner", fiscalStart: fiscalStart);
         return app;
     }
 
     /// <summary>Job 74: a new company with its owner, then the owner signs in.</summary>
-    public async Task<TenantSetupResult> SetupCompanyAsync(string name, string owner, string password = Password)
+    public async Task<TenantSetupResult> SetupCompanyAsync(string name, string owner, string password = Password, DateOnly? fiscalStart = null)
     {
         var result = await Run<TenantSetupService, TenantSetupResult>(s => s.SetupAsync(new TenantSetupRequest(
             name, "Test Co", name, "1010123456", true, "300000000000003",
             new AddressInput("1234", "طريق الملك فهد", "العليا", "الرياض", "12211", "5678"),
-            "الفرع الرئيسي", new DateOnly(DateTime.Today.Year, 1, 1), owner, "المالك", owner + "@example.com", null,
+            "الفرع الرئيسي", fiscalStart ?? new DateOnly(Today.Year, 1, 1), owner, "المالك", owner + "@example.com", null,
             password)));
         await LoginAsync(result.TenantCode, owner, password);
         return result;

@@ -184,7 +184,7 @@ public class TreasuryPayrollJobTests
     [Fact]
     public async Task Job26_BankReconciliation_statement_file_automatch_match_adjust_complete()
     {
-        await using var app = await TestApp.NewAsync();
+        await using var app = await TestApp.NewAsync(fiscalStart: LastMonth);   // the days before today stay in the year
         var roles = await RolesAsync(app);
         var bank = Assert.Single(await app.Run<BankService, IReadOnlyList<BankAccountView>>(s => s.ListAsync()));
         var customer = await app.PartyAsync(PartyKind.Customer, "عميل");

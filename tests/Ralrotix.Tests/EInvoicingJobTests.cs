@@ -90,6 +90,7 @@ public sealed class EInvoicingJobTests : IAsyncLifetime
 
         var refused = await Assert.ThrowsAsync<ZatcaRequestException>(() => E(app, s => s.RequestComplianceAsync("111111")));
         Assert.Equal(400, refused.Status);
+        Assert.Contains("The provided OTP is invalid", refused.Message);   // the authority's reason reaches the user
         device = await E(app, s => s.RequestComplianceAsync("123345")); // the developer portal's fixed OTP
         Assert.Equal(EInvoiceDeviceStatus.Compliance, device.Status);
         Assert.Equal("300000000000003", device.ComplianceCertificate.Vat);

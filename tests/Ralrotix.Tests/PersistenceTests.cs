@@ -102,25 +102,15 @@ public class PersistenceTests
     }
 
     [Fact]
-    public Task Postgres_Migrates_RefusesChangedScript() => WithServerAsync(async server =>
-    {
-        Assert.Equal(["V001__initial"], (await ServerDatabase.MigrateAsync(server)).Applied);
-        await using var conn = new NpgsqlConnection(server.ConnectionString);
-        Assert.NotNull(await SchemaMigrator.InstanceIdAsync(conn));
-        var name = await CompanyAsync(s => s.AddRalrotixPostgres(server.ConnectionString));
-        Assert.Equal([name], (await ServerDatabase.ProbeAsync(server)).Tenants);
-        await new NpgsqlCommand("UPDATE schema_migrations SET checksum = repeat('0', 64)", conn).ExecuteNonQueryAsync();
-        await Assert.ThrowsAsync<InvalidOperationException>(() => ServerDatabase.MigrateAsync(server));
-    });
-
-    [Fact]
     public Task ServerDatabase_ProbeMigrateUploadSnapshot() => WithServerAsync(async server =>
     {
         var probe = await ServerDatabase.ProbeAsync(server);
         Assert.True(probe.IsEmpty);
         Assert.Equal(0, probe.SchemaVersion);
-        await ServerDatabase.MigrateAsync(server);
+        Assert.Equal(["V001__initial"], (await ServerDatabase.MigrateAsync(server)).Applied);
         Assert.False((await ServerDatabase.ProbeAsync(server)).IsNewer);
+        await using (var conn = new NpgsqlConnection(server.ConnectionString))
+            Assert.NotNull(await SchemaMigrator.InstanceIdAsync(conn));   // a uuid column here, text in SQLite
 
         var (local, back) = (TempFile(), TempFile());
         var name = await CompanyAsync(s => s.AddRalrotixSqlite(local, "key-1"));

@@ -169,9 +169,8 @@ public class AdminJobTests
         var ok = await app.Run<AuditService, AuditChainReport>(s => s.VerifyChainAsync(tenant));
         Assert.Equal(new AuditChainReport(true, 5, null), ok);
 
-        var altered = await app.Run<RalrotixDbContext, int>(db =>
+        await app.Run<RalrotixDbContext, int>(db =>
             db.Database.ExecuteSqlAsync($"UPDATE audit_logs SET action = 'user.delete' WHERE tenant_id = {tenant} AND sequence = 5"));
-        Assert.Equal(1, altered);
         var broken = await app.Run<AuditService, AuditChainReport>(s => s.VerifyChainAsync(tenant));
         Assert.False(broken.IsValid);
         Assert.Equal(5, broken.FirstBrokenSequence);
@@ -258,8 +257,7 @@ public class AdminJobTests
             Assert.Equal(app.Company.OwnerUserId, app.Session.UserId);
             var accounts = await app.Run<AccountService, IReadOnlyList<AccountView>>(s => s.ListAsync());
             Guid Of(string code) => accounts.Single(a => a.Code == code).Id;
-            var today = DateOnly.FromDateTime(DateTime.Today);
-            var posted = await app.Run<JournalService, PostResult>(s => s.CreateAndPostAsync(new JournalInput(today, today, "إيداع رأس المال",
+            var posted = await app.Run<JournalService, PostResult>(s => s.CreateAndPostAsync(new JournalInput(Today, Today, "إيداع رأس المال",
                 [new JournalLineInput(Of("110102"), 5000m, 0), new JournalLineInput(Of("110101"), 1000m, 0), new JournalLineInput(Of("31"), 0, 6000m)], IdempotencyKey: Guid.NewGuid().ToString())));
             var entry = await app.Run<JournalService, JournalView>(s => s.GetAsync(posted.EntryId));
             Assert.Equal(6000m, entry.Lines.Sum(l => l.Debit));

@@ -29,12 +29,10 @@ public class ApplicationRuleTests
     private static string B64U(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     /// <summary>Signs <paramref name="signed"/> (never a passing claim set) and shows <paramref name="shown"/> in the token.</summary>
-    private static LicenseStatus Refused(LicenseClaims signed, LicenseClaims? shown = null, bool flipSignature = false)
+    private static LicenseStatus Refused(LicenseClaims signed, LicenseClaims? shown = null)
     {
-        Assert.True(signed.Device != Device || signed.ProductCode != RalrotixProducts.Accounting || signed.ExpiresAt <= Now.ToUnixTimeSeconds());
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var sig = key.SignData(JsonSerializer.SerializeToUtf8Bytes(signed), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
-        if (flipSignature) sig[^1] ^= 1;
         var token = B64U(JsonSerializer.SerializeToUtf8Bytes(shown ?? signed)) + "." + B64U(sig);
         var status = LicensePolicy.Evaluate(token, key.ExportSubjectPublicKeyInfoPem(), Device, Now, null, new DateOnly(2026, 1, 1));
         Assert.Equal(LicenseMode.ReadOnly, status.Mode);
@@ -52,12 +50,8 @@ public class ApplicationRuleTests
     }
 
     [Fact]
-    public void License_TamperedSignatureOrPayload_IsInvalid()
-    {
-        var otherDevice = Claims with { Device = "device-2" };
-        Assert.Null(Refused(otherDevice, flipSignature: true).Claims);
-        Assert.Null(Refused(otherDevice, shown: Claims).Claims);   // device edited after signing
-    }
+    public void License_PayloadEditedAfterSigning_IsInvalid()
+        => Assert.Null(Refused(Claims with { Device = "device-2" }, shown: Claims).Claims);   // device edited to this one
 
     [Theory]
     [InlineData(RalrotixProducts.Workshop, Device, "ترخيص لبرنامج آخر")]

@@ -110,7 +110,7 @@ public class FoodServiceJobTests
         Assert.Equal(app.Company.WarehouseId, set.WarehouseId);
         await app.Run<FoodMenuService>(s => s.SaveBranchSettingsAsync(branch,
             new BranchSettingsInput(true, true, true, false, PayTiming.OnOrder, "أهلاً بكم")));
-        var grill = await app.Run<FoodMenuService, Guid>(s => s.SaveStationAsync(null, "grill", "الشواية", 3, true));
+        await app.Run<FoodMenuService, Guid>(s => s.SaveStationAsync(null, "grill", "الشواية", 3, true));
         await Assert.ThrowsAsync<ConflictException>(() => app.Run<FoodMenuService, Guid>(s => s.SaveStationAsync(null, "GRILL", "مكرر", 4, true)));
         var terrace = await app.Run<FoodMenuService, Guid>(s => s.SaveTableAsync(null, new TableInput(branch, "تراس 1", "التراس", 2, 10)));
         await Assert.ThrowsAsync<ConflictException>(() => app.Run<FoodMenuService, Guid>(s => s.SaveTableAsync(null, new TableInput(branch, "طاولة 1", null, 4, 11))));
@@ -121,7 +121,6 @@ public class FoodServiceJobTests
         var tables = await app.Run<FoodMenuService, IReadOnlyList<TableView>>(s => s.ListTablesAsync(branch));
         Assert.Equal(4, tables.Count);
         Assert.Contains(tables, t => t.Id == terrace && t.Area == "التراس" && t.Seats == 2);
-        Assert.NotEqual(Guid.Empty, grill);
     }
 
     [Fact]

@@ -164,12 +164,12 @@ public class GroceryWorkshopJobTests
         var r = await app.Run<GroceryService, GroceryReturnResult>(s => s.ReturnAsync(new GroceryReturnRequest(inv.Id,
             [new GroceryReturnLine(milkLine, 2, 1), new GroceryReturnLine(riceLine, 1)], "عبوة تالفة", Key())));
         Assert.Equal((SettlementType.Cash, 1m, 4m), (r.Refund, r.DamagedQuantity, r.DamagedValue));
-        Assert.Equal(MoneyMath.Round((2 * 6m + 190m) * 1.15m), r.GrandTotal);
+        Assert.Equal(232.3m, r.GrandTotal);                                  // (2 × 6 + 190) × 1.15
         Assert.Equal((17m, 30m), (await StockAsync(app, milk), await StockAsync(app, rice)));
 
         var dr = await JournalAsync(app, r.ReturnId);
         Assert.Equal(-r.GrandTotal, dr(AccountRole.Cash));
-        Assert.Equal(MoneyMath.Round(202m * 0.15m), dr(AccountRole.OutputVat));
+        Assert.Equal(30.3m, dr(AccountRole.OutputVat));
         Assert.Equal(4m, dr(AccountRole.InventoryAdjustment));
         Assert.Equal(2 * 4m + 150m - 4m, dr(AccountRole.Inventory));
     }

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Npgsql;
 using Ralrotix.Application.Accounting;
 using Ralrotix.Application.Approvals;
 using Ralrotix.Application.Auditing;
@@ -241,36 +240,18 @@ public class AdminJobTests
     }
 
     [Fact]
-    public async Task ServerMode_Postgres_SetupLoginPostJournal()
+    public Task ServerMode_Postgres_SetupLoginPostJournal() => TestApp.WithPostgresAsync(async cs =>
     {
-        var server = Environment.GetEnvironmentVariable("RALROTIX_TEST_PG");
-        if (string.IsNullOrEmpty(server)) return;
-        var name = "ralrotix_t" + Guid.NewGuid().ToString("N")[..12];
-        await using (var admin = new NpgsqlConnection(server))
-        {
-            await admin.OpenAsync();
-            await new NpgsqlCommand($"CREATE DATABASE {name}", admin).ExecuteNonQueryAsync();
-        }
-        try
-        {
-            await using var app = await TestApp.NewPostgresAsync(new NpgsqlConnectionStringBuilder(server) { Database = name }.ConnectionString);
-            Assert.Equal(app.Company.OwnerUserId, app.Session.UserId);
-            var accounts = await app.Run<AccountService, IReadOnlyList<AccountView>>(s => s.ListAsync());
-            Guid Of(string code) => accounts.Single(a => a.Code == code).Id;
-            var posted = await app.Run<JournalService, PostResult>(s => s.CreateAndPostAsync(new JournalInput(Today, Today, "إيداع رأس المال",
-                [new JournalLineInput(Of("110102"), 5000m, 0), new JournalLineInput(Of("110101"), 1000m, 0), new JournalLineInput(Of("31"), 0, 6000m)], IdempotencyKey: Guid.NewGuid().ToString())));
-            var entry = await app.Run<JournalService, JournalView>(s => s.GetAsync(posted.EntryId));
-            Assert.Equal(6000m, entry.Lines.Sum(l => l.Debit));
-            Assert.Equal(6000m, entry.Lines.Sum(l => l.Credit));
-            Assert.Equal((3, JournalStatus.Posted), (entry.Lines.Count, entry.Status));
-            Assert.True((await app.Run<AuditService, AuditChainReport>(s => s.VerifyChainAsync(app.Company.TenantId))).IsValid);
-        }
-        finally
-        {
-            NpgsqlConnection.ClearAllPools();
-            await using var admin = new NpgsqlConnection(server);
-            await admin.OpenAsync();
-            await new NpgsqlCommand($"DROP DATABASE IF EXISTS {name} WITH (FORCE)", admin).ExecuteNonQueryAsync();
-        }
-    }
+        await using var app = await TestApp.NewPostgresAsync(cs);
+        Assert.Equal(app.Company.OwnerUserId, app.Session.UserId);
+        var accounts = await app.Run<AccountService, IReadOnlyList<AccountView>>(s => s.ListAsync());
+        Guid Of(string code) => accounts.Single(a => a.Code == code).Id;
+        var posted = await app.Run<JournalService, PostResult>(s => s.CreateAndPostAsync(new JournalInput(Today, Today, "إيداع رأس المال",
+            [new JournalLineInput(Of("110102"), 5000m, 0), new JournalLineInput(Of("110101"), 1000m, 0), new JournalLineInput(Of("31"), 0, 6000m)], IdempotencyKey: Guid.NewGuid().ToString())));
+        var entry = await app.Run<JournalService, JournalView>(s => s.GetAsync(posted.EntryId));
+        Assert.Equal(6000m, entry.Lines.Sum(l => l.Debit));
+        Assert.Equal(6000m, entry.Lines.Sum(l => l.Credit));
+        Assert.Equal((3, JournalStatus.Posted), (entry.Lines.Count, entry.Status));
+        Assert.True((await app.Run<AuditService, AuditChainReport>(s => s.VerifyChainAsync(app.Company.TenantId))).IsValid);
+    });
 }

@@ -80,26 +80,11 @@ public class PersistenceTests
     }
 
     // قاعدة PostgreSQL جديدة باسم عشوائي لكل اختبار، تُحذف بعده
-    static async Task WithServerAsync(Func<ServerEndpoint, Task> test)
+    static Task WithServerAsync(Func<ServerEndpoint, Task> test) => TestApp.WithPostgresAsync(cs =>
     {
-        var cs = Environment.GetEnvironmentVariable("RALROTIX_TEST_PG");
-        if (string.IsNullOrEmpty(cs)) return;
-        var name = "ralrotix_t_" + Guid.NewGuid().ToString("N")[..12];
-        await using (var admin = new NpgsqlConnection(cs))
-        {
-            await admin.OpenAsync();
-            await new NpgsqlCommand($"CREATE DATABASE {name}", admin).ExecuteNonQueryAsync();
-        }
         var b = new NpgsqlConnectionStringBuilder(cs);
-        try { await test(new ServerEndpoint(b.Host!, b.Port, name, b.Username!, b.Password!)); }
-        finally
-        {
-            NpgsqlConnection.ClearAllPools();
-            await using var admin = new NpgsqlConnection(cs);
-            await admin.OpenAsync();
-            await new NpgsqlCommand($"DROP DATABASE {name} WITH (FORCE)", admin).ExecuteNonQueryAsync();
-        }
-    }
+        return test(new ServerEndpoint(b.Host!, b.Port, b.Database!, b.Username!, b.Password!));
+    });
 
     [Fact]
     public Task ServerDatabase_ProbeMigrateUploadSnapshot() => WithServerAsync(async server =>

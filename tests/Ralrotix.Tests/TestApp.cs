@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
 using Ralrotix.Application;
 using Ralrotix.Application.Identity;
 using Ralrotix.Application.Operations;
@@ -42,6 +43,28 @@ public sealed class TestApp : IAsyncDisposable
 
     public static Task<TestApp> NewPostgresAsync(string connectionString, bool company = true) =>
         StartAsync(new TestApp(s => s.AddRalrotixPostgres(connectionString), null), company, null);
+
+    /// <summary>A new PostgreSQL database with a random name on the server of RALROTIX_TEST_PG, dropped afterwards;
+    /// without that variable the test returns at once.</summary>
+    public static async Task WithPostgresAsync(Func<string, Task> test)
+    {
+        var server = Environment.GetEnvironmentVariable("RALROTIX_TEST_PG");
+        if (string.IsNullOrEmpty(server)) return;
+        var name = "ralrotix_t_" + Guid.NewGuid().ToString("N")[..12];
+        await using (var admin = new NpgsqlConnection(server))
+        {
+            await admin.OpenAsync();
+            await new NpgsqlCommand($"CREATE DATABASE {name}", admin).ExecuteNonQueryAsync();
+        }
+        try { await test(new NpgsqlConnectionStringBuilder(server) { Database = name }.ConnectionString); }
+        finally
+        {
+            NpgsqlConnection.ClearAllPools();
+            await using var admin = new NpgsqlConnection(server);
+            await admin.OpenAsync();
+            await new NpgsqlCommand($"DROP DATABASE IF EXISTS {name} WITH (FORCE)", admin).ExecuteNonQueryAsync();
+        }
+    }
 
     private static async Task<TestApp> StartAsync(TestApp app, bool company, DateOnly? fiscalStart)
     {

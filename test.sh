@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Builds the SQLCipher native library (once) and runs every test of the solution.
+# Builds the SQLCipher native library (once), builds every project of the solution and runs its tests.
 set -euo pipefail
 cd "$(dirname "$0")"
 
@@ -12,4 +12,5 @@ if [ ! -f .native/libsqlite3.so ]; then
     mkdir -p .native && mv "$tmp/libsqlite3.so" .native/libsqlite3.so
 fi
 
-dotnet test Ralrotix.slnx
+dotnet build Ralrotix.slnx
+dotnet test Ralrotix.slnx --no-build

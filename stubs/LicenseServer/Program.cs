@@ -1,4 +1,4 @@
-// Stand-in for Ralrotix's licence server (LicenseManager.DefaultServer; desktop-gaps.md §7), which isn't part of this
+// Stand-in for Ralrotix's licence server (the host at LicenseManager.DefaultServer that the desktop calls), which isn't part of this
 // repository: activate, trial, refresh and deactivate, plus the backup and e-invoice chain calls on the same host.
 // It refuses every request in the envelope LicenseManager parses, {ok:false, error:{code, message}}, and issues no
 // licence, token or key, so the licence check stays as the program has it (no token is ever accepted).

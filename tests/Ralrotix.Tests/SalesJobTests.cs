@@ -1,4 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
 using Ralrotix.Application.Abstractions;
 using Ralrotix.Application.Accounting;
 using Ralrotix.Application.Approvals;
@@ -224,11 +223,9 @@ public class SalesJobTests
         await Assert.ThrowsAsync<ConflictException>(() => app.Run<SalesService>(s => s.CancelAsync(first.Id, "مرة أخرى")));
 
         // dual approval: refused, requested, approved by a manager, then cancelled by the requester
-        await using (var scope = app.Services.CreateAsyncScope())
-        {
-            (await scope.ServiceProvider.GetRequiredService<ITenantRepository>().GetAsync(app.Company.TenantId))!.SetDualApproval(true);
-            await scope.ServiceProvider.GetRequiredService<IUnitOfWork>().SaveChangesAsync();
-        }
+        var profile = await app.Run<CompanyService, CompanyProfile>(s => s.GetAsync());
+        await app.Run<CompanyService>(s => s.SaveAsync(profile with { DualApprovalForSensitiveOperations = true }));
+        Assert.True((await app.Run<CompanyService, CompanyProfile>(s => s.GetAsync())).DualApprovalForSensitiveOperations);
         await Assert.ThrowsAsync<ApprovalRequiredException>(() => app.Run<InvoiceCorrectionService, CorrectionResult>(s => s.CancelAsync(second.Id, "خطأ", Today, Key())));
         var request = await app.Run<ApprovalService, Guid>(s => s.RequestAsync("document.cancel", "sales_invoice", second.Id, "خطأ"));
         await app.Run<UserAdminService, Guid>(s => s.CreateUserAsync(new CreateUserCommand("manager1", "المدير", null, null, TestApp.Password, ["manager"])));

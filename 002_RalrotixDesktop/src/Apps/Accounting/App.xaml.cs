@@ -35,6 +35,7 @@ public partial class App : System.Windows.Application
         {
             MessageBox.Show(StartupErrorMessage(startError!), "ميجال المحاسبي — تعذّر بدء التشغيل",
                 MessageBoxButton.OK, MessageBoxImage.Error);
+            new Windows.RestoreWindow(new ViewModels.RestoreViewModel(databaseOpen: false, hasData: File.Exists(AppPaths.Database))).ShowDialog();
             Shutdown();
             return;
         }

@@ -205,8 +205,22 @@ public sealed class DocumentListViewModel : PageViewModel
         var date = Display.ToDateOnly(ask.Date);
         var key = "cancel:" + row.Id;
         CorrectionResult r = default!;
-        if (!await RunAsync(async () => r = await AppHost.Run<InvoiceCorrectionService, CorrectionResult>(
-                s => s.CancelAsync(row.Id, reason, date, key)))) return;
+        try
+        {
+            IsBusy = true;
+            r = await AppHost.Run<InvoiceCorrectionService, CorrectionResult>(s => s.CancelAsync(row.Id, reason, date, key));
+            IsBusy = false;
+        }
+        catch (Exception ex) when (ErrorPresenter.Unwrap(ex) is Ralrotix.Application.Common.ApprovalRequiredException)
+        {
+            IsBusy = false;
+            if (ErrorPresenter.Confirm("سياسة المنشأة تتطلب اعتماداً مزدوجاً لإلغاء الفواتير المرحّلة.\nهل تريد إرسال طلب اعتماد إلى مستخدم مخوّل؟", "تأكيد")
+                && await RunAsync(() => AppHost.Run<Ralrotix.Application.Approvals.ApprovalService>(s => s.RequestAsync(
+                    "document.cancel", "sales_invoice", row.Id, reason))))
+                ErrorPresenter.Info("تم إرسال طلب الاعتماد.");
+            return;
+        }
+        catch (Exception ex) { IsBusy = false; ErrorPresenter.Show(ex); return; }
         await EInvoicingBackground.AfterPostAsync();
         ErrorPresenter.Info(r.ByReversal
             ? $"أُلغيت الفاتورة {row.Number} محاسبياً (مرفوضة من الهيئة أو بلا ربط مفعّل)."

@@ -12,7 +12,8 @@ public sealed record CompanyProfile(
     string? CommercialRegistration,
     bool VatRegistered,
     string? VatNumber,
-    AddressInput Address);
+    AddressInput Address,
+    bool DualApprovalForSensitiveOperations);
 
 /// <summary>
 /// بيانات المنشأة — الاسم الذي يظهر على الفاتورة والرقم الضريبي والعنوان الوطني.
@@ -38,7 +39,8 @@ public sealed class CompanyService
         var a = t.Address;
         return new CompanyProfile(t.LegalNameAr, t.LegalNameEn, t.TradeName,
             t.CommercialRegistration, t.VatRegistered, t.VatNumber,
-            new AddressInput(a.BuildingNumber, a.StreetName, a.District, a.City, a.PostalCode, a.AdditionalNumber));
+            new AddressInput(a.BuildingNumber, a.StreetName, a.District, a.City, a.PostalCode, a.AdditionalNumber),
+            t.DualApprovalForSensitiveOperations);
     }
 
     public async Task SaveAsync(CompanyProfile p, CancellationToken ct = default)
@@ -50,8 +52,9 @@ public sealed class CompanyService
             p.VatRegistered, p.VatRegistered ? Clean(p.VatNumber) : null,
             Ralrotix.Domain.Tenancy.NationalAddress.Create(Clean(b.BuildingNumber), Clean(b.StreetName),
                 Clean(b.District), Clean(b.City), Clean(b.PostalCode), Clean(b.AdditionalNumber), "SA"));
+        t.SetDualApproval(p.DualApprovalForSensitiveOperations);
         await audit.WriteAsync(current.TenantId, current.UserId, "tenant.profile_update", "tenant",
-            t.Id, new { p.LegalNameAr, p.CommercialRegistration, p.VatNumber }, ct);
+            t.Id, new { p.LegalNameAr, p.CommercialRegistration, p.VatNumber, p.DualApprovalForSensitiveOperations }, ct);
         await uow.SaveChangesAsync(ct);
     }
 

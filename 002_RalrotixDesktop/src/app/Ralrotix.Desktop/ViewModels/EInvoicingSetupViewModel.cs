@@ -138,13 +138,14 @@ public sealed class EInvoicingSetupViewModel : PageViewModel
     // ---------- بيانات المنشأة ----------
     private string _legalAr = "", _legalEn = "", _trade = "", _cr = "", _vat = "", _building = "", _street = "",
         _district = "", _city = "", _postal = "", _additional = "";
-    private bool _vatRegistered = true;
+    private bool _vatRegistered = true, _dualApproval;
     public string LegalAr { get => _legalAr; set => Set(ref _legalAr, value); }
     public string LegalEn { get => _legalEn; set => Set(ref _legalEn, value); }
     public string Trade { get => _trade; set => Set(ref _trade, value); }
     public string Cr { get => _cr; set => Set(ref _cr, value); }
     public bool VatRegistered { get => _vatRegistered; set => Set(ref _vatRegistered, value); }
     public string Vat { get => _vat; set => Set(ref _vat, value); }
+    public bool DualApproval { get => _dualApproval; set => Set(ref _dualApproval, value); }
     public string Building { get => _building; set => Set(ref _building, value); }
     public string Street { get => _street; set => Set(ref _street, value); }
     public string District { get => _district; set => Set(ref _district, value); }
@@ -167,6 +168,7 @@ public sealed class EInvoicingSetupViewModel : PageViewModel
         City = company.Address.City ?? "";
         Postal = company.Address.PostalCode ?? "";
         Additional = company.Address.AdditionalNumber ?? "";
+        DualApproval = company.DualApprovalForSensitiveOperations;
 
         var device = await AppHost.Run<EInvoiceService, EInvoiceDeviceView?>(s => s.GetDeviceAsync());
         Apply(device);
@@ -188,7 +190,7 @@ public sealed class EInvoicingSetupViewModel : PageViewModel
     {
         var profile = new CompanyProfile(
             LegalAr.Trim(), N(LegalEn), Trade.Trim(), N(Cr), VatRegistered, N(Vat),
-            new AddressInput(N(Building), N(Street), N(District), N(City), N(Postal), N(Additional)));
+            new AddressInput(N(Building), N(Street), N(District), N(City), N(Postal), N(Additional)), DualApproval);
         if (await RunAsync(() => AppHost.Run<CompanyService>(s => s.SaveAsync(profile))))
             ErrorPresenter.Info("تم حفظ بيانات المنشأة.");
     }

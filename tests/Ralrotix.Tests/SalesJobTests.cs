@@ -247,7 +247,7 @@ public class SalesJobTests
         var (a, b, _) = await StockedAsync(app);
         var sale = await PostAsync(app, Sale(app, SettlementType.Cash, null, (a, 4), (b, 2)));
         var found = await app.Run<ReturnsService, InvoiceForReturn>(s => s.FindSalesInvoiceAsync(sale.Number.ToLowerInvariant()));
-        Assert.Equal((sale.Id, 2), (found.Id, found.Lines.Count));
+        Assert.Equal((sale.Id, 2, false), (found.Id, found.Lines.Count, found.HasCustomer));
 
         ReturnRequest Return(params ReturnLineRequest[] lines) => new(sale.Id, Today, SettlementType.Cash, lines, Key(), "تالف");
         Assert.Equal("return.exceeds", (await Assert.ThrowsAsync<DomainException>(() => app.Run<ReturnsService, DocumentPostResult>(s => s.CreateSalesReturnAsync(Return(new ReturnLineRequest(1, 5)))))).Code);

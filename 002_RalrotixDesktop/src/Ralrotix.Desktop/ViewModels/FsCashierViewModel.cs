@@ -248,7 +248,7 @@ public sealed class FsCashierViewModel : PageViewModel
         // The shift is the branch's till and is held for the whole day, so when we
         // (re)load, pick the open shift back up: otherwise the first payment after a
         // reload would complain that a shift is needed.
-        _shift = await AppHost.Run((FoodOrderService s) => s.CurrentShiftAsync());
+        _shift = Session.Can("pos.sell") ? await AppHost.Run((FoodOrderService s) => s.CurrentShiftAsync()) : null;
         RaiseShift();
 
         if (_branch is { Configured: true })

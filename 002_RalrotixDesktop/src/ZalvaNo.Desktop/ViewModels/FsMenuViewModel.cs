@@ -462,7 +462,7 @@ namespace Ralrotix.Desktop.ViewModels
         {
             if (!TryBuildGroup(out int min, out int max, out var options)) return;
             var input = new GroupInput(_editId, GroupName!.Trim(), min, max,
-                options.Select(o => new OptionInput(o.Row.Id, o.Row.Name.Trim(), o.Delta, o.Row.Factor, true, o.Row.Changes)).ToList(),
+                options.Select(o => new OptionInput(o.Row.Id, o.Row.Name.Trim(), o.Delta, o.Row.Factor, o.Row.IsActive, o.Row.Changes)).ToList(),
                 _links.Where(l => l.IsChecked).Select(l => l.Item.ProductId).ToList(),
                 CategoryLinks.Where(c => c.IsChecked).Select(c => c.Id).ToList());
             Guid saved = Guid.Empty;

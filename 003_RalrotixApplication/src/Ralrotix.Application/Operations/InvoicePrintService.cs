@@ -107,7 +107,7 @@ public sealed class InvoicePrintService(
             kind == OrderKind.Sales ? "أمر بيع" : "أمر شراء",
             kind == OrderKind.Sales ? "Sales Order" : "Purchase Order",
             o.Number, o.IssueDate, o.CreatedAt, o.DeliveryDate, o.Settlement,
-            Seller(tenant), party, o.PartyName, null, await LinesAsync(o.GetLines(), ct),
+            Seller(tenant), party, o.PartyName, kind == OrderKind.Purchase ? "" : null, await LinesAsync(o.GetLines(), ct),
             o.TotalGross, o.TotalLineDiscount + o.DocumentDiscount, o.TotalNet, o.TotalTax, o.GrandTotal,
             o.Notes, null, o.IsCancelled, status, null, tenant.BaseCurrency, "تاريخ التسليم");
     }

@@ -57,7 +57,7 @@ public sealed class ReturnsService(IDocumentRepository documents, ITenantReposit
         var debits = (await documents.ListSalesDebitNotesForInvoiceAsync(current.TenantId, inv.Id, ct))
             .SelectMany(x => x.Lines).ToList();
         return new InvoiceForReturn(inv.Id, inv.Number, inv.IssueDate, inv.CustomerName, inv.Settlement,
-            inv.GrandTotal + debits.Sum(d => d.TotalAmount), previous.Sum(l => l.TotalAmount), inv.IsCancelled, inv.Lines.Count > 0,
+            inv.GrandTotal + debits.Sum(d => d.TotalAmount), previous.Sum(l => l.TotalAmount), inv.IsCancelled, inv.CustomerId is not null,
             Lines(inv.Lines, previous, debits));
     }
 

@@ -101,7 +101,7 @@ public static class InvoiceLayouts
         panel.Children.Add(Pair(m.SupplierInvoiceNumber is null ? "العميل" : "المورد",
                                  m.Buyer?.Name ?? m.BuyerName, fs));
         if (m.Buyer?.VatNumber is { } bvat) panel.Children.Add(Pair("رقمه الضريبي", bvat, fs, ltr: true));
-        if (m.SupplierInvoiceNumber is { } supinv) panel.Children.Add(Pair("فاتورة المورد", supinv, fs, ltr: true));
+        if (m.SupplierInvoiceNumber is { Length: > 0 } supinv) panel.Children.Add(Pair("فاتورة المورد", supinv, fs, ltr: true));
 
         panel.Children.Add(Dashed());
         foreach (var l in m.Lines)

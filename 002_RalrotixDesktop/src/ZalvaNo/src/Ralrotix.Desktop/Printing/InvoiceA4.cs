@@ -277,7 +277,7 @@ public static class InvoiceA4
         left.Children.Add(Pair(t.L("طريقة السداد", "Payment"), Ralrotix.Desktop.Infrastructure.Display.Of(m.Settlement), t, labelWidth: labelWidth));
         if (m.PaymentNote is not null) left.Children.Add(Pair(t.L("الدفع", "Paid by"), m.PaymentNote, t, labelWidth: labelWidth));
         if (m.DueDate is { } due) left.Children.Add(Pair(t.L(m.DueLabel ?? "تاريخ الاستحقاق", "Due date"), Ralrotix.Desktop.Infrastructure.Display.Date(due), t, ltr: true, labelWidth: labelWidth));
-        if (m.SupplierInvoiceNumber is not null)
+        if (m.SupplierInvoiceNumber is { Length: > 0 })
             left.Children.Add(Pair(t.L("رقم فاتورة المورد", "Supplier inv."), m.SupplierInvoiceNumber, t, ltr: true, labelWidth: labelWidth));
         grid.Children.Add(docCard);
 

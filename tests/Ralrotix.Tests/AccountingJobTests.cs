@@ -177,6 +177,11 @@ public class AccountingJobTests
         Assert.Equal(11200m, all.Sum(e => Net(e, gl)));
         Assert.Equal(-750m, all.Sum(e => Net(e, c["2102"])));
         Assert.Equal(0m, all.Sum(e => Net(e, c["120102"])) + all.Sum(e => Net(e, c["120101"])));
+
+        // an asset already in the books, bought before the first fiscal year, is numbered for the day it is registered
+        await app.Run<FiscalService, Guid>(s => s.CreateYearAsync(D(1, 1).AddYears(1)));
+        var old = await app.Run<AssetService, DocumentPostResult>(s => s.RegisterAsync(Input(2, "سيارة", 60000m, AssetFunding.AlreadyRecorded) with { AcquisitionDate = D(6, 1).AddYears(-2) }));
+        Assert.Equal(D(6, 1).AddYears(-2), (await app.Run<AssetService, IReadOnlyList<AssetView>>(s => s.ListAsync())).Single(a => a.Id == old.Id).AcquisitionDate);
     }
 
     [Fact]
@@ -247,7 +252,19 @@ public class AccountingJobTests
         var cf = await app.Run<FinancialStatementsService, FinancialStatement>(s => s.CashFlowAsync(D(3, 1), D(12, 31), D(1, 1), D(2, 28)));
         Assert.True(cf.IsValid, cf.Check);
         Assert.Equal(cash, cf.Lines[^1].Amount);
+        decimal Cf(string label) => cf.Lines.Single(l => l.Label == label).Amount!.Value;
+        // trade payables and output VAT are working capital: the credit purchase and sales finance nothing
+        Assert.Equal((cash, 0m), (Cf("صافي النقد من الأنشطة التشغيلية"), Cf("صافي النقد من الأنشطة التمويلية")));
         await Assert.ThrowsAsync<ValidationException>(() => app.Run<FinancialStatementsService, FinancialStatement>(s => s.CashFlowAsync(D(12, 31), D(1, 1))));
+
+        // after the year-end close, the closed year's statements read as before it
+        var year = (await app.Run<FiscalService, IReadOnlyList<FiscalYearView>>(s => s.ListAsync()))[0].Id;
+        await app.Run<YearEndClosingService, YearCloseResult>(s => s.CloseAsync(year));
+        inc = await app.Run<FinancialStatementsService, FinancialStatement>(s => s.IncomeStatementAsync(D(1, 1), D(12, 31)));
+        Assert.True(inc.IsValid, inc.Check);
+        Assert.Equal(profit, inc.Lines[^1].Amount);
+        cf = await app.Run<FinancialStatementsService, FinancialStatement>(s => s.CashFlowAsync(D(3, 1), D(12, 31)));
+        Assert.Equal((profit, cash, 0m), (Cf("صافي الربح (الخسارة)"), Cf("صافي النقد من الأنشطة التشغيلية"), Cf("صافي النقد من الأنشطة التمويلية")));
     }
 
     [Fact]
@@ -276,6 +293,16 @@ public class AccountingJobTests
         Assert.Equal(-15m, r.NetDue);
         Assert.True(r.LedgerMatches, $"{r.LedgerOutputVat}/{r.ReturnOutputVat} {r.LedgerInputVat}/{r.ReturnInputVat}");
         Assert.Equal(5, r.Details.Count(d => d.Box <= 5));
+
+        // an asset bought and sold: its VAT is on no box, so the ledger check lists both entries with their VAT
+        var cat = (await app.Run<AssetService, IReadOnlyList<AssetCategoryView>>(s => s.ListCategoriesAsync()))[1];
+        var cash = (await CodesAsync(app))["110101"];
+        var pc = await app.Run<AssetService, DocumentPostResult>(s => s.RegisterAsync(new AssetInput("حاسب", cat.Name, null, null,
+            cat.AssetAccountId!.Value, cat.AccumulatedAccountId!.Value, cat.ExpenseAccountId!.Value, D(5, 1), D(6, 1), 4000m, 0m, 48,
+            AssetFunding.Treasury, cash, null, 600m)));
+        await app.Run<AssetService, DocumentPostResult>(s => s.DisposeAsync(new AssetDisposalRequest(pc.Id, D(5, 20), 3000m, 450m, cash, "بيع")));
+        r = await app.Run<VatReturnService, VatReturnReport>(s => s.BuildAsync(D(1, 1), D(12, 31)));
+        Assert.Equal([(0m, 600m), (450m, 0m)], r.OtherEntries.OrderBy(e => e.Date).Select(e => (e.OutputVat, e.InputVat)));
     }
 
     [Fact]

@@ -123,7 +123,7 @@ public sealed class FinancialStatementsService
     {
         var all = (await accounts.ListAsync(current.TenantId, ct)).ToDictionary(a => a.Id);
         var entries = await PostedEntriesAsync(from, to, ct);
-        return entries.Where(e => e.Source != JournalSource.ZakatTax)
+        return entries.Where(e => e.Source is not (JournalSource.ZakatTax or JournalSource.YearEndClosing))
             .SelectMany(e => e.Lines).Where(l => Chart.IsPl(all[l.AccountId])).Sum(l => l.CreditBase - l.DebitBase);
     }
 
@@ -135,7 +135,7 @@ public sealed class FinancialStatementsService
         var cogsGroups = new[] { AccountRole.CostOfGoodsSold, AccountRole.CostOfGoodsSold }
             .Select(chart.RoleAccount).Where(a => a != null).Select(a => chart.Ancestor(a!, 2).Id).ToHashSet();
         var result = new Dictionary<Guid, (PlClass Cls, decimal Balance)>();
-        foreach (var g in entries.Where(e => e.Source != JournalSource.ZakatTax).SelectMany(e => e.Lines).GroupBy(l => l.AccountId))
+        foreach (var g in entries.Where(e => e.Source is not (JournalSource.ZakatTax or JournalSource.YearEndClosing)).SelectMany(e => e.Lines).GroupBy(l => l.AccountId))
         {
             var a = chart.ById[g.Key];
             if (!Chart.IsPl(a)) continue;
@@ -360,7 +360,7 @@ public sealed class FinancialStatementsService
         var inPeriod = assets.Where(a => a.AcquisitionEntryId != null).Select(a => a.AcquisitionEntryId!.Value).ToHashSet();
         // أصل RoleAccount: null إذا لم يُضبط (لا رمي أبدًا).
         var caGroup = (chart.RoleAccount(AccountRole.Cash) ?? chart.RoleAccount(AccountRole.CurrentAsset)) is { } ca ? chart.Ancestor(ca, 2).Id : (Guid?)null;
-        var clGroup = chart.RoleAccount(AccountRole.CurrentLiability) is { } cl ? chart.Ancestor(cl, 2).Id : (Guid?)null;
+        var clGroup = (chart.RoleAccount(AccountRole.CurrentLiability) ?? chart.RoleAccount(AccountRole.AccountsPayable)) is { } cl ? chart.Ancestor(cl, 2).Id : (Guid?)null;
         var model = new CfModel();
         foreach (var e in all)
         {
@@ -370,7 +370,7 @@ public sealed class FinancialStatementsService
             else if (e.PostingDate <= to)
             {
                 if (e.Source == JournalSource.OpeningBalance) { model.Opening += cashDelta; continue; }
-                if (e.Source == JournalSource.ZakatTax) continue;
+                if (e.Source is JournalSource.ZakatTax or JournalSource.YearEndClosing) continue;
                 var src = e.Source == JournalSource.Reversal && e.ReversalOfId is { } r && byEntry.TryGetValue(r, out var orig) ? orig : e;
                 var isDepreciation = src.Source == JournalSource.Depreciation;
                 var disposal = src.Source == JournalSource.PurchaseInvoice && src.SourceId is { } sid && assetDocs.Contains(sid);

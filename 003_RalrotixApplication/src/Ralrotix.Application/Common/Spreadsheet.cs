@@ -15,8 +15,8 @@ public static class Spreadsheet
     /// <summary>يقرأ الورقة الأولى من ملف .xlsx أو ملف CSV صفاً صفاً؛ الصف رقم n في Excel هو العنصر n-1.</summary>
     public static List<string[]> Read(Stream input, string fileName)
     {
-        if (Path.GetExtension(fileName).Equals(".csv", StringComparison.OrdinalIgnoreCase)) return ReadCsv(input);
-        if (!Path.GetExtension(fileName).Equals(".xlsx", StringComparison.OrdinalIgnoreCase))
+        if (Path.GetExtension(fileName).ToLowerInvariant() is ".csv" or ".txt") return ReadCsv(input);
+        if (Path.GetExtension(fileName).ToLowerInvariant() is not (".xlsx" or ".xlsm"))
             throw new ValidationException("spreadsheet.format", "صيغة الملف غير مدعومة. استخدم ملف Excel (.xlsx) أو CSV.");
         using var doc = SpreadsheetDocument.Open(input, false);
         var book = doc.WorkbookPart!;

@@ -289,7 +289,7 @@ public sealed class PayrollService
             {
                 throw new ValidationException("payroll.cash", "يوجد موظفون يُصرف لهم نقداً: اختر الصندوق.");
             }
-            var narration = $"صرف رواتب {run.PeriodStart:yyyy/MM} — {run.Number}";
+            var narration = $"صرف رواتب {run.PeriodStart.ToString("yyyy/MM", CultureInfo.InvariantCulture)} — {run.Number}";
             var lines = new List<AccountPostingLine>
             {
                 new(acc.Payable, run.TotalNet, 0m, narration),

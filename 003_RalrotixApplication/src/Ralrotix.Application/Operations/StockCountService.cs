@@ -37,7 +37,7 @@ public sealed class DocumentNumbering
                     "افتح «الإدارة ← الفوترة الإلكترونية (الربط مع الهيئة)» واختر: متابعة على هذا الجهاز أو تسجيل جهاز فوترة جديد.");
         }
         var period = await _fiscal.GetPeriodForDateAsync(tenantId, date, ct)
-            ?? throw new ValidationException("period.not_found", $"لا توجد سنة مالية تشمل التاريخ {date:yyyy-MM-dd}. أنشئ السنة المالية أولاً.");
+            ?? throw new ValidationException("period.not_found", string.Create(CultureInfo.InvariantCulture, $"لا توجد سنة مالية تشمل التاريخ {date:yyyy-MM-dd}. أنشئ السنة المالية أولاً."));
         var year = await _fiscal.GetYearAsync(tenantId, period.FiscalYearId, ct)
             ?? throw new ValidationException("fiscal_year.not_found", "السنة المالية غير موجودة.");
 

@@ -356,6 +356,7 @@ public sealed class VatReturnService
         var inputVatIds = VatAccounts(accById, mappings, AccountRole.InputVat);
         decimal ledgerOutput = 0m, ledgerInput = 0m;
         var others = new List<VatOtherEntry>();
+        var read = new IEnumerable<Ralrotix.Domain.Common.Entity>[] { docs, sreturns, dnotes, pdocs, preturns }.SelectMany(d => d).Select(d => d.Id).ToHashSet();
         foreach (var entry in adjustmentEntries.Where(e => e.Status != JournalStatus.Draft))
         {
             var o = entry.Lines.Where(l => outputVatIds.Contains(l.AccountId)).Sum(l => l.CreditBase - l.DebitBase);
@@ -363,8 +364,8 @@ public sealed class VatReturnService
             ledgerOutput += o;
             ledgerInput += i;
             // قيود على حسابات الضريبة من غير المستندات التي يقرؤها البيان.
-            if ((o != 0m || i != 0m) && entry.Source is not (JournalSource.SalesInvoice or JournalSource.SalesReturn
-                or JournalSource.SalesDebitNote or JournalSource.PurchaseInvoice or JournalSource.PurchaseReturn or JournalSource.Reversal))
+            var origin = entry.ReversalOfId is { } rid ? adjustmentEntries.FirstOrDefault(e => e.Id == rid) ?? await journals.GetAsync(current.TenantId, rid, ct) : entry;
+            if ((o != 0m || i != 0m) && !(origin.SourceId is { } sid && read.Contains(sid)))
                 others.Add(new VatOtherEntry(entry.Number, entry.PostingDate, entry.Description, o, i));
         }
 

@@ -86,7 +86,7 @@ public sealed class AssetService
             await AccountAsync(r.AccumulatedAccountId, AccountType.Asset, "حساب مجمع الإهلاك", t);
             await AccountAsync(r.ExpenseAccountId, AccountType.Expense, "حساب مصروف الإهلاك", t);
 
-            var number = await _numbering.NextAsync(_current.TenantId, "FA", r.AcquisitionDate, t);
+            var number = await _numbering.NextAsync(_current.TenantId, "FA", r.Funding == AssetFunding.AlreadyRecorded ? _clock.Today : r.AcquisitionDate, t);
             var asset = new FixedAsset(_current.TenantId, number, r.Name, r.Category, r.SerialNumber, r.Location,
                 r.AssetAccountId, r.AccumulatedAccountId, r.ExpenseAccountId, r.AcquisitionDate,
                 r.DepreciationStart ?? r.AcquisitionDate, r.Cost, r.SalvageValue, r.UsefulLifeMonths,

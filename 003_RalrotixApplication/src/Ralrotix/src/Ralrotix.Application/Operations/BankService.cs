@@ -332,7 +332,7 @@ public sealed class BankService(
         if (existing.Where(r => !r.IsDraft).Max(r => (DateOnly?)r.StatementDate) is { } last
             && statementDate <= last)
             throw new ValidationException("bank.date_order",
-                $"تاريخ الكشف يجب أن يكون بعد آخر مطابقة مكتملة ({last:yyyy-MM-dd}).");
+                string.Create(CultureInfo.InvariantCulture, $"تاريخ الكشف يجب أن يكون بعد آخر مطابقة مكتملة ({last:yyyy-MM-dd})."));
 
         var number = await numbering.NextAsync(current.TenantId, "BR", statementDate, ct);
         var rec = new BankReconciliation(current.TenantId, number, bank.Id, bank.AccountId,

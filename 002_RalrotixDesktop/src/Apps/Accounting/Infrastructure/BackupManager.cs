@@ -398,6 +398,7 @@ public static class BackupManager
 
         var backupOf = Path.Combine(AppPaths.Backups, "pre-restore-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture));
         var moved = new List<(string From, string To)>();
+        var swapped = false;
         try
         {
             Directory.CreateDirectory(backupOf);
@@ -409,6 +410,7 @@ public static class BackupManager
                 Retry(() => File.Move(current, to));
                 moved.Add((current, to));
             }
+            swapped = true;
             File.Move(Path.Combine(pending.Staging, "ralrotix.db"), AppPaths.Database);
             DatabaseKeyStore.Save(File.ReadAllText(Path.Combine(pending.Staging, "db.key.hex")), AppPaths.DatabaseKey);
             RecoveryKeyStore.Set(RecoveryKeyStore.Unprotect(Convert.FromBase64String(pending.RecoveryProtected)));
@@ -424,8 +426,11 @@ public static class BackupManager
         catch (Exception ex)
         {
             FileLog.Error("Apply restore", ex);
-            TryDelete(AppPaths.Database);
-            TryDelete(AppPaths.DatabaseKey);
+            if (swapped)
+            {
+                TryDelete(AppPaths.Database);
+                TryDelete(AppPaths.DatabaseKey);
+            }
             foreach (var entry in moved)
             {
                 try

@@ -104,8 +104,8 @@ namespace Ralrotix.Desktop.Infrastructure
 			Ralrotix.Domain.Inventory.StockMovementType.CancelIn => "إلغاء فاتورة مبيعات",
 			Ralrotix.Domain.Inventory.StockMovementType.CancelOut => "إلغاء فاتورة مشتريات",
 			Ralrotix.Domain.Inventory.StockMovementType.Consumption => "استهلاك وصفة",
-			Ralrotix.Domain.Inventory.StockMovementType.ProductionIn => "صرف للإنتاج",
-			Ralrotix.Domain.Inventory.StockMovementType.ProductionOut => "ناتج إنتاج",
+			Ralrotix.Domain.Inventory.StockMovementType.ProductionIn => "ناتج إنتاج",
+			Ralrotix.Domain.Inventory.StockMovementType.ProductionOut => "صرف للإنتاج",
 			_ => t.ToString(),
 		};
 

@@ -19,6 +19,8 @@ public static class RecoveryKeyStore
     public static string GetOrCreate()
     {
         if (Get() is { } key) return key;
+        if (File.Exists(FilePath))
+            File.Move(FilePath, FilePath + "." + DateTime.Now.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture) + ".bak");
         key = RecoveryKey.Format(RandomNumberGenerator.GetString("ABCDEFGHJKLMNPQRSTUVWXYZ23456789", 25));
         Set(key);
         return key;

@@ -199,7 +199,7 @@ public sealed class FsPreOrdersViewModel : PageViewModel
     {
         if (_selected is not { } o)
             return;
-        var reason = PromptWindow.Ask("إلغاء الطلب المسبق", "سبب الإلغاء", "السبب", numeric: true);
+        var reason = PromptWindow.Ask("إلغاء الطلب المسبق", "سبب الإلغاء", "السبب", numeric: false);
         if (reason is null)
             return;
         var refund = o.Paid > 0 && ErrorPresenter.Confirm("رد المدفوع (" + Display.Money(o.Paid) + ") للعميل؟", "تأكيد");

@@ -42,9 +42,9 @@ public sealed class LabelsViewModel : PageViewModel
         }, () => Results.Count > 0);
         RemoveCommand = new RelayCommand(p =>
         {
-            if (p is LabelRow r) Queue.Remove(r);
+            if (p is LabelRow r) { Queue.Remove(r); OnPropertyChanged(nameof(TotalLabels)); }
         });
-        ClearCommand = new RelayCommand(Queue.Clear, () => Queue.Count > 0);
+        ClearCommand = new RelayCommand(() => { Queue.Clear(); OnPropertyChanged(nameof(TotalLabels)); }, () => Queue.Count > 0);
         FromStockCommand = new RelayCommand(() =>
         {
             // أصناف المخزون: كل صنف بعدد الوحدات الموجودة فعلياً (مع تقريب للأعلى)

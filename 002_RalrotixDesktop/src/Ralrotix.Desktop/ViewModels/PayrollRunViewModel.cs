@@ -219,6 +219,12 @@ public sealed class PayrollRunViewModel : PageViewModel
             return;
         }
 
+        // حفظ الإدخالات العالقة أولاً ثم الاستبعاد.
+        if (!await SaveCoreAsync())
+        {
+            return;
+        }
+
         PayrollRunView? r = null;
         if (await RunAsync(async () =>
                 r = await AppHost.Run<PayrollService, PayrollRunView>(s =>

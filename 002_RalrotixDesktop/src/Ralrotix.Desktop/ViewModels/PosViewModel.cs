@@ -471,7 +471,7 @@ public sealed class PosViewModel : PageViewModel
             ErrorPresenter.Warn("أدخل مبلغاً صحيحاً.");
             return;
         }
-        var reason = PromptWindow.Ask(title, $"المبلغ: {Display.Money(money)} ريال", "السبب *", numeric: true);
+        var reason = PromptWindow.Ask(title, $"المبلغ: {Display.Money(money)} ريال", "السبب *", numeric: false);
         if (reason is null || string.IsNullOrWhiteSpace(reason.Text)) return;
         var id = shift.Id;
         var text = reason.Text.Trim();

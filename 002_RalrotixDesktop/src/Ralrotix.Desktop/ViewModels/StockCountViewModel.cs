@@ -49,6 +49,7 @@ public sealed class StockCountViewModel : PageViewModel
     {
         if (Warehouse is not { } w) return;
         var sheet = await AppHost.Run((StockDocumentsService s) => s.GetCountSheetAsync(w.Id));
+        if (!ReferenceEquals(Warehouse, w)) return;
         _all = sheet.Select(l => new CountRow(l)).ToList();
         ApplyFilter();
     }

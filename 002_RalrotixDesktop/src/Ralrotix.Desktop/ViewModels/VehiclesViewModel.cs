@@ -148,8 +148,11 @@ public sealed class VehiclesViewModel : PageViewModel
         foreach (var c in rows) Customers.Add(c);
     }
 
+    private int _historyLoad;
+
     private async Task LoadHistoryAsync()
     {
+        var load = ++_historyLoad;
         Visits.Clear();
         _history = null;
         var v = _selected;
@@ -157,7 +160,9 @@ public sealed class VehiclesViewModel : PageViewModel
         {
             try
             {
-                _history = await AppHost.Run<WorkshopService, VehicleHistory>(s => s.GetHistoryAsync(v.Id));
+                var history = await AppHost.Run<WorkshopService, VehicleHistory>(s => s.GetHistoryAsync(v.Id));
+                if (load != _historyLoad) return;
+                _history = history;
                 foreach (var e in _history.Visits) Visits.Add(e);
             }
             catch (Exception ex) { Error = ex.Message; }

@@ -166,8 +166,14 @@ public sealed class GroceryItemsViewModel : PageViewModel
         var id = product.Id;
         try
         {
-            foreach (var p in await AppHost.Run<CatalogService, IReadOnlyList<PackagingView>>(
-                         s => s.ListPackagingsAsync(id)))
+            var packagings = await AppHost.Run<CatalogService, IReadOnlyList<PackagingView>>(
+                s => s.ListPackagingsAsync(id));
+            if (!ReferenceEquals(_product, product))
+            {
+                return;
+            }
+
+            foreach (var p in packagings)
             {
                 Packagings.Add(p);
             }
@@ -175,6 +181,11 @@ public sealed class GroceryItemsViewModel : PageViewModel
             var settings = (await AppHost.Run<Ralrotix.Application.Grocery.GroceryService,
                     IReadOnlyList<Ralrotix.Application.Grocery.GroceryItemSettingsView>>(s => s.ListItemSettingsAsync()))
                 .FirstOrDefault(x => x.ProductId == id);
+            if (!ReferenceEquals(_product, product))
+            {
+                return;
+            }
+
             TracksExpiry = settings?.TracksExpiry ?? false;
             AlertDaysText = (settings?.ExpiryAlertDays ?? 30).ToString(System.Globalization.CultureInfo.InvariantCulture);
         }

@@ -27,6 +27,7 @@ namespace Ralrotix.Desktop.ViewModels
         private readonly List<ProductView> _products = new();
         private Dictionary<Guid, MenuItemView> _menu = new();
         private ProductView? _selected;
+        private Guid? _recipeFor;
         private bool _onMenu;
         private bool _available = true;
         private string _filter = "", _sort = "0", _recipeCost = "";
@@ -493,6 +494,7 @@ namespace Ralrotix.Desktop.ViewModels
             OnPropertyChanged(nameof(HasSelection));
             OnPropertyChanged(nameof(SelectedInfo));
             Recipe.Clear(); GroupChecks.Clear(); RecipeCost = "";
+            _recipeFor = null;
             var p = _selected;
             if (p is null) return;
 
@@ -522,11 +524,16 @@ namespace Ralrotix.Desktop.ViewModels
                         Ingredient = _products.FirstOrDefault(x => x.Id == l.IngredientId),
                         Quantity = l.Quantity.ToString("0.####"),
                     });
+                _recipeFor = productId;
                 decimal priceBase = _selected!.TaxRate > 0 ? recipe.Price / (1 + _selected.TaxRate / 100m) : recipe.Price;
                 RecipeCost = recipe.Lines.Count == 0 ? "لا توجد وصفة"
                     : $"تكلفة الوصفة {Display.Money(recipe.Cost)} ريال · {recipe.CostPercent(priceBase):0.#}% من السعر قبل الضريبة · الهامش {Display.Money(priceBase - recipe.Cost)}";
             }
-            catch (Exception ex) { FileLog.Error("FS recipe load", ex); }
+            catch (Exception ex)
+            {
+                FileLog.Error("FS recipe load", ex);
+                if (_selected?.Id == productId) RecipeCost = "تعذّر تحميل الوصفة — حدّث الصفحة قبل الحفظ";
+            }
         }
 
         private bool TryRows(IEnumerable<FsRecipeRow> rows, bool allowNegative, out List<IngredientQty> result)
@@ -549,6 +556,7 @@ namespace Ralrotix.Desktop.ViewModels
         private async Task SaveItemAsync()
         {
             if (_selected is not { } p) return;
+            if (_recipeFor != p.Id) { Error = "لم تُحمَّل وصفة الصنف بعد — حدّث الصفحة ثم احفظ."; return; }
             if (!TryRows(Recipe, false, out var recipe)) return;
             var groups = GroupChecks.Where(g => g.IsChecked).Select(g => g.Group.Id).ToList();
             var input = new MenuItemInput(_station?.Value, _mode?.Value ?? PrepMode.MadeToOrder,

@@ -237,6 +237,13 @@ public class AccountingJobTests
     {
         await using var app = await NewAppAsync();
         await SeedAsync(app);
+        // a zakat account beside an ordinary expense in one group of the chart
+        await app.Run<AccountService, Guid>(s => s.CreateAsync(new("560", "مصروفات الفروع", "Branch expenses", "5", null, false)));
+        var branchRent = await app.Run<AccountService, Guid>(s => s.CreateAsync(new("56001", "إيجار الفرع", "Branch rent", "560", null, true)));
+        var branchZakat = await app.Run<AccountService, Guid>(s => s.CreateAsync(new("56002", "زكاة الفرع", "Branch zakat", "560", null, true)));
+        var cashAccount = (await CodesAsync(app))["110101"];
+        await app.Run<JournalService, PostResult>(s => s.CreateAndPostAsync(Entry(D(4, 1), "مصروفات الفرع",
+            new(branchRent, 100m, 0), new(branchZakat, 40m, 0), new(cashAccount, 0, 140m)) with { IdempotencyKey = Key() }));
         var tb = await app.Run<LedgerQueryService, TrialBalance>(s => s.GetTrialBalanceAsync(D(1, 1), D(12, 31)));
         decimal Bal(Func<TrialBalanceRow, bool> f) => tb.Rows.Where(f).Sum(r => r.ClosingDebit - r.ClosingCredit);
         var profit = -Bal(r => r.Type is AccountType.Revenue or AccountType.Expense);
@@ -245,6 +252,7 @@ public class AccountingJobTests
         var inc = await app.Run<FinancialStatementsService, FinancialStatement>(s => s.IncomeStatementAsync(D(1, 1), D(12, 31), D(1, 1).AddYears(-1), D(12, 31).AddYears(-1)));
         Assert.True(inc.IsValid, inc.Check);
         Assert.Equal((profit, 0m), (inc.Lines[^1].Amount, inc.Lines[^1].Comparative));
+        Assert.Equal(40m, inc.Lines.Single(l => l.Label == "إجمالي الزكاة").Amount);
         var bs = await app.Run<FinancialStatementsService, FinancialStatement>(s => s.BalanceSheetAsync(D(12, 31), D(2, 28)));
         Assert.True(bs.IsValid, bs.Check);
         Assert.Equal(Bal(r => r.Type == AccountType.Asset), bs.Lines.Single(l => l.Label == "إجمالي الأصول").Amount);

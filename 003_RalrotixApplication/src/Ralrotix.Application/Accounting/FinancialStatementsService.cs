@@ -148,7 +148,7 @@ public sealed class FinancialStatementsService
                 : ancestor.Id == otherGroup ? PlClass.Other : PlClass.Opex;
             // المصروف يُعرض موجبًا في القائمة ويُطرح من الربح.
             var signed = cls is PlClass.Revenue or PlClass.Other ? amt : -amt;
-            var key = detailed ? a.Id : ancestor.Id;
+            var key = detailed || (cls == PlClass.Zakat && !IsZakat(ancestor)) ? a.Id : ancestor.Id;
             result[key] = result.TryGetValue(key, out var cur) ? (cls, cur.Balance + signed) : (cls, signed);
         }
         return result;

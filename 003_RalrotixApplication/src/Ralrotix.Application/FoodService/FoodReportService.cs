@@ -89,7 +89,9 @@ public sealed class FoodReportService
     private async Task<Dictionary<Guid, decimal>> ConsumptionByProductAsync(DateOnly from, DateOnly to, CancellationToken ct)
     {
         var orders = await fs.ListOrdersAsync(current.TenantId, from.AddDays(-2), to, ct);
-        return orders.SelectMany(o => o.Lines).Where(l => l.ConsumedAt != null && !l.Wasted)
+        return orders.SelectMany(o => o.Lines).Where(l => !l.Wasted && l.ConsumedAt is { } d &&
+                DateOnly.FromDateTime(d.ToOffset(LocalOffset).DateTime) >= from &&
+                DateOnly.FromDateTime(d.ToOffset(LocalOffset).DateTime) <= to)
             .GroupBy(l => l.ProductId).ToDictionary(g => g.Key, g => g.Sum(l => l.ConsumedCost));
     }
 

@@ -249,8 +249,6 @@ public sealed class VatReturnService
         var exemptSalesIds = VatAccounts(accById, mappings, AccountRole.ExemptSales);
         var exemptCostIds = VatAccounts(accById, mappings, AccountRole.ExemptPurchase);
 
-        var assetRepo = await documents.ListAssetsAsync(current.TenantId, ct);
-        var allAssets = assetRepo.Cast<Ralrotix.Domain.Assets.FixedAsset>().ToDictionary(a => a.Id);
         var adjustmentEntries = await journals.ListEntriesAsync(current.TenantId, from, to, ct);
         foreach (var entry in adjustmentEntries.Where(e =>
             e.Status == JournalStatus.Posted
@@ -285,19 +283,8 @@ public sealed class VatReturnService
                 else if (zeroCostIds.Contains(l.AccountId))
                 {
                     var s = l.DebitBase - l.CreditBase;
-
-                    // إن كان السطر على حساب أصل ثابت فهو شراء رأسمالي (صندوق 11)،
-                    // وإلا فهو في الصندوق 10.
-                    if (allAssets.Values.Any(fa => fa.AssetAccountId == l.AccountId))
-                    {
-                        AddBox(11, s, 0m, true, new VatDetail(11, "قيد يدوي — " + AccountCode(l.AccountId), entry.Number,
-                            entry.PostingDate, entry.Description, "", s, 0m, "تسوية"));
-                    }
-                    else
-                    {
-                        AddBox(10, s, 0m, true, new VatDetail(10, "قيد يدوي — " + AccountCode(l.AccountId), entry.Number,
-                            entry.PostingDate, entry.Description, "", s, 0m, "تسوية"));
-                    }
+                    AddBox(10, s, 0m, true, new VatDetail(10, "قيد يدوي — " + AccountCode(l.AccountId), entry.Number,
+                        entry.PostingDate, entry.Description, "", s, 0m, "تسوية"));
                 }
                 else if (exemptCostIds.Contains(l.AccountId))
                 {

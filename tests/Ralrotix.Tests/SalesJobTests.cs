@@ -284,6 +284,7 @@ public class SalesJobTests
         Assert.Equal((230m, -200m, -30m), (dr(AccountRole.AccountsReceivable), dr(AccountRole.SalesRevenue), dr(AccountRole.OutputVat)));
         dr = await JournalAsync(app, dn.CostJournalEntryId!.Value);
         Assert.Equal((120m, -120m), (dr(AccountRole.CostOfGoodsSold), dr(AccountRole.Inventory)));
+        Assert.Equal(JournalSource.SalesDebitNote, (await app.Run<JournalService, JournalView>(s => s.GetAsync(dn.CostJournalEntryId.Value))).Source);
         Assert.Equal((7m, 6m), (await QtyAsync(app, a), await QtyAsync(app, b)));
         var card = (await app.Run<InventoryService, IReadOnlyList<ItemCardLine>>(s => s.GetItemCardAsync(b, app.Company.WarehouseId, Today))).Last();
         Assert.Equal((StockMovementType.SaleIssue, 2m), (card.Type, card.QuantityOut));

@@ -175,7 +175,7 @@ public sealed partial class InvoiceCorrectionService(
             if (note.TotalCost > 0)
             {
                 PostResult cost = await _posting.PostAsync(new AutoPostingRequest(
-                    JournalSource.SalesReturn, note.Id, number, r.IssueDate, r.IssueDate,
+                    JournalSource.SalesDebitNote, note.Id, number, r.IssueDate, r.IssueDate,
                     $"تكلفة الكمية الإضافية — إشعار مدين {number}",
                     PostingRules.CostOfSales(note.TotalCost, number),
                     $"sales-debit-cost:{note.Id}", note.BranchId), t);

@@ -67,10 +67,11 @@ public sealed class StockViewModel : PageViewModel
 
     private async Task LoadCardAsync()
     {
-        if (_selected is null) return;
-        var productId = _selected.Data.ProductId; var warehouseId = _selected.Data.WarehouseId;
+        if (_selected is not { } row) return;
+        var productId = row.Data.ProductId; var warehouseId = row.Data.WarehouseId;
         var lines = await AppHost.Run(s =>
             s.GetItemCardAsync(productId, warehouseId, DateOnly.FromDateTime(DateTime.Today)));
+        if (!ReferenceEquals(_selected, row)) return;
         Card.Clear();
         foreach (var l in lines.Reverse()) Card.Add(new ItemCardRow(l));
     }

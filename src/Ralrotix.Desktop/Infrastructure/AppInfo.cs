@@ -30,7 +30,7 @@ public static class ThemeManager
     {
         Current = theme == "dark" ? "dark" : "light";
         var dictionaries = System.Windows.Application.Current.Resources.MergedDictionaries;
-        var source = new Uri($"/Ralrotix.Desktop;component/src/Ralrotix.Desktop/Themes/{(Current == "dark" ? "Dark" : "Light")}.xaml", UriKind.Relative);
+        var source = new Uri($"/Ralrotix.Desktop;component/Themes/{(Current == "dark" ? "Dark" : "Light")}.xaml", UriKind.Relative);
         var current = dictionaries.FirstOrDefault(d => d.Source?.OriginalString.Contains("/Themes/") == true);
         if (current is not null) dictionaries[dictionaries.IndexOf(current)] = new ResourceDictionary { Source = source };
         else dictionaries.Insert(0, new ResourceDictionary { Source = source });

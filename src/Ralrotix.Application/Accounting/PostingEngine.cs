@@ -13,22 +13,22 @@ namespace Ralrotix.Application.Accounting;
 /// </summary>
 public sealed class PostingEngine
 {
-    private readonly IAccountRepository erm;
-    private readonly IFiscalRepository ern;
-    private readonly INumberSequenceRepository ero;
-    private readonly AuditService erp;
-    private readonly IClock erq;
+    private readonly IAccountRepository _accounts;
+    private readonly IFiscalRepository _fiscal;
+    private readonly INumberSequenceRepository _sequences;
+    private readonly AuditService _audit;
+    private readonly IClock _clock;
     private readonly ILicenseGate? err;
 
     public PostingEngine(
         IAccountRepository accounts, IFiscalRepository fiscal, INumberSequenceRepository sequences,
         AuditService audit, IClock clock, ILicenseGate? license = null)
     {
-        erm = accounts;
-        ern = fiscal;
-        ero = sequences;
-        erp = audit;
-        erq = clock;
+        _accounts = accounts;
+        _fiscal = fiscal;
+        _sequences = sequences;
+        _audit = audit;
+        _clock = clock;
         err = license;
     }
 
@@ -40,11 +40,11 @@ public sealed class PostingEngine
             throw new ConflictException("journal.not_draft", "القيد ليس مسودة.");
 
         // الفترة والسنة
-        var period = await ern.GetPeriodForDateAsync(entry.TenantId, entry.PostingDate, ct)
+        var period = await _fiscal.GetPeriodForDateAsync(entry.TenantId, entry.PostingDate, ct)
             ?? throw new ValidationException("period.not_found", $"لا توجد فترة مالية تشمل تاريخ الترحيل {entry.PostingDate:yyyy-MM-dd}.");
         if (period.Status != FiscalStatus.Open)
             throw new ValidationException("period.closed", $"الفترة المالية لتاريخ {entry.PostingDate:yyyy-MM-dd} مقفلة ولا يمكن الترحيل عليها.");
-        var year = await ern.GetYearAsync(entry.TenantId, period.FiscalYearId, ct)
+        var year = await _fiscal.GetYearAsync(entry.TenantId, period.FiscalYearId, ct)
             ?? throw new ValidationException("fiscal_year.not_found", "السنة المالية غير موجودة.");
         if (year.Status != FiscalStatus.Open)
             throw new ValidationException("fiscal_year.closed", "السنة المالية مقفلة.");
@@ -52,7 +52,7 @@ public sealed class PostingEngine
         // الحسابات: موجودة، نشطة، قابلة للترحيل، وتطابق عملة القيد
         var lines = entry.Lines;
         var accountIds = lines.Select(l => l.AccountId).Distinct().ToList();
-        var accounts = (await erm.GetManyAsync(entry.TenantId, accountIds, ct)).ToDictionary(a => a.Id);
+        var accounts = (await _accounts.GetManyAsync(entry.TenantId, accountIds, ct)).ToDictionary(a => a.Id);
         foreach (var line in lines)
         {
             if (!accounts.TryGetValue(line.AccountId, out var account))
@@ -69,16 +69,16 @@ public sealed class PostingEngine
 
         // مرجعيات البعد موجودة
         var centerIds = lines.Where(l => l.CostCenterId is not null).Select(l => l.CostCenterId!.Value).Distinct().ToList();
-        if (centerIds.Count > 0 && await erm.CountExistingCostCentersAsync(entry.TenantId, centerIds, ct) != centerIds.Count)
+        if (centerIds.Count > 0 && await _accounts.CountExistingCostCentersAsync(entry.TenantId, centerIds, ct) != centerIds.Count)
             throw new ValidationException("journal.cost_center_not_found", "مركز تكلفة غير موجود.");
         var projectIds = lines.Where(l => l.ProjectId is not null).Select(l => l.ProjectId!.Value).Distinct().ToList();
-        if (projectIds.Count > 0 && await erm.CountExistingProjectsAsync(entry.TenantId, projectIds, ct) != projectIds.Count)
+        if (projectIds.Count > 0 && await _accounts.CountExistingProjectsAsync(entry.TenantId, projectIds, ct) != projectIds.Count)
             throw new ValidationException("journal.project_not_found", "مشروع غير موجود.");
 
         // فرق التقريب يصبح سطراً على الحساب المحدد في الإعدادات
         if (entry.BaseRoundingDifference != 0m)
         {
-            var mappings = await erm.GetMappingsAsync(entry.TenantId, ct);
+            var mappings = await _accounts.GetMappingsAsync(entry.TenantId, ct);
             if (!mappings.TryGetValue(AccountRole.RoundingDifference, out var roundingAccount))
                 throw new ValidationException("mapping.missing", "لم يتم تحديد حساب فروقات التقريب.");
             entry.AddBaseRoundingLine(roundingAccount);
@@ -87,11 +87,11 @@ public sealed class PostingEngine
         entry.Validate();
 
         // التسلسل وقفل القيد
-        var seq = await ero.NextAsync(entry.TenantId, $"JE-{year.Name}", ct);
+        var seq = await _sequences.NextAsync(entry.TenantId, $"JE-{year.Name}", ct);
         var number = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"JE-{year.Name}-{seq:D6}");
-        entry.MarkPosted(number, period.Id, userId, erq.UtcNow);
+        entry.MarkPosted(number, period.Id, userId, _clock.UtcNow);
 
-        await erp.WriteAsync(entry.TenantId, userId, "journal.post", "journal_entry", entry.Id,
+        await _audit.WriteAsync(entry.TenantId, userId, "journal.post", "journal_entry", entry.Id,
             new { number, Source = entry.Source.ToString(), entry.SourceId, entry.PostingDate, @base = entry.TotalDebitBase, lines = entry.Lines.Count }, ct);
         return number;
     }

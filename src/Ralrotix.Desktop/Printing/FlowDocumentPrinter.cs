@@ -79,11 +79,11 @@ public static class ShiftReportPrinter
             Background = Brushes.White, Foreground = Brushes.Black
         };
 
-        doc.Blocks.Add(blk(title, 13, true, TextAlignment.Center));
-        doc.Blocks.Add(blk("الوردية " + s.Number, 12, true, TextAlignment.Center));
-        doc.Blocks.Add(blk("الكاشير: " + s.UserName, 11, align: TextAlignment.Right));
-        doc.Blocks.Add(blk($"الفتح: {s.OpenedAt.ToLocalTime():yyyy/MM/dd HH:mm}", 11, align: TextAlignment.Right));
-        doc.Blocks.Add(blk(s.ClosedAt is null ? $"وقت التقرير: {DateTime.Now:yyyy/MM/dd HH:mm}"
+        doc.Blocks.Add(Para(title, 13, true, TextAlignment.Center));
+        doc.Blocks.Add(Para("الوردية " + s.Number, 12, true, TextAlignment.Center));
+        doc.Blocks.Add(Para("الكاشير: " + s.UserName, 11, align: TextAlignment.Right));
+        doc.Blocks.Add(Para($"الفتح: {s.OpenedAt.ToLocalTime():yyyy/MM/dd HH:mm}", 11, align: TextAlignment.Right));
+        doc.Blocks.Add(Para(s.ClosedAt is null ? $"وقت التقرير: {DateTime.Now:yyyy/MM/dd HH:mm}"
                            : $"الإغلاق: {s.ClosedAt.Value.ToLocalTime():yyyy/MM/dd HH:mm}", 11, align: TextAlignment.Right));
 
         // جدول المجاميع.
@@ -95,11 +95,11 @@ public static class ShiftReportPrinter
         void Row(string label, string value, bool bold = false, bool line = false)
         {
             var row = new TableRow();
-            row.Cells.Add(new TableCell(blk(label, 11, bold)) {
+            row.Cells.Add(new TableCell(Para(label, 11, bold)) {
                 BorderBrush = Brushes.Black, BorderThickness = new Thickness(0, line ? 1 : 0, 0, 0),
                 Padding = new Thickness(0, 2, 0, 2)
             });
-            row.Cells.Add(new TableCell(blk(value, 11, bold, TextAlignment.Left)) {
+            row.Cells.Add(new TableCell(Para(value, 11, bold, TextAlignment.Left)) {
                 BorderBrush = Brushes.Black, BorderThickness = new Thickness(0, line ? 1 : 0, 0, 0),
                 Padding = new Thickness(0, 2, 0, 2)
             });
@@ -129,12 +129,12 @@ public static class ShiftReportPrinter
         }
         tbl.RowGroups.Add(group);
         doc.Blocks.Add(tbl);
-        doc.Blocks.Add(blk("توقيع الكاشير: ..................", 11, align: TextAlignment.Right));
-        doc.Blocks.Add(blk("توقيع المسؤول: ..................", 11, align: TextAlignment.Right));
+        doc.Blocks.Add(Para("توقيع الكاشير: ..................", 11, align: TextAlignment.Right));
+        doc.Blocks.Add(Para("توقيع المسؤول: ..................", 11, align: TextAlignment.Right));
         return doc;
     }
 
-    internal static Paragraph blk(string text, double size = 11, bool bold = false,
+    internal static Paragraph Para(string text, double size = 11, bool bold = false,
         TextAlignment align = TextAlignment.Right) =>
         new(new Run(text)) { FontSize = size, FontWeight = bold ? FontWeights.Bold : FontWeights.Normal,
                              TextAlignment = align, Margin = new Thickness(0, 1, 0, 1) };

@@ -85,9 +85,9 @@ public static class StatementPrinter
             FontSize = 12, FlowDirection = FlowDirection.RightToLeft,
             Background = Brushes.White, Foreground = Brushes.Black
         };
-        doc.Blocks.Add(blm(company, 15, true, TextAlignment.Center));
-        doc.Blocks.Add(blm(s.Title, 17, true, TextAlignment.Center));
-        doc.Blocks.Add(blm(s.Period + "  (بالريال السعودي)", 12, align: TextAlignment.Center));
+        doc.Blocks.Add(Para(company, 15, true, TextAlignment.Center));
+        doc.Blocks.Add(Para(s.Title, 17, true, TextAlignment.Center));
+        doc.Blocks.Add(Para(s.Period + "  (بالريال السعودي)", 12, align: TextAlignment.Center));
 
         bool compare = s.ComparativePeriod is not null;
         var tbl = new Table { CellSpacing = 0, Margin = new Thickness(0, 14, 0, 10) };
@@ -101,11 +101,11 @@ public static class StatementPrinter
         {
             Background = new SolidColorBrush(Color.FromRgb(0xEE, 0xEE, 0xEE))
         };
-        head.Cells.Add(bln("الرمز", bold: true, TextAlignment.Right, 1, 1));
-        head.Cells.Add(bln("البيان", bold: true, TextAlignment.Right, 1, 1));
-        head.Cells.Add(bln(s.Period, bold: true, TextAlignment.Center, 1, 1));
+        head.Cells.Add(Cell("الرمز", bold: true, TextAlignment.Right, 1, 1));
+        head.Cells.Add(Cell("البيان", bold: true, TextAlignment.Right, 1, 1));
+        head.Cells.Add(Cell(s.Period, bold: true, TextAlignment.Center, 1, 1));
         if (compare)
-            head.Cells.Add(bln(s.ComparativePeriod!, bold: true, TextAlignment.Center, 1, 1));
+            head.Cells.Add(Cell(s.ComparativePeriod!, bold: true, TextAlignment.Center, 1, 1));
         group.Rows.Add(head);
 
         foreach (var ln in s.Lines)
@@ -117,18 +117,18 @@ public static class StatementPrinter
             var row = new TableRow();
             if (ln.Kind == FsLineKind.Total)
                 row.Background = new SolidColorBrush(Color.FromRgb(0xF6, 0xF6, 0xF6));
-            row.Cells.Add(bln(ln.Code ?? "", bold: false, TextAlignment.Right, 0, 0));
-            row.Cells.Add(bln(ln.Label, bold, TextAlignment.Right, 0, 0,
+            row.Cells.Add(Cell(ln.Code ?? "", bold: false, TextAlignment.Right, 0, 0));
+            row.Cells.Add(Cell(ln.Label, bold, TextAlignment.Right, 0, 0,
                 indent: ln.Indent * 16));
-            row.Cells.Add(bln(Amount(ln.Amount), bold, TextAlignment.Left, top, bottom));
+            row.Cells.Add(Cell(Amount(ln.Amount), bold, TextAlignment.Left, top, bottom));
             if (compare)
-                row.Cells.Add(bln(Amount(ln.Comparative), bold, TextAlignment.Left, top, bottom));
+                row.Cells.Add(Cell(Amount(ln.Comparative), bold, TextAlignment.Left, top, bottom));
             group.Rows.Add(row);
         }
         tbl.RowGroups.Add(group);
         doc.Blocks.Add(tbl);
-        doc.Blocks.Add(blm(s.Check, 10, align: TextAlignment.Right));
-        doc.Blocks.Add(blm($"تاريخ الطباعة: {DateTime.Now:yyyy/MM/dd HH:mm}", 10,
+        doc.Blocks.Add(Para(s.Check, 10, align: TextAlignment.Right));
+        doc.Blocks.Add(Para($"تاريخ الطباعة: {DateTime.Now:yyyy/MM/dd HH:mm}", 10,
             align: TextAlignment.Right));
         return doc;
     }
@@ -137,12 +137,12 @@ public static class StatementPrinter
         ? (a < 0 ? "(" + Display.Money(-a) + ")" : Display.Money(a))
         : "";
 
-    internal static Paragraph blm(string text, double size = 12, bool bold = false,
+    internal static Paragraph Para(string text, double size = 12, bool bold = false,
         TextAlignment align = TextAlignment.Right) =>
         new(new Run(text)) { FontSize = size, FontWeight = bold ? FontWeights.Bold : FontWeights.Normal,
                              TextAlignment = align, Margin = new Thickness(0, 1, 0, 1) };
 
-    internal static TableCell bln(string text, bool bold, TextAlignment align,
+    internal static TableCell Cell(string text, bool bold, TextAlignment align,
         double top, double bottom, double indent = 0)
     {
         var p = new Paragraph(new Run(text))

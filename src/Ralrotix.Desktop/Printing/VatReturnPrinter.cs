@@ -78,9 +78,9 @@ public static class VatReturnPrinter
             Foreground = Brushes.Black,
         };
 
-        doc.Blocks.Add(blo(company, 15, true, TextAlignment.Center));
-        doc.Blocks.Add(blo("إقرار ضريبة القيمة المضافة", 17, true, TextAlignment.Center));
-        doc.Blocks.Add(blo($"الفترة من {r.From:yyyy/MM/dd} إلى {r.To:yyyy/MM/dd}   ·   الرقم الضريبي: {r.TaxNumber ?? "—"}   ·   بالريال السعودي", 11, false, TextAlignment.Center));
+        doc.Blocks.Add(Para(company, 15, true, TextAlignment.Center));
+        doc.Blocks.Add(Para("إقرار ضريبة القيمة المضافة", 17, true, TextAlignment.Center));
+        doc.Blocks.Add(Para($"الفترة من {r.From:yyyy/MM/dd} إلى {r.To:yyyy/MM/dd}   ·   الرقم الضريبي: {r.TaxNumber ?? "—"}   ·   بالريال السعودي", 11, false, TextAlignment.Center));
 
         var table = new Table { CellSpacing = 0, Margin = new Thickness(0, 12, 0, 8) };
         foreach (var w in new double[] { 40, 0, 110, 100, 110 })
@@ -106,21 +106,21 @@ public static class VatReturnPrinter
         table.RowGroups.Add(group);
         doc.Blocks.Add(table);
 
-        doc.Blocks.Add(blo(r.NetDue >= 0
+        doc.Blocks.Add(Para(r.NetDue >= 0
             ? $"صافي الضريبة المستحقة للسداد: {Infrastructure.Display.Money(r.NetDue)}"
             : $"صافي الضريبة القابلة للاسترداد: {Infrastructure.Display.Money(-r.NetDue)}", 13, true));
-        doc.Blocks.Add(blo($"المطابقة مع الأستاذ العام — المخرجات {Infrastructure.Display.Money(r.LedgerOutputVat)} مقابل {Infrastructure.Display.Money(r.ReturnOutputVat)}، " +
+        doc.Blocks.Add(Para($"المطابقة مع الأستاذ العام — المخرجات {Infrastructure.Display.Money(r.LedgerOutputVat)} مقابل {Infrastructure.Display.Money(r.ReturnOutputVat)}، " +
                            $"المدخلات {Infrastructure.Display.Money(r.LedgerInputVat)} مقابل {Infrastructure.Display.Money(r.ReturnInputVat)} " +
                            (r.LedgerMatches ? "✓" : "✗"), 10.5, false));
         foreach (var w in r.Warnings)
-            doc.Blocks.Add(blo("• " + w, 10.5, false));
+            doc.Blocks.Add(Para("• " + w, 10.5, false));
 
-        doc.Blocks.Add(blo("هذا ملخص للمراجعة. الإقرار الرسمي يُقدَّم عبر بوابة هيئة الزكاة والضريبة والجمارك.", 10, false));
-        doc.Blocks.Add(blo($"تاريخ الطباعة: {System.DateTime.Now:yyyy/MM/dd HH:mm}", 10, false));
+        doc.Blocks.Add(Para("هذا ملخص للمراجعة. الإقرار الرسمي يُقدَّم عبر بوابة هيئة الزكاة والضريبة والجمارك.", 10, false));
+        doc.Blocks.Add(Para($"تاريخ الطباعة: {System.DateTime.Now:yyyy/MM/dd HH:mm}", 10, false));
         return doc;
     }
 
-    internal static Paragraph blo(string text, double size = 11.5, bool bold = false, TextAlignment align = TextAlignment.Right) =>
+    internal static Paragraph Para(string text, double size = 11.5, bool bold = false, TextAlignment align = TextAlignment.Right) =>
         new(new Run(text))
         {
             FontSize = size,

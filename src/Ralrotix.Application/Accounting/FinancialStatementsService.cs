@@ -318,7 +318,7 @@ public sealed class FinancialStatementsService
         lines.AddRange(Section("fin", "التدفقات النقدية من الأنشطة التمويلية", "صافي النقد من الأنشطة التمويلية"));
         lines.Add(new FsLine("صافي الزيادة (النقص) في النقد وما في حكمه", null, cur.NetChange, cmp?.NetChange, FsLineKind.Total));
         lines.Add(new FsLine("النقد وما في حكمه أول الفترة", null, cur.Opening, cmp?.Opening, FsLineKind.Detail));
-        lines.Add(new FsLine("النقد وما في حكمه آخر الفترة", null, cur.Opening + cur.NetChange, cmp is { } ? cmp.Opening + cmp.NetChange : (decimal?)null, FsLineKind.Total));
+        lines.Add(new FsLine("النقد وما في حكمه آخر الفترة", null, cur.Opening + cur.NetChange, cmp is { } ? cmp.Opening + cmp.NetChange : null, FsLineKind.Total));
 
         var balanced = cur.Opening + cur.NetChange == cur.Closing && (cmp == null || cmp.Opening + cmp.NetChange == cmp.Closing);
         return new FinancialStatement("قائمة التدفقات النقدية", P(from, to), compare is { } cc3 ? P(cc3.Item1, cc3.Item2) : null,

@@ -545,7 +545,7 @@ public sealed class FoodOrderService
                 clock.Today, r.CustomerId, settlement, order.WarehouseId, net,
                 r.IdempotencyKey, 0m,
                 $"طلب {order.Number} · استلام {order.PickupNumber}", null, customerName, null, null,
-                shift.Id, settlement == SettlementType.Mixed ? card : (decimal?)null), null, t);
+                shift.Id, settlement == SettlementType.Mixed ? card : null), null, t);
 
             var (splitCash, splitCard, _, _) = inv.PaymentSplit;
             if (settlement == SettlementType.Card && card + 0.05m < inv.GrandTotal)

@@ -42,7 +42,7 @@ public sealed partial class InvoiceCorrectionService
             return new CorrectionLine(l.LineNo, l.Description, l.Quantity, rq, l.Quantity + dq - rq,
                 l.NetAmount, l.TaxAmount, cn, ctx, dn, dt, l.NetAmount + dn - cn, l.TaxAmount + dt - ctx, l.TaxRate,
                 dq, l.Quantity > 0 ? MoneyMath.Round(l.NetAmount / l.Quantity) : 0m, l.UnitPrice, l.IsStock,
-                l.IsStock ? balances.GetValueOrDefault(l.ProductId) : (decimal?)null, l.LineDiscount + l.DocumentDiscountShare,
+                l.IsStock ? balances.GetValueOrDefault(l.ProductId) : null, l.LineDiscount + l.DocumentDiscountShare,
                 d.Where(x => x.DebitType == DebitNoteType.DiscountCorrection).Sum(x => x.l.NetAmount));
         }).ToList();
 

@@ -129,9 +129,8 @@ public sealed class VatReturnService
         // --- المبيعات: الفواتير ---
         var docs = await documents.ListSalesWithLinesAsync(current.TenantId, from, to, ct);
         var salesInvoicesById = new Dictionary<Guid, SalesInvoice>();
-        foreach (var doc in docs)
+        foreach (var invoice in docs)
         {
-            var invoice = (SalesInvoice)doc;
             if (invoice.IsCancelled) continue; // الملغي لا يدخل
 
             foreach (var g in invoice.Lines.GroupBy(l => (l.TaxCategory, l.TaxCodeId)))
@@ -154,9 +153,8 @@ public sealed class VatReturnService
         // --- المردودات (تؤثّر في الفترة التي حدثت فيها، خلافاً للفواتير) ---
         var sreturns = await documents.ListSalesReturnsWithLinesAsync(current.TenantId, from, to, ct);
         var fetchedInvoices = new Dictionary<Guid, SalesInvoice>();
-        foreach (var doc in sreturns)
+        foreach (var ret in sreturns)
         {
-            var ret = (SalesReturn)doc;
             if (ret.Status != DocumentStatus.Posted) continue;
 
             var invoiceId = ret.OriginalInvoiceId;
@@ -185,9 +183,8 @@ public sealed class VatReturnService
         }
 
         var dnotes = await documents.ListSalesDebitNotesAsync(current.TenantId, from, to, ct);
-        foreach (var doc in dnotes)
+        foreach (var note in dnotes)
         {
-            var note = (SalesDebitNote)doc;
             if (note.Status != DocumentStatus.Posted) continue;
             foreach (var l in note.Lines)
             {
@@ -203,9 +200,8 @@ public sealed class VatReturnService
 
         // --- المشتريات: الفواتير ---
         var pdocs = await documents.ListPurchasesWithLinesAsync(current.TenantId, from, to, ct);
-        foreach (var doc in pdocs)
+        foreach (var invoice in pdocs)
         {
-            var invoice = (PurchaseInvoice)doc;
             if (invoice.IsCancelled) continue;
             foreach (var g in invoice.Lines.GroupBy(l => (l.TaxCategory, l.TaxCodeId)))
             {
@@ -221,9 +217,8 @@ public sealed class VatReturnService
         }
 
         var preturns = await documents.ListPurchaseReturnsWithLinesAsync(current.TenantId, from, to, ct);
-        foreach (var doc in preturns)
+        foreach (var ret in preturns)
         {
-            var ret = (PurchaseReturn)doc;
             if (ret.Status != DocumentStatus.Posted) continue;
             foreach (var l in ret.Lines)
             {

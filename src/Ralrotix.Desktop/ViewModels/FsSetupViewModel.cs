@@ -139,11 +139,10 @@ public sealed class FsSetupViewModel : PageViewModel
 
     private async Task SaveStationsAsync()
     {
-        foreach (var r in Stations)
+        foreach (var row in Stations)
         {
-            if (string.IsNullOrWhiteSpace(r.Code) || string.IsNullOrWhiteSpace(r.Name))
+            if (string.IsNullOrWhiteSpace(row.Code) || string.IsNullOrWhiteSpace(row.Name))
             { Error = "لكل محطة رمز (إنجليزي) واسم."; return; }
-            var row = r;
             var sort = int.TryParse(row.Sort, out var n) ? n : 0;
             if (!await RunAsync(() => AppHost.Run(s => s.SaveStationAsync(row.Id, row.Code, row.Name, sort, row.IsActive)))) return;
         }
@@ -155,9 +154,8 @@ public sealed class FsSetupViewModel : PageViewModel
     {
         if (_branch is null) return;
         var branchId = _branch.BranchId;
-        foreach (var r in Tables)
+        foreach (var row in Tables)
         {
-            var row = r;
             var seats = int.TryParse(row.Seats, out var s) ? s : 0;
             var sort = int.TryParse(row.Sort, out var n) ? n : 0;
             var input = new Application.FoodService.TableInput(branchId, row.Name, string.IsNullOrWhiteSpace(row.Area) ? null : row.Area, seats, sort, row.IsActive);

@@ -656,8 +656,8 @@ public sealed class InvoiceEditorViewModel : PageViewModel
         var date = Display.ToDateOnly(Date);
         var due = ValidUntil is { } d ? DateOnly.FromDateTime(d) : (DateOnly?)null;
 
-        var name = WalkInName.Trim() is { Length: > 0 } w ? w : (string?)null;
-        var notes = Notes.Trim() is { Length: > 0 } n ? n : (string?)null;
+        var name = WalkInName.Trim() is { Length: > 0 } w ? w : null;
+        var notes = Notes.Trim() is { Length: > 0 } n ? n : null;
         var editId = _editId;
         DocumentPostResult? result = null;
         switch (_mode)

@@ -146,9 +146,8 @@ public sealed class MainViewModel : ObservableObject, INavigator
         {
             var visible = items.Where(i => i.Permission is null || AppHost.Session.Can(i.Permission)).ToList();
             if (visible.Count == 0) continue;
-            foreach (var i in visible)
+            foreach (var item in visible)
             {
-                var item = i;
                 item.Command = new RelayCommand(() =>
                 {
                     if (item.Key.EndsWith("-new", StringComparison.Ordinal))

@@ -543,8 +543,7 @@ public static class FsDialogs
                         new TextBlock { Text = t.Since is { } since ? $"منذ {(int)(DateTimeOffset.Now - since).TotalMinutes} د" : "متاحة", HorizontalAlignment = HorizontalAlignment.Center, FontSize = 12, Foreground = System.Windows.Media.Brushes.DimGray }
                     }
                 };
-                var table = t;
-                tile.Click += (_, _) => { picked = table; w.DialogResult = true; };
+                tile.Click += (_, _) => { picked = t; w.DialogResult = true; };
                 wrap.Children.Add(tile);
             }
             panel.Children.Add(wrap);
@@ -576,10 +575,9 @@ public static class FsDialogs
             row.Children.Add(new TextBlock { Text = Money(o.Total) + " ريال", FontWeight = FontWeights.Bold, FontSize = 16, VerticalAlignment = VerticalAlignment.Center });
             row.Children.Add(new TextBlock { Text = $"#{o.PickupNumber} · {o.Number} · {o.ServiceText}" + (o.TableName is { } t ? " · " + t : "") + (o.CustomerName is { } c ? " · " + c : "") + " · " + o.StageText, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) });
             b.Content = row;
-            var order = o;
             b.Click += (_, _) =>
             {
-                picked = order;
+                picked = o;
                 w.DialogResult = true;
             };
             panel.Children.Add(b);

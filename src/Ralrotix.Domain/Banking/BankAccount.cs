@@ -50,7 +50,7 @@ public sealed class BankAccount : TenantEntity
         var rem = 0;
         foreach (var ch in rearranged)
         {
-            var digits = ch >= 'A' ? (ch - 'A' + 10).ToString() : ((int)(ch - '0')).ToString();
+            var digits = ch >= 'A' ? (ch - 'A' + 10).ToString() : (ch - '0').ToString();
             foreach (var d in digits) rem = (rem * 10 + (d - '0')) % 97;
         }
         if (rem != 1) throw new DomainException("bank.iban", "رقم الآيبان غير صحيح (خانات التحقق لا تطابق).");

@@ -234,7 +234,7 @@ public static class BackupManager
                 return "مجلد النسخة الإضافية غير متاح: " + folder;
             File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), overwrite: true);
             var keep = Math.Clamp(App.Settings.BackupKeep, 1, 365);
-            foreach (var stale in Directory.GetFiles(folder, "ralrotix-*-auto.megalbak")
+            foreach (var stale in Directory.GetFiles(folder, "ralrotix-*-auto" + Extension)
                          .Where(f => !ProductEdition.OtherBackupPrefixes.Any(o =>
                              Path.GetFileName(f).StartsWith(o, StringComparison.OrdinalIgnoreCase)))
                          .OrderByDescending(f => f, StringComparer.Ordinal).Skip(keep))

@@ -165,7 +165,7 @@ public static class CloudBackupClient
             Directory.CreateDirectory(AppPaths.Backups);
             string dest = Path.Combine(AppPaths.Backups,
                 "ralrotix-" + b.UploadedAt.ToLocalTime().ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture)
-                + "-cloud.megalbak");
+                + "-cloud" + BackupManager.Extension);
             string tmp = dest + ".part";
 
             using (HttpRequestMessage req = Request(HttpMethod.Get, $"/api/v1/backups/{b.Id}/download"))

@@ -33,7 +33,7 @@ public static class InvoiceExport
 
         if (receiptWidth == 0)
         {
-            var pages = InvoiceA4.BuildPages(m, settings).Select(p => Render(p, 793.7, 1122.5)).ToList();
+            var pages = InvoiceA4.BuildPages(m, settings).Select(p => Render(p, InvoiceA4.PageWidth, InvoiceA4.PageHeight)).ToList();
             return ImagePdfWriter.Write(pages, title, m.Seller.Name);
         }
 

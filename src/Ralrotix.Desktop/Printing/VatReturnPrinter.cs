@@ -16,7 +16,7 @@ public static class VatReturnPrinter
     {
         try
         {
-            var viewer = new FlowDocumentScrollViewer { Document = Build(r, company, 793.7), VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            var viewer = new FlowDocumentScrollViewer { Document = Build(r, company, InvoiceA4.PageWidth), VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
             var printButton = new Button { Content = "طباعة…", IsDefault = true, MinWidth = 110, Margin = new Thickness(0, 0, 8, 0) };
             printButton.SetResourceReference(FrameworkElement.StyleProperty, "Button.Primary");
 
@@ -68,7 +68,7 @@ public static class VatReturnPrinter
         var doc = new FlowDocument
         {
             PageWidth = width,
-            PageHeight = 1122.5,
+            PageHeight = InvoiceA4.PageHeight,
             ColumnWidth = width,
             PagePadding = new Thickness(40, 36, 40, 36),
             FontFamily = new FontFamily("Segoe UI, Tahoma"),

@@ -62,9 +62,9 @@ public static class GosiRates
         {
             GosiScheme.SaudiExisting => (MoneyMath.Round(wage * 0.0975m), MoneyMath.Round(wage * 0.1175m)),
             GosiScheme.SaudiNew =>
-                (MoneyMath.Round(wage * (NewSchemeAnnuity(periodEnd) + 0.0075m)),
-                 MoneyMath.Round(wage * (NewSchemeAnnuity(periodEnd) + 0.0075m + 0.02m))),
-            GosiScheme.NonSaudi => (0m, MoneyMath.Round(wage * 0.02m)),
+                (MoneyMath.Round(wage * (NewSchemeAnnuity(periodEnd) + Saned)),
+                 MoneyMath.Round(wage * (NewSchemeAnnuity(periodEnd) + Saned + Hazards))),
+            GosiScheme.NonSaudi => (0m, MoneyMath.Round(wage * Hazards)),
             _ => (0m, 0m)
         };
     }

@@ -29,7 +29,7 @@ public sealed partial class RalrotixRepositories : ITenantRepository, IUserRepos
     IWorkstationRepository, IPrintSettingsRepository, IWorkshopRepository,
     IGroceryRepository, IFoodServiceRepository
 {
-    // I6 — read queries must not pay for change tracking.
+    // Read queries must not pay for change tracking.
     public async Task<IReadOnlyList<LedgerLine>> GetLedgerLinesAsync(Guid tenantId, DateOnly to, DateOnly? from, Guid? accountId, Guid? partyId, CancellationToken ct)
     {
         var q = _db.JournalLines.AsNoTracking()
@@ -45,7 +45,7 @@ public sealed partial class RalrotixRepositories : ITenantRepository, IUserRepos
     /// <summary>
     /// Journal-line ids that already carry a bank match for the account —
     /// the "already matched" exclusion for auto-match. Tenant-scoped; the caller must
-    /// already have verified the account belongs to the tenant (I2).
+    /// already have verified the account belongs to the tenant.
     /// </summary>
     public async Task<IReadOnlyCollection<Guid>> GetMatchedJournalLineIdsAsync(Guid tenantId, Guid accountId, CancellationToken ct) =>
         await _db.BankMatches.AsNoTracking()

@@ -5,7 +5,7 @@ using Ralrotix.Domain.Accounting;
 namespace Ralrotix.Application.Accounting;
 
 /// <summary>
-/// قوائم النتائج والمركز المالي والتدفقات النقدية — البند 5.16.
+/// قوائم النتائج والمركز المالي والتدفقات النقدية.
 /// يبنى كل تقرير حصرًا من دفتر الأستاذ عند الطلب ومتحقق من توازنه قبل عرضه.
 /// </summary>
 public sealed class FinancialStatementsService
@@ -332,7 +332,7 @@ public sealed class FinancialStatementsService
             if (chart.RoleAccount(role) is { } a)
             {
                 set.Add(a.Id);
-                // مجموعة النقدية والبنوك تحت مجموعة فرعية كاملة — يُجمع نسلها وفق البند 5.16.
+                // مجموعة النقدية والبنوك تحت مجموعة فرعية كاملة — يُجمع نسلها.16.
                 if (a.ParentId is { } parent && chart.ById.TryGetValue(parent, out var p) && p.Level >= 3)
                     foreach (var d in chart.ById.Values.Where(x => IsUnder(chart, x, p.Id))) set.Add(d.Id);
             }

@@ -5,7 +5,7 @@ using Ralrotix.Domain.FoodService;
 namespace Ralrotix.Application.FoodService;
 
 /// <summary>
-/// إعداد المطعم (#18): الفرع والمحطات والطاولات والمنيو والوصفات
+/// إعداد المطعم: الفرع والمحطات والطاولات والمنيو والوصفات
 /// ومجموعات الخيارات — القاعدة قبل بدء المحضّر والكاشير والمطبخ بناءً
 /// عليه في السلايسات 2-5.
 /// </summary>
@@ -238,7 +238,7 @@ public sealed class FoodMenuService
 
     // ── المنيو ──────────────────────────────────────────────────────────────
     /// <summary>منيو للعرض: الأصناف المفعّلة في المنيو مجمعة بأقسام الكتالوج
-    /// ومجموعات الخيارات. السعر المعروض = السعر شاملاً الضريبة (#7).</summary>
+    /// ومجموعات الخيارات. السعر المعروض = السعر شاملاً الضريبة.</summary>
     /// <param name="warehouseId">🆕-B: مخزن (فرع) — يُظهر رصيد كل صنف مخزني
     /// كما هو مسجّل في المخزون (عرض القراءة فقط). غيابه لا يضيف أصنافاً جديدة.</param>
     public async Task<MenuView> GetMenuAsync(Guid? warehouseId = null,
@@ -299,7 +299,7 @@ public sealed class FoodMenuService
     }
 
     /// <summary>مجموعات الخيارات المطبّقة على صنف: مجموعاته الخاصة أولاً ثم
-    /// مجموعات قسمه مرتبةً — بلا تكرار (#18-M4).</summary>
+    /// مجموعات قسمه مرتبةً — بلا تكرار.</summary>
     internal static IReadOnlyList<Guid> EffectiveGroups(Guid productId, Guid? categoryId,
         IReadOnlyList<FsItemModifierGroup> itemLinks,
         IReadOnlyList<FsCategoryModifierGroup> categoryLinks,
@@ -581,7 +581,7 @@ public sealed class FoodMenuService
         }, ct);
     }
 
-    /* مجموعات الخيارات إدارياً (#18): إنشاء بالاسم والخيارات والأصناف
+    /* مجموعات الخيارات إدارياً: إنشاء بالاسم والخيارات والأصناف
        والأقسام دفعة واحدة + تفاصيل من دون تحميل منيو المحضّر (EF) + حذف ناعم. */
 
     /// <summary>كل مجموعة مع خياراتها والأصناف والأقسام المربوطة بها

@@ -18,7 +18,7 @@ using Ralrotix.Domain.Pos;
 
 namespace Ralrotix.Application.FoodService;
 
-/// <summary>M3 — Phase 2: Production batches, waste, and pre-orders.</summary>
+/// <summary>Production batches, waste, and pre-orders.</summary>
 public sealed class FoodProductionService(
     IFoodServiceRepository fs,
     IGroceryRepository batches,
@@ -106,7 +106,7 @@ public sealed class FoodProductionService(
 
   // ── Waste / Spoilage ─────────────────────────────────────────
 
-  /// <summary>Write off finished product: issue stock and post Dr Expenses/Cr Inventory (spec: UK-FS-OPS-055).</summary>
+  /// <summary>Write off finished product: issue stock and post Dr Expenses/Cr Inventory.</summary>
   public Task<DocumentPostResult> WasteAsync(WasteRequest r, CancellationToken ct = default) {
     current.DemandAny("fs.production", "inventory.adjust");
     if (string.IsNullOrWhiteSpace(r.Reason))

@@ -32,7 +32,7 @@ public sealed class GroceryReportService
         return (sales, rets);
     }
 
-    // Daily (Z-report) — spec §22.
+    // Daily (Z-report).
     public async Task<IReadOnlyList<DailySalesRow>> DailySalesAsync(DateOnly from, DateOnly to, CancellationToken ct = default)
     {
         var (sales, rets) = await LoadAsync(from, to, ct);
@@ -45,7 +45,7 @@ public sealed class GroceryReportService
         }).ToList();
     }
 
-    // Item sales analysis — spec §9/§22.
+    // Item sales analysis.
     public async Task<IReadOnlyList<ItemSalesRow>> SalesByItemAsync(DateOnly from, DateOnly to, CancellationToken ct = default)
     {
         var (sales, rets) = await LoadAsync(from, to, ct);
@@ -63,7 +63,7 @@ public sealed class GroceryReportService
         }).OrderByDescending(x => x.Net).ToList();
     }
 
-    // Payment methods analysis — spec §22 report 3.
+    // Payment methods analysis.
     public async Task<IReadOnlyList<PaymentMethodRow>> SalesByPaymentAsync(DateOnly from, DateOnly to, CancellationToken ct = default)
     {
         var (sales, rets) = await LoadAsync(from, to, ct);
@@ -79,7 +79,7 @@ public sealed class GroceryReportService
         };
     }
 
-    // Cashier performance (spec §22 report 5).
+    // Cashier performance.
     public async Task<IReadOnlyList<CashierRow>> SalesByCashierAsync(DateOnly from, DateOnly to, CancellationToken ct = default)
     {
         var (sales, rets) = await LoadAsync(from, to, ct);
@@ -92,7 +92,7 @@ public sealed class GroceryReportService
             .OrderByDescending(x => x.Sales).ToList();
     }
 
-    // Gross profit by date range (spec §22 reports 7 and 12).
+    // Gross profit by date range.
     public async Task<GrossProfitReport> GrossProfitAsync(DateOnly from, DateOnly to, CancellationToken ct = default)
     {
         var (sales, rets) = await LoadAsync(from, to, ct);
@@ -101,7 +101,7 @@ public sealed class GroceryReportService
             sales.Sum(s => s.TotalCost), rets.Sum(r => r.TotalCost), damaged.Sum(m => m.CostAmount));
     }
 
-    // Stock report with reorder levels (spec §22 report 8).
+    // Stock report with reorder levels.
     public async Task<IReadOnlyList<StockRow>> StockAsync(Guid? warehouseId = null, CancellationToken ct = default)
     {
         _current.DemandAny("reports.view", "inventory.view");
@@ -117,7 +117,7 @@ public sealed class GroceryReportService
             }).OrderBy(r => r.Code, StringComparer.Ordinal).ToList();
     }
 
-    // Damaged items report (spec §22 report 13).
+    // Damaged items report.
     public async Task<IReadOnlyList<DamagedRow>> DamagedAsync(DateOnly from, DateOnly to, CancellationToken ct = default)
     {
         _current.DemandAny("reports.view", "inventory.view");
@@ -128,7 +128,7 @@ public sealed class GroceryReportService
                 m.QuantityOut, m.CostAmount, m.Reference)).ToList();
     }
 
-    // Supplier balances (spec §22).
+    // Supplier balances.
     public async Task<IReadOnlyList<SupplierBalanceRow>> SupplierBalancesAsync(CancellationToken ct = default)
     {
         _current.DemandAny("reports.view", "parties.view");

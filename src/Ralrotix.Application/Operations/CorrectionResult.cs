@@ -1,7 +1,7 @@
 namespace Ralrotix.Application.Operations;
 
 /// <summary>
-/// Resultado de corrección que puede incluir nota de crédito y/o factura reemplazo (v0.26.0 – C1).
+/// Resultado de corrección que puede incluir nota de crédito y/o factura reemplazo.
 /// </summary>
 public sealed record CorrectionResult(
     Guid? CreditNoteId,

@@ -2,7 +2,7 @@ using Ralrotix.Domain.Inventory;
 
 namespace Ralrotix.Application.Operations;
 
-/// <summary>ملخّص المخزون: موقع الصنف + التكلفة (§2.5 — الرصيد والتكلفة حساب مشتق).</summary>
+/// <summary>ملخّص المخزون: موقع الصنف + التكلفة (الرصيد والتكلفة حساب مشتق).</summary>
 public sealed record StockBalanceView(
     Guid ProductId,
     string Code,
@@ -14,11 +14,11 @@ public sealed record StockBalanceView(
     decimal TotalValue,
     decimal? ReorderLevel)
 {
-    /// <summary>تحت حد إعادة الطلب (§8.8).</summary>
+    /// <summary>تحت حد إعادة الطلب.</summary>
     public bool IsLow => ReorderLevel is { } r && Quantity <= r;
 }
 
-/// <summary>سطر بطاقة الصنف التسلسلية (NFR-017, §8.4).</summary>
+/// <summary>سطر بطاقة الصنف التسلسلية.</summary>
 public sealed record ItemCardLine(
     DateOnly Date,
     StockMovementType Type,

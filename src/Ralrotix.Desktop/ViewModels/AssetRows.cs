@@ -27,7 +27,7 @@ public sealed record AssetRow(AssetView Data)
     public bool IsDisposed => Data.Status == AssetStatus.Disposed;
 }
 
-/// <summary>صف في جدول الإهلاك مع العلامة المرحّل (40-c — إصلاح 80-b-د2 للأصول).</summary>
+/// <summary>صف في جدول الإهلاك مع العلامة المرحّل.</summary>
 public sealed record ScheduleLine(ScheduleRow Data)
 {
     public string Month => Data.MonthEnd.ToString("yyyy/MM", CultureInfo.InvariantCulture);

@@ -3,7 +3,7 @@ using Ralrotix.Desktop.Infrastructure;
 
 namespace Ralrotix.Desktop.ViewModels;
 
-/// <summary>سجل التدقيق والتحقق من سلامة سلسلته (42-c).</summary>
+/// <summary>سجل التدقيق والتحقق من سلامة سلسلته.</summary>
 public sealed class AuditViewModel : PageViewModel
 {
     public override string Title => "سجل التدقيق";

@@ -6,7 +6,7 @@ using Ralrotix.Domain.Identity;
 
 namespace Ralrotix.Desktop.ViewModels;
 
-/// <summary>إدارة مستخدمي الفرع (80-b):</summary>
+/// <summary>إدارة مستخدمي الفرع:</summary>
 public sealed class UsersViewModel : PageViewModel
 {
     public override string Title => "المستخدمون والصلاحيات";
@@ -88,7 +88,7 @@ public sealed class UsersViewModel : PageViewModel
 
     /// <summary>
     /// إنشاء مستخدم من النموذج. يُرجع نجاح العملية لتفريغ مربعات كلمة المرور
-    /// من جهة العرض بعد النجاح فقط (الإصلاح 80-b-ص1).
+    /// من جهة العرض بعد النجاح فقط.
     /// </summary>
     public async Task<bool> CreateAsync(string password, string confirm)
     {

@@ -3,7 +3,7 @@ using Ralrotix.Domain.Common;
 
 namespace Ralrotix.Domain.Documents;
 
-/// <summary>أمر الشراء — مستند تعاقدي غير مؤثر في المخزون أو الحسابات (R5).</summary>
+/// <summary>أمر الشراء — مستند تعاقدي غير مؤثر في المخزون أو الحسابات.</summary>
 public sealed class PurchaseOrder : OrderDocument
 {
     private readonly List<PurchaseOrderLine> _lines = [];

@@ -74,7 +74,7 @@ public abstract class ReturnLine : TenantEntity
     public decimal TaxAmount { get; private set; }
     public decimal TotalAmount { get; private set; }
     public decimal CostAmount { get; private set; }
-    /// <summary>كمية الوحدة الأساسية = الكمية × معامل الوحدة (V41/دفعة الوحدات). عرض.</summary>
+    /// <summary>كمية الوحدة الأساسية = الكمية × معامل الوحدة. عرض.</summary>
     public decimal BaseQuantity => MoneyMath.RoundQuantity(Quantity * UnitFactor);
 
     public string? UnitCode { get; private set; }

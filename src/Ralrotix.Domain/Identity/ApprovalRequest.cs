@@ -5,7 +5,7 @@ namespace Ralrotix.Domain.Identity;
 /// <summary>
 /// Dual control for sensitive actions — a void, a return or a large discount needs a second person:
 /// a manager raises the request, someone else decides it, and the original action then carries the approved
-/// request's id and is refused unless that decision stands (v3.5 §2.17, the refuse list's "bypassing approval").
+/// request's id and is refused unless that decision stands (the refuse list's "bypassing approval").
 /// </summary>
 public sealed class ApprovalRequest : TenantEntity
 {

@@ -3,7 +3,7 @@ using Ralrotix.Domain.Common;
 namespace Ralrotix.Domain.Identity;
 
 /// <summary>
-/// The catalogue of permission strings (v3.5 §2.17). A stable dotted name per capability; the module slices
+/// The catalogue of permission strings. A stable dotted name per capability; the module slices
 /// that follow add their own rows here rather than minting strings inline, so neither the seed nor any
 /// authorization check can drift from what a role is allowed to be granted. Roles store these names, so they
 /// are part of the API contract and may not be renamed casually.
@@ -32,7 +32,7 @@ public static class Permissions
     public const string ReportsView             = "reports.view";
     public const string ReportsExport           = "reports.export";
 
-    // Phase 4 — sales.
+    // Sales.
     public const string SalesView              = "sales.view";
     public const string SalesCreate            = "sales.create";
     public const string SalesPost              = "sales.post";
@@ -41,55 +41,55 @@ public static class Permissions
     public const string SalesDiscount          = "sales.discount";
     public const string SalesDiscountOverride  = "sales.discount_override";
 
-    // Phase 4 — purchases.
+    // Purchases.
     public const string PurchasesView          = "purchases.view";
     public const string PurchasesCreate        = "purchases.create";
     public const string PurchasesPost          = "purchases.post";
     public const string PurchasesVoid          = "purchases.void";
     public const string PurchasesReturn        = "purchases.return"; // debit note
 
-    // Phase 4 — inventory.
+    // Inventory.
     public const string InventoryView          = "inventory.view";
     public const string InventoryAdjust        = "inventory.adjust";
     public const string InventoryTransfer      = "inventory.transfer";
     public const string ProductsManage         = "products.manage";
 
-    // Phase 4 — customers and suppliers (the party master).
+    // Customers and suppliers (the party master).
     public const string PartiesView            = "parties.view";
     public const string PartiesManage          = "parties.manage";
 
-    // Phase 4 — treasury.
+    // Treasury.
     public const string TreasuryView           = "treasury.view";
     public const string TreasuryReceipt        = "treasury.receipt"; // money in
     public const string TreasuryPayment        = "treasury.payment"; // money out
 
-    // v4.0 §2.8 — retail point of sale.
+    // Retail point of sale.
     public const string PosSell          = "pos.sell";
     public const string PosDiscount      = "pos.discount";
     public const string PosRefund        = "pos.refund";
     public const string PosShiftClose    = "pos.shift_close";
     public const string PosPriceOverride = "pos.price_override";
 
-    // v4.0 — fixed assets. View alone gives the list and the schedule; running depreciation
+    // Fixed assets. View alone gives the list and the schedule; running depreciation
     // writes to the ledger, so it is a separate right; managing covers the structural changes.
     public const string AssetsView        = "assets.view";
     public const string AssetsManage      = "assets.manage";
     public const string AssetsDepreciate  = "assets.depreciate";
 
-    // v4.0 — payroll and HR.
+    // Payroll and HR.
     public const string PayrollView       = "payroll.view";
     public const string PayrollManage     = "payroll.manage";  // refresh, compute, adjust
     public const string PayrollApprove    = "payroll.approve"; // approve and pay
 
-    // v4.0 — e-invoicing.
+    // E-invoicing.
     public const string EInvoicingView    = "einvoicing.view";
     public const string EInvoicingManage  = "einvoicing.manage"; // submit, retry, review, cancel
 
-    // v4.5 — the workshop junction: tickets and workshop settings.
+    // The workshop junction: tickets and workshop settings.
     public const string WorkshopView      = "workshop.view";
     public const string WorkshopManage    = "workshop.manage";
 
-    // v5.0 — F&B operations (the restaurant suite; off unless the restaurant section is on).
+    // F&B operations (the restaurant suite; off unless the restaurant section is on).
     public const string FsOrders         = "fs.orders";          // take and touch seated orders
     public const string FsKitchen        = "fs.kitchen";         // fire, kitchen display
     public const string FsVoid           = "fs.void";            // void a fired line
@@ -117,7 +117,7 @@ public static class Permissions
 
     public static bool IsKnown(string permission) => All.Contains(permission);
 
-    /// <summary>The read-only slice of the permission set — handed to an auditor, see §2.1.</summary>
+    /// <summary>The read-only slice of the permission set — handed to an auditor.</summary>
     /// <remarks>
     /// Every module names its read right with a <c>.view</c> suffix by convention, so this is a suffix test rather
     /// than a hand-kept list. That means a module slice that adds a view permission is read-only by default, which

@@ -3,7 +3,7 @@ using Ralrotix.Domain.Common;
 namespace Ralrotix.Domain.Inventory;
 
 /// <summary>
-/// 23-10 v3 فصل 11 — رصيد الصنف في مستودع.
+/// رصيد الصنف في مستودع.
 /// التقييم: المتوسط المتحرك على مستوى الرصيد.
 /// الحركات (<see cref="StockMovement"/>) للعرض والتتبع، والرصيد هو المصدر الحي.
 /// </summary>

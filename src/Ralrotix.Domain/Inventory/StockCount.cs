@@ -6,7 +6,7 @@ namespace Ralrotix.Domain.Inventory;
 public sealed record StockCountInput(Guid ProductId, string ProductCode, string Description, decimal CountedQuantity);
 
 /// <summary>
-/// Periodic-inventory count (جرد فعلي) — v3.5 §2.14. The clerk enters each product's observed on-hand quantity;
+/// Periodic-inventory count (جرد فعلي). The clerk enters each product's observed on-hand quantity;
 /// posting reconciles the book to those counts, recording a gain or a loss per line and writing the adjusting
 /// journal. The entity holds the submitted count, the per-line settlement record and the journal it produced,
 /// in one record.

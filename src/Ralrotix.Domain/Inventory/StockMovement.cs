@@ -2,7 +2,7 @@ using Ralrotix.Domain.Common;
 
 namespace Ralrotix.Domain.Inventory;
 
-/// <summary>حركة مخزون واحدة: وارد أو صادر بالكمية والتكلفة (BR-25).</summary>
+/// <summary>حركة مخزون واحدة: وارد أو صادر بالكمية والتكلفة.</summary>
 public sealed class StockMovement : TenantEntity
 {
     public Guid ProductId { get; private set; }

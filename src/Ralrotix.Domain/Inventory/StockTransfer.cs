@@ -3,12 +3,12 @@ using Ralrotix.Domain.Common;
 namespace Ralrotix.Domain.Inventory;
 
 /// <summary>
-/// 23-10 v3 فصل 11 — مدخل بند مخزني (صنف وكمية).
+/// مدخل بند مخزني (صنف وكمية).
 /// </summary>
 public sealed record StockItemInput(Guid ProductId, string ProductCode, string Description, decimal Quantity);
 
 /// <summary>
-/// 23-10 v3 فصل 11 — بند في تحويل بين مستودعين.
+/// بند في تحويل بين مستودعين.
 /// </summary>
 public sealed class StockTransferLine : TenantEntity
 {
@@ -36,7 +36,7 @@ public sealed class StockTransferLine : TenantEntity
 }
 
 /// <summary>
-/// 23-10 v3 فصل 11/12 — تحويل مخزني بين مستودعين مختلفين؛ بنود الصنف الواحد تُدمج في سطر واحد.
+/// تحويل مخزني بين مستودعين مختلفين؛ بنود الصنف الواحد تُدمج في سطر واحد.
 /// </summary>
 public sealed class StockTransfer : TenantEntity
 {
@@ -95,7 +95,7 @@ public sealed class StockTransfer : TenantEntity
 // ================== الجرد ==================
 
 /// <summary>
-/// 23-10 v3 فصل 11 — سطر في الجرد: الكمية المعدودة مقابل كمية النظام، مع فرق الكمية وفرق القيمة.
+/// سطر في الجرد: الكمية المعدودة مقابل كمية النظام، مع فرق الكمية وفرق القيمة.
 /// </summary>
 public sealed class StockCountLine : TenantEntity
 {

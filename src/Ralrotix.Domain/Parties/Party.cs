@@ -4,7 +4,7 @@ using Ralrotix.Domain.Tenancy;
 namespace Ralrotix.Domain.Parties;
 
 /// <summary>
-/// 23-10 v2 فصل 10: الأساس المشترك للعملاء والموردين.
+/// الأساس المشترك للعملاء والموردين.
 /// الرقم الضريبي/السجل التجاري يُتحقق منهما.
 /// </summary>
 public abstract class Party : TenantEntity

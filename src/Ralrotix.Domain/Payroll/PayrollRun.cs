@@ -3,7 +3,7 @@ using Ralrotix.Domain.Common;
 namespace Ralrotix.Domain.Payroll;
 
 /// <summary>
-/// 23-10 v3 (B-01): مسيّر الرواتب — الأساس الوحيد لقيود الرواتب.
+/// مسيّر الرواتب — الأساس الوحيد لقيود الرواتب.
 /// دورة مغلقة مثل السنة المالية: draft → posted → paid، أو cancelled.
 /// الإلغاء متاح قبل الصرف.
 /// </summary>

@@ -12,7 +12,7 @@ using Ralrotix.Domain.Fiscal;
 
 namespace Ralrotix.Tests;
 
-/// <summary>Jobs 29–42 (accounting and reports) through the shared registration, as the desktop view models call them.</summary>
+/// <summary>Accounting and reports through the shared registration, as the desktop view models call them.</summary>
 public class AccountingJobTests
 {
     /// <summary>Last year, the company's first fiscal year: every date below is past, whatever today is.</summary>
@@ -80,7 +80,7 @@ public class AccountingJobTests
     }
 
     [Fact]
-    public async Task Job29_ChartOfAccounts_SubAccount_Rename_Deactivate()
+    public async Task ChartOfAccounts_SubAccount_Rename_Deactivate()
     {
         await using var app = await NewAppAsync();
         var id = await app.Run<AccountService, Guid>(s => s.CreateAsync(new("110103", "صندوق الفرع", "Branch cash", "1101", null, true)));
@@ -101,7 +101,7 @@ public class AccountingJobTests
     }
 
     [Fact]
-    public async Task Job30_31_Journal_Draft_Update_Post_Reverse()
+    public async Task Journal_Draft_Update_Post_Reverse()
     {
         await using var app = await NewAppAsync();
         var c = await CodesAsync(app);
@@ -129,7 +129,7 @@ public class AccountingJobTests
     }
 
     [Fact]
-    public async Task Job32_33_FixedAssets_Register_Depreciate_Cancel_Dispose()
+    public async Task FixedAssets_Register_Depreciate_Cancel_Dispose()
     {
         await using var app = await NewAppAsync();
         var c = await CodesAsync(app);
@@ -185,7 +185,7 @@ public class AccountingJobTests
     }
 
     [Fact]
-    public async Task Job34_OpeningBalances_Import()
+    public async Task OpeningBalances_Import()
     {
         await using var app = await NewAppAsync();
         var c = await CodesAsync(app);
@@ -201,7 +201,7 @@ public class AccountingJobTests
     }
 
     [Fact]
-    public async Task Job35_Fiscal_NextYear_ClosePeriod_Reopen_YearEndClose()
+    public async Task Fiscal_NextYear_ClosePeriod_Reopen_YearEndClose()
     {
         await using var app = await NewAppAsync();
         var c = await CodesAsync(app);
@@ -233,7 +233,7 @@ public class AccountingJobTests
     }
 
     [Fact]
-    public async Task Job36_FinancialStatements_AgreeWithPostings()
+    public async Task FinancialStatements_AgreeWithPostings()
     {
         await using var app = await NewAppAsync();
         await SeedAsync(app);
@@ -276,7 +276,7 @@ public class AccountingJobTests
     }
 
     [Fact]
-    public async Task Job37_VatReturn_BoxesFromDocuments_AgreeWithLedger()
+    public async Task VatReturn_BoxesFromDocuments_AgreeWithLedger()
     {
         await using var app = await NewAppAsync();
         await SeedAsync(app);
@@ -314,7 +314,7 @@ public class AccountingJobTests
     }
 
     [Fact]
-    public async Task Job38_TrialBalance()
+    public async Task TrialBalance()
     {
         await using var app = await NewAppAsync();
         await SeedAsync(app);
@@ -328,7 +328,7 @@ public class AccountingJobTests
     }
 
     [Fact]
-    public async Task Job39_AccountStatement()
+    public async Task AccountStatement()
     {
         await using var app = await NewAppAsync();
         var seed = await SeedAsync(app);
@@ -340,7 +340,7 @@ public class AccountingJobTests
     }
 
     [Fact]
-    public async Task Job40_CustomerAndSupplierStatement()
+    public async Task CustomerAndSupplierStatement()
     {
         await using var app = await NewAppAsync();
         var seed = await SeedAsync(app);
@@ -354,7 +354,7 @@ public class AccountingJobTests
     }
 
     [Fact]
-    public async Task Job41_Aging()
+    public async Task Aging()
     {
         await using var app = await NewAppAsync();
         var seed = await SeedAsync(app);
@@ -366,7 +366,7 @@ public class AccountingJobTests
     }
 
     [Fact]
-    public async Task Job42_HomeFigures()
+    public async Task HomeFigures()
     {
         await using var app = await NewAppAsync();
         await SeedAsync(app);

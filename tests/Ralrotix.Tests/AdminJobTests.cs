@@ -18,7 +18,7 @@ using Ralrotix.Persistence;
 
 namespace Ralrotix.Tests;
 
-/// <summary>Administration and start-up jobs (jobs.md §1: 74, 75, 47, 48, 46, 49, 50, 44), the tenant filter and server mode.</summary>
+/// <summary>Administration and start-up jobs, the tenant filter and server mode.</summary>
 public class AdminJobTests
 {
     private const string NewPassword = "Changed#2027x";
@@ -34,7 +34,7 @@ public class AdminJobTests
         app.Run<UserAdminService, Guid>(s => s.CreateUserAsync(new CreateUserCommand(user, "الموظف " + user, null, null, TestApp.Password, roles)));
 
     [Fact]
-    public async Task Job74_NewCompany_SeedsTenantBooksAndOwner_WeakPasswordRefused()
+    public async Task NewCompany_SeedsTenantBooksAndOwner_WeakPasswordRefused()
     {
         await using var app = await TestApp.NewAsync();
         var c = app.Company;
@@ -64,7 +64,7 @@ public class AdminJobTests
     }
 
     [Fact]
-    public async Task Job75_Login_FirstDeviceTrusted_RepeatedFailuresLock()
+    public async Task Login_FirstDeviceTrusted_RepeatedFailuresLock()
     {
         await using var app = await TestApp.NewAsync();
         var owner = await Login(app, "OWNER");
@@ -87,7 +87,7 @@ public class AdminJobTests
     }
 
     [Fact]
-    public async Task Job47_Users_CreateUpdateResetDeactivate_ChangeOwnPassword()
+    public async Task Users_CreateUpdateResetDeactivate_ChangeOwnPassword()
     {
         await using var app = await TestApp.NewAsync();
         var id = await AddUser(app, "sara", "cashier");
@@ -113,7 +113,7 @@ public class AdminJobTests
     }
 
     [Fact]
-    public async Task Job48_Devices_ApproveWithProfile_Block_Rename()
+    public async Task Devices_ApproveWithProfile_Block_Rename()
     {
         await using var app = await TestApp.NewAsync();
         await CheckIn(app, await Login(app, "owner"), "owner", "PC-A");
@@ -138,7 +138,7 @@ public class AdminJobTests
     }
 
     [Fact]
-    public async Task Job46_Approvals_RequestListDecide()
+    public async Task Approvals_RequestListDecide()
     {
         await using var app = await TestApp.NewAsync();
         await AddUser(app, "cashier1", "cashier");
@@ -157,7 +157,7 @@ public class AdminJobTests
     }
 
     [Fact]
-    public async Task Job49_AuditLog_ChainVerifies_AndBreaksWhenRowAltered()
+    public async Task AuditLog_ChainVerifies_AndBreaksWhenRowAltered()
     {
         await using var app = await TestApp.NewAsync();
         var tenant = app.Company.TenantId;
@@ -176,7 +176,7 @@ public class AdminJobTests
     }
 
     [Fact]
-    public async Task Job50_CompanyProfile_GetSave_VatAndAddressRules()
+    public async Task CompanyProfile_GetSave_VatAndAddressRules()
     {
         await using var app = await TestApp.NewAsync();
         var p = await app.Run<CompanyService, CompanyProfile>(s => s.GetAsync());
@@ -196,7 +196,7 @@ public class AdminJobTests
     }
 
     [Fact]
-    public async Task Job44_PrintSettings_GetSave()
+    public async Task PrintSettings_GetSave()
     {
         await using var app = await TestApp.NewAsync();
         Assert.Equal(PrintSettingsView.Default, await app.Run<PrintSettingsService, PrintSettingsView>(s => s.GetAsync()));

@@ -13,7 +13,7 @@ using Ralrotix.Stubs.ZatcaSandbox;
 
 namespace Ralrotix.Tests;
 
-/// <summary>Jobs 51–54 (jobs.md §1 E-invoicing): onboarding, issue and submit, the log, the hold — through ZatcaHttpGateway and the stand-in.</summary>
+/// <summary>E-invoicing: onboarding, issue and submit, the log, the hold — through ZatcaHttpGateway and the stand-in.</summary>
 public sealed class EInvoicingJobTests : IAsyncLifetime
 {
     private WebApplication _zatca = null!;
@@ -74,7 +74,7 @@ public sealed class EInvoicingJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Job51_Onboarding_csr_otp_compliance_checks_production_csid_and_retire()
+    public async Task Onboarding_csr_otp_compliance_checks_production_csid_and_retire()
     {
         await using var app = await NewAppAsync();
         var input = new DeviceSetupInput(ZatcaEnvironment.Sandbox, "الفرع الرئيسي", "تجارة", true, true);
@@ -110,7 +110,7 @@ public sealed class EInvoicingJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Job53_Background_issue_and_submit_reports_simplified_and_clears_standard_in_one_hash_chain()
+    public async Task Background_issue_and_submit_reports_simplified_and_clears_standard_in_one_hash_chain()
     {
         await using var app = await NewAppAsync();
         await OnboardAsync(app, ZatcaEnvironment.Simulation, "654321");
@@ -136,7 +136,7 @@ public sealed class EInvoicingJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Job52_EInvoice_log_shows_a_rejection_and_resubmits_it_after_the_cause_is_mended()
+    public async Task EInvoice_log_shows_a_rejection_and_resubmits_it_after_the_cause_is_mended()
     {
         await using var app = await NewAppAsync();
         await OnboardAsync(app, ZatcaEnvironment.Sandbox, "123345");
@@ -165,7 +165,7 @@ public sealed class EInvoicingJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Job54_Hold_stops_issuing_until_continue_here()
+    public async Task Hold_stops_issuing_until_continue_here()
     {
         await using var app = await NewAppAsync();
         await OnboardAsync(app, ZatcaEnvironment.Sandbox, "123345");

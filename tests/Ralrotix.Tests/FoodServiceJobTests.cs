@@ -10,12 +10,12 @@ using Ralrotix.Domain.FoodService;
 
 namespace Ralrotix.Tests;
 
-/// <summary>Jobs 55–62 (jobs.md §1, food service) through the services as the Fs* view models call them.</summary>
+/// <summary>Food service through the services as the Fs* view models call them.</summary>
 public class FoodServiceJobTests
 {
     private const decimal Opening = 20m + 400m + 150m + 160m + 50m + 25m;   // the stock ShopAsync takes in
 
-    /// <summary>A restaurant branch (jobs 59, 58): ingredients in stock, burger and coffee made to order from
+    /// <summary>A restaurant branch: ingredients in stock, burger and coffee made to order from
     /// recipes, water ready-made from stock; coffee has a size group (large = ×1.5), burger an extras group.</summary>
     private sealed record Shop(Guid Branch, Guid Wh, Guid Kitchen, Guid Bar, Guid T1, Guid T2,
         Guid Bun, Guid Meat, Guid Cheese, Guid Beans, Guid Milk, Guid Water, Guid Burger, Guid Coffee,
@@ -97,7 +97,7 @@ public class FoodServiceJobTests
         app.Run<FoodOrderService, OrderView>(o => o.AddItemAsync(order, new AddItemRequest(product, qty, options)));
 
     [Fact]
-    public async Task Job59_BranchSetup_TypeSettingsStationsTables()
+    public async Task BranchSetup_TypeSettingsStationsTables()
     {
         await using var app = await TestApp.NewAsync();
         var branch = app.Company.BranchId;
@@ -124,7 +124,7 @@ public class FoodServiceJobTests
     }
 
     [Fact]
-    public async Task Job58_Menu_RecipesAndModifierGroups()
+    public async Task Menu_RecipesAndModifierGroups()
     {
         await using var app = await TestApp.NewAsync();
         var s = await ShopAsync(app);
@@ -150,7 +150,7 @@ public class FoodServiceJobTests
     }
 
     [Fact]
-    public async Task Job55_Cashier_OrderCheckoutMoveCancelShift()
+    public async Task Cashier_OrderCheckoutMoveCancelShift()
     {
         await using var app = await TestApp.NewAsync();
         var s = await ShopAsync(app, kitchen: false);
@@ -189,7 +189,7 @@ public class FoodServiceJobTests
     }
 
     [Fact]
-    public async Task Job56_KitchenDisplay_AckStartReadyServe()
+    public async Task KitchenDisplay_AckStartReadyServe()
     {
         await using var app = await TestApp.NewAsync();
         var s = await ShopAsync(app);
@@ -226,7 +226,7 @@ public class FoodServiceJobTests
     }
 
     [Fact]
-    public async Task Job57_PickupBoard_PreparingReadyServed()
+    public async Task PickupBoard_PreparingReadyServed()
     {
         await using var app = await TestApp.NewAsync();
         var s = await ShopAsync(app);
@@ -249,7 +249,7 @@ public class FoodServiceJobTests
     }
 
     [Fact]
-    public async Task Job60_PreOrders_DepositReadyDeliverCancelRefund()
+    public async Task PreOrders_DepositReadyDeliverCancelRefund()
     {
         await using var app = await TestApp.NewAsync();
         var s = await ShopAsync(app);
@@ -280,7 +280,7 @@ public class FoodServiceJobTests
     }
 
     [Fact]
-    public async Task Job61_ProductionBatch_AndWaste()
+    public async Task ProductionBatch_AndWaste()
     {
         await using var app = await TestApp.NewAsync();
         var s = await ShopAsync(app);
@@ -303,7 +303,7 @@ public class FoodServiceJobTests
     }
 
     [Fact]
-    public async Task Job62_Reports_AgreeWithWhatWasSold()
+    public async Task Reports_AgreeWithWhatWasSold()
     {
         await using var app = await TestApp.NewAsync();
         var s = await ShopAsync(app, kitchen: false);

@@ -15,7 +15,7 @@ using Ralrotix.Persistence;
 
 namespace Ralrotix.Tests;
 
-/// <summary>Grocery jobs 63–68 and workshop jobs 69–71 (jobs.md §1) through the services as the desktop calls them.</summary>
+/// <summary>Grocery and workshop jobs through the services as the desktop calls them.</summary>
 public class GroceryWorkshopJobTests
 {
 
@@ -59,7 +59,7 @@ public class GroceryWorkshopJobTests
             .SingleOrDefault(b => b.ProductId == product && b.WarehouseId == (warehouse ?? app.Company.WarehouseId))?.Quantity ?? 0m;
 
     [Fact]
-    public async Task Job63_Packaging_units_and_expiry_settings_per_item()
+    public async Task Packaging_units_and_expiry_settings_per_item()
     {
         await using var app = await TestApp.NewAsync();
         var milk = await ProductAsync(app, "حليب", 6m);
@@ -82,7 +82,7 @@ public class GroceryWorkshopJobTests
     }
 
     [Fact]
-    public async Task Job64_Receive_purchase_with_expiry_batches()
+    public async Task Receive_purchase_with_expiry_batches()
     {
         await using var app = await TestApp.NewAsync();
         var supplier = await app.PartyAsync(PartyKind.Supplier, "مورد الألبان");
@@ -105,7 +105,7 @@ public class GroceryWorkshopJobTests
     }
 
     [Fact]
-    public async Task Job65_Expiry_and_low_stock_alerts_write_off_expired_batch()
+    public async Task Expiry_and_low_stock_alerts_write_off_expired_batch()
     {
         await using var app = await TestApp.NewAsync(fiscalStart: LastMonth);   // the days before today stay in the year
         var supplier = await app.PartyAsync(PartyKind.Supplier, "مورد");
@@ -149,7 +149,7 @@ public class GroceryWorkshopJobTests
     }
 
     [Fact]
-    public async Task Job66_Customer_return_damaged_and_restock()
+    public async Task Customer_return_damaged_and_restock()
     {
         await using var app = await TestApp.NewAsync();
         var (milk, rice, _, _, _, sale) = await ShopAsync(app);
@@ -175,7 +175,7 @@ public class GroceryWorkshopJobTests
     }
 
     [Fact]
-    public async Task Job67_Grocery_reports_agree_with_what_was_sold()
+    public async Task Grocery_reports_agree_with_what_was_sold()
     {
         await using var app = await TestApp.NewAsync();
         var (milk, rice, carton, supplier, shift, cash) = await ShopAsync(app);
@@ -208,7 +208,7 @@ public class GroceryWorkshopJobTests
     }
 
     [Fact]
-    public async Task Job68_Till_sell_hold_resume_shift_cash_in_out_and_close()
+    public async Task Till_sell_hold_resume_shift_cash_in_out_and_close()
     {
         await using var app = await TestApp.NewAsync();
         var supplier = await app.PartyAsync(PartyKind.Supplier, "مورد");
@@ -262,7 +262,7 @@ public class GroceryWorkshopJobTests
         app.Run<WorkshopService, DocumentPostResult>(s => s.OpenAsync(new OpenWorkOrderRequest(vehicle, Today, 51000, complaint, "سالم", null, null, "wo-" + Guid.NewGuid().ToString("N"))));
 
     [Fact]
-    public async Task Job69_Work_order_list_makes_workshop_setup_on_first_use()
+    public async Task Work_order_list_makes_workshop_setup_on_first_use()
     {
         await using var app = await TestApp.NewAsync();
         var (_, vehicle) = await CarAsync(app, "ABC 1234");
@@ -284,7 +284,7 @@ public class GroceryWorkshopJobTests
     }
 
     [Fact]
-    public async Task Job70_Work_order_estimate_approve_parts_invoice_pay_and_cancel_another()
+    public async Task Work_order_estimate_approve_parts_invoice_pay_and_cancel_another()
     {
         await using var app = await TestApp.NewAsync();
         var setup = await app.Run<WorkshopService, WorkshopSetupView>(s => s.EnsureSetupAsync());
@@ -336,7 +336,7 @@ public class GroceryWorkshopJobTests
     }
 
     [Fact]
-    public async Task Job71_Vehicles_quick_customer_plate_normalised_visit_history()
+    public async Task Vehicles_quick_customer_plate_normalised_visit_history()
     {
         await using var app = await TestApp.NewAsync();
         var setup = await app.Run<WorkshopService, WorkshopSetupView>(s => s.EnsureSetupAsync());

@@ -11,7 +11,7 @@ using Ralrotix.Domain.Documents;
 
 namespace Ralrotix.Tests;
 
-/// <summary>Jobs 9, 11–19, 21, 22 (jobs.md §1): purchases, parties and inventory through the services.</summary>
+/// <summary>Purchases, parties and inventory through the services.</summary>
 public class PurchaseInventoryJobTests
 {
 
@@ -59,7 +59,7 @@ public class PurchaseInventoryJobTests
             product, warehouse ?? app.Company.WarehouseId, Today, qty, increase, "تسوية اختبار", Key(), cost)));
 
     [Fact]
-    public async Task Job09_15_Customers_and_suppliers_save_suggest_deactivate_list_active()
+    public async Task Customers_and_suppliers_save_suggest_deactivate_list_active()
     {
         await using var app = await TestApp.NewAsync();
         foreach (var kind in new[] { PartyKind.Customer, PartyKind.Supplier })
@@ -83,7 +83,7 @@ public class PurchaseInventoryJobTests
     }
 
     [Fact]
-    public async Task Job11_PurchaseInvoice_create_post_edit_raises_stock_and_average_cost()
+    public async Task PurchaseInvoice_create_post_edit_raises_stock_and_average_cost()
     {
         await using var app = await TestApp.NewAsync();
         var supplier = await SupplierAsync(app);
@@ -119,7 +119,7 @@ public class PurchaseInventoryJobTests
     }
 
     [Fact]
-    public async Task Job12_PurchaseOrder_save_then_convert_to_invoice()
+    public async Task PurchaseOrder_save_then_convert_to_invoice()
     {
         await using var app = await TestApp.NewAsync();
         var supplier = await SupplierAsync(app);
@@ -147,7 +147,7 @@ public class PurchaseInventoryJobTests
     }
 
     [Fact]
-    public async Task Job13_Purchase_lists_and_cancel_reverses_journal_and_stock()
+    public async Task Purchase_lists_and_cancel_reverses_journal_and_stock()
     {
         await using var app = await TestApp.NewAsync();
         var supplier = await SupplierAsync(app);
@@ -181,7 +181,7 @@ public class PurchaseInventoryJobTests
     }
 
     [Fact]
-    public async Task Job14_PurchaseReturn_against_invoice_partial()
+    public async Task PurchaseReturn_against_invoice_partial()
     {
         await using var app = await TestApp.NewAsync();
         var supplier = await SupplierAsync(app);
@@ -211,7 +211,7 @@ public class PurchaseInventoryJobTests
     }
 
     [Fact]
-    public async Task Job16_Products_save_with_category_unit_tax_image_and_deactivate()
+    public async Task Products_save_with_category_unit_tax_image_and_deactivate()
     {
         await using var app = await TestApp.NewAsync();
         var category = await app.Run<CatalogService, Guid>(s => s.AddCategoryAsync("مشروبات"));
@@ -240,7 +240,7 @@ public class PurchaseInventoryJobTests
     }
 
     [Fact]
-    public async Task Job17_Stock_balances_item_card_and_adjustments()
+    public async Task Stock_balances_item_card_and_adjustments()
     {
         await using var app = await TestApp.NewAsync();
         var a = await ProductAsync(app, "صنف أ");
@@ -268,7 +268,7 @@ public class PurchaseInventoryJobTests
     }
 
     [Fact]
-    public async Task Job18_Transfer_between_warehouses_moves_quantity_and_value()
+    public async Task Transfer_between_warehouses_moves_quantity_and_value()
     {
         await using var app = await TestApp.NewAsync();
         var a = await ProductAsync(app, "صنف أ");
@@ -291,7 +291,7 @@ public class PurchaseInventoryJobTests
     }
 
     [Fact]
-    public async Task Job19_Transfer_and_count_history_by_period()
+    public async Task Transfer_and_count_history_by_period()
     {
         await using var app = await TestApp.NewAsync();
         var a = await ProductAsync(app, "صنف أ");
@@ -316,7 +316,7 @@ public class PurchaseInventoryJobTests
     }
 
     [Fact]
-    public async Task Job21_Warehouses_save_and_deactivate()
+    public async Task Warehouses_save_and_deactivate()
     {
         await using var app = await TestApp.NewAsync();
         var a = await ProductAsync(app, "صنف أ");
@@ -339,7 +339,7 @@ public class PurchaseInventoryJobTests
     }
 
     [Fact]
-    public async Task Job22_Barcode_labels_assign_valid_internal_ean13()
+    public async Task Barcode_labels_assign_valid_internal_ean13()
     {
         await using var app = await TestApp.NewAsync();
         var a = await ProductAsync(app, "صنف أ");

@@ -16,7 +16,7 @@ using Ralrotix.Domain.Tax;
 
 namespace Ralrotix.Tests;
 
-/// <summary>Jobs 1–8 and 10 (jobs.md §1 Sales): POS, invoices, quotations, orders, returns, corrections, print data.</summary>
+/// <summary>Sales: POS, invoices, quotations, orders, returns, corrections, print data.</summary>
 public class SalesJobTests
 {
     private static readonly System.Collections.Concurrent.ConcurrentDictionary<Guid, decimal> Prices = new();
@@ -74,7 +74,7 @@ public class SalesJobTests
             .Single(b => b.ProductId == product).Quantity;
 
     [Fact]
-    public async Task Job01_PosTill_open_sell_cash_and_card_cash_in_out_close_with_difference()
+    public async Task PosTill_open_sell_cash_and_card_cash_in_out_close_with_difference()
     {
         await using var app = await TestApp.NewAsync();
         var (a, b, _) = await StockedAsync(app);
@@ -110,7 +110,7 @@ public class SalesJobTests
     }
 
     [Fact]
-    public async Task Job02_ShiftHistory_lists_the_closed_shift_with_totals()
+    public async Task ShiftHistory_lists_the_closed_shift_with_totals()
     {
         await using var app = await TestApp.NewAsync();
         var (a, b, _) = await StockedAsync(app);
@@ -129,7 +129,7 @@ public class SalesJobTests
     }
 
     [Fact]
-    public async Task Job03_SalesInvoice_cash_and_credit_edit_posted_and_negative_stock_refused()
+    public async Task SalesInvoice_cash_and_credit_edit_posted_and_negative_stock_refused()
     {
         await using var app = await TestApp.NewAsync();
         var (a, b, _) = await StockedAsync(app);
@@ -161,7 +161,7 @@ public class SalesJobTests
     }
 
     [Fact]
-    public async Task Job04_Quotation_save_revise_then_convert_to_invoice()
+    public async Task Quotation_save_revise_then_convert_to_invoice()
     {
         await using var app = await TestApp.NewAsync();
         var (a, b, _) = await StockedAsync(app);
@@ -183,7 +183,7 @@ public class SalesJobTests
     }
 
     [Fact]
-    public async Task Job05_SalesOrder_save_then_cancel()
+    public async Task SalesOrder_save_then_cancel()
     {
         await using var app = await TestApp.NewAsync();
         var (a, b, _) = await StockedAsync(app);
@@ -200,7 +200,7 @@ public class SalesJobTests
     }
 
     [Fact]
-    public async Task Job06_Lists_by_period_and_cancel_reverses_journal_and_stock_with_dual_approval()
+    public async Task Lists_by_period_and_cancel_reverses_journal_and_stock_with_dual_approval()
     {
         await using var app = await TestApp.NewAsync();
         var (a, b, _) = await StockedAsync(app);
@@ -238,7 +238,7 @@ public class SalesJobTests
     }
 
     [Fact]
-    public async Task Job07_SalesReturn_partial_quantity_against_an_invoice()
+    public async Task SalesReturn_partial_quantity_against_an_invoice()
     {
         await using var app = await TestApp.NewAsync();
         var (a, b, _) = await StockedAsync(app);
@@ -263,7 +263,7 @@ public class SalesJobTests
     }
 
     [Fact]
-    public async Task Job08_InvoiceCorrection_debit_note_additional_sale_cancel_and_status()
+    public async Task InvoiceCorrection_debit_note_additional_sale_cancel_and_status()
     {
         await using var app = await TestApp.NewAsync();
         var (a, b, _) = await StockedAsync(app);
@@ -306,7 +306,7 @@ public class SalesJobTests
     }
 
     [Fact]
-    public async Task Job10_PrintData_for_sales_purchase_return_debit_note_quotation_and_order()
+    public async Task PrintData_for_sales_purchase_return_debit_note_quotation_and_order()
     {
         await using var app = await TestApp.NewAsync();
         var (a, b, purchase) = await StockedAsync(app);

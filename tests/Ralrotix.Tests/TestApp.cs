@@ -73,7 +73,7 @@ public sealed class TestApp : IAsyncDisposable
         return app;
     }
 
-    /// <summary>Job 74: a new company with its owner, then the owner signs in.</summary>
+    /// <summary>A new company with its owner, then the owner signs in.</summary>
     public async Task<TenantSetupResult> SetupCompanyAsync(string name, string owner, string password = Password, DateOnly? fiscalStart = null)
     {
         var result = await Run<TenantSetupService, TenantSetupResult>(s => s.SetupAsync(new TenantSetupRequest(

@@ -13,7 +13,7 @@ using Ralrotix.Domain.Payroll;
 
 namespace Ralrotix.Tests;
 
-/// <summary>Jobs 20, 23–28 (jobs.md §1): stock count, import, vouchers, banks, reconciliation, payroll.</summary>
+/// <summary>Stock count, import, vouchers, banks, reconciliation, payroll.</summary>
 public class TreasuryPayrollJobTests
 {
 
@@ -46,7 +46,7 @@ public class TreasuryPayrollJobTests
     private static List<string[]> Read(byte[] bytes, string name) => Spreadsheet.Read(new MemoryStream(bytes), name);
 
     [Fact]
-    public async Task Job20_StockCount_sheet_then_count_posts_gain_and_loss()
+    public async Task StockCount_sheet_then_count_posts_gain_and_loss()
     {
         await using var app = await TestApp.NewAsync();
         var (a, b, c) = (await ProductAsync(app, "صنف أ"), await ProductAsync(app, "صنف ب"), await ProductAsync(app, "صنف ج"));
@@ -75,7 +75,7 @@ public class TreasuryPayrollJobTests
     }
 
     [Fact]
-    public async Task Job23_Import_products_xlsx_customers_template_suppliers_csv()
+    public async Task Import_products_xlsx_customers_template_suppliers_csv()
     {
         await using var app = await TestApp.NewAsync();
 
@@ -123,7 +123,7 @@ public class TreasuryPayrollJobTests
     }
 
     [Fact]
-    public async Task Job24_Vouchers_receipt_from_customer_payment_to_supplier_listed_by_period()
+    public async Task Vouchers_receipt_from_customer_payment_to_supplier_listed_by_period()
     {
         await using var app = await TestApp.NewAsync();
         var customer = await app.PartyAsync(PartyKind.Customer, "عميل");
@@ -152,7 +152,7 @@ public class TreasuryPayrollJobTests
     }
 
     [Fact]
-    public async Task Job25_BankAccounts_save_deactivate_and_transfer_between_treasury_accounts()
+    public async Task BankAccounts_save_deactivate_and_transfer_between_treasury_accounts()
     {
         await using var app = await TestApp.NewAsync();
         var def = Assert.Single(await app.Run<BankService, IReadOnlyList<BankAccountView>>(s => s.ListAsync()));
@@ -182,7 +182,7 @@ public class TreasuryPayrollJobTests
     }
 
     [Fact]
-    public async Task Job26_BankReconciliation_statement_file_automatch_match_adjust_complete()
+    public async Task BankReconciliation_statement_file_automatch_match_adjust_complete()
     {
         await using var app = await TestApp.NewAsync(fiscalStart: LastMonth);   // the days before today stay in the year
         var roles = await RolesAsync(app);
@@ -231,7 +231,7 @@ public class TreasuryPayrollJobTests
             basic, basic / 4, 500m, 0m, gosi, pay, pay == SalaryPayment.Bank ? "SA0380000000608010167519" : null, "الراجحي", null, null);
 
     [Fact]
-    public async Task Job27_Employees_save_update_deactivate()
+    public async Task Employees_save_update_deactivate()
     {
         await using var app = await TestApp.NewAsync();
         await Assert.ThrowsAsync<DomainException>(() => app.Run<PayrollService, Guid>(s => s.SaveEmployeeAsync(null, Employee("بلا راتب", 0m, GosiScheme.NonSaudi, SalaryPayment.Cash))));
@@ -248,7 +248,7 @@ public class TreasuryPayrollJobTests
     }
 
     [Fact]
-    public async Task Job28_PayrollRun_variables_approve_with_gosi_pay_bank_file_cancel()
+    public async Task PayrollRun_variables_approve_with_gosi_pay_bank_file_cancel()
     {
         await using var app = await TestApp.NewAsync();
         var a = await app.Run<PayrollService, Guid>(s => s.SaveEmployeeAsync(null, Employee("أحمد", 10000m, GosiScheme.SaudiNew, SalaryPayment.Bank)));

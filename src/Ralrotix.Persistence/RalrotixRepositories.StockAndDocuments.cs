@@ -16,11 +16,11 @@ public sealed partial class RalrotixRepositories : ITenantRepository, IUserRepos
 
     public async Task<StockBalance?> GetBalanceAsync(Guid tenantId, Guid productId, Guid warehouseId, CancellationToken ct = default)
     {
-        // Devuelve siempre la instancia tracked del ChangeTracker si ya existe: un SELECT FOR UPDATE
-        // sobre una fila ya cargada confundiría al change tracker en el SaveChanges (cero filas afectadas).
+        // Always returns the ChangeTracker's tracked instance if there is one: a SELECT FOR UPDATE
+        // on a row already loaded would confuse the change tracker at SaveChanges (zero rows affected).
         var tracked = _db.StockBalances.Local.FirstOrDefault(b => b.TenantId == tenantId && b.ProductId == productId && b.WarehouseId == warehouseId);
         if (tracked is not null) { return tracked; }
-        // En PostgreSQL se bloquea con SELECT … FOR UPDATE (evita dos saldos de la misma clave).
+        // On PostgreSQL the row is locked with SELECT … FOR UPDATE (no two balances for one key).
         if (_db.Database.IsNpgsql())
         {
             var locked = await _db.StockBalances.FromSqlInterpolated(

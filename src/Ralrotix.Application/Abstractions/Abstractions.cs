@@ -63,7 +63,7 @@ public interface ICatalogRepository
     Task<IReadOnlyList<ProductCategory>> ListCategoriesAsync(Guid tenantId, CancellationToken ct = default);
     void Add(Product product);
 
-    // Imagen principal del producto.
+    // The product's main image.
     Task<ProductImage?> GetProductImageAsync(Guid tenantId, Guid productId, CancellationToken ct = default);
     Task<IReadOnlyList<Guid>> ListProductIdsWithImageAsync(Guid tenantId, CancellationToken ct = default);
     void Add(ProductImage image);
@@ -85,13 +85,13 @@ public interface IAuditLogRepository
     void Add(AuditLog log);
 }
 
-/// <summary>Solicitudes de aprobación (doble control).</summary>
+/// <summary>Approval requests (dual control).</summary>
 public interface IApprovalRepository
 {
     Task<ApprovalRequest?> GetAsync(Guid tenantId, Guid id, CancellationToken ct = default);
     /// <summary>Solicitudes pendientes.</summary>
     Task<IReadOnlyList<ApprovalRequest>> ListPendingAsync(Guid tenantId, CancellationToken ct = default);
-    /// <summary>La solicitud aprobada para esa operación/objetivo/solicitante, o null.</summary>
+    /// <summary>The approved request for that operation/target/requester, or null.</summary>
     Task<ApprovalRequest?> FindApprovedAsync(
         Guid tenantId, string operation, string entityType, Guid entityId, Guid requestedBy, CancellationToken ct = default);
     void Add(ApprovalRequest request);

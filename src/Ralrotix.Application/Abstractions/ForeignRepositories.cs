@@ -25,7 +25,7 @@ public interface IPartyRepository
     Task<IReadOnlyList<Party>> GetManyAsync(Guid tenantId, IReadOnlyCollection<Guid> ids, CancellationToken ct = default);
     Task<Party?> GetAsync(Guid tenantId, Guid id, CancellationToken ct = default);
     void Add(Party party);
-    // Cuenta plantilla que se copia en cada subcuenta creada.
+    // Template account copied into each sub-account created.
     Task<Account?> GetTemplateAccountAsync(Guid tenantId, PartyRole role, CancellationToken ct = default);
     // True when any account references the party's existing subcuenta (the number is then frozen).
     Task<bool> AccountAlreadyUsedAsync(Guid tenantId, string accountNumber, CancellationToken ct = default);

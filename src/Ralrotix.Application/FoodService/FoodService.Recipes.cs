@@ -2,16 +2,16 @@ using Ralrotix.Domain.Catalog;
 
 namespace Ralrotix.Application.FoodService;
 
-/// <summary>Tarif (BOM) görünümü — maliyet + maliyet yüzdesi.</summary>
+/// <summary>Recipe (BOM) view — cost and cost percentage.</summary>
 public sealed record RecipeView(
     Guid ProductId,
     string Name,
     decimal Price,
     IReadOnlyList<RecipeLineView> Lines)
 {
-    /// <summary>Tarifin toplam maliyeti — satır maliyetlerinin toplamı yuvarlanır.</summary>
+    /// <summary>The recipe's total cost — the sum of the line costs, rounded.</summary>
     public decimal Cost => Ralrotix.Domain.Common.MoneyMath.Round(Lines.Sum(l => l.Cost));
 
-    /// <summary>Maliyet % = Cost / netPrice × 100, tek ondalık; netPrice sıfırsa 0.</summary>
+    /// <summary>Cost % = Cost / netPrice × 100, one decimal; 0 when netPrice is zero.</summary>
     public decimal CostPercent(decimal netPrice) => netPrice == 0 ? 0 : Math.Round(Cost / netPrice * 100, 1);
 }

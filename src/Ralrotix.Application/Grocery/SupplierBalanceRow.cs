@@ -3,7 +3,7 @@ using System;
 namespace Ralrotix.Application.Grocery;
 
 /// <summary>
-/// Posição do saldo de um fornecedor.
+/// A supplier's balance position.
 /// </summary>
 public sealed record SupplierBalanceRow(
     Guid SupplierId,

@@ -1,7 +1,7 @@
 namespace Ralrotix.Application.Operations;
 
 /// <summary>
-/// Resultado de corrección que puede incluir nota de crédito y/o factura reemplazo.
+/// Result of a correction, which may include a credit note and/or a replacement invoice.
 /// </summary>
 public sealed record CorrectionResult(
     Guid? CreditNoteId,

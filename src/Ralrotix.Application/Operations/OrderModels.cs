@@ -2,7 +2,7 @@ using Ralrotix.Domain.Documents;
 
 namespace Ralrotix.Application.Operations;
 
-/// <summary>Sipariş/teklif taslak oluşturma isteği.</summary>
+/// <summary>Request to create an order or quotation draft.</summary>
 public sealed record OrderRequest(
     OrderKind Kind,
     DateOnly IssueDate,

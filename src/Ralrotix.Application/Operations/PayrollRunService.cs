@@ -2,7 +2,7 @@ using Ralrotix.Domain.Payroll;
 
 namespace Ralrotix.Application.Operations;
 
-/// <summary>Resumen de la corrida para el header de la pantalla.</summary>
+/// <summary>Summary of the run for the screen's header.</summary>
 public sealed record PayrollRunSummary(
     Guid Id,
     string Number,
@@ -15,8 +15,8 @@ public sealed record PayrollRunSummary(
     DateOnly? PaidOn);
 
 /// <summary>
-/// Entrada del form inline para una fila de la tabla, con las
-/// variables del empleado correspondiente.
+/// Inline form input for one row of the table, with the
+/// variables of that employee.
 /// </summary>
 public sealed record PayrollVariablesInput(
     Guid EmployeeId,

@@ -7,8 +7,8 @@ using System.Windows.Media;
 namespace Ralrotix.Desktop.Pages;
 
 /// <summary>
-/// Przesunięcie magazynowe: pole skanowania (kod/EAN) z listą podpowiedzi produktów. Enter dodaje zeskanowaną
-/// pozycję, kliknięcie podpowiedzi dodaje wskazany produkt.
+/// Stock transfer: a scan box (code/EAN) with a list of product suggestions. Enter adds the scanned
+/// item; clicking a suggestion adds that product.
 /// </summary>
 public partial class StockTransferPage : UserControl
 {
@@ -51,7 +51,7 @@ public partial class StockTransferPage : UserControl
 
     private void SuggestList_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        // Przewija listę podpowiedzi do wybranej pozycji (także przy zmianie wyboru strzałkami z pola skanowania).
+        // Scrolls the suggestion list to the selected item (also when the selection moves with the arrows from the scan box).
         if (SuggestList.SelectedItem is { } selected)
         {
             SuggestList.ScrollIntoView(selected);
@@ -60,7 +60,7 @@ public partial class StockTransferPage : UserControl
 
     private void SuggestList_Click(object sender, MouseButtonEventArgs e)
     {
-        // Kliknięcie w element listy — przejście w górę drzewa od klikniętego elementu do elementu listy.
+        // A click on a list item — walk up the tree from the clicked element to the list item.
         DependencyObject? source = e.OriginalSource as DependencyObject;
         while (source is not null and not ListBoxItem)
         {

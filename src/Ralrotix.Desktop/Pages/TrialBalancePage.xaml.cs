@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace Ralrotix.Desktop.Pages;
 
-/// <summary>Zestawienie obrotów i sald; układ w XAML.</summary>
+/// <summary>Trial balance; the layout is in XAML.</summary>
 public partial class TrialBalancePage : UserControl
 {
     public TrialBalancePage()

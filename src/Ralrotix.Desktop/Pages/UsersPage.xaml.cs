@@ -4,7 +4,7 @@ using System.Windows.Controls;
 
 namespace Ralrotix.Desktop.Pages;
 
-/// <summary>Użytkownicy: tworzenie konta z hasłem i jego potwierdzeniem.</summary>
+/// <summary>Users: creating an account with a password and its confirmation.</summary>
 public partial class UsersPage : UserControl
 {
     public UsersPage()

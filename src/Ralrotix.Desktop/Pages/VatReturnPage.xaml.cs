@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace Ralrotix.Desktop.Pages;
 
-/// <summary>Deklaracja VAT; układ w XAML.</summary>
+/// <summary>VAT return; the layout is in XAML.</summary>
 public partial class VatReturnPage : UserControl
 {
     public VatReturnPage()

@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace Ralrotix.Desktop.Pages;
 
-/// <summary>Pojazdy; układ w XAML.</summary>
+/// <summary>Vehicles; the layout is in XAML.</summary>
 public partial class VehiclesPage : UserControl
 {
     public VehiclesPage()

@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace Ralrotix.Desktop.Pages;
 
-/// <summary>Bony; układ w XAML.</summary>
+/// <summary>Vouchers; the layout is in XAML.</summary>
 public partial class VouchersPage : UserControl
 {
     public VouchersPage()

@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace Ralrotix.Desktop.Pages;
 
-/// <summary>Magazyny; układ w XAML.</summary>
+/// <summary>Warehouses; the layout is in XAML.</summary>
 public partial class WarehousesPage : UserControl
 {
     public WarehousesPage()

@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace Ralrotix.Desktop.Pages;
 
-/// <summary>Zlecenie serwisowe; układ w XAML.</summary>
+/// <summary>Service work order; the layout is in XAML.</summary>
 public partial class WorkOrderPage : UserControl
 {
     public WorkOrderPage()

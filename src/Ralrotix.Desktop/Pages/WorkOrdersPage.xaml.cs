@@ -3,7 +3,7 @@ using System.Windows.Input;
 
 namespace Ralrotix.Desktop.Pages;
 
-/// <summary>Lista zleceń; dwuklik w siatce otwiera wybrane zlecenie.</summary>
+/// <summary>Work order list; a double-click in the grid opens the selected order.</summary>
 public partial class WorkOrdersPage : UserControl
 {
     public WorkOrdersPage()

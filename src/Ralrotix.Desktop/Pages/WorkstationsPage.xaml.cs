@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace Ralrotix.Desktop.Pages;
 
-/// <summary>Stanowiska; układ w XAML.</summary>
+/// <summary>Workstations; the layout is in XAML.</summary>
 public partial class WorkstationsPage : UserControl
 {
     public WorkstationsPage()

@@ -100,6 +100,7 @@ public sealed class FsSetupViewModel : PageViewModel
         OnPropertyChanged(nameof(IsConfigured));
         OnPropertyChanged(nameof(StatusText));
         var tables = await AppHost.Run(s => s.ListTablesAsync(b.BranchId));
+        if (!ReferenceEquals(_branch, b)) return;
         Tables.Clear();
         foreach (var t in tables)
             Tables.Add(new FsTableRow { Id = t.Id, Name = t.Name, Area = t.Area ?? "", Seats = t.Seats.ToString(), Sort = t.SortOrder.ToString(), IsActive = t.IsActive });

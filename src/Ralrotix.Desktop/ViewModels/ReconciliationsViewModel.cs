@@ -88,13 +88,17 @@ public sealed class ReconciliationsViewModel : PageViewModel
 
     private Task LoadListAsync() => RunAsync(LoadListCoreAsync);
 
+    private int _listLoad;
+
     private async Task LoadListCoreAsync()
     {
+        var load = ++_listLoad;
         Rows.Clear();
         if (Bank is null) return;
         var bankId = Bank.Id;
-        foreach (var m in await AppHost.Run(
-                     (BankService service) => service.ListReconciliationsAsync(bankId)))
+        var list = await AppHost.Run((BankService service) => service.ListReconciliationsAsync(bankId));
+        if (load != _listLoad) return;
+        foreach (var m in list)
         {
             Rows.Add(new ReconciliationRow(m));
         }

@@ -143,8 +143,11 @@ public sealed class VouchersViewModel : PageViewModel
         await LoadListCoreAsync();
     });
 
+    private int _partiesLoad;
+
     private async Task LoadPartiesAsync()
     {
+        var load = ++_partiesLoad;
         Parties.Clear();
         Party = null;
         if (!IsPartyTarget)
@@ -152,7 +155,9 @@ public sealed class VouchersViewModel : PageViewModel
             return;
         }
         var kind = Target.Target == VoucherTarget.Customer ? PartyKind.Customer : PartyKind.Supplier;
-        foreach (var p in await AppHost.Run((PartyService s) => s.ListAsync(kind)))
+        var parties = await AppHost.Run((PartyService s) => s.ListAsync(kind));
+        if (load != _partiesLoad) return;
+        foreach (var p in parties)
         {
             Parties.Add(new PartyOption(p.Id, $"{p.Code} — {p.NameAr} (الرصيد {Display.Money(p.Balance)})"));
         }

@@ -236,14 +236,13 @@ public class AccountingJobTests
     public async Task FinancialStatements_AgreeWithPostings()
     {
         await using var app = await NewAppAsync();
-        await SeedAsync(app);
+        var seed = await SeedAsync(app);
         // a zakat account beside an ordinary expense in one group of the chart
         await app.Run<AccountService, Guid>(s => s.CreateAsync(new("560", "مصروفات الفروع", "Branch expenses", "5", null, false)));
         var branchRent = await app.Run<AccountService, Guid>(s => s.CreateAsync(new("56001", "إيجار الفرع", "Branch rent", "560", null, true)));
         var branchZakat = await app.Run<AccountService, Guid>(s => s.CreateAsync(new("56002", "زكاة الفرع", "Branch zakat", "560", null, true)));
-        var cashAccount = (await CodesAsync(app))["110101"];
         await app.Run<JournalService, PostResult>(s => s.CreateAndPostAsync(Entry(D(4, 1), "مصروفات الفرع",
-            new(branchRent, 100m, 0), new(branchZakat, 40m, 0), new(cashAccount, 0, 140m)) with { IdempotencyKey = Key() }));
+            new(branchRent, 100m, 0), new(branchZakat, 40m, 0), new(seed.Codes["110101"], 0, 140m)) with { IdempotencyKey = Key() }));
         var tb = await app.Run<LedgerQueryService, TrialBalance>(s => s.GetTrialBalanceAsync(D(1, 1), D(12, 31)));
         decimal Bal(Func<TrialBalanceRow, bool> f) => tb.Rows.Where(f).Sum(r => r.ClosingDebit - r.ClosingCredit);
         var profit = -Bal(r => r.Type is AccountType.Revenue or AccountType.Expense);

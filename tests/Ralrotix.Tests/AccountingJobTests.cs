@@ -111,6 +111,11 @@ public class AccountingJobTests
         var feb = (await app.Run<FiscalService, IReadOnlyList<FiscalYearView>>(s => s.ListAsync()))[0].Periods.Single(p => p.Number == 2).Id;
         await Assert.ThrowsAsync<ValidationException>(() => app.Run<FiscalService>(s => s.ClosePeriodAsync(feb)));
         await Assert.ThrowsAsync<DomainException>(() => app.Run<JournalService, PostResult>(s => s.PostAsync(id)));
+        // an edit to another currency takes its rate, and the base amounts follow it
+        await app.Run<JournalService>(s => s.UpdateDraftAsync(id, Entry(D(2, 5), "مصروفات فبراير",
+            new(c["53"], 800m, 0), new(c["110101"], 0, 800m)) with { CurrencyCode = "USD", ExchangeRate = 3.75m }));
+        var usd = await app.Run<JournalService, JournalView>(s => s.GetAsync(id));
+        Assert.Equal(("USD", 3.75m, 3000m), (usd.CurrencyCode, usd.ExchangeRate, Net(usd, c["53"])));
         await app.Run<JournalService>(s => s.UpdateDraftAsync(id, Entry(D(2, 6), "مصروفات فبراير",
             new(c["53"], 800m, 0), new(c["54"], 200m, 0), new(c["110101"], 0, 1000m))));
         var posted = await app.Run<JournalService, PostResult>(s => s.PostAsync(id));

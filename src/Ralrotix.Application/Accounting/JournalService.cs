@@ -27,7 +27,13 @@ public sealed class JournalService(
     {
         current.Demand("journal.create");
         var entry = await GetOwnedAsync(entryId, ct);
-        entry.UpdateHeader(input.DocumentDate, input.PostingDate, input.Description, input.Reference);
+        var tenant = await tenants.GetAsync(current.TenantId, ct)
+            ?? throw new NotFoundException("tenant.not_found", "المنشأة غير موجودة.");
+        var currency = input.CurrencyCode ?? tenant.BaseCurrency;
+        var rate = currency == tenant.BaseCurrency ? 1m
+            : input.ExchangeRate ?? throw new ValidationException("journal.rate_required", "سعر الصرف مطلوب للعملة الأجنبية.");
+        entry.UpdateHeader(input.DocumentDate, input.PostingDate, input.Description, input.Reference,
+            currency, rate, input.BranchId);
         entry.ClearLines();
         foreach (var l in input.Lines)
             entry.AddLine(l.AccountId, l.Debit, l.Credit, l.Description, l.CostCenterId, l.ProjectId);

@@ -124,9 +124,17 @@ public sealed class JournalEntry : TenantEntity
         Touch();
     }
 
-    public void UpdateHeader(DateOnly documentDate, DateOnly postingDate, string description, string? reference)
+    public void UpdateHeader(DateOnly documentDate, DateOnly postingDate, string description, string? reference,
+        string currencyCode, decimal exchangeRate, Guid? branchId)
     {
         EnsureDraft();
+        var currency = Guard.Currency(currencyCode);
+        if (exchangeRate <= 0) throw new DomainException("journal.rate", "سعر الصرف يجب أن يكون أكبر من صفر.");
+        if (currency == BaseCurrencyCode && exchangeRate != 1m)
+            throw new DomainException("journal.rate_base", "سعر الصرف للعملة الأساسية يجب أن يساوي 1.");
+        CurrencyCode = currency;
+        ExchangeRate = MoneyMath.RoundRate(exchangeRate);
+        BranchId = branchId;
         DocumentDate = documentDate;
         PostingDate = postingDate;
         Description = Guard.Required(description, "البيان", 500);
